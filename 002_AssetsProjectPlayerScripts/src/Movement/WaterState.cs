@@ -1,0 +1,4 @@
+namespace Assets.Project.Player.Scripts.Movement
+{
+    public enum WaterState { Dry, Wading, Swimming }
+}
