@@ -31,8 +31,11 @@ namespace UnityEngine.SceneManagement
         public int rootCount => GetRootGameObjects().Length;
         internal bool IsPreview => false;
         public bool IsValid() => Data != null;
-        public GameObject[] GetRootGameObjects() =>
-            GameObject.s_all.Where(g => Object.IsAlive(g) && g.transform.parent == null && g.scene.m_handle == m_handle).ToArray();
+        public GameObject[] GetRootGameObjects()
+        {
+            int h = m_handle;
+            return GameObject.s_all.Where(g => Object.IsAlive(g) && g.transform.parent == null && g.scene.m_handle == h).ToArray();
+        }
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
 
         public bool Equals(Scene other) => m_handle == other.m_handle;
