@@ -166,6 +166,7 @@ namespace UnityEngine
             s_invokes.Clear();
             Time.Reset();
             SceneManagement.SceneManager.Reset();
+            Resources.ResetCache();
         }
     }
 }
