@@ -154,6 +154,14 @@ namespace UnityEngine
             foreach (var d in due) if (Object.IsAlive(d.obj)) d.obj.DestroyNow();
         }
 
+        /// While objects are placed (a scene built, the start's spawn), Awake waits for their fields.
+        public static void SuspendAwake() => GameObject.s_suspendAwake++;
+        public static void ResumeAwake(IEnumerable<GameObject> roots)
+        {
+            GameObject.s_suspendAwake--;
+            foreach (var go in roots) if (Object.IsAlive(go)) go.ActivateTree();
+        }
+
         /// Forgets every object, scene, timer and clock: a fresh player (used between tests).
         public static void ResetAll()
         {

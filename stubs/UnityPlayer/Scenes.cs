@@ -1,0 +1,64 @@
+// The scenes the start can load, as a built scene list would hold them. Engine scenes are not written:
+// each builder creates the real objects the scene holds, with the references an inspector would set.
+// Types are named, not referenced, so that a game file left out of the build leaves its object out.
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace UnityPlayer
+{
+    public static class Scenes
+    {
+        /// The gameplay scenes the game loads by name.
+        public static readonly string[] Gameplay = { "World", "TrainingArena", "SouthRoad", "MillTunnel", "Catacomb_1", "Catacomb_2", "PrismGarden" };
+
+        public static void Register()
+        {
+            SceneManager.Builders.Clear();
+            SceneManager.Builders["MainMenu"] = MainMenu;
+            foreach (var name in Gameplay) SceneManager.Builders[name] = GameplayScene;
+        }
+
+        /// An object with those game (or engine) components; a type not in the build is left out.
+        public static GameObject Obj(string name, params string[] types)
+        {
+            var go = new GameObject(name);
+            foreach (var t in types) Add(go, t);
+            return go;
+        }
+
+        public static Component Add(GameObject go, string type)
+        {
+            var found = Player.Game.GetTypes().FirstOrDefault(x => x.Name == type)
+                ?? typeof(Component).Assembly.GetTypes().FirstOrDefault(x => x.Name == type);
+            if (found == null) { Debug.LogWarning($"[scene] {go.name}: {type} is not in the build"); return null; }
+            return go.GetComponent(found) ?? go.AddComponent(found);
+        }
+
+        public static void Set(GameObject go, string type, string field, object value)
+        {
+            var c = go.GetComponents<Component>().FirstOrDefault(x => x.GetType().Name == type);
+            if (c != null) Fields.Set(c, field, value);
+        }
+
+        static void MainMenu(Scene scene)
+        {
+            var camera = Obj("Main Camera", "Camera", "AudioListener");
+            camera.tag = "MainCamera";
+        }
+
+        static void GameplayScene(Scene scene)
+        {
+            var camera = Obj("Main Camera", "Camera", "AudioListener");
+            camera.tag = "MainCamera";
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var spawn = Obj("SpawnPoint", "SpawnPoint");
+            var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
+                "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager");
+            hero.tag = "Player";
+            hero.layer = LayerMask.NameToLayer("Player");
+        }
+    }
+}
