@@ -60,14 +60,14 @@ namespace Assets.Project.Pets.Scripts
 			}
 			PetFx.Ring(PetFxKind.SpellRing, transform.position, 0.28f, 0.7f);
 		}
-		if (command > 0.4f && _bones[(int)B.Staff] != null)
+		if (command > 0.4f && _bones[(int)B.StaffTip] != null)
 		{
 			// While the command is strong, a sparkle spawns every 0.09 s.
 			_specialFxTimer -= _dt;
 			if (_specialFxTimer <= 0f)
 			{
 				_specialFxTimer = 0.09f;
-				PetFx.Spawn(PetFxKind.Sparkle, _bones[(int)B.Staff].position + UnityEngine.Random.insideUnitSphere * 0.03f, 0.45f);
+				PetFx.Spawn(PetFxKind.Sparkle, _bones[(int)B.StaffTip].position + UnityEngine.Random.insideUnitSphere * 0.03f, 0.45f);
 			}
 		}
 	}
@@ -92,7 +92,7 @@ namespace Assets.Project.Pets.Scripts
 	{
 		get
 		{
-			Transform staffTip = _bones[(int)B.Staff];
+			Transform staffTip = _bones[(int)B.StaffTip];
 			if (staffTip != null) return staffTip.position;
 			// Fallback order is staff, then slightly ahead of the head, then 0.3 above the root.
 			return _bones[(int)B.Head] != null ? _bones[(int)B.Head].position + transform.forward * 0.1f : transform.position + Vector3.up * 0.3f;
@@ -260,7 +260,7 @@ namespace Assets.Project.Pets.Scripts
 		if (fainted)
 		{
 			_hasAfk = false; _action = PetAction.None;
-			if (_bones[(int)B.Head] != null) PetFx.Orbit(PetFxKind.Stars, _bones[(int)B.Head], Vector3.up * 0.16f, 3);
+			if (_bones[(int)B.Head] != null) PetFx.Orbit(PetFxKind.Stars, _bones[(int)B.Head], Vector3.up * 0.16f, 3, 3.9f);
 		}
 	}
 
@@ -438,7 +438,7 @@ namespace Assets.Project.Pets.Scripts
 		else if (fast && _fastTime > 1.6f && _trickCooldown <= 0f && _action == PetAction.None)
 		{
 			// UnityEngine.Random.Range's upper bound on an int overload is EXCLUSIVE: this draws one of three tricks.
-			StartTrick(BoardTrick.Barrel + UnityEngine.Random.Range(0, 3));
+			StartTrick(BoardTrick.Spin + UnityEngine.Random.Range(0, 3));
 		}
 	}
 
@@ -449,7 +449,7 @@ namespace Assets.Project.Pets.Scripts
 		// Manual tricks also start the cooldown, which holds off the automatic trick for 4.5 to 8
 		// s.
 		_trick = trick; _trickTime = 0f; _trickCooldown = UnityEngine.Random.Range(4.5f, 8f);
-		Whoosh();
+		Whoosh(1f);
 	}
 
 	private void Locomotion(float dt, float w)

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Assets.Project.Pets.Scripts {
 	public sealed partial class PetAnimator : MonoBehaviour {
 		void SpectralFeet(float awake) {
-			if (Gait != PetGait.Hover || _action != PetAction.Idle) {
+			if (Gait != PetGait.Hover || _action != PetAction.None) {
 				return;
 			}
 
@@ -257,7 +257,7 @@ namespace Assets.Project.Pets.Scripts {
 			// A negative _fidget means no fidget is playing. One starts only when the weight is at
 			// least 0.9, the cooldown has run out, and the pet is idle with no afk or trick.
 			if (_fidget < 0f) {
-				if (_fidgetTimer > 0f || w < 0.9f || _action != PetAction.Idle || _hasAfk || _trick != BoardTrick.None) {
+				if (_fidgetTimer > 0f || w < 0.9f || _action != PetAction.None || _hasAfk || _trick != BoardTrick.None) {
 					return;
 				}
 

@@ -73,14 +73,14 @@ namespace Assets.Project.Pets.Scripts
 				for (int i = 0; i < 3; i++)
 				{
 					float phase = _time * 3.1f - i * 0.8f;
-					R(B.FlameA + i, 9f * Mathf.Sin(phase), 6f * Mathf.Sin(phase * 0.73f), 7f * Mathf.Cos(phase), alive);
-					S(B.FlameA + i, new Vector3(-0.07f, 0.12f, -0.04f) * Mathf.Sin(phase), alive);
+					R(B.Flame0 + i, 9f * Mathf.Sin(phase), 6f * Mathf.Sin(phase * 0.73f), 7f * Mathf.Cos(phase), alive);
+					S(B.Flame0 + i, new Vector3(-0.07f, 0.12f, -0.04f) * Mathf.Sin(phase), alive);
 				}
 				for (int orbIndex = 0; orbIndex < 3; orbIndex++)
 				{
 					float phase2 = _time * 1.3f + orbIndex * 2.1f;
-					P(B.FocusL + orbIndex, new Vector3(0.012f * Mathf.Sin(phase2), 17f * Mathf.Sin(phase2 + 1f) / 1000f, 0.012f * Mathf.Cos(phase2)), alive);
-					S(B.FocusL + orbIndex, Vector3.one * (0.12f * Mathf.Sin(phase2)), alive);
+					P(B.Wisp0 + orbIndex, new Vector3(0.012f * Mathf.Sin(phase2), 17f * Mathf.Sin(phase2 + 1f) / 1000f, 0.012f * Mathf.Cos(phase2)), alive);
+					S(B.Wisp0 + orbIndex, Vector3.one * (0.12f * Mathf.Sin(phase2)), alive);
 				}
 			}
 			if (Gait == PetGait.Board)
@@ -424,9 +424,9 @@ namespace Assets.Project.Pets.Scripts
 				float side = ((lane % 2 == 0) ? 1f : (-1f));
 				float flutter = Mathf.Sin(Mathf.PI * 2f * t * 0.8f - point * 0.75f + lane * 1.2f);
 				float tipLift = ((point == 0) ? 14f : 4f);
-				// This walks 16 consecutive enum values from RibbonChestL0, so reordering that
+				// This walks 16 consecutive enum values from RibbonEarA0, so reordering that
 				// enum changes which bones move.
-				R(B.RibbonChestL0 + r, 0f - 5f * weave + flutter * (5f + point), side * (tipLift + flutter * 5f), side * (tipLift * 0.5f + flutter * 5f), w * clamp);
+				R(B.RibbonEarA0 + r, 0f - 5f * weave + flutter * (5f + point), side * (tipLift + flutter * 5f), side * (tipLift * 0.5f + flutter * 5f), w * clamp);
 			}
 		}
 

@@ -44,8 +44,8 @@ namespace Assets.Project.Pets.Scripts
                 R(B.WingR, 8f, 0f, -4f, settle);
                 for (var i = 0; i < 3; i++)
                 {
-                    // Tooth1 + i assumes the three tooth bones are consecutive values of B.
-                    R(B.Tooth1 + i, -10f, 0f, 0f, settle);
+                    // Crest0 + i assumes the three crest bones are consecutive values of B.
+                    R(B.Crest0 + i, -10f, 0f, 0f, settle);
                 }
             }
             else if (Gait == PetGait.Mage)
@@ -381,7 +381,7 @@ namespace Assets.Project.Pets.Scripts
                     R(B.ShinR, 12f, 0f, 0f, strike);
                     for (var i = 0; i < 3; i++)
                     {
-                        R(B.Tooth1 + i, -18f * bite, 0f, 0f, w); // caninos rangem na mordida
+                        R(B.Crest0 + i, -18f * bite, 0f, 0f, w); // caninos rangem na mordida
                     }
                     Spread(bite * w);
                     _thrust = Mathf.Max(_thrust, bite);

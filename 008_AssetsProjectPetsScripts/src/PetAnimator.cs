@@ -285,7 +285,7 @@ namespace Assets.Project.Pets.Scripts
             // cooldown, at weight 0.9 or more, in Idle and without an AFK routine.
             if (_fidget < 0f)
             {
-                if (_fidgetTimer > 0f || w < 0.9f || _action != PetAction.Idle || _hasAfk) return;
+                if (_fidgetTimer > 0f || w < 0.9f || _action != PetAction.None || _hasAfk) return;
                 _fidget = 0f;
                 // The integer overload excludes the upper bound, so the kind is 0, 1 or 2.
                 _fidgetKind = Random.Range(0, 3);

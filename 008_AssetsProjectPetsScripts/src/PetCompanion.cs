@@ -438,7 +438,7 @@ namespace Assets.Project.Pets.Scripts
                 _struck.Add(health);
                 // The knockback source sits 0.3 m behind the pet along the dash, pushing enemies
                 // along the dash direction.
-                if (Strike(health, perHit, transform.position - _specialForward * ScanInterval))
+                if (Strike(health, perHit, transform.position - _specialForward * ScanInterval, _special))
                 {
                     HitFx(health.transform, 0);
                 }
@@ -454,7 +454,7 @@ namespace Assets.Project.Pets.Scripts
             List<EnemyHealth> hit = EnemiesIn(_special, center, forward);
             for (int i = 0; i < hit.Count; i++)
             {
-                if (Strike(hit[i], perHit, transform.position))
+                if (Strike(hit[i], perHit, transform.position, _special))
                 {
                     HitFx(hit[i].transform, index);
                 }
@@ -545,14 +545,14 @@ namespace Assets.Project.Pets.Scripts
             foreach (EnemyHealth health in EnemiesIn(strike.Profile, strike.Point, transform.forward))
             {
                 // The knockback source sits half a metre back toward the pet.
-                if (Strike(health, perHit, strike.Point - Flat(strike.Point - transform.position).normalized * 0.5f))
+                if (Strike(health, perHit, strike.Point - Flat(strike.Point - transform.position).normalized * 0.5f, strike.Profile))
                 {
                     HitFx(health.transform, strike.Index);
                 }
             }
         }
 
-        bool Strike(EnemyHealth health, float damage, Vector3 source)
+        bool Strike(EnemyHealth health, float damage, Vector3 source, PetSpecialProfile profile)
         {
             if (health == null || health.CurrentHealth <= 0f || !health.isActiveAndEnabled)
             {
@@ -565,7 +565,7 @@ namespace Assets.Project.Pets.Scripts
             health.TakeDamage(damage, source, definition.specialKnockback);
             // Posture is split evenly over the move's hits: 30 over 3 hits gives 10 each. Max(1,
             // …) avoids a zero divisor.
-            float share = definition.specialPosture / Mathf.Max(1, _special != null ? _special.HitCount : 1);
+            float share = definition.specialPosture / Mathf.Max(1, profile != null ? profile.HitCount : 1);
             IPostureTarget posture = health.GetComponent<IPostureTarget>();
             // Posture damage goes only to enemies that survived the hit.
             if (share > 0f && posture != null && health.CurrentHealth > 0f)
@@ -1451,8 +1451,6 @@ namespace Assets.Project.Pets.Scripts
 
         void BeginBeg()
         {
-            // Taken before StopAfk, which would end the sleep and lose whether it was asleep.
-            bool wasAsleep = _state == PetState.Afk && petAnimator != null && petAnimator.IsSleeping;
             if (_state == PetState.Chase)
             {
                 EndChase();
@@ -1464,7 +1462,7 @@ namespace Assets.Project.Pets.Scripts
             _state = PetState.Beg;
             _begTreated = false;
             _begHop = Random.Range(0.6f, 1.1f);
-            petAnimator?.Play(wasAsleep ? PetAction.Startle : PetAction.Alert);
+            petAnimator?.Play(PetAction.Alert);
             PetFx.Spawn(PetFxKind.Sweat, transform.position + Vector3.up * (HeadHeight + 0.2f), 1f);
         }
 
@@ -1473,7 +1471,7 @@ namespace Assets.Project.Pets.Scripts
             // Begging lasts while the hero is curled. Once treated it continues even after Sharing
             // stops, until the hero leaves that phase.
             if (_heroRoutine == null || (!_heroRoutine.Sharing && !_begTreated)
-                || _heroRoutine.Current != PlayerIdle.Phase.Curled)
+                || _heroRoutine.Current != PlayerIdle.Phase.Bread)
             {
                 EndBeg();
                 return;
@@ -1622,7 +1620,7 @@ namespace Assets.Project.Pets.Scripts
             _chaseCooldown = Random.Range(14f, 26f);
             _afkCooldown = Random.Range(2f, 4f);
             petAnimator?.LookAt(null);
-            petAnimator?.Play(Random.value < 0.3f ? PetAction.Cheer : PetAction.Happy);
+            petAnimator?.Play(PetAction.Happy);
         }
 
         //Chores -------------------------------------------------------

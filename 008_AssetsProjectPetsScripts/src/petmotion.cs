@@ -275,7 +275,7 @@ namespace Assets.Project.Pets.Scripts
             Vector3 ahead = heroVelocity.normalized;
             float awayFromHeroPath = Vector3.Dot(across, ahead);
             if (awayFromHeroPath < 0f) return false; //already behind the hero
-            return (across - ahead * awayFromHeroPath).magnitude < LeapFlight;
+            return (across - ahead * awayFromHeroPath).magnitude < radius;
         }
 
         /// <summary>
