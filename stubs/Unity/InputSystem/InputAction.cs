@@ -136,12 +136,12 @@ namespace UnityEngine.InputSystem
             {
                 int behavior = press.Groups[2].Success ? press.Groups[2].Value[0] - '0' : 0;
                 if (pressed && !was) { Fire(InputActionPhase.Started); if (behavior != 1) Fire(InputActionPhase.Performed); }
-                else if (!pressed && was) { if (behavior != 0) Fire(InputActionPhase.Performed); Fire(InputActionPhase.Canceled); }
+                else if (!pressed && was && IsInProgress()) { if (behavior != 0) Fire(InputActionPhase.Performed); Fire(InputActionPhase.Canceled); }
             }
             else if (type == InputActionType.Button)
             {
                 if (pressed && !was) { Fire(InputActionPhase.Started); Fire(InputActionPhase.Performed); }
-                else if (!pressed && was) Fire(InputActionPhase.Canceled);
+                else if (!pressed && was && IsInProgress()) Fire(InputActionPhase.Canceled);
             }
             else if (type == InputActionType.Value)
             {

@@ -110,6 +110,7 @@ namespace UnityEngine.InputSystem
 
         public void Enable() { foreach (var m in m_maps) m.Enable(); }
         public void Disable() { foreach (var m in m_maps) m.Disable(); }
+        void OnDestroy() => Disable();
     }
 
     public class InputActionReference : ScriptableObject

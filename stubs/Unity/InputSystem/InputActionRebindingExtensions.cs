@@ -61,10 +61,12 @@ namespace UnityEngine.InputSystem
                 var control = InputControlPath.Resolve(path).FirstOrDefault();
                 return control?.displayName ?? (path.Length == 0 ? "" : InputControl.DisplayNameOf(path.Substring(path.LastIndexOfAny(new[] { '/', '>' }) + 1)));
             }
-            var parts = new List<string>();
+            // Parts in their order in the asset; a 2D vector reads up/left/down/right ("W/A/S/D").
+            var order = new List<string> { "up", "left", "down", "right" };
+            var parts = new List<(int at, string text)>();
             for (int i = bindingIndex + 1; i < action.m_bindings.Length && action.m_bindings[i].isPartOfComposite; i++)
-                parts.Add(action.GetBindingDisplayString(i));
-            return string.Join("/", parts);
+                parts.Add((order.IndexOf((action.m_bindings[i].name ?? "").ToLowerInvariant()), action.GetBindingDisplayString(i)));
+            return string.Join("/", parts.OrderBy(p => p.at).Select(p => p.text));
         }
 
         // Every binding in the mask's group, composites as one, joined by " | ".

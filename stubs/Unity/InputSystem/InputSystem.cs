@@ -57,7 +57,7 @@ namespace UnityEngine.InputSystem
             s_update++;
             var motion = new List<(AxisControl, float)>();
             foreach (var v in new[] { s_mouse.delta, s_mouse.scroll })
-                if (v.ReadValue() != Vector2.zero) motion.AddRange(new[] { (v.x, 0f), (v.y, 0f) });
+                if (v.ReadValue() != Vector2.zero) motion.AddRange(new (AxisControl, float)[] { (v.x, 0f), (v.y, 0f) });
             if (motion.Count > 0) s_queue.Insert(0, (s_mouse, motion));
             foreach (var a in s_enabled.ToArray()) a.Evaluate();
             while (s_queue.Count > 0)
@@ -152,9 +152,9 @@ namespace UnityEngine.InputSystem
             var control = InputControlPath.Resolve(controlPath).FirstOrDefault();
             var values = new List<(AxisControl, float)>();
             if (control is DpadControl d)
-                values.AddRange(new[] { (d.right, x > 0.5f ? 1f : 0f), (d.left, x < -0.5f ? 1f : 0f), (d.up, y > 0.5f ? 1f : 0f), (d.down, y < -0.5f ? 1f : 0f) });
+                values.AddRange(new (AxisControl, float)[] { (d.right, x > 0.5f ? 1f : 0f), (d.left, x < -0.5f ? 1f : 0f), (d.up, y > 0.5f ? 1f : 0f), (d.down, y < -0.5f ? 1f : 0f) });
             else if (control is Vector2Control v)
-                values.AddRange(new[] { (v.x, x), (v.y, y) });
+                values.AddRange(new (AxisControl, float)[] { (v.x, x), (v.y, y) });
             else return false;
             InputSystem.Queue(control.device, values);
             return true;
