@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the Input System's action maps, the actions asset read from Unity's
-// .inputactions JSON (maps with actions and bindings, composites, control schemes) and InputActionReference.
+// .inputactions JSON (maps with actions and bindings, composites, control schemes; an .inputactions file
+// in a Resources folder loads as one) and InputActionReference.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +45,12 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputActionMap> actionMaps => m_maps;
         public bool enabled => m_maps.Any(m => m.enabled);
         public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
+
+        // An .inputactions file under a Resources folder loads as this asset (Resources.Load, `set ... res:`).
+#pragma warning disable CA2255
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterLoader() => Resources.TextLoaders[".inputactions"] = FromJson;
+#pragma warning restore CA2255
 
         public static InputActionAsset FromJson(string json)
         {
