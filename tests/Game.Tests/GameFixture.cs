@@ -20,6 +20,7 @@ namespace Game.Tests
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
             EngineLoop.ResetAll();
+            UnityEngine.InputSystem.InputStandIn.Reset();
         }
 
         /// Boots the player as the start does: the game's start-up methods, then that scene.
