@@ -44,6 +44,7 @@ namespace UnityEngine
         static Dictionary<(Collider, Collider), Vector3> s_triggers = new Dictionary<(Collider, Collider), Vector3>();
         static Dictionary<(Collider, Collider), Vector3> s_contacts = new Dictionary<(Collider, Collider), Vector3>();
 
+#pragma warning disable CA2255 // hooks the physics step and the primitives' colliders in when the stand-in loads
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Hook()
         {
@@ -55,6 +56,7 @@ namespace UnityEngine
                 else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) go.AddComponent<CapsuleCollider>();
             };
         }
+#pragma warning restore CA2255
 
         // Queries read every Transform when they run, so there is nothing to publish.
         public static void SyncTransforms() { }

@@ -9,11 +9,11 @@ namespace UnityEngine
     {
         public bool box;
         public Vector3 c, h;      // centre; half extents (box)
-        public Quaternion q;      // rotation (box)
+        public Quaternion q, qi;  // rotation and its inverse (box)
         public Vector3 a, b;      // segment ends (capsule)
         public float r;           // radius (capsule)
 
-        public static Shape Box(Vector3 c, Quaternion q, Vector3 h) => new Shape { box = true, c = c, q = q, h = h, a = c, b = c };
+        public static Shape Box(Vector3 c, Quaternion q, Vector3 h) => new Shape { box = true, c = c, q = q, qi = Quaternion.Inverse(q), h = h, a = c, b = c };
         public static Shape Capsule(Vector3 a, Vector3 b, float r) => new Shape { a = a, b = b, r = r, c = (a + b) * 0.5f, q = Quaternion.identity };
 
         public float BoundRadius => box ? h.magnitude : (b - a).magnitude * 0.5f + r;
@@ -78,7 +78,7 @@ namespace UnityEngine
         // Signed distance from p to the box, the nearest point on its surface and the outward normal there.
         static float BoxSd(in Shape s, Vector3 p, out Vector3 onS, out Vector3 n)
         {
-            var l = Quaternion.Inverse(s.q) * (p - s.c);
+            var l = s.qi * (p - s.c);
             var cl = new Vector3(Math.Clamp(l.x, -s.h.x, s.h.x), Math.Clamp(l.y, -s.h.y, s.h.y), Math.Clamp(l.z, -s.h.z, s.h.z));
             var d = l - cl;
             float m = d.magnitude;
@@ -105,15 +105,31 @@ namespace UnityEngine
                 return m - s.r;
             }
             if ((p1 - p0).sqrMagnitude < 1e-12f) { onQ = p0; return BoxSd(s, p0, out onS, out n); }
-            // The signed distance to a convex shape is convex along a line: a ternary search finds its least.
-            float lo = 0f, hi = 1f;
-            for (int i = 0; i < 40; i++)
-            {
-                float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                if (BoxSd(s, Vector3.Lerp(p0, p1, m1), out _, out _) <= BoxSd(s, Vector3.Lerp(p0, p1, m2), out _, out _)) hi = m2; else lo = m1;
-            }
-            onQ = Vector3.Lerp(p0, p1, (lo + hi) * 0.5f);
+            // The signed distance to a convex shape is convex along a line: its least is searched in the box's frame.
+            Vector3 l0 = s.qi * (p0 - s.c), dl = s.qi * (p1 - s.c) - l0, h = s.h;
+            float u = Argmin(x => LocalBoxSd(h, l0 + dl * x), 0f, 1f, 1e-4f);
+            onQ = Vector3.Lerp(p0, p1, u);
             return BoxSd(s, onQ, out onS, out n);
+        }
+
+        static float LocalBoxSd(Vector3 h, Vector3 l)
+        {
+            float dx = Math.Abs(l.x) - h.x, dy = Math.Abs(l.y) - h.y, dz = Math.Abs(l.z) - h.z;
+            float ox = Math.Max(dx, 0f), oy = Math.Max(dy, 0f), oz = Math.Max(dz, 0f);
+            return (float)Math.Sqrt(ox * ox + oy * oy + oz * oz) + Math.Min(Math.Max(dx, Math.Max(dy, dz)), 0f);
+        }
+
+        // Golden-section search for the least of a convex function on [a, b], to within tol.
+        static float Argmin(Func<float, float> f, float a, float b, float tol)
+        {
+            const float g = 0.618034f;
+            float x1 = b - g * (b - a), x2 = a + g * (b - a), f1 = f(x1), f2 = f(x2);
+            for (int i = 0; i < 60 && b - a > tol; i++)
+            {
+                if (f1 <= f2) { b = x2; x2 = x1; f2 = f1; x1 = b - g * (b - a); f1 = f(x1); }
+                else { a = x1; x1 = x2; f1 = f2; x2 = a + g * (b - a); f2 = f(x2); }
+            }
+            return (a + b) * 0.5f;
         }
 
         static Vector3 Perpendicular(Vector3 v)
@@ -178,6 +194,14 @@ namespace UnityEngine
         public static bool Overlap(in Shape a, in Shape b) =>
             (a.c - b.c).magnitude <= a.BoundRadius + b.BoundRadius && Separation(a, b, out _, out _) <= 0f;
 
+        // Whether the box around the capsule's two places meets the box around B.
+        static bool BoxesMeet(in Shape from, in Shape to, in Shape B)
+        {
+            Bounds a = from.Bounds, b = to.Bounds, c = B.Bounds;
+            Vector3 min = Vector3.Min(a.min, b.min), max = Vector3.Max(a.max, b.max);
+            return min.x <= c.max.x && max.x >= c.min.x && min.y <= c.max.y && max.y >= c.min.y && min.z <= c.max.z && max.z >= c.min.z;
+        }
+
         // Sweeps the capsule A along dir (a unit vector) for up to max against B. Returns false for no contact;
         // 'initial' tells that A already touches B at its start.
         public static bool Sweep(in Shape A, Vector3 dir, float max, in Shape B, out float t, out Vector3 n, out Vector3 point, out bool initial)
@@ -199,18 +223,14 @@ namespace UnityEngine
                 Separation(A, B, out n, out point);
                 return true;
             }
-            float lo = t0, hi = t1;
+            if (!BoxesMeet(A.Moved(dir * t0), A.Moved(dir * t1), B)) return false;
+            float lo = t0, hi;
             if (G(t0) > Eps)
             {
-                for (int i = 0; i < 50; i++)
-                {
-                    float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                    if (G(m1) <= G(m2)) hi = m2; else lo = m1;
-                }
-                float tm = (lo + hi) * 0.5f;
+                float tm = Argmin(G, t0, t1, 1e-5f);
                 if (G(tm) > Eps) return false;
-                lo = t0; hi = tm;
-                for (int i = 0; i < 40; i++) { float mid = (lo + hi) * 0.5f; if (G(mid) > Eps) lo = mid; else hi = mid; }
+                hi = tm;
+                for (int i = 0; i < 40 && hi - lo > 1e-6f; i++) { float mid = (lo + hi) * 0.5f; if (G(mid) > Eps) lo = mid; else hi = mid; }
             }
             t = lo;
             Separation(A.Moved(dir * t), B, out n, out point);
