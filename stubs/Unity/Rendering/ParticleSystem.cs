@@ -217,7 +217,7 @@ namespace UnityEngine
             {
                 ps.m_awoken = true;
                 if (restart) { ps.m_particles.Clear(); ps.m_time = 0f; ps.m_emitDebt = 0f; }
-                ps.m_playing = ps.m_emitting = true;
+                if (restart || !ps.m_playing) ps.m_playing = ps.m_emitting = true;
                 ps.Step(t);
                 ps.m_paused = true;
             }
