@@ -1,0 +1,47 @@
+// Stand-in for the Unity engine: the profiler (Unity.Profiling, UnityEngine.Profiling) and the frame
+// timing counters. Plain: no counter is available here, so a recorder starts invalid and reads nothing.
+using System;
+
+namespace Unity.Profiling
+{
+    public struct ProfilerCategory
+    {
+        readonly string m_name;
+        ProfilerCategory(string name) { m_name = name; }
+        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
+        public static ProfilerCategory Memory => new ProfilerCategory("Memory");
+    }
+
+    [Flags]
+    public enum ProfilerRecorderOptions { None = 0, StartImmediately = 1, KeepAliveDuringDomainReload = 2, CollectOnlyOnCurrentThread = 4, WrapAroundWhenCapacityReached = 8, SumAllSamplesInFrame = 16, Default = StartImmediately }
+
+    public struct ProfilerRecorder : IDisposable
+    {
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
+        public bool Valid => false;
+        public int Count => 0;
+        public long LastValue => 0;
+        public void Dispose() { }
+    }
+}
+
+namespace UnityEngine.Profiling
+{
+    public static class Profiler { }
+}
+
+namespace UnityEngine
+{
+    public struct FrameTiming
+    {
+        public double gpuFrameTime;
+        public ulong frameStartTimestamp;
+    }
+
+    public static class FrameTimingManager
+    {
+        public static bool IsFeatureEnabled() => false;
+        public static void CaptureFrameTimings() { }
+        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
+    }
+}
