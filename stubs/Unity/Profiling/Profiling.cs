@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: the profiler (Unity.Profiling, UnityEngine.Profiling) and the frame
-// timing counters. Plain: no counter is available here, so a recorder starts invalid and reads nothing.
+// Stand-in for the Unity engine: the profiler (Unity.Profiling, UnityEngine.Profiling). Plain: no counter is available here, so a recorder starts invalid and reads nothing.
 using System;
 
 namespace Unity.Profiling
@@ -28,20 +27,4 @@ namespace Unity.Profiling
 namespace UnityEngine.Profiling
 {
     public static class Profiler { }
-}
-
-namespace UnityEngine
-{
-    public struct FrameTiming
-    {
-        public double gpuFrameTime;
-        public ulong frameStartTimestamp;
-    }
-
-    public static class FrameTimingManager
-    {
-        public static bool IsFeatureEnabled() => false;
-        public static void CaptureFrameTimings() { }
-        public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
-    }
 }
