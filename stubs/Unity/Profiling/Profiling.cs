@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: the profiler (Unity.Profiling, UnityEngine.Profiling). Plain: no counter is available here, so a recorder starts invalid and reads nothing.
+// Stand-in for the Unity engine: the profiler (Unity.Profiling, UnityEngine.Profiling).
+// Plain: no counter is available here, so a recorder starts invalid and reads nothing.
 using System;
 
 namespace Unity.Profiling
@@ -12,11 +13,11 @@ namespace Unity.Profiling
     }
 
     [Flags]
-    public enum ProfilerRecorderOptions { None = 0, StartImmediately = 1, KeepAliveDuringDomainReload = 2, CollectOnlyOnCurrentThread = 4, WrapAroundWhenCapacityReached = 8, SumAllSamplesInFrame = 16, Default = StartImmediately }
+    public enum ProfilerRecorderOptions { None = 0, WrapAroundWhenCapacityReached = 8, SumAllSamplesInFrame = 16 }
 
     public struct ProfilerRecorder : IDisposable
     {
-        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.None) => default;
         public bool Valid => false;
         public int Count => 0;
         public long LastValue => 0;
