@@ -208,6 +208,9 @@ namespace UnityEngine.UIElements
         public bool isReadOnly { get; set; }
         public bool selectAllOnFocus { get; set; } = true;
         public bool selectAllOnMouseUp { get; set; } = true;
+        public bool hideSoftKeyboard { get; set; }
+        public TouchScreenKeyboardType keyboardType { get; set; }
+        public TouchScreenKeyboard touchScreenKeyboard => null;
         public ITextEdition textEdition => this;
         public ITextSelection textSelection => this;
         public string placeholder { get; set; }
@@ -247,9 +250,16 @@ namespace UnityEngine.UIElements
     public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
     public enum TouchScrollBehavior { Unrestricted, Elastic, Clamped }
 
+    public class RepeatButton : TextElement
+    {
+        public RepeatButton() { AddToClassList("unity-repeat-button"); focusable = true; }
+    }
+
     public class Scroller : VisualElement
     {
-        public Scroller() { AddToClassList("unity-scroller"); hierarchy.Add(slider); }
+        public Scroller() { AddToClassList("unity-scroller"); hierarchy.Add(lowButton); hierarchy.Add(slider); hierarchy.Add(highButton); }
+        public RepeatButton lowButton { get; } = new RepeatButton { name = "unity-low-button" };
+        public RepeatButton highButton { get; } = new RepeatButton { name = "unity-high-button" };
         public Slider slider { get; } = new Slider(0f, float.MaxValue) { name = "unity-slider" };
         public float value { get => slider.value; set => slider.value = value; }
         public float lowValue { get => slider.lowValue; set => slider.lowValue = value; }

@@ -60,6 +60,8 @@ namespace UnityEngine.UIElements
     }
     public interface IMouseEvent { }
 
+    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+
     [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()

@@ -18,6 +18,19 @@ namespace UnityEngine.UIElements
         VisualElement Pick(Vector2 point);
     }
 
+    public static class RuntimePanelUtils
+    {
+        // Screen pixels to panel coordinates: the panel is laid out at its reference size, one unit a pixel.
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) => screenPosition;
+    }
+
+    public static class PointerCaptureHelper
+    {
+        public static void CapturePointer(this IEventHandler handler, int pointerId) => (handler as VisualElement)?.CapturePointer(pointerId);
+        public static void ReleasePointer(this IEventHandler handler, int pointerId) => (handler as VisualElement)?.ReleasePointer(pointerId);
+        public static bool HasPointerCapture(this IEventHandler handler, int pointerId) => (handler as VisualElement)?.HasPointerCapture(pointerId) ?? false;
+    }
+
     sealed class Panel : IPanel
     {
         internal static readonly List<Panel> s_panels = new List<Panel>();

@@ -26,5 +26,9 @@ namespace UnityEngine.UIElements
 namespace UnityEngine.TextCore.Text
 {
     public class TextSettings : ScriptableObject { }
-    public class FontAsset : ScriptableObject { }
+    public class FontAsset : ScriptableObject
+    {
+        // A dynamic font adds any glyph asked for: every character counts as present.
+        public bool HasCharacter(uint character, bool searchFallbacks = false, bool tryAddCharacter = false) => true;
+    }
 }

@@ -200,6 +200,7 @@ namespace UnityEngine.UIElements
         public StyleBackground(VectorImage v) : this(Background.FromVectorImage(v)) { }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
+        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
     }
 
