@@ -242,16 +242,20 @@ namespace UnityEngine.UIElements
             for (var p = m_parent; p != null; p = p.m_parent) path.Add(p);
             if (e.tricklesDown)
                 for (int i = path.Count - 1; i >= 0 && !e.isPropagationStopped; i--) path[i].Invoke(e, PropagationPhase.TrickleDown, true);
-            if (!e.isPropagationStopped)
+            // A control's own handling belongs to the propagation: an ancestor that stops the event before it
+            // reaches the target, or an immediate stop at the target, keeps it from running.
+            bool reached = !e.isPropagationStopped;
+            if (reached)
             {
                 Invoke(e, PropagationPhase.AtTarget, true);
                 Invoke(e, PropagationPhase.AtTarget, false);
             }
+            bool handle = reached && !e.isImmediatePropagationStopped;
             if (e.bubbles)
                 for (int i = 0; i < path.Count && !e.isPropagationStopped; i++) path[i].Invoke(e, PropagationPhase.BubbleUp, false);
             e.currentTarget = null;
             e.propagationPhase = PropagationPhase.DefaultAction;
-            if (!e.isDefaultPrevented)
+            if (handle && !e.isDefaultPrevented)
                 try { DefaultAction(e); } catch (Exception ex) { Debug.LogException(ex); }
         }
 
