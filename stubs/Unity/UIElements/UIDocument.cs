@@ -38,7 +38,7 @@ namespace UnityEngine.UIElements
 
         public VisualElement rootVisualElement => m_root ??= NewRoot();
 
-        TemplateContainer NewRoot() => new TemplateContainer(name) { pickingMode = PickingMode.Ignore };
+        TemplateContainer NewRoot() => new TemplateContainer(name) { name = name + "-container" };
 
         void OnEnable()
         {
