@@ -17,7 +17,11 @@ namespace UnityEngine
         static Dictionary<string, List<string>> s_files;
 
         /// Loaders of text files by extension (UI Toolkit's views and style sheets).
-        public static readonly Dictionary<string, Func<string, Object>> TextLoaders = new Dictionary<string, Func<string, Object>>(StringComparer.OrdinalIgnoreCase);
+        public static readonly Dictionary<string, Func<string, Object>> TextLoaders = new Dictionary<string, Func<string, Object>>(StringComparer.OrdinalIgnoreCase)
+        {
+            [".uxml"] = UIElements.VisualTreeAsset.FromUxml,
+            [".uss"] = UIElements.StyleSheet.FromUss,
+        };
 
         /// Hands an engine asset (a blank prefab built by the start) to Resources.Load at that path.
         public static void Register(string path, Object asset) => s_registered[path.Trim('/')] = asset;

@@ -4,6 +4,9 @@ namespace UnityEngine
 {
     public static class RenderPrimitives
     {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Hook() => EngineLoop.PrimitiveBuilder += AddRenderParts;
+
         static Material s_default;
 
         public static void AddRenderParts(GameObject go, PrimitiveType type)
