@@ -1,5 +1,4 @@
 using Assets.Project.Core.Scripts.Haptics;
-using Assets.Project.Core.Scripts.Inventory;
 
 namespace Assets.Project.Core.Scripts.GameState
 {

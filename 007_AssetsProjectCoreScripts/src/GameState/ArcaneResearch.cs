@@ -1,7 +1,5 @@
 using Assets.Project.Core.Scripts.Audio;
 using Assets.Project.Core.Scripts.Events;
-using Assets.Project.Core.Scripts.Skills;
-using Assets.Project.Core.Scripts.Weapons;
 
 namespace Assets.Project.Core.Scripts.GameState
 {

@@ -407,7 +407,7 @@ namespace Assets.Project.Core.Scripts.GameState
         /// <summary>
         /// False when the quest is not registered in SideQuests.
         /// </summary>
-        public static bool Accepted => Quest != null && SideQuests.State(Quest) >= SideQuestState.Accepted;
+        public static bool Accepted => Quest != null && SideQuests.State(Quest) >= SideQuests.Taken;
         /// <summary>
         /// Reads the player flag directly, so it does not depend on the quest lookup.
         /// </summary>

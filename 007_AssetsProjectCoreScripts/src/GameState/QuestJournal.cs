@@ -7,7 +7,7 @@ namespace Assets.Project.Core.Scripts.GameState
 	/// <summary>
 	/// Known drops Unknown quests, so that status hides a quest entirely.
 	/// </summary>
-	public enum QuestStatus { Unknown, Active, Done }
+	public enum QuestStatus { Unknown, Active, Done, Completed = Done }
 
 	public readonly struct QuestStep
 	{
@@ -34,7 +34,7 @@ namespace Assets.Project.Core.Scripts.GameState
 		public readonly QuestStep[] Steps;
 
 		public QuestInfo(string id, string title, string category, string region, string giver, string summary,
-			QuestStatus status, QuestStep[] steps, bool isLead = false, bool isReading = false)
+			QuestStatus status, QuestStep[] steps = null, bool isLead = false, bool isReading = false)
 		{
 			Id = id; Title = title; Category = category; Region = region; Giver = giver; Summary = summary;
 			// Null steps become an empty array, so Steps is never null.

@@ -51,7 +51,7 @@ namespace Assets.Project.Core.Scripts.GameState
 
         public bool Has(string key) => _numbers.ContainsKey(Key(key));
 
-        public void Set(string key, int value)
+        public void Set(string key, int value = 1)
         {
             var k = Key(key);
             var had = _numbers.TryGetValue(k, out var old);
