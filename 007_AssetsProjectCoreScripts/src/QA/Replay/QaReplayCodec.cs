@@ -859,6 +859,44 @@ namespace Assets.Project.Core.Scripts.QA.Replay
             }
         }
 
+        /// <summary>The mesh in the layout ReadMesh reads: vertex count, a mask of the optional channels, the channels, then each submesh's indices as zigzag deltas.</summary>
+        public static void WriteMesh(ByteWriter w, ReplayMesh m)
+        {
+            int vertexCount = m.vertices.Length / 3;
+            int mask = (m.normals != null ? 1 : 0) | (m.uv != null ? 2 : 0) | (m.uv2 != null ? 4 : 0) | (m.colors != null ? 8 : 0)
+                       | (m.tangents != null ? 16 : 0) | (m.boneIndices != null && m.boneWeights != null ? 32 : 0) | (m.bindposes != null ? 64 : 0);
+            w.VarInt(vertexCount);
+            w.Byte(mask);
+            Floats(w, m.vertices);
+            if((mask & 1) != 0) Floats(w, m.normals);
+            if((mask & 2) != 0) Floats(w, m.uv);
+            if((mask & 4) != 0) Floats(w, m.uv2);
+            if((mask & 8) != 0) Floats(w, m.colors);
+            if((mask & 16) != 0) Floats(w, m.tangents);
+            if((mask & 32) != 0)
+            {
+                foreach(int index in m.boneIndices) w.VarInt(index);
+                Floats(w, m.boneWeights);
+            }
+            if((mask & 64) != 0)
+            {
+                w.VarInt(m.bindposes.Length / 16);
+                Floats(w, m.bindposes);
+            }
+            int[][] submeshes = m.triangles ?? new int[0][];
+            w.VarInt(submeshes.Length);
+            foreach(int[] t in submeshes)
+            {
+                w.VarInt(t.Length);
+                int previous = 0;
+                foreach(int index in t)
+                {
+                    w.ZigZag(index - previous);
+                    previous = index;
+                }
+            }
+        }
+
         public static ReplayMesh ReadMesh(byte[] data, int offset, int length)
         {
             ByteReader r = new ByteReader(data, offset, length);
