@@ -27,7 +27,8 @@ namespace Assets.Project.Core.Scripts.Localization
         public const string SourceLanguage = "en";
         public const string DefaultLanguage = "pt";
 
-        private static readonly List<Language> _languages = new List<Language>();
+        // The source and the default language are always choosable, with or without a table.
+        private static readonly List<Language> _languages = new List<Language> { new Language(SourceLanguage, "English"), new Language(DefaultLanguage, "Português") };
         private static readonly Dictionary<string, Table> Tables = new Dictionary<string, Table>();
         private static readonly Dictionary<string, string> Cache = new Dictionary<string, string>();
         private const int CacheLimit = 8192;
