@@ -75,7 +75,7 @@ namespace Assets.Project.Core.Scripts.Cinematics
         /// A skip is only recorded while a cutscene id is set and skipping is allowed.
         /// </summary>
         public static void RequestSkip() { if (CurrentId != null && CanSkip) SkipRequested = true; }
-        public static void Say(string speaker, string line)
+        public static void Say(string speaker = null, string line = null)
         {
             // With no listeners, the name lookup is skipped.
             if (CaptionChanged == null) return;
