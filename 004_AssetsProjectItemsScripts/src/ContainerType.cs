@@ -8,10 +8,15 @@ namespace Assets.Project.Items.Scripts
         Backpack,
         Bag,
         Chest,
+        StorageChest = Chest,
         Storage,
         Loot,
         Pockets,
+        /// <summary>The player's pockets.</summary>
+        Inventory = Pockets,
         Wallet,
-        Potions
+        Currency = Wallet,
+        Potions,
+        Potion = Potions
     }
 }

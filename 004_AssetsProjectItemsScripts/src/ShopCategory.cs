@@ -11,6 +11,7 @@ namespace Assets.Project.Items.Scripts
         /// </summary>
         Auto,
         None,
+        NotForSale = None,
         Weapons,
         Armor,
         Smithing,
