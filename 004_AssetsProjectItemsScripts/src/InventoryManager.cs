@@ -32,8 +32,8 @@ namespace Assets.Project.Items.Scripts
         private InventorySaveSection _saveSection;
         private IDisposable _loaded;
 
-        public Inventory Wallet => GetContainer(WalletId) as Inventory;
-        public Inventory PotionPouch => GetContainer(PotionsId) as Inventory;
+        public Inventory.Inventory Wallet => GetContainer(WalletId) as Inventory.Inventory;
+        public Inventory.Inventory PotionPouch => GetContainer(PotionsId) as Inventory.Inventory;
         public int Coins => Wallet?.GetItemAt(0)?.quantity ?? 0;
         public event Action<int> CoinsGained;
         internal bool RestoringInventory { get; set; }
@@ -128,7 +128,7 @@ namespace Assets.Project.Items.Scripts
             QuestJournal.Register(AdventureArsenal.JournalInfo);
         }
 
-        public int RecoverStoredBelongings(Inventory destination) =>
+        public int RecoverStoredBelongings(Inventory.Inventory destination) =>
             _saveSection?.RecoverStored(destination) ?? 0;
 
         private void Initialize()
@@ -137,12 +137,12 @@ namespace Assets.Project.Items.Scripts
             equipmentContainer.OnItemEquipped += RecordWielded;
             containers = new Dictionary<string, IContainer>();
             CreatePockets();
-            RegisterContainer(new Inventory(WalletId, "Coins", ContainerType.Wallet, 1));
+            RegisterContainer(new Inventory.Inventory(WalletId, "Coins", ContainerType.Wallet, 1));
             // Read after the wallet is registered, because Coins looks it up by id. It is taken
             // before subscribing, so the first change reports only the new difference.
             observedCoins = Coins;
             Wallet.OnContainerChanged += WalletChanged;
-            RegisterContainer(new Inventory(PotionsId, "Potions", ContainerType.Potions, 2) { PotionLimit = 5 });
+            RegisterContainer(new Inventory.Inventory(PotionsId, "Potions", ContainerType.Potions, 2) { PotionLimit = 5 });
         }
 
         private static void RecordWielded(EquipmentSlot slot, Item item)
@@ -154,7 +154,7 @@ namespace Assets.Project.Items.Scripts
 
         private void CreatePockets()
         {
-            var pockets = new Inventory(PlayerPocketsId, "Pockets", ContainerType.Pockets, pocketSlots);
+            var pockets = new Inventory.Inventory(PlayerPocketsId, "Pockets", ContainerType.Pockets, pocketSlots);
             pockets.CarriedStorage = true;
             RegisterContainer(pockets);
         }
@@ -187,7 +187,7 @@ namespace Assets.Project.Items.Scripts
                 var gone = containers[containerId];
                 containers.Remove(containerId);
                 transientContainers.Remove(containerId);
-                if (gone is Inventory inv) inv.ClearEvents();
+                if (gone is Inventory.Inventory inv) inv.ClearEvents();
             }
         }
 
@@ -244,7 +244,7 @@ namespace Assets.Project.Items.Scripts
                 // Coins and drinks put into carried storage, the wallet or the pouch always go to
                 // the wallet or the potion pouch, whatever toIndex says. A coin or drink whose
                 // source is already its own wallet or pouch is refused.
-                if (toContainer is Inventory routeTarget && (routeTarget.CarriedStorage || routeTarget.ContainerType == ContainerType.Potions ||
+                if (toContainer is Inventory.Inventory routeTarget && (routeTarget.CarriedStorage || routeTarget.ContainerType == ContainerType.Potions ||
                     routeTarget.ContainerType == ContainerType.Wallet) && (item.data.Id == "core:copper_coin" || ItemUse.IsDrink(item.data)))
                 {
                     var route = item.data.Id == "core:copper_coin" ? Wallet : PotionPouch;
@@ -260,6 +260,8 @@ namespace Assets.Project.Items.Scripts
                     return stored || routed.quantity < routedAmount;
                 }
 
+                // A drop on its own slot changes nothing.
+                if (fromContainer == toContainer && fromIndex == toIndex) return false;
                 var existingItem = toContainer.GetItemAt(toIndex);
 
                 // If target slot is empty, just move
@@ -601,7 +603,7 @@ namespace Assets.Project.Items.Scripts
             // definition maps to the same registered container.
             var container = GetContainer(item.data.itemId);
             if (container == null) container = CreateContainer(item.data.itemId, item.data.itemName, item.data.containerType, capacity);
-            if (container is Inventory inventory) inventory.CarriedStorage = true;
+            if (container is Inventory.Inventory inventory) inventory.CarriedStorage = true;
             return container;
         }
 
@@ -667,7 +669,7 @@ namespace Assets.Project.Items.Scripts
 
         public IContainer CreateContainer(string id, string name, ContainerType type, int capacity)
         {
-            var container = new Inventory(id, name, type, capacity);
+            var container = new Inventory.Inventory(id, name, type, capacity);
             // Carried storage applies to the pockets id and to ids of catalog items that have
             // container slots.
             container.CarriedStorage = id == InventoryManager.PlayerPocketsId || ItemContainerCapacity(ItemCatalog.Find(id)) > 0;
@@ -685,7 +687,7 @@ namespace Assets.Project.Items.Scripts
             foreach (var container in containers.Values)
             {
                 container.Clear();
-                if (container is Inventory inv)
+                if (container is Inventory.Inventory inv)
                 {
                     inv.ClearEvents();
                 }
@@ -713,7 +715,7 @@ namespace Assets.Project.Items.Scripts
             if (equipmentContainer != null) equipmentContainer.ClearEvents();
             foreach (var container in containers.Values)
             {
-                if (container is Inventory inv) inv.ClearEvents();
+                if (container is Inventory.Inventory inv) inv.ClearEvents();
             }
             OnContainerOpened = null;
             OnContainerClosed = null;

@@ -15,13 +15,13 @@ namespace Assets.Project.Items.Scripts
         public const string RebirthEffect = "core:rebirth";
 
         /// <summary>
-        /// Null maps to None. A shopCategory of None means "not set" and falls through to
-        /// inference, so it cannot force an item off the shelves.
+        /// Null maps to None. A shopCategory of Auto means "not set" and falls through to
+        /// inference; an explicit None keeps the item off the shelves.
         /// </summary>
         public static ShopCategory Of(ItemData item)
         {
             if (item == null) return ShopCategory.None;
-            if (item.shopCategory != ShopCategory.None) return item.shopCategory;
+            if (item.shopCategory != ShopCategory.Auto) return item.shopCategory;
 
             switch (item.itemType)
             {

@@ -178,7 +178,7 @@ namespace Assets.Project.Items.Scripts
                     // prompt was read when the gesture was built, so the event carries the "Open
                     // …" text rather than "Close …".
                     Core.Scripts.Events.EventBus.Publish(
-                        new Core.Scripts.Events.InteractedEvent(gameObject, prompt));
+                        new Core.Scripts.Events.InteractedEvent(gameObject, prompt, true));
                 },
             };
         }

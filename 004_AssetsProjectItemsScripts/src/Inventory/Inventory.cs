@@ -96,7 +96,7 @@ namespace Assets.Project.Items.Scripts.Inventory
                     if (slots[container][index] != null) continue;
                     int add = Math.Min(amount, Math.Min(room, limit));
                     // Each new stack gets a fresh instance id.
-                    slots[container][index] = new Item(Guid.NewGuid().ToString(), data, add);
+                    slots[container][index] = new Item(Guid.NewGuid().ToString(), data, add, WeaponForging.MaxDurability, false);
                     amount -= add;
                     // In bags room stays int.MaxValue, so only dedicated containers count it down.
                     if (target.Dedicated) room -= add;
@@ -268,6 +268,7 @@ namespace Assets.Project.Items.Scripts.Inventory
                 else if (items[index].CanStackWith(item))
                 {
                     int leftover = items[index].AddToStack(item.quantity);
+                    if (leftover > 0) item.quantity = leftover;
                     OnContainerChanged?.Invoke();
                     return leftover == 0;
                 }
@@ -362,7 +363,7 @@ namespace Assets.Project.Items.Scripts.Inventory
         /// </summary>
         public bool MoveItem(int fromIndex, int toIndex)
         {
-            if (fromIndex < 0 || fromIndex >= capacity || toIndex < 0 || toIndex >= capacity)
+            if (fromIndex < 0 || fromIndex >= capacity || toIndex < 0 || toIndex >= capacity || fromIndex == toIndex)
                 return false;
 
             lock (lockObject)
