@@ -3,7 +3,6 @@ using Assets.Project.Core.Scripts.Content;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Items.Scripts.Inventory;
 using Assets.Project.Core.Scripts.Localization;
-using Assets.Project.Core.Scripts.UI;
 using UnityEngine;
 
 namespace Assets.Project.Items.Scripts
