@@ -83,7 +83,7 @@ namespace Assets.Project.Items.Scripts
             }
             if (steps.Count == 0) return null;
             bool active = steps.Exists(s => !s.Done);
-            return new QuestInfo("core:arsenal", "Weapon discoveries", "Discoveries", "Aldória", "Household ledger", string.Join("\n\n", rows.ToArray()), active ? QuestStatus.Active : QuestStatus.Complete, steps.ToArray());
+            return new QuestInfo("core:arsenal", "Weapon discoveries", "Discoveries", "Aldória", "Household ledger", string.Join("\n\n", rows.ToArray()), active ? QuestStatus.Active : QuestStatus.Done, steps.ToArray());
         }
         public static List<Inventory.Inventory> PlayerInventories(InventoryManager manager)
         {

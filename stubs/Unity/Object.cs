@@ -107,6 +107,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>() where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => FindAll(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindAll(type, false).ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => FindAll(type, inactive == FindObjectsInactive.Include).ToArray();
