@@ -15,7 +15,10 @@ namespace Assets.Project.Core.Scripts.Combat
 			Stone,
 			Wood,
 			Metal,
-			Dirt
+			Dirt,
+			// Mineral walls are stone, iron doors metal.
+			Mineral = Stone,
+			Iron = Metal
 		}
 
 		public MaterialKind material = MaterialKind.Stone;

@@ -57,7 +57,7 @@ namespace Assets.Project.Core.Scripts.QA
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Bootstrap()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             var smoke = Array.IndexOf(arguments, "-qa-smoke") >= 0;
             var off = Array.IndexOf(arguments, "-qa-off") >= 0;
             // -qa-off alone creates nothing; with -qa-smoke the object exists to run the smoke
@@ -75,7 +75,7 @@ namespace Assets.Project.Core.Scripts.QA
             // instance owns the session.
             if (QaReplayPlayer.Active || started || (instance != null && instance != this)) return;
             instance = this; performanceOnly = onlyPerformance; replayRequested = captureReplay;
-            outputFolder ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BreadAndBlades", "DemoQA",
+            outputFolder ??= Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BreadAndBlades", "DemoQA",
                 DateTime.UtcNow.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             // Later gameplay sessions create sibling folders under this root.
             sessionRoot = Path.GetDirectoryName(Path.GetFullPath(outputFolder));
@@ -87,7 +87,7 @@ namespace Assets.Project.Core.Scripts.QA
                 QaAudit.SnapshotFailures = QaAudit.SnapshotTicks = 0;
                 writer = new QaAuditWriter(outputFolder, Metadata(), 8192, 512 * 1024 * 1024, archiveDirectory);
                 LastFolder = writer.Folder;
-                if (!onlyPerformance && captureReplay && Array.IndexOf(Environment.GetCommandLineArgs(), "-qa-no-replay") < 0)
+                if (!onlyPerformance && captureReplay && Array.IndexOf(System.Environment.GetCommandLineArgs(), "-qa-no-replay") < 0)
                 {
                     replay = new QaReplayRecorder(outputFolder, BuildInfo(), () => clock.Elapsed.TotalSeconds);
                     QaReplayRecorder.OtherBytes = OtherBytes;
@@ -128,9 +128,9 @@ namespace Assets.Project.Core.Scripts.QA
             return new { schema = 1, startedUtc = DateTime.UtcNow.ToString("o"), sessionId = Guid.NewGuid().ToString("N"),
                 app = Application.version, unity = Application.unityVersion, product = Application.productName, demo = DemoScope.Enabled,
                 editor = Application.isEditor, development = Debug.isDebugBuild, mode = performanceOnly ? "performance" : "full", build,
-                replay = new { included = !performanceOnly && replayRequested && Array.IndexOf(Environment.GetCommandLineArgs(),"-qa-no-replay") < 0, file = "replay.bbr",
+                replay = new { included = !performanceOnly && replayRequested && Array.IndexOf(System.Environment.GetCommandLineArgs(),"-qa-no-replay") < 0, file = "replay.bbr",
                     note = "Data replay referencing the game's own resources: poses, skeleton bones, particles, camera, lights, UI and sound-source states; no video, audio samples or MP4. Budget ~15 MB per 30 min for the whole ZIP" },
-                smoke = Array.IndexOf(Environment.GetCommandLineArgs(), "-qa-smoke") >= 0,
+                smoke = Array.IndexOf(System.Environment.GetCommandLineArgs(), "-qa-smoke") >= 0,
                 system = new { os = SystemInfo.operatingSystem, cpu = SystemInfo.processorType, threads = SystemInfo.processorCount,
                     ram = SystemInfo.systemMemorySize, gpu = SystemInfo.graphicsDeviceName, vram = SystemInfo.graphicsMemorySize,
                     graphicsApi = SystemInfo.graphicsDeviceVersion, graphicsType = SystemInfo.graphicsDeviceType.ToString(),
