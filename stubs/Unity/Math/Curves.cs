@@ -33,6 +33,16 @@ namespace UnityEngine
             return Array.IndexOf(keys, key);
         }
 
+        // Sets the key's tangents to the slope between its neighbours, blended toward flat by weight.
+        public void SmoothTangents(int index, float weight)
+        {
+            if (index < 0 || index >= keys.Length) return;
+            var prev = keys[Math.Max(0, index - 1)]; var next = keys[Math.Min(keys.Length - 1, index + 1)];
+            float dt = next.time - prev.time;
+            float slope = dt > 0f ? (next.value - prev.value) / dt * (1f - Mathf.Clamp01(weight)) : 0f;
+            keys[index].inTangent = keys[index].outTangent = slope;
+        }
+
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             float tangent = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
