@@ -44,7 +44,9 @@ namespace UnityEngine
             }
         }
         public static string streamingAssetsPath => Path.Combine(RootPath, "StreamingAssets").Replace('\\', '/');
-        public static string dataPath => Path.Combine(RootPath, "Assets").Replace('\\', '/');
+        /// The player's own data folder, inside its install folder. The stand-in player is installed in the
+        /// data folder, so what the game writes beside itself (the QA metrics zip) lands there, not in the repository.
+        public static string dataPath => Path.Combine(persistentDataPath, productName + "_Data").Replace('\\', '/');
         public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "game-cache").Replace('\\', '/');
         public static bool isPlaying => true;
         public static bool isEditor => false;

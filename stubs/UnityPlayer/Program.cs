@@ -24,6 +24,10 @@ namespace UnityPlayer
                 catch (Exception e) { Console.Error.WriteLine($"! {line}: {e.Message}"); }
             }
             if (!player.Quit) player.Run("quit");
+            // The player shuts down as Unity's does: OnApplicationQuit to every object, then every object is destroyed.
+            foreach (var t in UnityEngine.Object.FindObjectsByType<UnityEngine.Transform>(UnityEngine.FindObjectsSortMode.None))
+                t.gameObject.SendMessage("OnApplicationQuit", UnityEngine.SendMessageOptions.DontRequireReceiver);
+            UnityEngine.EngineLoop.ResetAll();
             return player.ExitCode;
         }
     }

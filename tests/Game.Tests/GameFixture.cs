@@ -19,6 +19,7 @@ namespace Game.Tests
         {
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir); // the local application data folder (QA audit)
             EngineLoop.ResetAll();
             UnityEngine.InputSystem.InputStandIn.Reset();
         }

@@ -136,7 +136,7 @@ namespace Assets.Project.Core.Scripts.QA
                     graphicsApi = SystemInfo.graphicsDeviceVersion, graphicsType = SystemInfo.graphicsDeviceType.ToString(),
                     vendor = SystemInfo.graphicsDeviceVendor, battery = SystemInfo.batteryStatus.ToString(), batteryLevel = SystemInfo.batteryLevel,
                     storage = "not available through Unity; record SSD/HDD manually" },
-                settings = Settings(), constants = new { windowWidth = 1, windowHeight = 2, windowFullscreen = 4, windowMaximized = 8, movementHeld = 16, gameplayReady = 32 },
+                settings = Settings(), constants = new { focused = 1, timeScaleZero = 2, loading = 4, cutscene = 8, playerFound = 16, windowOrMovement = 32 },
                 cadence = new { route = "every frame; monotonic unclamped wall time", frames = 5, repeatedLogsFull = repeatedLogFull, snapshots = 1, privacy = "EventBus + storage + gameplay actions + UI button IDs + dialogue indices + save/load results", boundedRecording = "bounded queue 8192; files 512 MiB; writer-status reports loss; repeated logs summarized as log_repeat after 10; compact frames.csv (empty = same as previous row); no video/audio recording/microphone/desktop/other apps/device IDs/network",
                     coordinates = "game coordinates only; user file paths redacted", overhead = "collection overhead retained; compare -qa-performance and -qa-off" }
             };
