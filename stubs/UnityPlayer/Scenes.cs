@@ -53,10 +53,11 @@ namespace UnityPlayer
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper");
             hero.tag = "Player";
             hero.layer = LayerMask.NameToLayer("Player");
         }

@@ -13,7 +13,7 @@ namespace Assets.Project.Items.Scripts.Modding
     /// </summary>
     public sealed class ArmorSetContentLoader : DefinitionLoader<ArmorSetDefinition>
     {
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         private static void Register() => ModManager.RegisterLoader(new ArmorSetContentLoader());
 
         public override string Folder => "armor_sets";

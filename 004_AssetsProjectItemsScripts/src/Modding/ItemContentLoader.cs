@@ -21,7 +21,7 @@ namespace Assets.Project.Items.Scripts.Modding
     /// </summary>
     public sealed class ItemContentLoader : DefinitionLoader<ItemData>
     {
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         private static void Register() => ModManager.RegisterLoader(new ItemContentLoader());
 
         public override string Folder => "items";
