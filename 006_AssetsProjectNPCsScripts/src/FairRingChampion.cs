@@ -127,6 +127,6 @@ namespace Assets.Project.NPCs.Scripts
 
         private void Speak(string[] lines, params Conversation.Choice[] choices)
             => Conversation.Open?.Invoke(QuestDialogue.Mark(new Conversation("Cascalho", transform, InteractionRadius,
-                lines, choices: choices, status: "Fighter of the market-day ring")));
+                lines, choices: choices, speakerTitle: "Fighter of the market-day ring")));
     }
 }

@@ -143,7 +143,7 @@ namespace Assets.Project.NPCs.Scripts
                 if (_routine.IsSheltering) return true;
                 // Fora do horário de trabalho ele volta pra casa.
                 var clock = Assets.Project.Core.Scripts.WorldTime.WorldClock.Current;
-                return clock != null && NpcSchedule.At(clock.Hour, _routine.Resident.hours) != NpcSchedule.Role.Work;
+                return clock != null && NpcSchedule.At(clock.Hour, _routine.Resident.hours) != NpcActivity.Work;
             }
         }
 

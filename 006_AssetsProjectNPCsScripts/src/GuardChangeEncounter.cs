@@ -165,7 +165,7 @@ namespace Assets.Project.NPCs.Scripts
         }
         void Speak(string[] lines, Choice[] choices = null)
         {
-            Conversation.Open?.Invoke(new Conversation("The Rose Knight", transform, InteractionRadius, lines, choices ?? new[] { new Choice("I'll be back.", null) }, speakerName: "Isolde's guard"));
+            Conversation.Open?.Invoke(new Conversation("The Rose Knight", transform, InteractionRadius, lines, choices ?? new[] { new Choice("I'll be back.", null) }, speakerTitle: "Isolde's guard"));
         }
         public void Accept()
         {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Assets.Project.Core.Scripts;
+using GameState = Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Enemies.Scripts;
 
 namespace Assets.Project.NPCs.Scripts

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 
 using Assets.Project.Core.Scripts;
+using GameState = Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.Interaction;
 using Choice=Assets.Project.Core.Scripts.Interaction.Conversation.Choice;
@@ -217,8 +218,8 @@ namespace Assets.Project.NPCs.Scripts
         private void Speak(string[] lines, Choice[] choices)
         {
             Conversation.Open?.Invoke(QuestDialogue.Mark(
-                new Conversation(speaker: "Tulipa", at: transform, lines: lines,
-                                 choices: choices, subtitle: "Resident of Valedouro")));
+                new Conversation(name: "Tulipa", speaker: transform, radius: 4f, lines: lines,
+                                 choices: choices, speakerTitle: "Resident of Valedouro")));
         }
     }
 }

@@ -1554,7 +1554,7 @@ namespace Assets.Project.NPCs.Scripts
                         // and the glass are tested in turn and the closest one wins.
                         if (!ArcaneOptics.HitYaw(from, direction,
                             new Vector2(prism.transform.position.x, prism.transform.position.z),
-                            prism.PhysicalYaw, 0.42f, ref prismHit)
+                            prism.PhysicalYaw, 0.42f, out prismHit)
                             || prismHit >= distance)
                             continue;
                         distance = prismHit;
@@ -1569,7 +1569,7 @@ namespace Assets.Project.NPCs.Scripts
                             continue;
                         if (ArcaneOptics.Receiver(from, direction,
                             new Vector2(crystal.Crystal.position.x, crystal.Crystal.position.z),
-                            0.23f, ref crystalHit) && crystalHit < distance)
+                            0.23f, out crystalHit) && crystalHit < distance)
                         {
                             distance = crystalHit;
                             nextMirror = null;
@@ -1578,7 +1578,7 @@ namespace Assets.Project.NPCs.Scripts
                     }
                     if (ArcaneOptics.Receiver(from, direction,
                         new Vector2(receiver.position.x, receiver.position.z), 0.16f,
-                        ref receiverHit) && receiverHit < distance)
+                        out receiverHit) && receiverHit < distance)
                     {
                         distance = receiverHit;
                         nextMirror = null;

@@ -122,7 +122,7 @@ namespace Assets.Project.NPCs.Scripts
 
                     // TryGetStandableInColumn may move step up or down the column, so seen is
                     // checked on the adjusted cell.
-                    if (!_grid.IsWithinBounds(step) || !_grid.TryGetStandableInColumn(step, ref step, 1) || seen.Contains(step))
+                    if (!_grid.IsWithinBounds(step) || !_grid.TryGetStandableInColumn(step, out step, 1) || seen.Contains(step))
                         continue;
 
                     if (!world.TryGetValue(step, out Vector3 there))
@@ -330,7 +330,7 @@ namespace Assets.Project.NPCs.Scripts
 
             Vector3Int ground = default;
             // If the column search finds no standable cell, the clamped cell is used as is.
-            if (!_grid.TryGetStandableInColumn(cell, ref ground, 8))
+            if (!_grid.TryGetStandableInColumn(cell, out ground, 8))
                 return cell;   // nada a corrigir
 
             return ground;

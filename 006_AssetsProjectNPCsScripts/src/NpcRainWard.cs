@@ -270,7 +270,7 @@ namespace Assets.Project.NPCs.Scripts
             // The average of two unit-circle points lies at radius cos 15° ≈ 0.966, and −0.065 is
             // the same rim sag as in the mesh, so the drop leaves the sag point.
             WaterFx.Drip(canopy.TransformPoint(new Vector3((Mathf.Cos(a) + Mathf.Cos(b)) * 0.5f, -0.065f,
-                    (Mathf.Sin(a) + Mathf.Sin(b)) * 0.5f))); // The canopy's rim edge, in canopy space.
+                    (Mathf.Sin(a) + Mathf.Sin(b)) * 0.5f)), 1, 0.01f); // The canopy's rim edge, in canopy space.
         }
         private static float Smooth(float x)
         {

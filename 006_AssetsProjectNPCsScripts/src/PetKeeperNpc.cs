@@ -1,5 +1,6 @@
 using UnityEngine;
 using Assets.Project.Core.Scripts;
+using GameState = Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.Fx;
 using Assets.Project.Items.Scripts;

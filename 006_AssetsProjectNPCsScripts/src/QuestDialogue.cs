@@ -100,12 +100,12 @@ namespace Assets.Project.NPCs.Scripts
                                 new Conversation.Choice("Roberto?", () => Open(Mark(new Conversation(speaker, at, radius,
                                     CrowWatch.RobertoEnd,
                                     new[] { new Conversation.Choice("See you later.") },
-                                    onDone: () => Cutscene.Camera?.Release(),
-                                    title: role,
+                                    onClose: () => Cutscene.Camera?.Release(),
+                                    speakerTitle: role,
                                     // Each line is framed over the player's
                                     // shoulder with Roberto in shot.
-                                    alsoAt: i => LookAtRoberto()))))
-                            }, title: role)))));
+                                    onLine: i => LookAtRoberto()))))
+                            }, speakerTitle: role)))));
                         // Skips the rest of the checks for this quest, so only one topic is added
                         // for it.
                         continue;
@@ -120,7 +120,7 @@ namespace Assets.Project.NPCs.Scripts
                         {
                             new Conversation.Choice("I'll have a look.", CrowWatch.ReportBlackFeathers),
                             new Conversation.Choice("Let me think about it.")
-                        }, title: role)))));
+                        }, speakerTitle: role)))));
                     continue;
                 }
                 if (q.Id == "core:request/crows_eggs" && CrowWatch.AwaitingPlan)
@@ -130,7 +130,7 @@ namespace Assets.Project.NPCs.Scripts
                         {
                             new Conversation.Choice("I'll return after dark.", CrowWatch.AgreePlan),
                             new Conversation.Choice("Let me think about it.")
-                        }, title: role)))));
+                        }, speakerTitle: role)))));
                     continue;
                 }
                 // Once briefed, the scholar's research topic stands in for
@@ -158,14 +158,14 @@ namespace Assets.Project.NPCs.Scripts
                     choices.Add(new Conversation.Choice(q.Topic,
                         () => Open(Mark(new Conversation(speaker, at, radius,
                             SideQuests.ReadyToTurnIn(quest) ? new[] { "Cascalho has your prize by the ring post. Go and collect it from him." } : q.Waiting,
-                            new[] { new Conversation.Choice("I'll head to the ring.") }, title: role)))));
+                            new[] { new Conversation.Choice("I'll head to the ring.") }, speakerTitle: role)))));
                 else if (q.Id == "core:request/lost_cargo" && SideQuests.IsTaken(q) && !SideQuests.ReadyToTurnIn(q))
                     choices.Add(new Conversation.Choice(
                         Storage.Player.Get("core:request/lost_cargo/thief", -1) != 1 && Storage.Player.Get("core:request/lost_cargo/crate", -1) == 1
                             ? "I found your crate."
                             : q.Topic,
                         () => Open(Mark(new Conversation(speaker, at, radius, LostCargoTrail.Reminder,
-                            new[] { new Conversation.Choice("I'll look into it.") }, title: role)))));
+                            new[] { new Conversation.Choice("I'll look into it.") }, speakerTitle: role)))));
                 else if (SideQuests.ReadyToTurnIn(q))
                     choices.Add(new Conversation.Choice(q.Id == "core:request/crows_eggs" && !SideQuests.LegacyDone(q)
                             ? "I found whoever was controlling the crows. They won't trouble the town anymore."
@@ -200,7 +200,7 @@ namespace Assets.Project.NPCs.Scripts
             choices.Add(new Conversation.Choice("Goodbye."));
             return Open(Mark(new Conversation(giver.DisplayName, at, radius,
                 new[] { report ?? greeting }, choices.ToArray(),
-                title: giver.Title)));
+                speakerTitle: giver.Title)));
         }
 
         // What the scholar says about the research right now, or null when
@@ -242,7 +242,7 @@ namespace Assets.Project.NPCs.Scripts
                 {
                     new Conversation.Choice(q.Accept, () => SideQuests.HearBriefing(q)),
                     new Conversation.Choice(q.Decline)
-                }, title: role));
+                }, speakerTitle: role));
         }
 
         static Conversation Waiting(SideQuestDefinition q, string speaker, string role, Transform at, float radius)
@@ -253,7 +253,7 @@ namespace Assets.Project.NPCs.Scripts
                 for (int i = 0; i < q.Steps.Length && i < q.WaitingSteps.Length; i++)
                     if (!SideQuests.StepDone(q, i) && q.WaitingSteps[i] != null)
                         return Mark(new Conversation(speaker, at, radius, q.WaitingSteps[i],
-                            new[] { new Conversation.Choice("I'll get to it.") }, title: role));
+                            new[] { new Conversation.Choice("I'll get to it.") }, speakerTitle: role));
             // Null waiting lines become an empty start.
             var lines = new List<string>(q.Waiting ?? Array.Empty<string>());
             for (int i = 0; i < q.Steps.Length; i++)
@@ -265,7 +265,7 @@ namespace Assets.Project.NPCs.Scripts
                     if (q.RevealStepsInOrder) break;
                 }
             return Mark(new Conversation(speaker, at, radius, lines.ToArray(),
-                new[] { new Conversation.Choice("I'll get to it.") }, title: role));
+                new[] { new Conversation.Choice("I'll get to it.") }, speakerTitle: role));
         }
 
         static Conversation TurnIn(SideQuestDefinition q, string speaker, string role, Transform at, float radius)
@@ -300,14 +300,14 @@ namespace Assets.Project.NPCs.Scripts
                     {
                         new Conversation.Choice("No. There was a creature hiding near the town entrance.",
                             () => Open(Mark(new Conversation(speaker, at, radius, q.Finish,
-                                new[] { new Conversation.Choice("Thank you.") }, title: role)))),
+                                new[] { new Conversation.Choice("Thank you.") }, speakerTitle: role)))),
                     },
-                    title: role));
+                    speakerTitle: role));
             }
             return Mark(new Conversation(speaker, at, radius,
                 SideQuests.LegacyDone(q) && q.LegacyFinish != null ? q.LegacyFinish : q.Finish,
                 new[] { new Conversation.Choice("Thank you.") },
-                title: role));
+                speakerTitle: role));
         }
 
         // Turns the player toward Roberto and frames him in shot.

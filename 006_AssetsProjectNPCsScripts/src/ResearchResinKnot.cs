@@ -4,8 +4,6 @@ using Assets.Project.Core.Scripts.Audio;
 using Assets.Project.Core.Scripts.Combat.Interfaces;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.GameState;
-using Assets.Project.Core.Scripts.PlayerNs;
-using Assets.Project.Core.Scripts.PlayerNs.PlayerStateMachine;
 using Assets.Project.Environment.Scripts;
 using UnityEngine;
 

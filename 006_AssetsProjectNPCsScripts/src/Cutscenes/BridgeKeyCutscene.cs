@@ -1,10 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
 using Assets.Project.Core.Scripts;
+using GameState = Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.WorldTime;
-using Assets.Project.Environment.Scripts.NPCs;
 using Assets.Project.Items.Scripts;
 using UnityEngine;
 using Sfx = Assets.Project.Core.Scripts.Audio.Sfx;
@@ -182,7 +182,7 @@ namespace Assets.Project.NPCs.Scripts.Cutscenes {
             yield return Say("Lookout", "Hrrm... Another old chain.");
             // Sends the guard back to the exact point where it spawned.
             if (guard != null) yield return ActorTo(guard, gate + new Vector3(3.2f, -0.59f, 2.5f), 1.1f, 5f);
-            Hero.PlayAction();
+            Hero.PlayAction(null);
             Act("Sneak");
             yield return WalkTogether(west, west + new Vector3(-0.6f, 0f, -0.35f), 7f);
 

@@ -131,7 +131,7 @@ namespace Assets.Project.NPCs.Scripts.Cutscenes
             Quaternion contactRotation = default;
             var contact = LostCargoBox.PickupContact(
                 crate.transform, crate.transform.position + forward,
-                ref contactRotation) + Vector3.up * 0.11f;
+                out contactRotation) + Vector3.up * 0.11f;
             stand = PlayerPickupGesture.StandPoint(contact, contactRotation,
                 crate.transform.position.y);
             // After dark the end pose is offset to the right and slightly forward. This lines up
@@ -218,7 +218,7 @@ namespace Assets.Project.NPCs.Scripts.Cutscenes
             // Recomputed the same way as in Interact, so the crouch target matches the stand point
             // walked to.
             var contact = LostCargoBox.PickupContact(
-                crate.transform, crate.transform.position + forward, ref contactRotation)
+                crate.transform, crate.transform.position + forward, out contactRotation)
                 + Vector3.up * 0.11f;
             acting.BeginInspect(contact);
             crate.CinematicLid = true;

@@ -2,7 +2,6 @@ using System.Collections;
 using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Environment.Scripts;
-using Assets.Project.Environment.Scripts.Weather;
 using UnityEngine;
 
 namespace Assets.Project.NPCs.Scripts.Cutscenes
