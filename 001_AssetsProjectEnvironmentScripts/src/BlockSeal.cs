@@ -69,9 +69,9 @@ namespace Assets.Project.Environment.Scripts
             // After the first delayed check it runs every 0.1 s.
             _checkAt = UnityEngine.Time.time + 0.1f;
             // Once the completed flag is 1, the seal stays 1 even if blocks move away.
-            var capped = Storage.World.Get(completedKey) == 1 || AllCapped;
-            // It writes only when the value changes.
-            if (Storage.World.Get(storageKey) != (capped ? 1 : 0)) Storage.World.Set(storageKey, capped ? 1 : 0);
+            var capped = !string.IsNullOrEmpty(completedKey) && Storage.World.Get(completedKey) == 1 || AllCapped;
+            // It writes only when the value changes, and only under a key.
+            if (!string.IsNullOrEmpty(storageKey) && Storage.World.Get(storageKey) != (capped ? 1 : 0)) Storage.World.Set(storageKey, capped ? 1 : 0);
         }
     }
 }

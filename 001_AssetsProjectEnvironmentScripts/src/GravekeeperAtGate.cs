@@ -384,7 +384,7 @@ namespace Assets.Project.Environment.Scripts
             // dt is zero, as when paused, it reads as 0.
             float speed = dt > 0f ? Flat(body.position - lastBody).magnitude / dt : 0f;
             lastBody = body.position;
-            Vector3 point, normal;
+            Vector3 point = default, normal = default;
             // The blade can touch only in the moving modes and in the first 0.42 s of the descent,
             // while StepDescend holds him at the pit edge.
             bool touching = (mode == Mode.Pacing || mode == Mode.Retreating || mode == Mode.Noticing

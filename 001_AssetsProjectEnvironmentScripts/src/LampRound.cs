@@ -91,7 +91,7 @@ namespace Assets.Project.Environment.Scripts
             {
                 _solved = true;
                 foreach (var l in order) l?.SetLocked(true);
-                Storage.World.Set(rewardKey, 1);
+                if (!string.IsNullOrEmpty(rewardKey)) Storage.World.Set(rewardKey, 1);
                 Sfx.Play("core:puzzle_solved", lamp.transform.position + Vector3.up * 1.5f);
                 if (!string.IsNullOrEmpty(solvedMessage))
                     EventBus.Publish(new NoticeEvent(solvedMessage, lamp.transform.position + Vector3.up * 1.6f));

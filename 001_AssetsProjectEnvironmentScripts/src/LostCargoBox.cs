@@ -228,7 +228,7 @@ namespace Assets.Project.Environment.Scripts
                 var position = default(Vector3);
                 // With no player found yet, the 35-unit distance check is skipped and any drop in
                 // this scene is kept.
-                if (CargoCarry.TryDrop(scene, ref position) && (_hero == null || Vector3.Distance(_hero.position, position) < 35f))
+                if (CargoCarry.TryDrop(scene, out position) && (_hero == null || Vector3.Distance(_hero.position, position) < 35f))
                 {
                     // The drop point keeps the home rotation whatever the drop orientation was.
                     transform.SetPositionAndRotation(position, _homeRotation);

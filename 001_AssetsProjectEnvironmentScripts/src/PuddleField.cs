@@ -417,9 +417,9 @@ namespace Assets.Project.Environment.Scripts
         {
             if (_pool.Count > 0)
             {
-                var renderer = _pool.Pop();
-                renderer.gameObject.SetActive(true);
-                return renderer;
+                var pooled = _pool.Pop();
+                pooled.gameObject.SetActive(true);
+                return pooled;
             }
             if (_material == null) _material = WeatherMaterials.Puddle;
             // Without a material there is nothing to draw yet: try again on a later refresh.

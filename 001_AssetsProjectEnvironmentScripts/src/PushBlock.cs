@@ -1,7 +1,7 @@
 using Assets.Project.Core.Scripts.Audio;
 using Assets.Project.Core.Scripts.Combat;
 using Assets.Project.Core.Scripts.Events;
-using Assets.Project.Core.Scripts.GameState.Storage;
+using static Assets.Project.Core.Scripts.GameState.Storage;
 using Assets.Project.Core.Scripts.Haptics;
 using System;
 using System.Collections.Generic;

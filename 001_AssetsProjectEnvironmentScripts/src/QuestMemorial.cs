@@ -1,6 +1,6 @@
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.GameState;
-using Assets.Project.Core.Scripts.GameState.Storage;
+using static Assets.Project.Core.Scripts.GameState.Storage;
 using System;
 using UnityEngine;
 

@@ -8,7 +8,7 @@ namespace Assets.Project.Environment.Scripts
     /// </summary>
     public sealed class ResearchFxHub : MonoBehaviour
     {
-        public enum Kind { Herbs, Resin, Dew, Mica, Fold }
+        public enum Kind { Herbs, Resin, Dew, Mica, Fold, DustVeil, LightMotes, Find, Solve }
 
         /// <summary>
         /// The most recently enabled hub receives all bursts. Disabling a different hub leaves it

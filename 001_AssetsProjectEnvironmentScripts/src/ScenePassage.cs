@@ -1,5 +1,5 @@
 using Assets.Project.Core.Scripts.Audio;
-using Assets.Project.Core.Scripts.GameState.Storage;
+using static Assets.Project.Core.Scripts.GameState.Storage;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.Scenes;
 using UnityEngine;

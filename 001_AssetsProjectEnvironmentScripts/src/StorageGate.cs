@@ -308,7 +308,7 @@ namespace Assets.Project.Environment.Scripts
             Sfx.Play("core:heavy_grate_rise", at + Vector3.up * 1.5f);
 
             // The same rumble from the player's side too, once it is far enough that `at + 1.5` has stopped being the source.
-            Assets.Project.Core.Scripts.Combat.PlayerController hero = Object.FindFirstObjectByType<Assets.Project.Core.Scripts.Combat.PlayerController>();
+            Assets.Project.Player.Scripts.Movement.ThirdPersonController hero = Object.FindFirstObjectByType<Assets.Project.Player.Scripts.Movement.ThirdPersonController>();
             // The second source is used only beyond 14 m, and it sits 6 m from the hero toward the
             // gate. Example: with the gate 20 m away, it plays 14 m short of the gate.
             if (hero != null)

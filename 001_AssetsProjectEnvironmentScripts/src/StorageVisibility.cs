@@ -33,11 +33,10 @@ namespace Assets.Project.Environment.Scripts
 
         private void OnEnable()
         {
-            // The player scope is used here, and playerKey is compared as typed, without
-            // normalizing.
+            // The player scope is used here; playerKey is normalized as the event's key is.
             changed = EventBus.Subscribe<StorageChangedEvent>(e =>
             {
-                if (e.Scope == StorageScope.Player && e.Key == playerKey) Refresh();
+                if (e.Scope == StorageScope.Player && StorageKeys.Contains(StorageKeys.Normalize(new[] { playerKey }), e.Key)) Refresh();
             });
             loaded = EventBus.Subscribe<GameLoadedEvent>(_ => Refresh());
             // Decides immediately on enable rather than waiting for Start.

@@ -126,7 +126,7 @@ namespace Assets.Project.Environment.Scripts
         /// The hold key was set in the world store: the lever locks down.
         void OnStorageChanged(StorageChangedEvent e)
         {
-            if (this == null || e.Scope != StorageScope.World || string.IsNullOrEmpty(holdKey) || e.Key != holdKey)
+            if (this == null || e.Scope != StorageScope.World || string.IsNullOrEmpty(holdKey) || !StorageKeys.Contains(StorageKeys.Normalize(new[] { holdKey }), e.Key))
                 return;
             if (Held)
                 Hold(instant: false);
@@ -137,7 +137,7 @@ namespace Assets.Project.Environment.Scripts
         {
             _until = float.NegativeInfinity;
             // The store is written only when it differs.
-            if (Storage.World.Get(_lever.StorageKey, 0) != 1)
+            if (!string.IsNullOrEmpty(_lever.StorageKey) && Storage.World.Get(_lever.StorageKey, 0) != 1)
                 Storage.World.Set(_lever.StorageKey, 1);
             // A lever already down is not cranked a second time.
             _lever.SetDown(down: true, instant: instant || _lever.IsDown);
@@ -181,7 +181,7 @@ namespace Assets.Project.Environment.Scripts
                 _until = float.NegativeInfinity;
                 // The store is set to up before the lever rises, so a save taken at this moment
                 // sees it up.
-                Storage.World.Set(_lever.StorageKey, 0);
+                if (!string.IsNullOrEmpty(_lever.StorageKey)) Storage.World.Set(_lever.StorageKey, 0);
                 _lever.SetDown(down: false, instant: false);
                 return;
             }

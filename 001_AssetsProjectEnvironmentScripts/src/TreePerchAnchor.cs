@@ -1,4 +1,3 @@
-using Assets.Project.Core.Scripts.Items.Interfaces;
 using UnityEngine;
 
 namespace Assets.Project.Environment.Scripts

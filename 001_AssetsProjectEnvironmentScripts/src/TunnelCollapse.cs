@@ -72,7 +72,7 @@ namespace Assets.Project.Environment.Scripts
                     {
                         landed[i] = true;
                         // Only even pieces raise dust and shake, giving one impact per pair.
-                        if (i % 2 == 0) { StoryFx.Dust(pieces[i].position); CameraShake.Add(.35f); }
+                        if (i % 2 == 0) { StoryFx.Dust(pieces[i].position, 1f); CameraShake.Add(.35f); }
                     }
                 }
                 yield return null;

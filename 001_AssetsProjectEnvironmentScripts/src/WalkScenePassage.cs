@@ -1,5 +1,4 @@
 using Assets.Project.Core.Scripts.GameState;
-using Assets.Project.Core.Scripts.Items.Interfaces;
 using UnityEngine;
 
 namespace Assets.Project.Environment.Scripts

@@ -47,7 +47,7 @@ namespace Assets.Project.Environment.Scripts
             _changed = EventBus.Subscribe<StorageChangedEvent>(e =>
             {
                 // The callback can outlive the component, so a destroyed instance is ignored.
-                if (this == null || e.Scope != StorageScope.World || e.Key != litKey) return;
+                if (this == null || e.Scope != StorageScope.World || !StorageKeys.Contains(StorageKeys.Normalize(new[] { litKey }), e.Key)) return;
                 // It is lit only when the stored value is exactly 1. Any other value turns it off.
                 SetLit(Storage.World.Get(litKey, 0) == 1, true);
             });

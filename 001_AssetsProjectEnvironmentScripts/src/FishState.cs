@@ -1,0 +1,13 @@
+namespace Assets.Project.Environment.Scripts
+{
+    public enum FishState
+    {
+        Wander,
+        Curious,
+        Nibble,
+        Hooked,
+        Fleeing,
+        Landed,
+        Gone
+    }
+}

@@ -1,0 +1,14 @@
+namespace Assets.Project.Environment.Scripts
+{
+    public enum SquirrelActivity
+    {
+        Foraging,
+        Running,
+        Climbing,
+        Perched,
+        Falling,
+        Stunned,
+        Angry,
+        Fleeing
+    }
+}
