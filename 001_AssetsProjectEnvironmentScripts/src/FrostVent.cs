@@ -100,8 +100,8 @@ namespace Assets.Project.Environment.Scripts
 
         protected override void Tick(TrapPhase phase, bool near)
         {
-            // Blowing counts during Active and during the linger window after it.
-            bool blowing = phase == TrapPhase.Active || Time.time < _activeUntil;
+            // Blowing counts during Active and during the linger window after it, unless capped.
+            bool blowing = phase == TrapPhase.Active || !_capped && Time.time < _activeUntil;
             if (phase == TrapPhase.Active && cycle.IsAlways)
                 SetLoop("core:frost_vent_loop", near);
             if (!blowing || !near || Time.time < _nextTick) return;

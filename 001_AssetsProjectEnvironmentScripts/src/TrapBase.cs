@@ -130,10 +130,7 @@ namespace Assets.Project.Environment.Scripts
 
         protected virtual void OnEnable()
         {
-            // With no key there is nothing to listen for. Start still runs Refresh once.
-            if (string.IsNullOrEmpty(disabledKey))
-                return;
-
+            // Subscribed even with no key yet: ConfigureTrap/OnlyWhile may set one after enable.
             _changed = EventBus.Subscribe<StorageChangedEvent>(e =>
             {
                 // The this != null check skips a destroyed component whose handler is still
