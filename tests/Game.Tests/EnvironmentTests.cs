@@ -30,5 +30,17 @@ namespace Game.Tests
             Assert.Equal(1, Storage.World.Get("core:trial/shrine"));
             Assert.False(action.CanInteract());
         }
+
+        [Fact]
+        public void StorageVisibilityFollowsItsKeyLiveWhateverItsSpelling()
+        {
+            Boot("World");
+            Player.Run("spawn Rubble BoxCollider");
+            Place<StorageVisibility>("RubbleGuard", "parts obj:Rubble", "playerKey request/rubble_cleared");
+            var rubble = UnityPlayer.Player.Find("Rubble");
+            Assert.True(rubble.activeSelf);
+            Storage.Player.Set("core:request/rubble_cleared", 1);
+            Assert.False(rubble.activeSelf);
+        }
     }
 }
