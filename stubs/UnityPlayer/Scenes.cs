@@ -42,6 +42,16 @@ namespace UnityPlayer
             if (c != null) Fields.Set(c, field, value);
         }
 
+        /// A ScriptableObject asset as the editor creates it: a new instance with its defaults applied.
+        public static ScriptableObject Asset(string type, string defaults)
+        {
+            var found = Player.Game.GetTypes().FirstOrDefault(x => x.Name == type);
+            if (found == null) return null;
+            var asset = ScriptableObject.CreateInstance(found);
+            found.GetMethod(defaults)?.Invoke(asset, null);
+            return asset;
+        }
+
         static void MainMenu(Scene scene)
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
@@ -59,6 +69,11 @@ namespace UnityPlayer
                 "RangedWeaponController", "CameraBoom", "PlayerInteractionManager");
             hero.tag = "Player";
             hero.layer = LayerMask.NameToLayer("Player");
+            // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
+            var sun = Obj("Sun", "Light");
+            var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
+            Set(world, "DayNightCycle", "sun", sun.GetComponent<Light>());
+            Set(world, "DayNightCycle", "preset", Asset("DayNightPreset", "ApplyDefaults"));
         }
     }
 }
