@@ -1,7 +1,10 @@
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Environment.Scripts;
+using Assets.Project.Core.Scripts.Events;
+using Assets.Project.Core.Scripts.Scenes;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -41,6 +44,59 @@ namespace Game.Tests
             Assert.True(rubble.activeSelf);
             Storage.Player.Set("core:request/rubble_cleared", 1);
             Assert.False(rubble.activeSelf);
+        }
+
+        [Fact]
+        public void AreaTrackerAnnouncesTheAreaTheHeroStandsIn()
+        {
+            Boot("World");
+            string entered = null;
+            using var sub = EventBus.Subscribe<AreaChangedEvent>(e => entered = e.AreaId);
+            Place<WorldArea>("Meadow", "areaId meadow", "displayName Meadow");
+            Player.Run("frames 30");
+            Assert.Equal("meadow", entered);
+            Assert.Equal("MEADOW", GameplayScene.Current.CurrentAreaName);
+            Assert.NotNull(Object.FindAnyObjectByType<RainController>());
+        }
+
+        [Fact]
+        public void LampsLitInOrderSolveTheRoundAndAWrongOrderResets()
+        {
+            Boot("World");
+            Player.Run("spawn LampA RoundLamp");
+            Player.Run("spawn LampB RoundLamp");
+            var round = Place<LampRound>("Round", "order obj:LampA,obj:LampB", "rewardKey trial/lamps");
+            var a = UnityPlayer.Player.Find("LampA").GetComponent<RoundLamp>();
+            var b = UnityPlayer.Player.Find("LampB").GetComponent<RoundLamp>();
+            b.Interact(); a.Interact();
+            Player.Run("frames 120");
+            Assert.False(a.IsLit);
+            a.Interact(); b.Interact();
+            Assert.Equal(1, Storage.World.Get("core:trial/lamps"));
+        }
+
+        [Fact]
+        public void LeversPulledInSequenceRecordTheRewardKey()
+        {
+            Boot("World");
+            Player.Run("spawn Left WorldLever");
+            Player.Run("spawn Right WorldLever");
+            Place<LeverSequence>("Levers", "order obj:Left,obj:Right", "rewardKey trial/levers");
+            var left = UnityPlayer.Player.Find("Left").GetComponent<WorldLever>();
+            var right = UnityPlayer.Player.Find("Right").GetComponent<WorldLever>();
+            Assert.True(left.Interact() && right.Interact());
+            Assert.Equal(1, Storage.World.Get("core:trial/levers"));
+            Assert.True(left.IsDown && !left.CanInteract());
+        }
+
+        [Fact]
+        public void ScenePassageTravelsToItsScene()
+        {
+            Boot("World");
+            var passage = Place<ScenePassage>("Stairs", "targetScene Catacomb_1", "prompt Go down");
+            passage.Interact();
+            Player.Run("frames 120");
+            Assert.Equal("Catacomb_1", SceneManager.GetActiveScene().name);
         }
     }
 }
