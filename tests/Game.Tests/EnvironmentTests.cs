@@ -98,5 +98,34 @@ namespace Game.Tests
             Player.Run("frames 120");
             Assert.Equal("Catacomb_1", SceneManager.GetActiveScene().name);
         }
+
+        [Fact]
+        public void TrapKeyGivenAtRuntimeTurnsTheTrapOffLive()
+        {
+            Boot("World");
+            var trap = Place<SpikeTrap>("Spikes");
+            trap.ConfigureTrap(trap.Cycle, 10f, 0f, "trap/spikes_off");
+            Storage.World.Set("trap/spikes_off", 1);
+            Assert.True(trap.Disabled);
+        }
+
+        [Fact]
+        public void TimedLeverSpringsBackUntilItsHoldKeyLocksItDown()
+        {
+            Boot("World");
+            Player.Run("spawn Gate WorldLever,TimedLever");
+            Player.Run("set Gate WorldLever.storageKey gate/lever");
+            Player.Run("set Gate TimedLever.seconds 1");
+            Player.Run("set Gate TimedLever.holdKey gate/held");
+            Player.Run("frames 2");
+            var lever = UnityPlayer.Player.Find("Gate").GetComponent<WorldLever>();
+            Assert.True(lever.Interact());
+            Assert.Equal(1, Storage.World.Get("core:gate/lever"));
+            Player.Run("frames 90");
+            Assert.False(lever.IsDown);
+            Assert.Equal(0, Storage.World.Get("core:gate/lever"));
+            Storage.World.Set("core:gate/held", 1);
+            Assert.True(lever.IsDown && !lever.CanInteract());
+        }
     }
 }
