@@ -175,6 +175,7 @@ namespace UnityEngine
             Time.Reset();
             SceneManagement.SceneManager.Reset();
             Resources.ResetCache();
+            Application.ResetQuit();
         }
     }
 }

@@ -32,6 +32,7 @@ namespace Game.Tests
             shown.Choices[0].Confirm();
             Assert.Equal(1, Storage.World.Get("core:trial/shrine"));
             Assert.False(action.CanInteract());
+            Conversation.Open = null;
         }
 
         [Fact]
