@@ -69,6 +69,7 @@ namespace UnityPlayer
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
                 "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper");
             hero.tag = "Player";
+            Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");

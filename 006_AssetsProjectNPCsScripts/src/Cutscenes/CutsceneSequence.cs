@@ -114,14 +114,20 @@ namespace Assets.Project.NPCs.Scripts.Cutscenes
         protected static IEnumerator Fade(float alpha, float seconds)
         {
             Cutscene.Fade(alpha, seconds);
-            if (seconds > 0f) yield return new WaitForSeconds(seconds);
+            yield return Wait(seconds);
         }
 
         /// <summary>Shows the caption for its reading time plus hold; the next line replaces it.</summary>
         protected static IEnumerator Say(string speaker, string line, float hold = 0.6f)
         {
             Cutscene.Say(speaker, line);
-            yield return new WaitForSeconds(1.2f + 0.045f * (line?.Length ?? 0) + Mathf.Max(0f, hold));
+            yield return Wait(1.2f + 0.045f * (line?.Length ?? 0) + Mathf.Max(0f, hold));
+        }
+
+        // Frame by frame, so a skip is seen while a fade or a line waits.
+        static IEnumerator Wait(float seconds)
+        {
+            for (float end = Time.time + seconds; Time.time < end;) yield return null;
         }
 
         protected static IEnumerator Until(Func<bool> done, float timeout)
