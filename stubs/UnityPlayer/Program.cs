@@ -15,6 +15,8 @@ namespace UnityPlayer
         {
             var script = args.FirstOrDefault(a => !a.StartsWith("-") && File.Exists(a));
             using var input = script != null ? new StreamReader(script) : Console.In;
+            // The local application data folder exists on a player's machine (the QA audit writes under it).
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             var player = new Player();
             player.Boot();
             string line;
