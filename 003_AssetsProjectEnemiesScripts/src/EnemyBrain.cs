@@ -16,7 +16,7 @@ namespace Assets.Project.Enemies.Scripts
     public class EnemyBrain : MonoBehaviour, IParryable, ICriticalTarget, IPostureTarget, ILaunchReceiver,
         IInterruptTarget, ICriticalExecutionTarget
     {
-        public enum State { Patrol, Chase, Investigate, AttackWindup, AttackActive, AttackRecover, ReturnHome, Staggered, Roaring, Flinched }
+        public enum State { Patrol, Chase, Investigate, AttackWindup, AttackActive, AttackRecover, ReturnHome, Staggered, Roaring, Flinched, Guard, Rush, Prayer }
 
         private EnemyEvasion _evasion;
         private bool _evasionChecked;
