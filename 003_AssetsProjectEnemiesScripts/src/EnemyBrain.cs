@@ -710,7 +710,7 @@ namespace Assets.Project.Enemies.Scripts
                 if (!_inRing) _combatMove.ResetMotion();
                 _inRing = true;
                 _navigation.ClearPath();
-                _combatMove.TickRing(player, slot, distance, strafePlayer: !waiter);
+                _combatMove.TickRing(player, slot, distance, pressure: !waiter);
                 return;
             }
 
@@ -922,7 +922,7 @@ namespace Assets.Project.Enemies.Scripts
             _controller?.StopMovement(false);
             _attack.FaceTarget(target, 540f);
             // It swings once facing within 40° of the ally. A zero offset counts as facing.
-            if ((flat.sqrMagnitude > 0.0001f ? Vector3.Angle(transform.forward, flat) : 0f) < 40f && _attack.CanStartAttack(target, canSeePlayer: true))
+            if ((flat.sqrMagnitude > 0.0001f ? Vector3.Angle(transform.forward, flat) : 0f) < 40f && _attack.CanStartAttack(target, canSee: true))
             {
                 _provokedBy = null;
                 _attackTarget = target;

@@ -50,7 +50,8 @@ namespace Assets.Project.Enemies.Scripts.Data
             Glob,
             Crescent,
             KatanaSlash,
-            Arrow
+            Arrow,
+            Bolt
         }
 
         [Header("Identidade")]

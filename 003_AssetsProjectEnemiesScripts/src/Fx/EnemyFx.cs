@@ -268,7 +268,7 @@ namespace Assets.Project.Enemies.Scripts.Fx
                     // ponto fixo: no leque, uma direção já barrada não volta a nascer
                     var dir = spot - origin; dir.y = 0f;
                     bool spread = false;
-                    if (spec.pattern == Assets.Project.Enemies.Scripts.Data.EnemyDefinition.EruptionPattern.Fan)
+                    if (spec.pattern == Assets.Project.Enemies.Scripts.Data.EnemyDefinition.EruptionPattern.Line)
                     {
                         var u = dir.normalized;
                         foreach (var at in placed) if (UnityEngine.Vector3.Dot(at, u) > 0.999f) spread = true;
@@ -278,7 +278,7 @@ namespace Assets.Project.Enemies.Scripts.Fx
                     if (UnityEngine.Physics.Linecast(origin + UnityEngine.Vector3.up * 0.6f, spot + UnityEngine.Vector3.up * 0.6f, WallMask, UnityEngine.QueryTriggerInteraction.Ignore)
                         || !TryGround(spot, out spot))
                     {
-                        if (spec.pattern == Assets.Project.Enemies.Scripts.Data.EnemyDefinition.EruptionPattern.Fan) placed.Add(dir.normalized);
+                        if (spec.pattern == Assets.Project.Enemies.Scripts.Data.EnemyDefinition.EruptionPattern.Line) placed.Add(dir.normalized);
                         continue;
                     }
                 }
