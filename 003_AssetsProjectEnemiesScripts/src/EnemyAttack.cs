@@ -523,9 +523,9 @@ namespace Assets.Project.Enemies.Scripts
                 if (attackReceiver != null)
                 {
                     GuardResult outcome = attackReceiver.ReceiveAttack(damage, transform.position, Knockback, unblockable, PostureDamage);
-                    if (outcome == GuardResult.Blocked && _current != null && _current.poison > 0f)
+                    if (outcome == GuardResult.Hit && _current != null && _current.poison > 0f)
                         col.GetComponentInParent<IAilmentReceiver>()?.AddPoison(_current.poison);
-                    if (outcome == GuardResult.Blocked && _current != null && _current.frost > 0f)
+                    if (outcome == GuardResult.Hit && _current != null && _current.frost > 0f)
                         col.GetComponentInParent<IFrostReceiver>()?.AddFrost(_current.frost);
                     // A parry staggers the attacker. Special tells it which kind of parry it was.
                     if (outcome.IsParry())

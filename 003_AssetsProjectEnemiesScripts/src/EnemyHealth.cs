@@ -278,6 +278,8 @@ public class EnemyHealth : MonoBehaviour, IDamageable, ICombatTarget, IEnvironme
         EnemyIdentity identity = GetComponent<EnemyIdentity>();
         EnemyDefinition definition = identity != null ? identity.Definition : null;
         EnemyDeathExplosion explode = GetComponent<EnemyDeathExplosion>();
+        // A disabled explosion is a definition that does not explode: the body stays whole.
+        if (explode != null && !explode.enabled) explode = null;
 
         // A body still falling from a critical explodes once it lands.
         if (execution != null && execution.IsPlaying && execution.HasHit)

@@ -64,6 +64,8 @@ namespace Assets.Project.Enemies.Scripts.Setup
                     if (minion != null)
                     {
                         summoned = minion.GetComponent<EnemyHealth>();
+                        // A summoned add earns no XP or loot.
+                        if (summoned != null) summoned.NoRewards = true;
                         var ai = minion.GetComponent<EnemyBrain>();
                         // The minion has no parent and is bound to 12 m around the boss.
                         if (ai != null) { ai.IndependentAttacks = true; ai.SetTerritory(owner.transform, 12f); }
