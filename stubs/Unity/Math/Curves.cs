@@ -43,6 +43,14 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
 
+        // Both tangents of a key take the slope between its neighbours (weight ignored).
+        public void SmoothTangents(int index, float weight)
+        {
+            var a = keys[Math.Max(0, index - 1)]; var b = keys[Math.Min(keys.Length - 1, index + 1)];
+            float slope = b.time == a.time ? 0f : (b.value - a.value) / (b.time - a.time);
+            keys[index].inTangent = keys[index].outTangent = slope;
+        }
+
         public float Evaluate(float time)
         {
             if (keys.Length == 0) return 0f;
