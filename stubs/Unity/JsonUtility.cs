@@ -31,6 +31,9 @@ namespace UnityEngine
                 var p = base.CreateProperty(member, memberSerialization);
                 p.Readable = p.Writable = true;
                 if (typeof(Object).IsAssignableFrom(p.PropertyType)) p.Converter = AssetReference.Instance;
+                // A list or array of engine assets reads each element the same way.
+                var element = p.PropertyType.IsArray ? p.PropertyType.GetElementType() : p.PropertyType.IsGenericType ? p.PropertyType.GetGenericArguments()[0] : null;
+                if (element != null && typeof(Object).IsAssignableFrom(element)) p.ItemConverter = AssetReference.Instance;
                 return p;
             }
 

@@ -18,6 +18,7 @@ namespace UnityPlayer
             SceneManager.Builders.Clear();
             SceneManager.Builders["MainMenu"] = MainMenu;
             foreach (var name in Gameplay) SceneManager.Builders[name] = GameplayScene;
+            Prefabs.Register();
         }
 
         /// An object with those game (or engine) components; a type not in the build is left out.

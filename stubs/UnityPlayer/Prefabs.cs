@@ -1,0 +1,39 @@
+// The engine assets the game instantiates and cannot do without, in their plainest form: a prefab is a
+// blank object carrying just the game components the code expects on it, kept out of the scene under an
+// inactive holder (so, like an asset, it never wakes) and handed to Resources.Load at the path the game
+// reads it from. One method per part.
+using UnityEngine;
+
+namespace UnityPlayer
+{
+    public static class Prefabs
+    {
+        static GameObject s_holder;
+
+        public static void Register()
+        {
+            Enemies();
+        }
+
+        /// A blank prefab with those game components, registered at that Resources path.
+        public static GameObject Blank(string path, params string[] types)
+        {
+            if (s_holder == null)
+            {
+                s_holder = new GameObject("~Prefabs");
+                s_holder.SetActive(false);
+                Object.DontDestroyOnLoad(s_holder);
+            }
+            var go = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+            go.transform.SetParent(s_holder.transform, false);
+            foreach (var t in types) Scenes.Add(go, t);
+            Resources.Register(path, go);
+            return go;
+        }
+
+        /// 003 Enemies: the generic enemy (EnemyDatabase.genericEnemyPrefab), typed by its EnemyIdentity, with
+        /// the parts EnemyAssembler fills in, so that they wake after the definition has set their numbers.
+        static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
+            "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
+    }
+}
