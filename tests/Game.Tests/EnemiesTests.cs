@@ -130,12 +130,12 @@ namespace Game.Tests
             var captain = Enemy("skeleton_captain", new Vector3(0f, 0f, 3f));
             var guard = captain.GetComponent<EnemyGuard>();
             var hero = GameObject.FindWithTag("Player").transform.position;
-            for (int i = 0; i < 200 && !guard.Holding; i++) Player.Run("frames 1");
-            Assert.True(guard.Holding);                                 // raised while chasing
-            Player.Run("frames 34");                                    // 0.55 s: the shield is up
+            void Raise() { for (int i = 0; i < 400 && !guard.Blocking; i++) Player.Run("frames 1"); }
+            Raise();                                                    // raised while chasing, up after 0.55 s
             Assert.Equal(GuardResult.PerfectParry, guard.ReceiveAttack(10f, hero, 0f));
             Assert.Equal(GuardResult.Hit, guard.ReceiveAttack(10f, hero, 0f));      // a parry lowers the shield
-            Player.Run("frames 260");                                   // the next guard, past the parry window
+            Raise();
+            Player.Run("frames 9");                                     // past the parry window
             var results = Enumerable.Range(0, 4).Select(_ => guard.ReceiveAttack(10f, hero, 0f)).ToArray();
             Assert.Equal(new[] { GuardResult.Blocked, GuardResult.Blocked, GuardResult.Blocked, GuardResult.Hit }, results);
             Assert.Equal(40f, captain.GetComponent<EnemyHealth>().CurrentHealth);   // blocked hits cost nothing
@@ -164,6 +164,8 @@ namespace Game.Tests
             captain.GetComponent<EnemyHealth>().TakeDamage(100f, Vector3.zero);
             Assert.Equal(new[] { ("core:goblin", 10f, 8), ("core:skeleton_captain", 20f, 15) },
                 killed.Select(k => (k.EnemyId, k.Experience, k.Practice)));
+            var bag = Object.FindObjectsByType<Assets.Project.Items.Scripts.Loot.LootBag>(FindObjectsSortMode.None).Single();
+            Assert.Equal(("core:copper_coin", 2), (bag.Contents.Items[0].data.Id, bag.Contents.Items[0].quantity));
             Player.Run("frames 300");
             Assert.True(goblin == null);                                // exploded and cleared away
             Assert.False(captain == null);                              // its definition does not explode
