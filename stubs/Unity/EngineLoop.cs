@@ -176,6 +176,7 @@ namespace UnityEngine
             Application.ResetQuit();
             SceneManagement.SceneManager.Reset();
             Resources.ResetCache();
+            Application.ResetQuit();
         }
     }
 }
