@@ -34,6 +34,8 @@ namespace Game.Tests
         public void SpawnerFillsItsAreaRespawnsNearTheHeroAndStopsOnceDefeated()
         {
             World();
+            var heroAt = GameObject.FindWithTag("Player").transform;
+            heroAt.position = new Vector3(0f, 0f, -40f);                // away from where the grid puts them
             foreach (var line in new[] { "spawn Camp EnemySpawner 0 0 30", "set Camp EnemySpawner.maxAlive 2",
                          "set Camp EnemySpawner.spawnInterval 1", "set Camp EnemySpawner.activationRange 10",
                          "spawn Keep EnemySpawner 0 0 -30", "set Keep EnemySpawner.maxAlive 1",
@@ -47,9 +49,9 @@ namespace Game.Tests
             Of("Camp")[0].TakeDamage(999f, Vector3.zero);
             Of("Keep")[0].TakeDamage(999f, Vector3.zero);
             Player.Run("frames 120");
-            Assert.Single(Of("Camp"));                   // the hero is 30 m away: no respawn yet
+            Assert.Single(Of("Camp"));                   // the hero is 70 m away: no respawn yet
             Assert.Equal(1, Storage.World.Get("keep.defeated"));
-            GameObject.FindWithTag("Player").transform.position = new Vector3(0f, 0f, 22f);
+            heroAt.position = new Vector3(0f, 0f, 22f);
             Player.Run("frames 120");
             Assert.Equal(2, Of("Camp").Length);          // respawned with the hero near
             Assert.Empty(Of("Keep"));                    // defeated: never again
