@@ -63,7 +63,7 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem", "PetManager");
             var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
