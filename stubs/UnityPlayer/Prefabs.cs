@@ -13,6 +13,7 @@ namespace UnityPlayer
         public static void Register()
         {
             Enemies();
+            Pets();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -35,5 +36,12 @@ namespace UnityPlayer
         /// the parts EnemyAssembler fills in, so that they wake after the definition has set their numbers.
         static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
+
+        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
+        static void Pets()
+        {
+            Blank("Pets/Prefabs/Otter", "PetCompanion", "PetAnimator");
+            Blank("Pets/Prefabs/FrenchBulldog", "PetCompanion", "PetAnimator");
+        }
     }
 }
