@@ -781,7 +781,7 @@ namespace Assets.Project.Player.Scripts.Movement
             if (!_hasAnimator) return;
 
             float amount = _input.analogMovement ? _input.move.magnitude : 1f;
-            CharacterAnimator.SetLocalVelocity(_animator, transform, velocity, smoothTime: .08f, dt: Time.deltaTime);
+            CharacterAnimator.SetLocalVelocity(_animator, transform, velocity, .08f, Time.deltaTime);
             _animator.SetFloat(CharacterAnimator.MotionSpeed, amount);
             _animator.SetFloat(CharacterAnimator.Guard, lockOnActive ? 1f : 0f, 0.15f, Time.deltaTime);
             _animator.SetFloat(CharacterAnimator.LowHealth, playerStats != null ? InjuryWeight(playerStats.CurrentHealth, playerStats.MaxHealth) : 0f, 0.25f, Time.deltaTime);
@@ -1026,7 +1026,7 @@ namespace Assets.Project.Player.Scripts.Movement
 
             _speed = _horizontalVelocity.magnitude;
             if (_hasAnimator)
-                CharacterAnimator.SetLocalVelocity(_animator, transform, _horizontalVelocity, smoothTime: .05f, dt: Time.deltaTime);
+                CharacterAnimator.SetLocalVelocity(_animator, transform, _horizontalVelocity, .05f, Time.deltaTime);
 
             if (t >= 1f) EndRoll();
         }
