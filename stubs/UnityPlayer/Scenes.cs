@@ -4,6 +4,8 @@
 using System;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using UnityEngine.SceneManagement;
 
 namespace UnityPlayer
@@ -56,9 +58,44 @@ namespace UnityPlayer
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "Animator");
             hero.tag = "Player";
             hero.layer = LayerMask.NameToLayer("Player");
+            Hero(hero, systems, camera);
         }
+
+        /// The hero's references, as the scene's inspector sets them: the input actions asset on its
+        /// PlayerInput (the "Player" map, sending messages), its capsule standing on its feet, the
+        /// hand and back handles, the camera boom's pivot and virtual camera, the prompt's document.
+        static void Hero(GameObject hero, GameObject systems, GameObject camera)
+        {
+            var actions = Resources.Load<InputActionAsset>("InputSystem_Actions");
+            Set(hero, "PlayerInput", "m_Actions", actions);
+            Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
+            Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
+            Set(systems, "SettingsService", "gameInputActions", actions);
+            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
+            Set(hero, "CharacterController", "m_Height", 1.8f);
+            Set(hero, "CharacterController", "m_Radius", 0.28f);
+            Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
+            Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
+            foreach (var handle in new[] { "leftHandle", "rightHandle", "backHandle" })
+            {
+                var t = new GameObject(char.ToUpperInvariant(handle[0]) + handle.Substring(1)).transform;
+                t.SetParent(hero.transform, false);
+                Set(hero, "PlayerEquipment", handle, t);
+            }
+            Set(hero, "CameraBoom", "pivot", new GameObject("CameraPivot").transform);
+            Set(hero, "CameraBoom", "boomCamera", Obj("BoomCamera", "CinemachineCamera", "CinemachineThirdPersonFollow").GetComponent("CinemachineCamera"));
+            var prompt = Obj("InteractionPromptUI", "UIDocument");
+            Set(prompt, "UIDocument", "m_PanelSettings", ScreenPanel);
+            Set(hero, "PlayerInteractionManager", "uiDocument", prompt.GetComponent("UIDocument"));
+            Set(hero, "PlayerInteractionManager", "gameInputActions", actions);
+            Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
+        }
+
+        /// The screen-space panel the gameplay scene's documents share.
+        static PanelSettings ScreenPanel => s_screen != null ? s_screen : s_screen = ScriptableObject.CreateInstance<PanelSettings>();
+        static PanelSettings s_screen;
     }
 }
