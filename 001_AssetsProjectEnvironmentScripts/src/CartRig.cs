@@ -68,7 +68,7 @@ namespace Assets.Project.Environment.Scripts
             // The gain starts at 0 so the cart is silent until it moves. Animate then drives the
             // gain from the movement amplitude.
             _loop=gameObject.AddComponent<LoopingSound>();
-            _loop.Configure("core:cart_rolling",follows:false);
+            _loop.Configure("core:cart_rolling",follow:false);
             _loop.Gain=0f;
         }
 

@@ -44,6 +44,16 @@ namespace UnityPlayer
             if (c != null) Fields.Set(c, field, value);
         }
 
+        /// A ScriptableObject asset as the editor creates it: a new instance with its defaults applied.
+        public static ScriptableObject Asset(string type, string defaults)
+        {
+            var found = Player.Game.GetTypes().FirstOrDefault(x => x.Name == type);
+            if (found == null) return null;
+            var asset = ScriptableObject.CreateInstance(found);
+            found.GetMethod(defaults)?.Invoke(asset, null);
+            return asset;
+        }
+
         static void MainMenu(Scene scene)
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
@@ -55,13 +65,19 @@ namespace UnityPlayer
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "Animator");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper", "Animator");
             hero.tag = "Player";
             hero.layer = LayerMask.NameToLayer("Player");
             Hero(hero, systems, camera);
+            // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
+            var sun = Obj("Sun", "Light");
+            var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
+            Set(world, "DayNightCycle", "sun", sun.GetComponent<Light>());
+            Set(world, "DayNightCycle", "preset", Asset("DayNightPreset", "ApplyDefaults"));
         }
 
         /// The hero's references, as the scene's inspector sets them: the input actions asset on its
