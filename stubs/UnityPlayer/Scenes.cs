@@ -95,6 +95,9 @@ namespace UnityPlayer
             Set(hero, "CharacterController", "m_Radius", 0.28f);
             Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
             Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
+            Set(hero, "CombatController", "lightAttacks", "res:HeroAttacks/Light_01,res:HeroAttacks/Light_02");
+            Set(hero, "CombatController", "heavyAttacks", "res:HeroAttacks/Heavy_01");
+            Set(hero, "CombatController", "riposteAttack", "res:HeroAttacks/Riposte");
             foreach (var handle in new[] { "leftHandle", "rightHandle", "backHandle" })
             {
                 var t = new GameObject(char.ToUpperInvariant(handle[0]) + handle.Substring(1)).transform;
