@@ -20,6 +20,7 @@ namespace UnityPlayer
             SceneManager.Builders.Clear();
             SceneManager.Builders["MainMenu"] = MainMenu;
             foreach (var name in Gameplay) SceneManager.Builders[name] = GameplayScene;
+            Prefabs.Register();
         }
 
         /// An object with those game (or engine) components; a type not in the build is left out.
@@ -71,6 +72,7 @@ namespace UnityPlayer
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
                 "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper", "Animator");
             hero.tag = "Player";
+            Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
             Hero(hero, systems, camera);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
