@@ -1,6 +1,9 @@
 using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.GameState;
+using System.Linq;
+using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Items.Scripts;
+using Assets.Project.Pets.Scripts;
 using Assets.Project.NPCs.Scripts;
 using Assets.Project.NPCs.Scripts.Cutscenes;
 using UnityEngine;
@@ -10,6 +13,106 @@ namespace Game.Tests
 {
     public class NpcsTests : GameTest
     {
+        Conversation talk; // the conversation on screen, as the dialogue window would show it
+
+        /// The World scene with an NPC placed in it, its fields set as the inspector does.
+        T Place<T>(string name, params string[] fields) where T : Component
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Player.Run($"spawn {name} {typeof(T).Name} 1 0 1");
+            foreach (var f in fields) Player.Run($"set {name} {f}");
+            Player.Run("frames 1");
+            Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
+            return UnityPlayer.Player.Find(name).GetComponent<T>();
+        }
+
+        /// Picks a choice of the open conversation by its text.
+        void Choose(string text) => talk.Choices.First(c => c.Text == text).Confirm?.Invoke();
+
+        static Item Give(string id, int quantity = 1)
+        {
+            var item = new Item(ItemCatalog.Find(id), quantity);
+            Assert.True(InventoryManager.Instance.GiveToPlayer(item));
+            return item;
+        }
+
+        [Fact]
+        public void BlacksmithOpensHisForgeAndReforgesAndRepairsForCoinsAndStones()
+        {
+            var bras = Place<BlacksmithNpc>("Bras", "BlacksmithNpc.definition res:Merchants/Bras");
+            BlacksmithNpc opened = null;
+            BlacksmithNpc.OpenShop = b => { opened = b; return true; };
+            bras.Interact();
+            Assert.Same(bras, opened);
+
+            var sword = Give("core:isolde_sword");
+            Give("core:copper_coin", 40);
+            var bags = MerchantTrade.PlayerContainers(InventoryManager.Instance);
+            Assert.True(MerchantTrade.TryTrade(bras.definition, bags, "core:smithing_stone_1", 2, true, out _)); // 30 coins
+            var weapon = BlacksmithService.Weapons(bags, InventoryManager.Instance.Equipment).Single();
+            var reforge = new SmithQuote(weapon, SmithService.Reforge);
+            Assert.Equal((18, 2), (reforge.Coins, reforge.Stones));
+            Assert.False(BlacksmithService.CanPay(reforge, bags)); // 10 coins left
+            Give("core:copper_coin", 20);
+            Assert.True(BlacksmithService.TryService(bags, InventoryManager.Instance.Equipment, weapon, reforge, out _));
+            Assert.Equal(1, weapon.reinforcementLevel);
+            Assert.Equal(12, MerchantTrade.Count(bags, "core:copper_coin"));
+            Assert.Equal(0, MerchantTrade.Count(bags, "core:smithing_stone_1"));
+
+            weapon.durability = 73;
+            var repair = new SmithQuote(weapon, SmithService.Repair);
+            Assert.Equal(8, repair.Coins); // (27 + 4) / 5 + 2
+            Assert.True(BlacksmithService.TryService(bags, InventoryManager.Instance.Equipment, weapon, repair, out _));
+            Assert.Equal((100, 4), (weapon.durability, MerchantTrade.Count(bags, "core:copper_coin")));
+        }
+
+        [Fact]
+        public void PetKeeperOpensHerShopAndHerYardShowsTheOtter()
+        {
+            var marola = Place<PetKeeperNpc>("Marola", "PetKeeperNpc.definition res:PetKeepers/Marola");
+            PetKeeperNpc opened = null;
+            PetKeeperNpc.OpenShop = k => { opened = k; return true; };
+            marola.Interact();
+            Assert.Same(marola, opened);
+
+            Player.Run("spawn Yard PetYard 3 0 1");
+            Player.Run("set Yard PetYard.keeper res:PetKeepers/Marola");
+            var yard = UnityPlayer.Player.Find("Yard").transform;
+            for (int i = 0; i < 2; i++) new GameObject("Basket_" + i).transform.SetParent(yard, false);
+            Player.Run("frames 2");
+            Assert.NotNull(yard.Find("Vitrine_Otter")?.GetComponent<PetCompanion>());
+            Assert.Null(yard.Find("Vitrine_French Bulldog")); // not owned: not listed
+        }
+
+        [Fact]
+        public void QuestTalkOffersBriefsWaitsAndTurnsInARequest()
+        {
+            var elias = Place<MerchantNpc>("Elias", "MerchantNpc.definition res:Merchants/Elias");
+            UnityPlayer.Player.Find("Elias").AddComponent<QuestGiver>().Configure("core:elias", "Elias", "Merchant");
+            var quest = SideQuests.Find(VillageRequests.LostCargo);
+            Storage.Player.Set("core:estrondo_no_moinho.told", 1);
+            bool shop = false;
+            MerchantNpc.OpenShop = _ => shop = true;
+
+            elias.Interact();
+            Choose("About the crate you lost...");
+            Assert.Equal(quest.Offer, talk.Lines);
+            Choose(quest.Accept);
+            Assert.True(SideQuests.IsTaken(quest) && SideQuests.Briefed(quest));
+
+            elias.Interact();
+            Choose(quest.Topic);
+            Assert.Equal("I'll look into it.", talk.Choices.Single().Text); // the reminder
+            foreach (var step in quest.Steps) Storage.Player.Set(step.Target, 1);
+            elias.Interact();
+            Choose(quest.Title + ": it's done.");
+            Assert.True(SideQuests.IsCompleted(quest));
+            Assert.Equal(1, Storage.Player.Get(VillageRequests.EliasRoadStock, -1));
+            Assert.False(shop);
+            elias.Interact();
+            Assert.True(shop); // no topics left: straight to the shop
+        }
         [Fact]
         public void MerchantOpensHisShopAndTradesCoinsForGoods()
         {
