@@ -140,6 +140,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void NhocaSendsTheHeroToVesperalWithTheGateKey()
+        {
+            var nhoca = Place<StoryNpc>("Nhoca");
+            Storage.Player.Set(EstrondoNoMoinho.ToldKey, 1); // the mill's story told: Nhoca offers the next
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            nhoca.Interact();
+            Choose("I'll investigate Vesperal.");
+            Assert.Equal(CovasInquietas.Explore, CovasInquietas.Stage);
+            Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), CovasInquietas.GateKeyItemId));
+        }
+
+        [Fact]
+        public void QuirinoLendsATrainingWeaponAndTakesItBackWhenTheHeroWalksOff()
+        {
+            var quirino = Place<TrainingMasterNpc>("Quirino");
+            quirino.Interact();
+            Assert.Equal(1, PrimeirasArmas.Stage); // met
+            Choose("Try: Forge Hammer");
+            Assert.Equal(1, PrimeirasArmas.LentIndex);
+            var hands = InventoryManager.Instance.Equipment;
+            Assert.Equal("core:forge_hammer", hands.GetEquippedItem(EquipmentSlot.Primary)?.data.Id);
+
+            GameObject.FindGameObjectWithTag("Player").transform.position = new Vector3(30, 0, 1);
+            Player.Run("frames 2");
+            Assert.Null(hands.GetEquippedItem(EquipmentSlot.Primary));
+            Assert.Equal(-1, PrimeirasArmas.LentIndex);
+        }
+
+        [Fact]
         public void ExitCutscenePlaysFromItsTriggerToItsOutcome()
         {
             Boot("World");
