@@ -534,6 +534,8 @@ namespace Assets.Project.NPCs.Scripts
 
             if (snap)
             {
+                // Out of bed at once: the covers go with him, as when he rises.
+                if (_phase == Phase.AtSpot && from != null && from.kind == NpcHome.SpotKind.Bed) Tuck(from, false);
                 // With no spot for the activity, snapping puts him back at the work place at once.
                 if (target == null) ReturnToWork(true);
                 else Snap(target);

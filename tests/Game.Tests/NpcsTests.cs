@@ -2,6 +2,7 @@ using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.GameState;
 using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
+using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.NPCs.Scripts;
@@ -15,13 +16,14 @@ namespace Game.Tests
     {
         Conversation talk; // the conversation on screen, as the dialogue window would show it
 
-        /// The World scene with an NPC placed in it, its fields set as the inspector does.
+        /// The World scene with an NPC placed in it (with T and the "+Type" components), its fields set as the inspector does.
         T Place<T>(string name, params string[] fields) where T : Component
         {
             Boot("World");
             Player.Run("frames 1");
-            Player.Run($"spawn {name} {typeof(T).Name} 1 0 1");
-            foreach (var f in fields) Player.Run($"set {name} {f}");
+            var also = string.Concat(fields.Where(f => f[0] == '+').Select(f => "," + f.Substring(1)));
+            Player.Run($"spawn {name} {typeof(T).Name}{also} 1 0 1");
+            foreach (var f in fields.Where(f => f[0] != '+')) Player.Run($"set {name} {f}");
             Player.Run("frames 1");
             Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
             return UnityPlayer.Player.Find(name).GetComponent<T>();
@@ -166,6 +168,35 @@ namespace Game.Tests
             Player.Run("frames 2");
             Assert.Null(hands.GetEquippedItem(EquipmentSlot.Primary));
             Assert.Equal(-1, PrimeirasArmas.LentIndex);
+        }
+
+        [Fact]
+        public void AVillagerGoesToBedByTheClockAndBackToWorkInTheMorning()
+        {
+            var tulipa = Place<VillageHelperNpc>("Tulipa", "+NpcLife", "VillageHelperNpc.resident Tulipa");
+            UnityPlayer.Player.Find("Tulipa").transform.position = new Vector3(60, 0, 60);
+            var clock = WorldClock.Current;
+            clock.Paused = true;
+            clock.SetTime(23f, 1);
+            Player.Run("spawn House NpcHome 60 0 70");
+            var house = UnityPlayer.Player.Find("House").GetComponent<NpcHome>();
+            Transform At(string name, float z) { var t = new GameObject(name).transform; t.position = new Vector3(60, 0, z); return t; }
+            var bed = new NpcHome.Spot { id = "bed", kind = NpcHome.SpotKind.Bed, point = At("Bed", 74), approach = At("BedSide", 73), covers = new GameObject("Covers") };
+            house.Configure("tulipa", "Tulipa's house", At("DoorOut", 66), At("DoorIn", 68), At("Hub", 70), new[] { bed },
+                new[] { new NpcHome.Resident { npc = "Tulipa", eveningSpot = "bed", bedSpot = "bed" } });
+            Player.Run("frames 2");
+            var routine = tulipa.GetComponent<NpcRoutine>();
+            Assert.True(routine.IsAsleep);
+            Assert.True(bed.covers.activeSelf);
+            Assert.Equal("Check on Tulipa", tulipa.GetPromptText());
+            tulipa.Interact();
+            Assert.Equal("Tulipa is sleeping. Better not disturb them.", talk.Lines.Single());
+
+            clock.SetTime(8f, 2); // the hero is far off: he is at work at once
+            Player.Run("frames 2");
+            Assert.False(routine.IsAway);
+            Assert.False(bed.covers.activeSelf);
+            Assert.Equal("Talk to Tulipa", tulipa.GetPromptText());
         }
 
         [Fact]
