@@ -1,8 +1,10 @@
 using Assets.Project.Core.Scripts.Cinematics;
+using Assets.Project.Core.Scripts.Combat;
 using Assets.Project.Core.Scripts.GameState;
 using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.WorldTime;
+using Assets.Project.Enemies.Scripts;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.NPCs.Scripts;
@@ -197,6 +199,27 @@ namespace Game.Tests
             Assert.False(routine.IsAway);
             Assert.False(bed.covers.activeSelf);
             Assert.Equal("Talk to Tulipa", tulipa.GetPromptText());
+        }
+
+        [Fact]
+        public void AFairRingBoutWonInGlovesIsRecordedAndTheHeroRestored()
+        {
+            var ring = Place<FriendlyDuelRing>("Ring", "FriendlyDuelRing.enemyPrefab res:Enemies/Enemy_Generic");
+            Storage.Player.Set(UmaMesaParaDoisPovos.Completed, 1);
+            Give("core:training_gloves");
+            var hero = Assets.Project.Player.Scripts.Stats.PlayerStats.Active;
+            float health = hero.currentHealth;
+            ring.Interact();
+            Choose("Spar with the quick boxer.");
+            Assert.True(ring.MatchActive);
+            Player.Run("frames 2");
+            hero.currentHealth = health / 2; // the bout's bruises
+            var boxer = ring.GetComponentInChildren<EnemyHealth>();
+            using (DamageAttribution.Begin(boxer, b => DamageAttribution.Set(b, "fist", hero.gameObject)))
+                boxer.TakeDamage(10000f, hero.transform.position); // the hero's knockout punch
+            Assert.False(ring.MatchActive);
+            Assert.Equal(1, Storage.World.Get(FriendlyDuelRing.Blade, -1));
+            Assert.Equal(health, hero.currentHealth);
         }
 
         [Fact]
