@@ -223,6 +223,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void LolaVisitsTulipaAndIsMetBeforeTheAdoptionIsOffered()
+        {
+            var host = Place<LolaVisitHost>("Tulipa", "+VillageHelperNpc", "+NpcLife", "+NpcChore", "VillageHelperNpc.resident Tulipa", "LolaVisitHost.doorstep 3,0,3");
+            host.Configure(new Vector3(3, 0, 3));
+            Storage.Player.Set(PlayerHome.Visited, 1);
+            Assert.True(SideQuests.Accept(SideQuests.Find("core:companion_request/lola")));
+            Player.Run("frames 600");
+            Assert.True(host.AtHouse);
+            host.Talk();
+            Assert.Equal("Let's meet, Lola.", talk.Choices.Single().Text);
+            Assert.True(host.Dog.CanInteract()); // petting her is the hero's gesture (his arm rig); its outcome:
+            Storage.Player.Set("core:lola_visit/met", 1);
+            host.Talk();
+            Choose("I'd like to adopt her.");
+            Assert.Equal(1, Storage.Player.Get("core:lola_visit/consent", -1));
+        }
+
+        [Fact]
         public void ExitCutscenePlaysFromItsTriggerToItsOutcome()
         {
             Boot("World");
