@@ -8,6 +8,8 @@ using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
+using Assets.Project.Items.Scripts;
+using Assets.Project.Player.Scripts.Stats;
 using UnityEngine;
 using Xunit;
 
@@ -126,19 +128,54 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EnemySwingLandsOnTheHeroAndAPerfectParryStunsIt()
+        {
+            World();
+            var stats = GameObject.FindWithTag("Player").GetComponent<PlayerStats>();
+            var brain = Enemy("goblin", new Vector3(0f, 0f, 3f)).GetComponent<EnemyBrain>();
+            void Until(EnemyBrain.State state) { for (int i = 0; i < 600 && brain.currentState != state; i++) Player.Run("frames 1"); }
+            Until(EnemyBrain.State.AttackRecover);
+            Assert.Equal(stats.MaxHealth - 8f, stats.CurrentHealth);   // the goblin's 8 through the hero's IAttackReceiver
+
+            var shield = ScriptableObject.CreateInstance<ItemData>();
+            (shield.itemId, shield.itemType, shield.equipmentSlot) = ("buckler", ItemType.Equipment, EquipmentSlot.Shield);
+            InventoryManager.Instance.Equipment.EquipItem(new Item(shield, 1));
+            Until(EnemyBrain.State.AttackWindup);
+            Player.Run($"frames {Mathf.RoundToInt(brain.GetComponent<EnemyAttack>().WindupTime * 60f) - 4}");
+            Player.Run("press <Mouse>/rightButton");                    // raised just before the blow
+            Until(EnemyBrain.State.Staggered);
+            Player.Run("frames 90");
+            Assert.Equal(EnemyBrain.State.Staggered, brain.currentState);   // 2.2 s stun: the perfect one, not the partial 1.1 s
+            Assert.Equal(stats.MaxHealth - 8f, stats.CurrentHealth);
+        }
+
+        [Fact]
+        public void BossSpecialsDealTheirDamagePoisonAndFrostToTheHero()
+        {
+            World();
+            var hero = GameObject.FindWithTag("Player");
+            Enemy("executioner", new Vector3(0f, 0f, 4f));
+            Player.Run("frames 150");                                   // one Slam: shockwave, eruptions and an orb
+            var stats = hero.GetComponent<PlayerStats>();
+            Assert.True(stats.CurrentHealth <= stats.MaxHealth - 12f - 10f);
+            Assert.Equal(20f, hero.GetComponent<PlayerFrost>().Meter.Buildup);                 // the shockwave's frost
+            Assert.True(hero.GetComponent<PlayerPoison>().Meter.Buildup >= 25f);               // an eruption's poison
+        }
+
+        [Fact]
         public void ShieldEnemyParriesThenBlocksThenBreaks()
         {
             World();
             var captain = Enemy("skeleton_captain", new Vector3(0f, 0f, 3f));
             var guard = captain.GetComponent<EnemyGuard>();
-            var hero = GameObject.FindWithTag("Player").transform.position;
+            var hero = GameObject.FindWithTag("Player").transform;     // knocked back by the captain's swings: read where it is now
             void Raise() { for (int i = 0; i < 400 && !guard.Blocking; i++) Player.Run("frames 1"); }
             Raise();                                                    // raised while chasing, up after 0.55 s
-            Assert.Equal(GuardResult.PerfectParry, guard.ReceiveAttack(10f, hero, 0f));
-            Assert.Equal(GuardResult.Hit, guard.ReceiveAttack(10f, hero, 0f));      // a parry lowers the shield
+            Assert.Equal(GuardResult.PerfectParry, guard.ReceiveAttack(10f, hero.position, 0f));
+            Assert.Equal(GuardResult.Hit, guard.ReceiveAttack(10f, hero.position, 0f));      // a parry lowers the shield
             Raise();
             Player.Run("frames 9");                                     // past the parry window
-            var results = Enumerable.Range(0, 4).Select(_ => guard.ReceiveAttack(10f, hero, 0f)).ToArray();
+            var results = Enumerable.Range(0, 4).Select(_ => guard.ReceiveAttack(10f, hero.position, 0f)).ToArray();
             Assert.Equal(new[] { GuardResult.Blocked, GuardResult.Blocked, GuardResult.Blocked, GuardResult.Hit }, results);
             Assert.Equal(40f, captain.GetComponent<EnemyHealth>().CurrentHealth);   // blocked hits cost nothing
             Assert.True(GuardResult.Parried.IsParry() && !results[3].Negated());
