@@ -9,6 +9,7 @@ using Assets.Project.Items.Scripts;
 using Assets.Project.Items.Scripts.Equipment;
 using Assets.Project.Items.Scripts.Inventory;
 using Assets.Project.Items.Scripts.Loot;
+using Assets.Project.Player.Scripts.Stats;
 using UnityEngine;
 using Xunit;
 
@@ -21,19 +22,31 @@ namespace Game.Tests
         static Item New(string id, int qty = 1) => new Item(ItemCatalog.Find(id), qty);
         int Held(string id) => Manager.GetPlayerContainers().SelectMany(c => c.Items).Where(i => i?.data?.Id == id).Sum(i => i.quantity);
 
-        /// The World scene, past its first frame (where a new game resets every save section).
+        /// The World scene on a floor of ground, past its first frames (where a new game resets every save section).
         void Play()
         {
             Boot("World");
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 40,1,40");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 10");
+        }
+
+        /// The hero presses Interact (E) and his gesture plays out.
+        void PressE()
+        {
+            Player.Run("press <Keyboard>/e");
             Player.Run("frames 1");
+            Player.Run("release <Keyboard>/e");
+            Player.Run("frames 120");
         }
 
         WorldItem Place(string name, string resource, int quantity)
         {
-            Player.Run($"spawn {name} WorldItem 1 0 1");
+            Player.Run($"spawn {name} WorldItem 0.8 0 0.8");
             Player.Run($"set {name} WorldItem.itemData res:{resource}");
             Player.Run($"set {name} WorldItem.quantity {quantity}");
-            Player.Run("frames 1");
+            Player.Run("frames 10");
             return GameObject.Find(name).GetComponent<WorldItem>();
         }
 
@@ -46,14 +59,14 @@ namespace Game.Tests
             using var a = EventBus.Subscribe<ItemPickedUpEvent>(picked.Add);
             using var b = EventBus.Subscribe<NoticeEvent>(n => notices.Add(n.Text));
 
-            Assert.True(Place("Sword", "Items/IsoldeSword", 1).Interact());
+            Place("Sword", "Items/IsoldeSword", 1);
+            PressE();
             Assert.Equal("core:isolde_sword", Manager.Equipment.GetEquippedItem(EquipmentSlot.Primary)?.data.Id);
 
             for (int i = 0; i < 3; i++) Assert.True(Manager.StoreForPlayer(New("core:old_key")));
             Assert.True(Manager.StoreForPlayer(New("core:smithing_stone_1", 97)));
             var stones = Place("Stones", "Items/SmithingStone1", 5);
-            Assert.True(stones.Interact());
-            Player.Run("frames 1");
+            PressE();
             Assert.Equal(99, Held("core:smithing_stone_1"));
             Assert.Equal(3, stones.ItemInstance.quantity);
             Assert.Contains("No space", notices);
@@ -61,25 +74,25 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AChestOpensAndIsTakenAndALootBagIsTakenWhole()
+        public void ALootBagIsOpenedAndTakenWholeAndAChestIsOpenedAndTaken()
         {
             Play();
-            Player.Run("spawn Chest WorldContainer 2 0 0");
+            LootBag.Drop(new[] { new LootDrop("leather_cap", 1f), new LootDrop("health_potion", 1f, 2, 2) }, Vector3.zero, "Wolf");
+            Player.Run("frames 10");
+            PressE();                                           // the first E opens the bag, the second takes all
+            PressE();
+            Assert.Equal("core:leather_cap", Manager.Equipment.GetEquippedItem(EquipmentSlot.Head)?.data.Id);
+            Assert.Equal(2, Manager.PotionPouch.GetItemAt(0).quantity);
+
+            Player.Run("spawn Chest BoxCollider,WorldContainer 1 0 0");
             Player.Run("set Chest WorldContainer.containerId chest:test");
-            Player.Run("frames 1");
-            var chest = GameObject.Find("Chest").GetComponent<WorldContainer>();
-            var inside = Manager.GetContainer(chest.ContainerId);
+            Player.Run("frames 10");
+            var inside = Manager.GetContainer("chest:test");
             inside.AddItem(New("core:copper_coin", 12));
-            chest.Interact();
+            PressE();
             Assert.Same(inside, Manager.ActiveContainer);
             Assert.True(Manager.TakeAll(inside));
             Assert.Equal(12, Manager.Coins);
-
-            var bag = LootBag.Drop(new[] { new LootDrop("leather_cap", 1f), new LootDrop("health_potion", 1f, 2, 2) }, Vector3.zero, "Wolf");
-            Player.Run("frames 1");
-            Assert.True(LootBag.TakeAll(bag.Contents.ContainerId));
-            Assert.Equal("core:leather_cap", Manager.Equipment.GetEquippedItem(EquipmentSlot.Head)?.data.Id);
-            Assert.Equal(2, Manager.PotionPouch.GetItemAt(0).quantity);
         }
 
         [Fact]
@@ -120,14 +133,18 @@ namespace Game.Tests
         public void DrinkingAPotionSpendsOneAndRunsItsEffect()
         {
             Play();
-            int healed = 0;
             var used = new List<string>();
             using var sub = EventBus.Subscribe<ItemUsedEvent>(e => used.Add(e.ItemId));
-            ItemUse.Consumer = d => { healed += d.healthRestore; return true; };
+            var stats = GameObject.FindWithTag("Player").GetComponent<PlayerStats>();
+            stats.TakeDamage(50f);
+            float hurt = stats.CurrentHealth;
             Assert.True(Manager.StoreForPlayer(New("core:health_potion", 3)));
-            Assert.True(ItemUse.Request(Manager.PotionPouch, 0));
+            Player.Run("press <Keyboard>/1");                    // Use Item: the selected potion
+            Player.Run("frames 1");
+            Player.Run("release <Keyboard>/1");
+            Player.Run("frames 90");                            // the sip, up to its gulp and past
             Assert.Equal(2, Manager.PotionPouch.GetItemAt(0).quantity);
-            Assert.Equal(40, healed);
+            Assert.Equal(hurt + 40f, stats.CurrentHealth);
             Assert.Equal(new[] { "core:health_potion" }, used);
         }
 
