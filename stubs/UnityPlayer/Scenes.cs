@@ -67,6 +67,7 @@ namespace UnityPlayer
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem", "PetManager");
             var inventory = Obj("InventoryManager", "InventoryManager");
+            Obj("ItemDatabase", "ItemDatabase");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",

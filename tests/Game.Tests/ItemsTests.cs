@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.GameState;
-using Assets.Project.Core.Scripts.Modding;
 using Assets.Project.Core.Scripts.Saving;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Items.Scripts.Equipment;
@@ -160,8 +159,10 @@ namespace Game.Tests
 
             Manager.PotionPouch.AddItemAt(New("core:health_potion"), 1);
             Assert.Equal(1, Manager.SelectedPotionIndex);
-            Manager.CyclePotion();
-            Assert.Equal(1, Manager.SelectedPotionIndex);
+            Manager.PotionPouch.AddItemAt(New("core:mana_potion"), 0);
+            Player.Run("press <Keyboard>/x");                   // a switch button, with nothing locked on, cycles the potion
+            Player.Run("frames 1");
+            Assert.Equal(0, Manager.SelectedPotionIndex);
 
             Manager.StoreForPlayer(New("core:old_key"));
             Assert.True(PlayerItems.Has("old_key"));
@@ -220,7 +221,6 @@ namespace Game.Tests
             Play();
             Assert.Equal("Copper coin", ItemCatalog.Find("copper_coin").itemName);
             Assert.Equal("Leather", ArmorSetCatalog.Find("leather").displayName);
-            ModManager.Initialize();
             Assert.Equal(20, ItemCatalog.Find("smith:ingot")?.maxStackSize);
             Assert.Equal("Iron", ArmorSetCatalog.Find("smith:iron")?.displayName);
             Assert.NotNull(ItemCatalog.Find("core:health_potion"));
