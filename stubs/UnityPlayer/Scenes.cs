@@ -68,9 +68,11 @@ namespace UnityPlayer
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem", "PetManager");
             var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
-            var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
+            var hero = Obj("Hero");
+            Bones(hero); // the model's bones are there before the hero's components wake, as in a loaded scene
+            foreach (var type in new[] { "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper", "Animator");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper", "Animator" }) Add(hero, type);
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
@@ -92,9 +94,10 @@ namespace UnityPlayer
             Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
             Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
             Set(systems, "SettingsService", "gameInputActions", actions);
-            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
-            Set(hero, "CharacterController", "m_Height", 1.8f);
-            Set(hero, "CharacterController", "m_Radius", 0.28f);
+            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.43f, 0f)); // the game's own hero size (.8 x .18, as its
+            Set(hero, "CharacterController", "m_Height", 0.8f);                        // gestures fall back to): it stands .22 from
+            Set(hero, "CharacterController", "m_Radius", 0.18f);                       // a door it pushes
+            Set(hero, "CharacterController", "m_SkinWidth", 0.03f);
             Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
             Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
             Set(hero, "CombatController", "lightAttacks", "res:HeroAttacks/Light_01,res:HeroAttacks/Light_02");
@@ -113,6 +116,27 @@ namespace UnityPlayer
             Set(hero, "PlayerInteractionManager", "uiDocument", prompt.GetComponent("UIDocument"));
             Set(hero, "PlayerInteractionManager", "gameInputActions", actions);
             Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
+        }
+
+        /// The hero model's named bones that its gesture rigs (door, lever, pickup, ladder) find and pose:
+        /// a blank hierarchy (the model is art), hips and upper body over the feet, arms hanging at the sides.
+        static void Bones(GameObject hero)
+        {
+            Transform Bone(string name, Transform parent, float x, float y, float z)
+            {
+                var t = new GameObject(name).transform;
+                t.SetParent(parent, false);
+                t.localPosition = new Vector3(x, y, z);
+                return t;
+            }
+            var hips = Bone("body_bottom", hero.transform, 0f, .28f, 0f);
+            var torso = Bone("torso", Bone("body_top", hero.transform, 0f, .34f, 0f), 0f, .04f, 0f);
+            Bone("head", torso, 0f, .2f, 0f);
+            foreach (var (side, x) in new[] { ("left", -1f), ("right", 1f) })
+            {
+                Bone(side + "_hand", Bone(side + "_arm_bottom", Bone(side + "_arm", torso, .1f * x, .08f, 0f), 0f, -.12f, 0f), 0f, -.155f, .01f);
+                Bone(side + "_leg_bottom", Bone(side + "_leg", hips, .07f * x, 0f, 0f), 0f, -.13f, 0f);
+            }
         }
 
         /// The screen-space panel the gameplay scene's documents share.
