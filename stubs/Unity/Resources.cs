@@ -55,7 +55,12 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(path)) return null;
             path = path.Trim('/');
-            if (s_registered.TryGetValue(path, out var reg) && Object.IsAlive(reg) && systemTypeInstance.IsInstanceOfType(reg)) return reg;
+            if (s_registered.TryGetValue(path, out var reg) && Object.IsAlive(reg))
+            {
+                if (systemTypeInstance.IsInstanceOfType(reg)) return reg;
+                // A prefab asked for by one of its components hands back that component.
+                if (reg is GameObject prefab && typeof(Component).IsAssignableFrom(systemTypeInstance) && prefab.GetComponent(systemTypeInstance) is Component c) return c;
+            }
             if (!Files.TryGetValue(path, out var files)) return null;
             foreach (var file in files)
             {

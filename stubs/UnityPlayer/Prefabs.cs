@@ -14,6 +14,7 @@ namespace UnityPlayer
         {
             Enemies();
             Pets();
+            Environment();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -36,6 +37,14 @@ namespace UnityPlayer
         /// the parts EnemyAssembler fills in, so that they wake after the definition has set their numbers.
         static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
+
+        /// 001 Environment: the town portal a scroll opens (TownPortalSystem.PrefabResource) and the forest's squirrel
+        /// (ForestWildlife), each carrying just its behaviour and the collider it requires.
+        static void Environment()
+        {
+            Blank("Portal/TownPortal", "BoxCollider", "TownPortal");
+            Blank("Wildlife/Squirrel", "SquirrelLife");
+        }
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
         static void Pets()

@@ -3,6 +3,11 @@ using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Environment.Scripts;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.Scenes;
+using Assets.Project.Items.Scripts;
+using Assets.Project.Items.Scripts.Loot;
+using Assets.Project.Player.Scripts.Movement;
+using Assets.Project.Player.Scripts.Stats;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -18,6 +23,19 @@ namespace Game.Tests
             Player.Run("frames 2");
             return UnityPlayer.Player.Find(name).GetComponent<T>();
         }
+
+        /// The World with a floor on the Ground layer (the hero's gestures plan their steps on it).
+        Transform Play(string scene = "World")
+        {
+            Boot(scene);
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            UnityPlayer.Player.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 5");
+            return GameObject.FindGameObjectWithTag("Player").transform;
+        }
+
+        static void Give(string id) => InventoryManager.Instance.StoreForPlayer(new Item(ItemCatalog.Find(id), 1));
 
         [Fact]
         public void AdventureActionChoiceSetsItsKeyOnce()
@@ -127,6 +145,111 @@ namespace Game.Tests
             Assert.Equal(0, Storage.World.Get("core:gate/lever"));
             Storage.World.Set("core:gate/held", 1);
             Assert.True(lever.IsDown && !lever.CanInteract());
+        }
+    
+        [Fact]
+        public void LockedDoorOpensThroughTheHeroWithItsKeyAndStaysOpen()
+        {
+            Play();
+            Player.Run("spawn Leaf BoxCollider -0.6 0 1.5");
+            Player.Run("set Leaf BoxCollider.m_Center 0.6,1,0");
+            Player.Run("set Leaf BoxCollider.m_Size 1.2,2,0.1");
+            var door = Place<WorldDoor>("Gate", "leaves obj:Leaf", "doorId gate", "requiredItem core:old_key");
+            door.Interact();
+            Assert.False(door.IsGestureActive); // no key: refused
+            Give("core:old_key");
+            door.Interact();
+            Player.Run("frames 160");
+            Assert.True(door.IsOpen);
+            Assert.False(PlayerItems.Has("core:old_key"));
+            Assert.True(Place<WorldDoor>("SameGate", "doorId gate").IsOpen); // as the scene comes back after a load
+        }
+
+        [Fact]
+        public void TownPortalScrollTakesTheHeroToTownAndBack()
+        {
+            Play("SouthRoad");
+            Give("core:town_portal_scroll");
+            var bag = InventoryManager.Instance.GetPlayerContainers().First(c => PlayerItems.Has("core:town_portal_scroll") && c.Items.Any(i => i?.data?.Id == "core:town_portal_scroll"));
+            Assert.True(ItemUse.TryUse(bag, bag.Items.ToList().FindIndex(i => i?.data?.Id == "core:town_portal_scroll")));
+            Player.Run("frames 60");
+            Object.FindAnyObjectByType<TownPortal>().Interact();
+            Player.Run("frames 200");
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
+            Object.FindAnyObjectByType<TownPortal>().Interact();
+            Player.Run("frames 200");
+            Assert.Equal("SouthRoad", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void HeroClimbsALadderAndGathersANodeOnceADay()
+        {
+            var hero = Play();
+            Player.Run("spawn Herb ResearchGathering 0 0 0.6");
+            Player.Run("set Herb ResearchGathering.nodeId herb");
+            Player.Run("set Herb ResearchGathering.itemId core:health_potion");
+            Player.Run("frames 1");
+            var herb = UnityPlayer.Player.Find("Herb").GetComponent<ResearchGathering>();
+            herb.Interact();
+            Player.Run("frames 60");
+            Assert.True(PlayerItems.Has("core:health_potion"));
+            Assert.False(herb.CanInteract());
+
+            foreach (var (name, y, z) in new[] { ("Low", 0f, 1f), ("Up", 3f, 1f), ("LowLand", 0f, 0.4f), ("UpLand", 3f, 1.6f) })
+                Player.Run($"spawn {name} Transform 0 {y} {z}");
+            Place<ClimbableLadder>("Ladder", "lowerMount obj:Low", "upperMount obj:Up", "lowerLanding obj:LowLand", "upperLanding obj:UpLand");
+            var climb = Object.FindObjectsByType<LadderEntrance>(FindObjectsSortMode.None).First(e => e.name == "ClimbEntrance");
+            Assert.True(climb.CanInteract());
+            climb.Interact();
+            Player.Run("press <Keyboard>/w");
+            Player.Run("frames 200");
+            Assert.True(hero.position.y > 2.9f);
+        }
+
+        [Fact]
+        public void SavedKeyOpensTheGateAndDropsTheRewardOnce()
+        {
+            Play();
+            var gate = Place<StorageGate>("Bars", "storageKey trial/won");
+            var reward = Place<StorageReward>("Chest", "givenKey trial/paid");
+            reward.enabled = false;
+            reward.Configure("trial/won", "trial/paid", "Spoils", new[] { new LootDrop { item = "core:copper_coin", min = 3, max = 3 } }, Vector3.back);
+            reward.enabled = true;
+            Storage.World.Set("trial/won", 1);
+            Player.Run("frames 150");
+            Assert.True(gate.IsOpen && gate.transform.position.y > 3f);
+            Assert.Single(Object.FindObjectsByType<LootBag>(FindObjectsSortMode.None));
+            Storage.World.Set("trial/won", 0);
+            Storage.World.Set("trial/won", 1);
+            Assert.Single(Object.FindObjectsByType<LootBag>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void TrapsHurtPoisonAndFreezeTheHero()
+        {
+            var hero = Play();
+            Player.Run("spawn Gas PoisonVent 0 0 0");
+            Player.Run("spawn Ice FrostVent 0 0 0");
+            Player.Run("spawn Spikes SpikeTrap 0 0 0");
+            Player.Run("frames 400");
+            var stats = hero.GetComponent<PlayerStats>();
+            Assert.True(stats.CurrentHealth < stats.MaxHealth);
+            Assert.True(hero.GetComponent<PlayerPoison>().IsPoisoned && hero.GetComponent<PlayerFrost>().IsFrozen);
+        }
+
+        [Fact]
+        public void TrainingDummyReportsTheHerosHit()
+        {
+            Play();
+            var hits = new System.Collections.Generic.List<TrainingHitEvent>();
+            using var sub = EventBus.Subscribe<TrainingHitEvent>(hits.Add);
+            Player.Run("spawn Dummy CapsuleCollider,TrainingDummy 0 0 0.9");
+            Player.Run("set Dummy CapsuleCollider.m_Center 0,0.6,0");
+            Player.Run("frames 2");
+            Player.Run("press <Mouse>/leftButton");
+            Player.Run("frames 7");
+            Player.Run("send Hero OnAttackHit");
+            Assert.Equal("core:training_dummy", Assert.Single(hits).DummyId);
         }
     }
 }
