@@ -1,0 +1,281 @@
+using Assets.Project.Core.Scripts.Cinematics;
+using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts.GameState;
+using System.Linq;
+using Assets.Project.Core.Scripts.Interaction;
+using Assets.Project.Core.Scripts.WorldTime;
+using Assets.Project.Enemies.Scripts;
+using Assets.Project.Items.Scripts;
+using Assets.Project.Pets.Scripts;
+using Assets.Project.NPCs.Scripts;
+using Assets.Project.NPCs.Scripts.Cutscenes;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class NpcsTests : GameTest
+    {
+        Conversation talk; // the conversation on screen, as the dialogue window would show it
+
+        /// The World scene with an NPC placed in it (with T and the "+Type" components), its fields set as the inspector does.
+        T Place<T>(string name, params string[] fields) where T : Component
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            var also = string.Concat(fields.Where(f => f[0] == '+').Select(f => "," + f.Substring(1)));
+            Player.Run($"spawn {name} {typeof(T).Name}{also} 1 0 1");
+            foreach (var f in fields.Where(f => f[0] != '+')) Player.Run($"set {name} {f}");
+            Player.Run("frames 1");
+            Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
+            return UnityPlayer.Player.Find(name).GetComponent<T>();
+        }
+
+        /// Picks a choice of the open conversation by its text.
+        void Choose(string text) => talk.Choices.First(c => c.Text == text).Confirm?.Invoke();
+
+        static Item Give(string id, int quantity = 1)
+        {
+            var item = new Item(ItemCatalog.Find(id), quantity);
+            Assert.True(InventoryManager.Instance.GiveToPlayer(item));
+            return item;
+        }
+
+        [Fact]
+        public void BlacksmithOpensHisForgeAndReforgesAndRepairsForCoinsAndStones()
+        {
+            var bras = Place<BlacksmithNpc>("Bras", "BlacksmithNpc.definition res:Merchants/Bras");
+            BlacksmithNpc opened = null;
+            BlacksmithNpc.OpenShop = b => { opened = b; return true; };
+            bras.Interact();
+            Assert.Same(bras, opened);
+
+            var sword = Give("core:isolde_sword");
+            Give("core:copper_coin", 40);
+            var bags = MerchantTrade.PlayerContainers(InventoryManager.Instance);
+            Assert.True(MerchantTrade.TryTrade(bras.definition, bags, "core:smithing_stone_1", 2, true, out _)); // 30 coins
+            var weapon = BlacksmithService.Weapons(bags, InventoryManager.Instance.Equipment).Single();
+            var reforge = new SmithQuote(weapon, SmithService.Reforge);
+            Assert.Equal((18, 2), (reforge.Coins, reforge.Stones));
+            Assert.False(BlacksmithService.CanPay(reforge, bags)); // 10 coins left
+            Give("core:copper_coin", 20);
+            Assert.True(BlacksmithService.TryService(bags, InventoryManager.Instance.Equipment, weapon, reforge, out _));
+            Assert.Equal(1, weapon.reinforcementLevel);
+            Assert.Equal(12, MerchantTrade.Count(bags, "core:copper_coin"));
+            Assert.Equal(0, MerchantTrade.Count(bags, "core:smithing_stone_1"));
+
+            weapon.durability = 73;
+            var repair = new SmithQuote(weapon, SmithService.Repair);
+            Assert.Equal(8, repair.Coins); // (27 + 4) / 5 + 2
+            Assert.True(BlacksmithService.TryService(bags, InventoryManager.Instance.Equipment, weapon, repair, out _));
+            Assert.Equal((100, 4), (weapon.durability, MerchantTrade.Count(bags, "core:copper_coin")));
+        }
+
+        [Fact]
+        public void PetKeeperOpensHerShopAndHerYardShowsTheOtter()
+        {
+            var marola = Place<PetKeeperNpc>("Marola", "PetKeeperNpc.definition res:PetKeepers/Marola");
+            PetKeeperNpc opened = null;
+            PetKeeperNpc.OpenShop = k => { opened = k; return true; };
+            marola.Interact();
+            Assert.Same(marola, opened);
+
+            Player.Run("spawn Yard PetYard 3 0 1");
+            Player.Run("set Yard PetYard.keeper res:PetKeepers/Marola");
+            var yard = UnityPlayer.Player.Find("Yard").transform;
+            for (int i = 0; i < 2; i++) new GameObject("Basket_" + i).transform.SetParent(yard, false);
+            Player.Run("frames 2");
+            Assert.NotNull(yard.Find("Vitrine_Otter")?.GetComponent<PetCompanion>());
+            Assert.Null(yard.Find("Vitrine_French Bulldog")); // not owned: not listed
+        }
+
+        [Fact]
+        public void QuestTalkOffersBriefsWaitsAndTurnsInARequest()
+        {
+            var elias = Place<MerchantNpc>("Elias", "MerchantNpc.definition res:Merchants/Elias");
+            UnityPlayer.Player.Find("Elias").AddComponent<QuestGiver>().Configure("core:elias", "Elias", "Merchant");
+            var quest = SideQuests.Find(VillageRequests.LostCargo);
+            Storage.Player.Set("core:estrondo_no_moinho.told", 1);
+            bool shop = false;
+            MerchantNpc.OpenShop = _ => shop = true;
+
+            elias.Interact();
+            Choose("About the crate you lost...");
+            Assert.Equal(quest.Offer, talk.Lines);
+            Choose(quest.Accept);
+            Assert.True(SideQuests.IsTaken(quest) && SideQuests.Briefed(quest));
+
+            elias.Interact();
+            Choose(quest.Topic);
+            Assert.Equal("I'll look into it.", talk.Choices.Single().Text); // the reminder
+            foreach (var step in quest.Steps) Storage.Player.Set(step.Target, 1);
+            elias.Interact();
+            Choose(quest.Title + ": it's done.");
+            Assert.True(SideQuests.IsCompleted(quest));
+            Assert.Equal(1, Storage.Player.Get(VillageRequests.EliasRoadStock, -1));
+            Assert.False(shop);
+            elias.Interact();
+            Assert.True(shop); // no topics left: straight to the shop
+        }
+        [Fact]
+        public void MerchantOpensHisShopAndTradesCoinsForGoods()
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Player.Run("spawn Elias MerchantNpc 2 0 0");
+            Player.Run("set Elias MerchantNpc.definition res:Merchants/Elias");
+            Player.Run("frames 1");
+            var elias = UnityPlayer.Player.Find("Elias").GetComponent<MerchantNpc>();
+            MerchantNpc opened = null;
+            MerchantNpc.OpenShop = m => { opened = m; return true; }; // as the shop window hooks it
+            elias.Interact();
+            Assert.Same(elias, opened);
+
+            Assert.True(InventoryManager.Instance.GiveToPlayer(new Item(ItemCatalog.Find("core:copper_coin"), 60)));
+            var bags = MerchantTrade.PlayerContainers(InventoryManager.Instance);
+            Assert.True(MerchantTrade.TryTrade(elias.definition, bags, "core:health_potion", 2, true, out _));
+            Assert.Equal(10, MerchantTrade.Count(bags, "core:copper_coin"));
+            Assert.Equal(2, MerchantTrade.Count(bags, "core:health_potion"));
+            Assert.False(MerchantTrade.TryTrade(elias.definition, bags, "core:health_potion", 1, true, out var why));
+            Assert.Equal("You don't have enough coins.", why);
+            Assert.True(MerchantTrade.TryTrade(elias.definition, bags, "core:health_potion", 1, false, out _));
+            Assert.Equal(20, MerchantTrade.Count(bags, "core:copper_coin"));
+            Assert.Equal(1, MerchantTrade.Count(bags, "core:health_potion"));
+        }
+
+        [Fact]
+        public void NhocaSendsTheHeroToVesperalWithTheGateKey()
+        {
+            var nhoca = Place<StoryNpc>("Nhoca");
+            Storage.Player.Set(EstrondoNoMoinho.ToldKey, 1); // the mill's story told: Nhoca offers the next
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            nhoca.Interact();
+            Choose("I'll investigate Vesperal.");
+            Assert.Equal(CovasInquietas.Explore, CovasInquietas.Stage);
+            Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), CovasInquietas.GateKeyItemId));
+        }
+
+        [Fact]
+        public void QuirinoLendsATrainingWeaponAndTakesItBackWhenTheHeroWalksOff()
+        {
+            var quirino = Place<TrainingMasterNpc>("Quirino");
+            quirino.Interact();
+            Assert.Equal(1, PrimeirasArmas.Stage); // met
+            Choose("Try: Forge Hammer");
+            Assert.Equal(1, PrimeirasArmas.LentIndex);
+            var hands = InventoryManager.Instance.Equipment;
+            Assert.Equal("core:forge_hammer", hands.GetEquippedItem(EquipmentSlot.Primary)?.data.Id);
+
+            GameObject.FindGameObjectWithTag("Player").transform.position = new Vector3(30, 0, 1);
+            Player.Run("frames 2");
+            Assert.Null(hands.GetEquippedItem(EquipmentSlot.Primary));
+            Assert.Equal(-1, PrimeirasArmas.LentIndex);
+        }
+
+        [Fact]
+        public void AVillagerGoesToBedByTheClockAndBackToWorkInTheMorning()
+        {
+            var tulipa = Place<VillageHelperNpc>("Tulipa", "+NpcLife", "VillageHelperNpc.resident Tulipa");
+            UnityPlayer.Player.Find("Tulipa").transform.position = new Vector3(60, 0, 60);
+            var clock = WorldClock.Current;
+            clock.Paused = true;
+            clock.SetTime(23f, 1);
+            Player.Run("spawn House NpcHome 60 0 70");
+            var house = UnityPlayer.Player.Find("House").GetComponent<NpcHome>();
+            Transform At(string name, float z) { var t = new GameObject(name).transform; t.position = new Vector3(60, 0, z); return t; }
+            var bed = new NpcHome.Spot { id = "bed", kind = NpcHome.SpotKind.Bed, point = At("Bed", 74), approach = At("BedSide", 73), covers = new GameObject("Covers") };
+            house.Configure("tulipa", "Tulipa's house", At("DoorOut", 66), At("DoorIn", 68), At("Hub", 70), new[] { bed },
+                new[] { new NpcHome.Resident { npc = "Tulipa", eveningSpot = "bed", bedSpot = "bed" } });
+            Player.Run("frames 2");
+            var routine = tulipa.GetComponent<NpcRoutine>();
+            Assert.True(routine.IsAsleep);
+            Assert.True(bed.covers.activeSelf);
+            Assert.Equal("Check on Tulipa", tulipa.GetPromptText());
+            tulipa.Interact();
+            Assert.Equal("Tulipa is sleeping. Better not disturb them.", talk.Lines.Single());
+
+            clock.SetTime(8f, 2); // the hero is far off: he is at work at once
+            Player.Run("frames 2");
+            Assert.False(routine.IsAway);
+            Assert.False(bed.covers.activeSelf);
+            Assert.Equal("Talk to Tulipa", tulipa.GetPromptText());
+        }
+
+        [Fact]
+        public void AFairRingBoutWonInGlovesIsRecordedAndTheHeroRestored()
+        {
+            var ring = Place<FriendlyDuelRing>("Ring", "FriendlyDuelRing.enemyPrefab res:Enemies/Enemy_Generic");
+            Storage.Player.Set(UmaMesaParaDoisPovos.Completed, 1);
+            Give("core:training_gloves");
+            var hero = Assets.Project.Player.Scripts.Stats.PlayerStats.Active;
+            float health = hero.currentHealth;
+            ring.Interact();
+            Choose("Spar with the quick boxer.");
+            Assert.True(ring.MatchActive);
+            Player.Run("frames 2");
+            hero.currentHealth = health / 2; // the bout's bruises
+            var boxer = ring.GetComponentInChildren<EnemyHealth>();
+            using (DamageAttribution.Begin(boxer, b => DamageAttribution.Set(b, "fist", hero.gameObject)))
+                boxer.TakeDamage(10000f, hero.transform.position); // the hero's knockout punch
+            Assert.False(ring.MatchActive);
+            Assert.Equal(1, Storage.World.Get(FriendlyDuelRing.Blade, -1));
+            Assert.Equal(health, hero.currentHealth);
+        }
+
+        [Fact]
+        public void LolaVisitsTulipaAndIsMetBeforeTheAdoptionIsOffered()
+        {
+            var host = Place<LolaVisitHost>("Tulipa", "+VillageHelperNpc", "+NpcLife", "+NpcChore", "VillageHelperNpc.resident Tulipa", "LolaVisitHost.doorstep 3,0,3");
+            host.Configure(new Vector3(3, 0, 3));
+            Storage.Player.Set(PlayerHome.Visited, 1);
+            Assert.True(SideQuests.Accept(SideQuests.Find("core:companion_request/lola")));
+            Player.Run("frames 600");
+            Assert.True(host.AtHouse);
+            host.Talk();
+            Assert.Equal("Let's meet, Lola.", talk.Choices.Single().Text);
+            Assert.True(host.Dog.CanInteract()); // petting her is the hero's gesture (his arm rig); its outcome:
+            Storage.Player.Set("core:lola_visit/met", 1);
+            host.Talk();
+            Choose("I'd like to adopt her.");
+            Assert.Equal(1, Storage.Player.Get("core:lola_visit/consent", -1));
+        }
+
+        [Fact]
+        public void ExitCutscenePlaysFromItsTriggerToItsOutcome()
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Storage.Player.Set(EstrondoNoMoinho.EscapedKey, 1);
+            Player.Run("spawn Exit TunnelExitCutscene");
+            Player.Run("set Exit TunnelExitCutscene.endPoint 1,0,1");
+            Player.Run("frames 3");
+            var exit = UnityPlayer.Player.Find("Exit").GetComponent<TunnelExitCutscene>();
+            Assert.True(exit.IsRunning);
+            Assert.True(Cutscene.IsPlaying);
+            Assert.Equal(-1, Storage.Player.Get(TunnelExitCutscene.SeenKey, -1));
+            Player.Run("frames 300");
+            Assert.False(exit.IsRunning);
+            Assert.False(exit.Skipped);
+            Assert.False(Cutscene.IsPlaying);
+            Assert.Equal(1, Storage.Player.Get(TunnelExitCutscene.SeenKey, -1));
+            var end = Cutscene.Hero.Transform.position;
+            Assert.True(Mathf.Abs(end.x - 1f) < 0.01f && Mathf.Abs(end.z - 1f) < 0.01f, end.ToString()); // put at the end pose
+        }
+
+        [Fact]
+        public void ASkippedCutsceneEndsAtOnceWithItsOutcome()
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Storage.Player.Set(EstrondoNoMoinho.EscapedKey, 1);
+            Player.Run("spawn Exit TunnelExitCutscene");
+            Player.Run("frames 3");
+            var exit = UnityPlayer.Player.Find("Exit").GetComponent<TunnelExitCutscene>();
+            Cutscene.RequestSkip();
+            Player.Run("frames 2");
+            Assert.True(exit.Skipped);
+            Assert.False(Cutscene.IsPlaying);
+            Assert.Equal(1, Storage.Player.Get(TunnelExitCutscene.SeenKey, -1));
+        }
+    }
+}
