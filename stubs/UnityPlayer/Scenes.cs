@@ -65,7 +65,8 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem", "PetManager");
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
+            var settings = Obj("Settings", "SettingsService"); // kept across scenes (DontDestroyOnLoad), so not with the scene's systems
             var inventory = Obj("InventoryManager", "InventoryManager");
             Obj("ItemDatabase", "ItemDatabase");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
@@ -75,7 +76,8 @@ namespace UnityPlayer
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
-            Hero(hero, systems, camera);
+            Bones(hero);
+            Hero(hero, settings, camera);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");
             var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
@@ -86,16 +88,17 @@ namespace UnityPlayer
         /// The hero's references, as the scene's inspector sets them: the input actions asset on its
         /// PlayerInput (the "Player" map, sending messages), its capsule standing on its feet, the
         /// hand and back handles, the camera boom's pivot and virtual camera, the prompt's document.
-        static void Hero(GameObject hero, GameObject systems, GameObject camera)
+        static void Hero(GameObject hero, GameObject settings, GameObject camera)
         {
             var actions = Resources.Load<InputActionAsset>("InputSystem_Actions");
             Set(hero, "PlayerInput", "m_Actions", actions);
             Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
             Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
-            Set(systems, "SettingsService", "gameInputActions", actions);
-            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
-            Set(hero, "CharacterController", "m_Height", 1.8f);
-            Set(hero, "CharacterController", "m_Radius", 0.28f);
+            Set(settings, "SettingsService", "gameInputActions", actions);
+            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.43f, 0f)); // the game's own hero size (.8 x .18, as its
+            Set(hero, "CharacterController", "m_Height", 0.8f);                        // gestures fall back to): it stands .22 from
+            Set(hero, "CharacterController", "m_Radius", 0.18f);                       // a door it pushes
+            Set(hero, "CharacterController", "m_SkinWidth", 0.03f);
             Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
             Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
             Set(hero, "CombatController", "lightAttacks", "res:HeroAttacks/Light_01,res:HeroAttacks/Light_02");
@@ -107,7 +110,6 @@ namespace UnityPlayer
                 t.SetParent(hero.transform, false);
                 Set(hero, "PlayerEquipment", handle, t);
             }
-            Model(hero.transform);
             Set(hero, "CameraBoom", "pivot", new GameObject("CameraPivot").transform);
             Set(hero, "CameraBoom", "boomCamera", Obj("BoomCamera", "CinemachineCamera", "CinemachineThirdPersonFollow").GetComponent("CinemachineCamera"));
             var prompt = Obj("InteractionPromptUI", "UIDocument");
@@ -117,25 +119,25 @@ namespace UnityPlayer
             Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
         }
 
-        /// The hero's model in its plainest form: its bones as blank transforms under "Urso", where the hands'
-        /// gestures (pick up, open a chest) find and pose them. Sizes are a small bear's.
-        static void Model(Transform hero)
+        /// The hero model's named bones that its gesture rigs (door, lever, pickup, ladder) find and pose:
+        /// a blank hierarchy under the model "Urso" (the model is art), hips and upper body over the feet, arms hanging at the sides.
+        static void Bones(GameObject hero)
         {
-            Transform Bone(string name, Transform parent, float x, float y)
+            Transform Bone(string name, Transform parent, float x, float y, float z)
             {
                 var t = new GameObject(name).transform;
                 t.SetParent(parent, false);
-                t.localPosition = new Vector3(x, y, 0f);
+                t.localPosition = new Vector3(x, y, z);
                 return t;
             }
-            var model = Bone("Urso", hero, 0f, 0f);
-            var hips = Bone("body_bottom", model, 0f, .3f);
-            var top = Bone("body_top", model, 0f, .4f);
-            Bone("head", top, 0f, .3f);
-            foreach (var (side, x) in new[] { ("left", -.15f), ("right", .15f) })
+            var model = Bone("Urso", hero.transform, 0f, 0f, 0f);
+            var hips = Bone("body_bottom", model, 0f, .28f, 0f);
+            var torso = Bone("torso", Bone("body_top", model, 0f, .34f, 0f), 0f, .04f, 0f);
+            Bone("head", torso, 0f, .2f, 0f);
+            foreach (var (side, x) in new[] { ("left", -1f), ("right", 1f) })
             {
-                Bone(side + "_arm_bottom", Bone(side + "_arm", top, x, .2f), 0f, -.3f);
-                Bone(side + "_leg_bottom", Bone(side + "_leg", hips, x * .7f, 0f), 0f, -.15f);
+                Bone(side + "_hand", Bone(side + "_arm_bottom", Bone(side + "_arm", torso, .1f * x, .08f, 0f), 0f, -.2f, 0f), 0f, -.155f, .01f);
+                Bone(side + "_leg_bottom", Bone(side + "_leg", hips, .07f * x, 0f, 0f), 0f, -.13f, 0f);
             }
         }
 
