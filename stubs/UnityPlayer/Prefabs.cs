@@ -37,11 +37,18 @@ namespace UnityPlayer
         static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
 
-        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
+        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
+        /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets.
         static void Pets()
         {
-            Blank("Pets/Prefabs/Otter", "PetCompanion", "PetAnimator");
-            Blank("Pets/Prefabs/FrenchBulldog", "PetCompanion", "PetAnimator");
+            foreach (var name in new[] { "Otter", "FrenchBulldog" })
+            {
+                var pet = Blank("Pets/Prefabs/" + name, "PetCompanion", "PetAnimator");
+                var visual = new GameObject("Visual").transform;
+                visual.SetParent(pet.transform, false);
+                Scenes.Set(pet, "PetAnimator", "visual", visual);
+                Scenes.Set(pet, "PetAnimator", "definition", "res:Pets/" + name);
+            }
         }
     }
 }

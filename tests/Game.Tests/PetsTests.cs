@@ -1,12 +1,99 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Assets.Project.Core.Scripts.GameState;
+using Assets.Project.Items.Scripts;
+using Assets.Project.Items.Scripts.Inventory;
 using Assets.Project.Pets.Scripts;
+using Assets.Project.Player.Scripts.Stats;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
     public class PetsTests : GameTest
     {
+        PetManager Pets => PetManager.Instance;
+        static PetDefinition Otter => PetCatalog.Find("core:otter");
+        static PetDefinition Lola => PetCatalog.Find("core:french_bulldog");
+
+        /// The World scene past its first frame, with that many coins in the hero's wallet.
+        void Play(int coins = 0)
+        {
+            Boot("World");
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            Player.Run("frames 1");
+            if (coins > 0) Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(ItemCatalog.Find("core:copper_coin"), coins)));
+        }
+
+        [Fact]
+        public void AdoptChooseReviveAndTrainArePaidFromTheHerosCoins()
+        {
+            Play(30);
+            int changes = 0;
+            Pets.Changed += () => changes++;
+            Assert.False(Pets.TryAdopt(Otter, out string message));
+            Assert.Equal("50 coins short.", message);
+            Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(ItemCatalog.Find("core:copper_coin"), 120)));
+            Assert.True(Pets.TryAdopt(Otter, out message));
+            Assert.Equal(70, Pets.Balance());
+            Assert.False(Pets.TryAdopt(Lola, out message)); // joins through a village request
+            Storage.Player.Set(CompanionRequests.EarnedKey(Lola.Id));
+            Player.Run("frames 3");
+            Assert.True(Pets.Roster.Owns(Lola.Id));
+            Assert.Equal("Pet_Otter", Pets.Companion.name);
+
+            Assert.True(Pets.TrySetActive(Lola.Id, out message));
+            Player.Run("frames 2");
+            Assert.Equal("Pet_Lola", Pets.Companion.name);
+            Pets.Roster.SetHealth(Otter.Id, 0f);
+            Assert.False(Pets.TrySetActive(Otter.Id, out message));
+            Assert.True(Pets.TryRevive(Otter, out message));
+            Assert.False(Pets.TryTrain(Otter, "core:courier", 10, "Courier", out message));
+            Assert.True(Pets.TryTrain(Otter, "core:fetch", 10, "Fetch", out message));
+            Assert.Equal(40, Pets.Balance());
+            Assert.True(Pets.Roster.HasUpgrade(Otter.Id, "core:fetch"));
+            Assert.True(changes >= 5);
+        }
+
+        /// The World with the otter adopted and summoned beside the hero.
+        PetCompanion Adopted(int coins = 80)
+        {
+            Play(coins);
+            Assert.True(Pets.TryAdopt(Otter, out _));
+            Player.Run("frames 3");
+            return Pets.Companion;
+        }
+
+        static float Apart(Component a, Component b) => Vector3.Distance(a.transform.position, b.transform.position);
+
+        [Fact]
+        public void TheActivePetFollowsIdlesSleepsBegsAndMournsTheHero()
+        {
+            var pet = Adopted();
+            var hero = GameObject.FindWithTag("Player").GetComponent<PlayerStats>();
+            Assert.True(Apart(pet, hero) < 2f);
+            Player.Run("press <Keyboard>/w");
+            Player.Run("frames 120");
+            Player.Run("release <Keyboard>/w");
+            Assert.True(hero.transform.position.z > 5f);
+            Player.Run("frames 120");
+            Assert.True(Apart(pet, hero) < 3f);
+            var seen = new HashSet<string>();
+            for (int i = 0; i < 90; i++)
+            {
+                Player.Run("frames 30");
+                seen.Add(pet.StatusText);
+            }
+            Assert.Contains("Playing", seen);
+            Assert.Contains("Sleeping", seen);
+            Assert.Contains("Begging for a piece of bread", seen);
+            hero.TakeDamage(10000f);
+            Player.Run("frames 2");
+            Assert.Equal("Crying for you", pet.StatusText);
+        }
+
         [Fact]
         public void CatalogLoadsThePetsFromResourcesCheapestFirst()
         {
