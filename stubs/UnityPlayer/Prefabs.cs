@@ -38,12 +38,15 @@ namespace UnityPlayer
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
-        /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets.
+        /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets,
+        /// on the "Pet" layer with the trigger the hero's interaction scan finds it by.
         static void Pets()
         {
             foreach (var name in new[] { "Otter", "FrenchBulldog" })
             {
-                var pet = Blank("Pets/Prefabs/" + name, "PetCompanion", "PetAnimator");
+                var pet = Blank("Pets/Prefabs/" + name, "PetCompanion", "PetAnimator", "SphereCollider");
+                pet.layer = LayerMask.NameToLayer("Pet");
+                Scenes.Set(pet, "SphereCollider", "m_IsTrigger", true);
                 var visual = new GameObject("Visual").transform;
                 visual.SetParent(pet.transform, false);
                 Scenes.Set(pet, "PetAnimator", "visual", visual);

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Items.Scripts;
+using Assets.Project.Items.Scripts.Equipment;
 using Assets.Project.Items.Scripts.Inventory;
+using Assets.Project.Items.Scripts.Loot;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.Player.Scripts.Stats;
 using UnityEngine;
@@ -92,6 +94,27 @@ namespace Game.Tests
             hero.TakeDamage(10000f);
             Player.Run("frames 2");
             Assert.Equal("Crying for you", pet.StatusText);
+        }
+
+        [Fact]
+        public void ThePetFetchesALootBagAndCarriesItsPouchToTheVillageChest()
+        {
+            var pet = Adopted();
+            foreach (var trick in new[] { "core:fetch", "core:courier" }) Assert.True(Pets.TryTrain(Otter, trick, 0, trick, out _));
+            var bag = LootBag.Drop(new[] { new LootDrop("leather_cap", 1f), new LootDrop("health_potion", 1f, 2, 2) }, new Vector3(3f, 0f, 3f), "Wolf");
+            Player.Run("frames 240");
+            Assert.True(bag == null || PetLoot.Count(bag.Contents) == 0);
+            Assert.Equal("core:leather_cap", InventoryManager.Instance.Equipment.GetEquippedItem(EquipmentSlot.Head)?.data.Id);
+            Assert.Equal(2, PetLoot.Count(Pets.Pouch));
+            Assert.Equal("Send Otter to the Village Chest (2)", pet.GetPromptText());
+
+            Assert.True(pet.SendToTownChest());
+            Player.Run("frames 150");
+            Assert.StartsWith("At the Village Chest", pet.StatusText);
+            Assert.Equal(0, PetLoot.Count(Pets.Pouch));
+            Assert.Equal(2, PetLoot.Count(PetTownChest.Get(InventoryManager.Instance)));
+            Player.Run("frames 960");
+            Assert.True(pet.IsPresent); // back beside the hero
         }
 
         [Fact]
