@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Assets.Project.Core.Scripts.Combat;
 using Assets.Project.Core.Scripts.GameState;
+using Assets.Project.Enemies.Scripts;
+using Assets.Project.Enemies.Scripts.Data;
+using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Items.Scripts.Equipment;
 using Assets.Project.Items.Scripts.Inventory;
@@ -115,6 +119,48 @@ namespace Game.Tests
             Assert.Equal(2, PetLoot.Count(PetTownChest.Get(InventoryManager.Instance)));
             Player.Run("frames 960");
             Assert.True(pet.IsPresent); // back beside the hero
+        }
+
+        /// The damage each blow took off that enemy.
+        static List<float> Blows(EnemyHealth enemy)
+        {
+            var blows = new List<float>();
+            float last = enemy.CurrentHealth;
+            enemy.OnHealthChanged += (now, max) => { blows.Add(last - now); last = now; };
+            return blows;
+        }
+
+        static EnemyHealth Goblin(float z) =>
+            EnemyIdentity.Spawn(EnemyCatalog.GenericPrefab, "goblin", new Vector3(0f, 0f, z), Quaternion.Euler(0f, 180f, 0f)).GetComponent<EnemyHealth>();
+
+        [Fact]
+        public void ThePetFightsBesideTheHeroFaintsAndRegenerates()
+        {
+            var pet = Adopted();
+            Assert.True(Pets.TryTrain(Otter, "core:attack", 0, "Attack", out _));
+            var goblin = Goblin(4f);
+            var blows = Blows(goblin);
+            Player.Run("frames 600");
+            Assert.False(goblin.IsAlive);                      // the hero never swung
+            Assert.Contains(Otter.attackDamage, blows);        // bites
+            Assert.Contains(blows, b => b > Otter.attackDamage); // River Slide
+
+            Otter.attackProjectileSpeed = 6f;                   // a ranged pet's wisp
+            goblin = Goblin(6f);
+            blows = Blows(goblin);
+            Player.Run("frames 120");
+            Assert.Contains(Otter.attackDamage, blows);
+
+            Assert.Equal(1, AllyTargets.HitInSphere(pet.transform.position, 0.5f, 20f, Vector3.zero, 0f));
+            Assert.Equal(40f, Pets.Roster.Health(Otter.Id, Otter.maxHealth));
+            UnityEngine.Object.Destroy(goblin.gameObject);
+            Player.Run("frames 600");                           // 6 s after the last hit, 1.5 HP a second
+            Assert.True(pet.Health > 45f);
+            AllyTargets.HitInSphere(pet.transform.position, 0.5f, 100f, Vector3.zero, 0f);
+            Assert.Equal("Fainted", pet.StatusText);
+            Player.Run("frames 240");
+            Assert.Null(Pets.Companion);
+            Assert.True(Pets.Roster.IsFainted(Otter.Id));
         }
 
         [Fact]
