@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Assets.Project.Core.Scripts;
 using Assets.Project.Core.Scripts.Combat;
 using Assets.Project.Core.Scripts.GameState;
+using Assets.Project.Core.Scripts.Saving;
+using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
@@ -24,9 +27,10 @@ namespace Game.Tests
         static PetDefinition Lola => PetCatalog.Find("core:french_bulldog");
 
         /// The World scene past its first frame, with that many coins in the hero's wallet.
-        void Play(int coins = 0)
+        void Play(int coins = 0, string slot = null)
         {
-            Boot("World");
+            Boot(slot == null ? "World" : UnityPlayer.Player.FirstScene);
+            if (slot != null) { GameSession.StartNew(slot, "Ana"); SceneLoader.Load("World"); Player.Run("frames 120"); }
             Player.Run("spawn Floor BoxCollider 0 -0.5 0");
             Player.Run("set Floor BoxCollider.m_Size 80,1,80");
             Player.Run("frames 1");
@@ -64,9 +68,9 @@ namespace Game.Tests
         }
 
         /// The World with the otter adopted and summoned beside the hero.
-        PetCompanion Adopted(int coins = 80)
+        PetCompanion Adopted(string slot = null)
         {
-            Play(coins);
+            Play(80, slot);
             Assert.True(Pets.TryAdopt(Otter, out _));
             Player.Run("frames 3");
             return Pets.Companion;
@@ -161,6 +165,23 @@ namespace Game.Tests
             Player.Run("frames 240");
             Assert.Null(Pets.Companion);
             Assert.True(Pets.Roster.IsFainted(Otter.Id));
+        }
+
+        [Fact]
+        public void PetsAreSavedAndLoadedUnderTheirKey()
+        {
+            var pet = Adopted("slot1");
+            Assert.True(Pets.TryTrain(Otter, "core:fetch", 0, "Fetch", out _));
+            AllyTargets.HitInSphere(pet.transform.position, 0.5f, 25f, Vector3.zero, 0f);
+            Pets.OnPetted(pet, pet.Health);
+            Assert.True(SaveLoadSystem.Instance.Save());
+
+            SaveService.NewGame();
+            Assert.False(Pets.Roster.Owns(Otter.Id));
+            Assert.True(SaveService.Load("slot1"));
+            PetRecord otter = Pets.Roster.Find(Otter.Id);
+            Assert.Equal((35f, 1, true), (otter.health, otter.affection, otter.Has("core:fetch")));
+            Assert.Equal(Otter.Id, Pets.Roster.ActiveId);
         }
 
         [Fact]
