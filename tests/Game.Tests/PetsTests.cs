@@ -13,6 +13,7 @@ using Assets.Project.Items.Scripts;
 using Assets.Project.Items.Scripts.Equipment;
 using Assets.Project.Items.Scripts.Inventory;
 using Assets.Project.Items.Scripts.Loot;
+using Assets.Project.NPCs.Scripts;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.Player.Scripts.Stats;
 using UnityEngine;
@@ -182,6 +183,26 @@ namespace Game.Tests
             PetRecord otter = Pets.Roster.Find(Otter.Id);
             Assert.Equal((35f, 1, true), (otter.health, otter.affection, otter.Has("core:fetch")));
             Assert.Equal(Otter.Id, Pets.Roster.ActiveId);
+        }
+
+        [Fact]
+        public void TheKeepersYardShowsItsPetsUntilOneFollowsTheHero()
+        {
+            Play(80);
+            Player.Run("spawn Yard PetYard 5 0 5");
+            Player.Run("set Yard PetYard.keeper res:PetKeepers/Marola");
+            new GameObject("Basket_0").transform.SetParent(GameObject.Find("Yard").transform, false);
+            Player.Run("frames 2");
+            var shown = GameObject.Find("Vitrine_Otter").GetComponent<PetCompanion>();
+            Assert.Equal("Pet Otter", shown.GetPromptText());
+            Assert.DoesNotContain(shown, AllyTargets.Active);   // an ornament draws no fire
+            Assert.Null(GameObject.Find("Vitrine_Lola"));        // not listed before it is owned
+            Player.Run("frames 600");
+            Assert.True(Vector3.Distance(new Vector3(5f, 0f, 5f), shown.transform.position) < 0.1f); // it stays home
+
+            Assert.True(Pets.TryAdopt(Otter, out _));
+            Player.Run("frames 3");
+            Assert.True(shown == null);                          // it left the basket to follow the hero
         }
 
         [Fact]
