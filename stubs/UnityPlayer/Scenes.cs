@@ -65,7 +65,8 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem", "PetManager");
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
+            var settings = Obj("SettingsService", "SettingsService"); // its own object: it outlives the scene (DontDestroyOnLoad)
             var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
@@ -74,7 +75,7 @@ namespace UnityPlayer
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
-            Hero(hero, systems, camera);
+            Hero(hero, settings, camera);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");
             var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
@@ -85,13 +86,13 @@ namespace UnityPlayer
         /// The hero's references, as the scene's inspector sets them: the input actions asset on its
         /// PlayerInput (the "Player" map, sending messages), its capsule standing on its feet, the
         /// hand and back handles, the camera boom's pivot and virtual camera, the prompt's document.
-        static void Hero(GameObject hero, GameObject systems, GameObject camera)
+        static void Hero(GameObject hero, GameObject settings, GameObject camera)
         {
             var actions = Resources.Load<InputActionAsset>("InputSystem_Actions");
             Set(hero, "PlayerInput", "m_Actions", actions);
             Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
             Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
-            Set(systems, "SettingsService", "gameInputActions", actions);
+            Set(settings, "SettingsService", "gameInputActions", actions);
             Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
             Set(hero, "CharacterController", "m_Height", 1.8f);
             Set(hero, "CharacterController", "m_Radius", 0.28f);

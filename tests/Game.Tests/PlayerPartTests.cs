@@ -1,6 +1,9 @@
 // Part 002 Player: the hero as every gameplay scene holds it, driven through its input actions and clip events.
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts;
 using Assets.Project.Core.Scripts.Events;
+using Assets.Project.Core.Scripts.Saving;
+using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Core.Settings.InputSystem;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
@@ -10,6 +13,7 @@ using Assets.Project.Player.Scripts.Combat;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -144,6 +148,40 @@ namespace Game.Tests
             using var sub = EventBus.Subscribe<PlayerLevelUpEvent>(_ => levels++);
             stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
             Assert.Equal((2, 1, 3), (stats.CurrentLevel, levels, stats.UnspentPoints));
+        }
+        [Fact]
+        public void TheHeroIsSavedAndLoadedAndArrivesAtTheSpawnPoint()
+        {
+            Boot();
+            void Place(Scene s, LoadSceneMode m)                              // the level's spawn point, as the designer placed it
+            {
+                SceneManager.sceneLoaded -= Place;
+                SpawnPoint.Find("start").transform.position = new Vector3(3f, 0f, 5f);
+            }
+            SceneManager.sceneLoaded += Place;
+            GameSession.StartNew("slot1", "Ana");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            var hero = GameObject.FindWithTag("Player");
+            Assert.Equal((3f, 5f), (hero.transform.position.x, hero.transform.position.z)); // a new game starts at the spawn point
+            var stats = hero.GetComponent<PlayerStats>();
+            stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
+            var spell = ScriptableObject.CreateInstance<SpellDefinition>();
+            spell.spellId = "spark";
+            SpellCatalog.Registry.Register("core:spark", spell, "core");
+            Assert.True(hero.GetComponent<PlayerSpellbook>().Learn("spark"));
+            hero.GetComponent<PlayerMastery>().Progress.Gain("core:unarmed", 40);
+            hero.transform.position = new Vector3(-2f, 0f, 7f);
+            Assert.True(SaveLoadSystem.Instance.Save());
+
+            GameSession.Continue("slot1");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            hero = GameObject.FindWithTag("Player");
+            Assert.Equal((-2f, 7f), (hero.transform.position.x, hero.transform.position.z));
+            Assert.Equal(2, hero.GetComponent<PlayerStats>().CurrentLevel);
+            Assert.Contains("core:spark", hero.GetComponent<PlayerSpellbook>().Learned);
+            Assert.Equal(40, hero.GetComponent<PlayerMastery>().Progress.Get("core:unarmed").earned);
         }
     }
 }
