@@ -12,6 +12,8 @@ using Assets.Project.Items.Scripts;
 using Assets.Project.Player.Scripts.Combat;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -182,6 +184,48 @@ namespace Game.Tests
             Assert.Equal(2, hero.GetComponent<PlayerStats>().CurrentLevel);
             Assert.Contains("core:spark", hero.GetComponent<PlayerSpellbook>().Learned);
             Assert.Equal(40, hero.GetComponent<PlayerMastery>().Progress.Get("core:unarmed").earned);
+        }
+        sealed class DeathScreen : IDeathScreen
+        {
+            public string Place; public Func<bool> Respawn, Menu;
+            public void Show(string place, Func<bool> onRespawn, Func<bool> onMenu) => (Place, Respawn, Menu) = (place, onRespawn, onMenu);
+        }
+
+        [Fact]
+        public void TheHeroDiesThenContinuesAtTheSpawnPointOrGoesBackToTheMenu()
+        {
+            var screen = new DeathScreen();
+            Boot();
+            PlayerDeath.ScreenFactory = () => screen;
+            GameSession.StartNew("slot1", "Ana");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            var died = new List<PlayerDiedEvent>();
+            var respawned = new List<PlayerRespawnedEvent>();
+            using var a = EventBus.Subscribe<PlayerDiedEvent>(died.Add);
+            using var b = EventBus.Subscribe<PlayerRespawnedEvent>(respawned.Add);
+            var hero = GameObject.FindWithTag("Player");
+            hero.transform.position = new Vector3(4f, 0f, 4f);
+            hero.GetComponent<PlayerStats>().TakeDamage(1000f);
+            Assert.Single(died);
+            Assert.True(hero.GetComponent<PlayerDeath>().IsDowned);
+            Player.Run("frames 150");
+            Assert.Equal("LUNÁRIA CLEARING", screen.Place);
+            Assert.True(screen.Respawn());                                 // Continue
+            Player.Run("frames 300");                                       // the trip home, then he gets up
+            hero = GameObject.FindWithTag("Player");
+            Assert.Single(respawned);
+            Assert.False(hero.GetComponent<PlayerStats>().IsDead);
+            Assert.False(hero.GetComponent<PlayerDeath>().IsDowned);
+            Assert.Equal((0f, 0f), (hero.transform.position.x, hero.transform.position.z)); // at the "start" spawn point
+
+            screen.Place = null;
+            hero.GetComponent<PlayerStats>().TakeDamage(1000f);
+            Player.Run("frames 150");
+            Assert.True(screen.Menu());                                    // back to the menu
+            Player.Run("frames 120");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            PlayerDeath.ScreenFactory = null;
         }
     }
 }

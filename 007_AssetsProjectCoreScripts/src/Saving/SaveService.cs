@@ -95,6 +95,7 @@ namespace Assets.Project.Core.Scripts.Saving
                 }
             }
             LastFailure = null;
+            Events.EventBus.Publish(new Events.GameLoadedEvent(slot));
             return true;
         }
 
