@@ -107,6 +107,7 @@ namespace UnityPlayer
                 t.SetParent(hero.transform, false);
                 Set(hero, "PlayerEquipment", handle, t);
             }
+            Model(hero.transform);
             Set(hero, "CameraBoom", "pivot", new GameObject("CameraPivot").transform);
             Set(hero, "CameraBoom", "boomCamera", Obj("BoomCamera", "CinemachineCamera", "CinemachineThirdPersonFollow").GetComponent("CinemachineCamera"));
             var prompt = Obj("InteractionPromptUI", "UIDocument");
@@ -114,6 +115,28 @@ namespace UnityPlayer
             Set(hero, "PlayerInteractionManager", "uiDocument", prompt.GetComponent("UIDocument"));
             Set(hero, "PlayerInteractionManager", "gameInputActions", actions);
             Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
+        }
+
+        /// The hero's model in its plainest form: its bones as blank transforms under "Urso", where the hands'
+        /// gestures (pick up, open a chest) find and pose them. Sizes are a small bear's.
+        static void Model(Transform hero)
+        {
+            Transform Bone(string name, Transform parent, float x, float y)
+            {
+                var t = new GameObject(name).transform;
+                t.SetParent(parent, false);
+                t.localPosition = new Vector3(x, y, 0f);
+                return t;
+            }
+            var model = Bone("Urso", hero, 0f, 0f);
+            var hips = Bone("body_bottom", model, 0f, .3f);
+            var top = Bone("body_top", model, 0f, .4f);
+            Bone("head", top, 0f, .3f);
+            foreach (var (side, x) in new[] { ("left", -.15f), ("right", .15f) })
+            {
+                Bone(side + "_arm_bottom", Bone(side + "_arm", top, x, .2f), 0f, -.3f);
+                Bone(side + "_leg_bottom", Bone(side + "_leg", hips, x * .7f, 0f), 0f, -.15f);
+            }
         }
 
         /// The screen-space panel the gameplay scene's documents share.

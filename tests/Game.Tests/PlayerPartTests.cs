@@ -9,7 +9,9 @@ using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Items.Scripts;
+using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Player.Scripts.Combat;
+using Assets.Project.Player.Scripts.Interaction;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
 using System;
@@ -27,6 +29,7 @@ namespace Game.Tests
             Boot("World");
             Player.Run("spawn Floor BoxCollider 0 -0.5 0");
             Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 30");
             return GameObject.FindWithTag("Player");
         }
@@ -226,6 +229,27 @@ namespace Game.Tests
             Player.Run("frames 120");
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
             PlayerDeath.ScreenFactory = null;
+        }
+        [Fact]
+        public void InteractShowsThePromptAndPullsALeverThroughTheHerosGesture()
+        {
+            var hero = World();
+            Player.Run("spawn Lever WorldLever,BoxCollider 0 0 1.2");
+            Player.Run("set Lever WorldLever.storageKey yard/lever");
+            Player.Run("set Lever BoxCollider.m_IsTrigger true");
+            Player.Run("spawn Arm Transform 0 0.5 1.2");
+            Player.Run("set Lever WorldLever.handle obj:Arm");
+            Player.Run("frames 10");
+            Assert.Contains("Label ActionLabel: Pull the lever", UnityPlayer.Devices.VisibleText());
+            var interacted = new List<InteractedEvent>();
+            using var sub = EventBus.Subscribe<InteractedEvent>(interacted.Add);
+            Player.Run("press <Keyboard>/e");
+            Player.Run("frames 1");
+            Assert.Equal("Pull the lever", Assert.Single(interacted).Prompt);
+            Assert.True(hero.GetComponent<PlayerLeverGesture>().IsActive);
+            Player.Run("frames 150");                                       // walks up, grips and pulls
+            Assert.Equal(1, Storage.World.Get("core:yard/lever"));         // pulled at the gesture's commit
+            Assert.DoesNotContain("Label ActionLabel: Pull the lever", UnityPlayer.Devices.VisibleText());
         }
     }
 }
