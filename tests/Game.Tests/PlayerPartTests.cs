@@ -16,6 +16,7 @@ using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -250,6 +251,41 @@ namespace Game.Tests
             Player.Run("frames 150");                                       // walks up, grips and pulls
             Assert.Equal(1, Storage.World.Get("core:yard/lever"));         // pulled at the gesture's commit
             Assert.DoesNotContain("Label ActionLabel: Pull the lever", UnityPlayer.Devices.VisibleText());
+        }
+        [Fact]
+        public void HeroSwapsWeaponSetsTakesHitsBurnsAndIsCuredOfPoison()
+        {
+            var hero = World();
+            var equipment = InventoryManager.Instance.Equipment;
+            var sword = new Item(ItemCatalog.Find("isolde_sword"), 1);
+            equipment.EquipItemInSlot(sword, EquipmentSlot.Reserve);
+            Player.Run("press <Keyboard>/2");                                // SwapWeapon
+            Player.Run("frames 2");
+            Assert.Equal(1, hero.GetComponent<PlayerWeaponSwap>().SwapCount);
+            Assert.Same(sword, equipment.GetEquippedItem(EquipmentSlot.Primary));
+
+            var stats = hero.GetComponent<PlayerStats>();
+            var damageable = hero.GetComponent<PlayerDamageable>();
+            Assert.Equal(GuardResult.Hit, damageable.ReceiveAttack(20f, hero.transform.position + Vector3.forward, 0f));
+            Assert.Equal(stats.MaxHealth - 20f, stats.CurrentHealth);
+            Assert.True(hero.GetComponent<PlayerPosture>().PostureFraction > 0f);
+            damageable.ReceiveHazardEffects(5f, hero.transform.position + Vector3.forward, 0f, true, 2f, 0f);
+            float burnt = stats.CurrentHealth;
+            Player.Run("frames 60");
+            Assert.True(stats.CurrentHealth < burnt);                       // the burn goes on after the hit
+
+            var poison = hero.GetComponent<PlayerPoison>();
+            poison.AddPoison(1000f);
+            Assert.True(poison.IsPoisoned);
+            var antidote = ScriptableObject.CreateInstance<ItemData>();
+            (antidote.itemId, antidote.itemType, antidote.useEffect, antidote.isStackable, antidote.maxStackSize) = ("antidote", ItemType.Consumable, PlayerPoison.CureEffect, true, 5);
+            var pockets = InventoryManager.Instance.GetPlayerContainers()[0];
+            pockets.AddItem(new Item(antidote, 2));
+            int slot = pockets.Items.ToList().FindIndex(i => i?.data == antidote);
+            Assert.True(ItemUse.TryUse(pockets, slot));
+            Assert.False(poison.IsPoisoned);
+            Assert.Equal(1, pockets.GetItemAt(slot).quantity);
+            Assert.False(ItemUse.TryUse(pockets, slot));                      // nothing to cure: the flask is kept
         }
     }
 }
