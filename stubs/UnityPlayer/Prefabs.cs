@@ -14,6 +14,7 @@ namespace UnityPlayer
         {
             Enemies();
             Pets();
+            Player();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -36,6 +37,9 @@ namespace UnityPlayer
         /// the parts EnemyAssembler fills in, so that they wake after the definition has set their numbers.
         static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
+
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition).
+        static void Player() => Blank("Projectiles/Projectile", "RangedProjectile");
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
         static void Pets()

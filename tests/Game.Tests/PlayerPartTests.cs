@@ -287,5 +287,48 @@ namespace Game.Tests
             Assert.Equal(1, pockets.GetItemAt(slot).quantity);
             Assert.False(ItemUse.TryUse(pockets, slot));                      // nothing to cure: the flask is kept
         }
+        [Fact]
+        public void BowShootsOnItsClipEventSpendingAnArrowAndAStaffSpendsMana()
+        {
+            var hero = World();
+            var shot = Resources.Load<AttackData>("HeroAttacks/Ranged_Shot");
+            var projectile = Resources.Load<GameObject>("Projectiles/Projectile");
+            ItemData Weapon(string id, WeaponCategory category)
+            {
+                var w = ScriptableObject.CreateInstance<ItemData>();
+                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
+                (w.rangedLightAttack, w.rangedHeavyAttack, w.projectilePrefab, w.damage) = (shot, shot, projectile, 10);
+                return w;
+            }
+            var arrow = ScriptableObject.CreateInstance<ItemData>();
+            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
+            Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(arrow, 3)));
+            var equipment = InventoryManager.Instance.Equipment;
+            equipment.EquipItem(new Item(Weapon("short_bow", WeaponCategory.Bow), 1));
+            Player.Run("frames 2");
+            var ranged = hero.GetComponent<RangedWeaponController>();
+            Assert.Equal(3, ranged.Arrows);
+            Player.Run("press <Mouse>/leftButton");
+            Player.Run("frames 2");
+            Player.Run("release <Mouse>/leftButton");
+            Player.Run("send Hero OnAttackHit");
+            Assert.Equal(2, ranged.Arrows);
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<RangedProjectile>());
+
+            var spark = ScriptableObject.CreateInstance<SpellDefinition>();
+            (spark.spellId, spark.displayName, spark.manaCost, spark.projectilePrefab) = ("spark", "Spark", 15f, projectile);
+            SpellCatalog.Registry.Register("core:spark", spark, "core");
+            var staff = Weapon("oak_staff", WeaponCategory.Staff);
+            (staff.defaultLightSpell, staff.defaultHeavySpell) = ("spark", "spark");
+            equipment.EquipItem(new Item(staff, 1));
+            Player.Run("frames 40");
+            var stats = hero.GetComponent<PlayerStats>();
+            Player.Run("press <Mouse>/leftButton");
+            Player.Run("frames 2");
+            Player.Run("release <Mouse>/leftButton");
+            Player.Run("send Hero OnAttackHit");
+            Assert.Equal(stats.MaxMana - 15f, stats.CurrentMana);
+            Assert.Equal(2, ranged.Arrows);
+        }
     }
 }
