@@ -35,8 +35,8 @@ namespace Game.Tests
             return GameObject.FindWithTag("Player");
         }
 
-        static EnemyHealth Goblin(float z) =>
-            EnemyIdentity.Spawn(EnemyCatalog.GenericPrefab, "goblin", new Vector3(0f, 0f, z), Quaternion.Euler(0f, 180f, 0f)).GetComponent<EnemyHealth>();
+        static EnemyHealth Goblin(float z, float x = 0f) =>
+            EnemyIdentity.Spawn(EnemyCatalog.GenericPrefab, "goblin", new Vector3(x, 0f, z), Quaternion.Euler(0f, 180f, 0f)).GetComponent<EnemyHealth>();
 
         [Fact]
         public void HeroWalksSprintsAndRollsForStamina()
@@ -103,14 +103,33 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void LockOnTakesTheEnemyInFront()
+        public void LockOnTakesTheEnemyInFrontSwitchesTargetsAndUnlockedCyclesPotions()
         {
             var hero = World();
-            Goblin(4f);
+            var lockOn = hero.GetComponent<LockOnSystem>();
+            var pouch = InventoryManager.Instance.PotionPouch;
+            var tonic = ScriptableObject.CreateInstance<ItemData>();
+            (tonic.itemId, tonic.itemType, tonic.useSound) = ("tonic", ItemType.Consumable, "core:potion_drink");
+            pouch.AddItemAt(new Item(ItemCatalog.Find("health_potion"), 1), 0);
+            pouch.AddItemAt(new Item(tonic, 1), 1);
+            Player.Run("press <Keyboard>/x");                                // SwitchRight with nothing locked
+            Player.Run("frames 2");
+            Player.Run("release <Keyboard>/x");
+            Assert.Equal(1, InventoryManager.Instance.SelectedPotionIndex);
+
+            Goblin(5f, -1f);
+            Goblin(5f, 1f);
             Player.Run("frames 2");
             Player.Run("press <Keyboard>/q");
             Player.Run("frames 2");
-            Assert.True(hero.GetComponent<LockOnSystem>().IsLocked);
+            Player.Run("release <Keyboard>/q");
+            var first = lockOn.CurrentTarget;
+            Assert.NotNull(first);
+            Player.Run("press <Keyboard>/" + (first.position.x < 0f ? "x" : "z"));
+            Player.Run("frames 2");
+            Assert.NotNull(lockOn.CurrentTarget);
+            Assert.NotSame(first, lockOn.CurrentTarget);
+            Assert.Equal(1, InventoryManager.Instance.SelectedPotionIndex);   // locked, the buttons switch targets only
         }
 
         [Fact]
