@@ -68,6 +68,7 @@ namespace UnityPlayer
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
             var settings = Obj("SettingsService", "SettingsService"); // its own object: it outlives the scene (DontDestroyOnLoad)
             var inventory = Obj("InventoryManager", "InventoryManager");
+            Obj("ItemDatabase", "ItemDatabase");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
