@@ -15,6 +15,7 @@ namespace UnityPlayer
             Enemies();
             Pets();
             Environment();
+            Player();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -45,6 +46,9 @@ namespace UnityPlayer
             Blank("Portal/TownPortal", "BoxCollider", "TownPortal");
             Blank("Wildlife/Squirrel", "SquirrelLife");
         }
+
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition).
+        static void Player() => Blank("Projectiles/Projectile", "RangedProjectile");
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
         /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets,

@@ -1,15 +1,24 @@
 // Part 002 Player: the hero as every gameplay scene holds it, driven through its input actions and clip events.
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts;
 using Assets.Project.Core.Scripts.Events;
+using Assets.Project.Core.Scripts.Saving;
+using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Core.Settings.InputSystem;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Items.Scripts;
+using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Player.Scripts.Combat;
+using Assets.Project.Player.Scripts.Interaction;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -21,12 +30,13 @@ namespace Game.Tests
             Boot("World");
             Player.Run("spawn Floor BoxCollider 0 -0.5 0");
             Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 30");
             return GameObject.FindWithTag("Player");
         }
 
-        static EnemyHealth Goblin(float z) =>
-            EnemyIdentity.Spawn(EnemyCatalog.GenericPrefab, "goblin", new Vector3(0f, 0f, z), Quaternion.Euler(0f, 180f, 0f)).GetComponent<EnemyHealth>();
+        static EnemyHealth Goblin(float z, float x = 0f) =>
+            EnemyIdentity.Spawn(EnemyCatalog.GenericPrefab, "goblin", new Vector3(x, 0f, z), Quaternion.Euler(0f, 180f, 0f)).GetComponent<EnemyHealth>();
 
         [Fact]
         public void HeroWalksSprintsAndRollsForStamina()
@@ -93,14 +103,33 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void LockOnTakesTheEnemyInFront()
+        public void LockOnTakesTheEnemyInFrontSwitchesTargetsAndUnlockedCyclesPotions()
         {
             var hero = World();
-            Goblin(4f);
+            var lockOn = hero.GetComponent<LockOnSystem>();
+            var pouch = InventoryManager.Instance.PotionPouch;
+            var tonic = ScriptableObject.CreateInstance<ItemData>();
+            (tonic.itemId, tonic.itemType, tonic.useSound) = ("tonic", ItemType.Consumable, "core:potion_drink");
+            pouch.AddItemAt(new Item(ItemCatalog.Find("health_potion"), 1), 0);
+            pouch.AddItemAt(new Item(tonic, 1), 1);
+            Player.Run("press <Keyboard>/x");                                // SwitchRight with nothing locked
+            Player.Run("frames 2");
+            Player.Run("release <Keyboard>/x");
+            Assert.Equal(1, InventoryManager.Instance.SelectedPotionIndex);
+
+            Goblin(5f, -1f);
+            Goblin(5f, 1f);
             Player.Run("frames 2");
             Player.Run("press <Keyboard>/q");
             Player.Run("frames 2");
-            Assert.True(hero.GetComponent<LockOnSystem>().IsLocked);
+            Player.Run("release <Keyboard>/q");
+            var first = lockOn.CurrentTarget;
+            Assert.NotNull(first);
+            Player.Run("press <Keyboard>/" + (first.position.x < 0f ? "x" : "z"));
+            Player.Run("frames 2");
+            Assert.NotNull(lockOn.CurrentTarget);
+            Assert.NotSame(first, lockOn.CurrentTarget);
+            Assert.Equal(1, InventoryManager.Instance.SelectedPotionIndex);   // locked, the buttons switch targets only
         }
 
         [Fact]
@@ -144,6 +173,181 @@ namespace Game.Tests
             using var sub = EventBus.Subscribe<PlayerLevelUpEvent>(_ => levels++);
             stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
             Assert.Equal((2, 1, 3), (stats.CurrentLevel, levels, stats.UnspentPoints));
+        }
+        [Fact]
+        public void TheHeroIsSavedAndLoadedAndArrivesAtTheSpawnPoint()
+        {
+            Boot();
+            void Place(Scene s, LoadSceneMode m)                              // the level's spawn point, as the designer placed it
+            {
+                SceneManager.sceneLoaded -= Place;
+                SpawnPoint.Find("start").transform.position = new Vector3(3f, 0f, 5f);
+            }
+            SceneManager.sceneLoaded += Place;
+            GameSession.StartNew("slot1", "Ana");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            var hero = GameObject.FindWithTag("Player");
+            Assert.Equal((3f, 5f), (hero.transform.position.x, hero.transform.position.z)); // a new game starts at the spawn point
+            var stats = hero.GetComponent<PlayerStats>();
+            stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
+            var spell = ScriptableObject.CreateInstance<SpellDefinition>();
+            spell.spellId = "spark";
+            SpellCatalog.Registry.Register("core:spark", spell, "core");
+            Assert.True(hero.GetComponent<PlayerSpellbook>().Learn("spark"));
+            hero.GetComponent<PlayerMastery>().Progress.Gain("core:unarmed", 40);
+            hero.transform.position = new Vector3(-2f, 0f, 7f);
+            Assert.True(SaveLoadSystem.Instance.Save());
+
+            GameSession.Continue("slot1");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            hero = GameObject.FindWithTag("Player");
+            Assert.Equal((-2f, 7f), (hero.transform.position.x, hero.transform.position.z));
+            Assert.Equal(2, hero.GetComponent<PlayerStats>().CurrentLevel);
+            Assert.Contains("core:spark", hero.GetComponent<PlayerSpellbook>().Learned);
+            Assert.Equal(40, hero.GetComponent<PlayerMastery>().Progress.Get("core:unarmed").earned);
+        }
+        sealed class DeathScreen : IDeathScreen
+        {
+            public string Place; public Func<bool> Respawn, Menu;
+            public void Show(string place, Func<bool> onRespawn, Func<bool> onMenu) => (Place, Respawn, Menu) = (place, onRespawn, onMenu);
+        }
+
+        [Fact]
+        public void TheHeroDiesThenContinuesAtTheSpawnPointOrGoesBackToTheMenu()
+        {
+            var screen = new DeathScreen();
+            Boot();
+            PlayerDeath.ScreenFactory = () => screen;
+            GameSession.StartNew("slot1", "Ana");
+            SceneLoader.Load("World");
+            Player.Run("frames 120");
+            var died = new List<PlayerDiedEvent>();
+            var respawned = new List<PlayerRespawnedEvent>();
+            using var a = EventBus.Subscribe<PlayerDiedEvent>(died.Add);
+            using var b = EventBus.Subscribe<PlayerRespawnedEvent>(respawned.Add);
+            var hero = GameObject.FindWithTag("Player");
+            hero.transform.position = new Vector3(4f, 0f, 4f);
+            hero.GetComponent<PlayerStats>().TakeDamage(1000f);
+            Assert.Single(died);
+            Assert.True(hero.GetComponent<PlayerDeath>().IsDowned);
+            Player.Run("frames 150");
+            Assert.Equal("LUNÁRIA CLEARING", screen.Place);
+            Assert.True(screen.Respawn());                                 // Continue
+            Player.Run("frames 300");                                       // the trip home, then he gets up
+            hero = GameObject.FindWithTag("Player");
+            Assert.Single(respawned);
+            Assert.False(hero.GetComponent<PlayerStats>().IsDead);
+            Assert.False(hero.GetComponent<PlayerDeath>().IsDowned);
+            Assert.Equal((0f, 0f), (hero.transform.position.x, hero.transform.position.z)); // at the "start" spawn point
+
+            screen.Place = null;
+            hero.GetComponent<PlayerStats>().TakeDamage(1000f);
+            Player.Run("frames 150");
+            Assert.True(screen.Menu());                                    // back to the menu
+            Player.Run("frames 120");
+            Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            PlayerDeath.ScreenFactory = null;
+        }
+        [Fact]
+        public void InteractShowsThePromptAndPullsALeverThroughTheHerosGesture()
+        {
+            var hero = World();
+            Player.Run("spawn Lever WorldLever,BoxCollider 0 0 1.2");
+            Player.Run("set Lever WorldLever.storageKey yard/lever");
+            Player.Run("set Lever BoxCollider.m_IsTrigger true");
+            Player.Run("spawn Arm Transform 0 0.5 1.2");
+            Player.Run("set Lever WorldLever.handle obj:Arm");
+            Player.Run("frames 10");
+            Assert.Contains("Label ActionLabel: Pull the lever", UnityPlayer.Devices.VisibleText());
+            var interacted = new List<InteractedEvent>();
+            using var sub = EventBus.Subscribe<InteractedEvent>(interacted.Add);
+            Player.Run("press <Keyboard>/e");
+            Player.Run("frames 1");
+            Assert.Equal("Pull the lever", Assert.Single(interacted).Prompt);
+            Assert.True(hero.GetComponent<PlayerLeverGesture>().IsActive);
+            Player.Run("frames 150");                                       // walks up, grips and pulls
+            Assert.Equal(1, Storage.World.Get("core:yard/lever"));         // pulled at the gesture's commit
+            Assert.DoesNotContain("Label ActionLabel: Pull the lever", UnityPlayer.Devices.VisibleText());
+        }
+        [Fact]
+        public void HeroSwapsWeaponSetsTakesHitsBurnsAndIsCuredOfPoison()
+        {
+            var hero = World();
+            var equipment = InventoryManager.Instance.Equipment;
+            var sword = new Item(ItemCatalog.Find("isolde_sword"), 1);
+            equipment.EquipItemInSlot(sword, EquipmentSlot.Reserve);
+            Player.Run("press <Keyboard>/2");                                // SwapWeapon
+            Player.Run("frames 2");
+            Assert.Equal(1, hero.GetComponent<PlayerWeaponSwap>().SwapCount);
+            Assert.Same(sword, equipment.GetEquippedItem(EquipmentSlot.Primary));
+
+            var stats = hero.GetComponent<PlayerStats>();
+            var damageable = hero.GetComponent<PlayerDamageable>();
+            Assert.Equal(GuardResult.Hit, damageable.ReceiveAttack(20f, hero.transform.position + Vector3.forward, 0f));
+            Assert.Equal(stats.MaxHealth - 20f, stats.CurrentHealth);
+            Assert.True(hero.GetComponent<PlayerPosture>().PostureFraction > 0f);
+            damageable.ReceiveHazardEffects(5f, hero.transform.position + Vector3.forward, 0f, true, 2f, 0f);
+            float burnt = stats.CurrentHealth;
+            Player.Run("frames 60");
+            Assert.True(stats.CurrentHealth < burnt);                       // the burn goes on after the hit
+
+            var poison = hero.GetComponent<PlayerPoison>();
+            poison.AddPoison(1000f);
+            Assert.True(poison.IsPoisoned);
+            var antidote = ScriptableObject.CreateInstance<ItemData>();
+            (antidote.itemId, antidote.itemType, antidote.useEffect, antidote.isStackable, antidote.maxStackSize) = ("antidote", ItemType.Consumable, PlayerPoison.CureEffect, true, 5);
+            var pockets = InventoryManager.Instance.GetPlayerContainers()[0];
+            pockets.AddItem(new Item(antidote, 2));
+            int slot = pockets.Items.ToList().FindIndex(i => i?.data == antidote);
+            Assert.True(ItemUse.TryUse(pockets, slot));
+            Assert.False(poison.IsPoisoned);
+            Assert.Equal(1, pockets.GetItemAt(slot).quantity);
+            Assert.False(ItemUse.TryUse(pockets, slot));                      // nothing to cure: the flask is kept
+        }
+        [Fact]
+        public void BowShootsOnItsClipEventSpendingAnArrowAndAStaffSpendsMana()
+        {
+            var hero = World();
+            var shot = Resources.Load<AttackData>("HeroAttacks/Ranged_Shot");
+            var projectile = Resources.Load<GameObject>("Projectiles/Projectile");
+            ItemData Weapon(string id, WeaponCategory category)
+            {
+                var w = ScriptableObject.CreateInstance<ItemData>();
+                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
+                (w.rangedLightAttack, w.rangedHeavyAttack, w.projectilePrefab, w.damage) = (shot, shot, projectile, 10);
+                return w;
+            }
+            var arrow = ScriptableObject.CreateInstance<ItemData>();
+            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
+            Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(arrow, 3)));
+            var equipment = InventoryManager.Instance.Equipment;
+            equipment.EquipItem(new Item(Weapon("short_bow", WeaponCategory.Bow), 1));
+            Player.Run("frames 2");
+            var ranged = hero.GetComponent<RangedWeaponController>();
+            Assert.Equal(3, ranged.Arrows);
+            Player.Run("press <Mouse>/leftButton");
+            Player.Run("frames 2");
+            Player.Run("release <Mouse>/leftButton");
+            Player.Run("send Hero OnAttackHit");
+            Assert.Equal(2, ranged.Arrows);
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<RangedProjectile>());
+
+            var spark = ScriptableObject.CreateInstance<SpellDefinition>();
+            (spark.spellId, spark.displayName, spark.manaCost, spark.projectilePrefab) = ("spark", "Spark", 15f, projectile);
+            SpellCatalog.Registry.Register("core:spark", spark, "core");
+            var staff = Weapon("oak_staff", WeaponCategory.Staff);
+            (staff.defaultLightSpell, staff.defaultHeavySpell) = ("spark", "spark");
+            equipment.EquipItem(new Item(staff, 1));
+            Player.Run("frames 40");
+            var stats = hero.GetComponent<PlayerStats>();
+            Player.Run("press <Mouse>/leftButton");
+            Player.Run("frames 2");
+            Player.Run("release <Mouse>/leftButton");
+            Player.Run("send Hero OnAttackHit");
+            Assert.Equal(stats.MaxMana - 15f, stats.CurrentMana);
+            Assert.Equal(2, ranged.Arrows);
         }
     }
 }
