@@ -126,6 +126,28 @@ namespace Game.Tests
             Assert.True(pet.IsPresent); // back beside the hero
         }
 
+        [Fact]
+        public void PressingENearThePetStrokesItsHeadForHealthAndAffection()
+        {
+            Play(80);
+            Assert.True(Pets.TryAdopt(Otter, out _));
+            Pets.Roster.SetHealth(Otter.Id, 30f);
+            Player.Run("frames 60");
+            var pet = Pets.Companion;
+            var hero = GameObject.FindWithTag("Player").transform;
+            var off = pet.transform.position - hero.position;
+            off.y = 0f;
+            hero.SetPositionAndRotation(hero.position + off * 0.4f, Quaternion.LookRotation(off)); // a step toward it, facing it
+            Player.Run("frames 1");
+            float before = pet.Health;
+            Player.Run("press <Keyboard>/e");
+            Player.Run("frames 1");
+            Player.Run("release <Keyboard>/e");
+            Player.Run("frames 90");
+            Assert.True(pet.Health >= before + 4f);             // the hand reached its head
+            Assert.Equal(1, Pets.Roster.Find(Otter.Id).affection);
+        }
+
         /// The damage each blow took off that enemy.
         static List<float> Blows(EnemyHealth enemy)
         {
