@@ -9,6 +9,7 @@ using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
+using Assets.Project.Environment.Scripts;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Items.Scripts.Equipment;
 using Assets.Project.Items.Scripts.Inventory;
@@ -91,6 +92,11 @@ namespace Game.Tests
             Assert.True(hero.transform.position.z > 5f);
             Player.Run("frames 120");
             Assert.True(Apart(pet, hero) < 3f);
+            var meadow = new GameObject("Meadow").transform;
+            ButterflySwarm.Spawn(meadow, new[] { (hero.transform.position + new Vector3(3f, 0f, 0f), 1f) });
+            Player.Run("frames 150");                           // 6 s after it came
+            Assert.Equal("Playing with a butterfly", pet.StatusText);
+            UnityEngine.Object.Destroy(meadow.gameObject);
             var seen = new HashSet<string>();
             for (int i = 0; i < 90; i++)
             {
@@ -178,11 +184,12 @@ namespace Game.Tests
             Player.Run("frames 120");
             Assert.Contains(Otter.attackDamage, blows);
 
+            float health = pet.Health;                          // less any bite the goblins got in
             Assert.Equal(1, AllyTargets.HitInSphere(pet.transform.position, 0.5f, 20f, Vector3.zero, 0f));
-            Assert.Equal(40f, Pets.Roster.Health(Otter.Id, Otter.maxHealth));
+            Assert.Equal(health - 20f, Pets.Roster.Health(Otter.Id, Otter.maxHealth), 3);
             UnityEngine.Object.Destroy(goblin.gameObject);
             Player.Run("frames 600");                           // 6 s after the last hit, 1.5 HP a second
-            Assert.True(pet.Health > 45f);
+            Assert.True(pet.Health > health - 15f);
             AllyTargets.HitInSphere(pet.transform.position, 0.5f, 100f, Vector3.zero, 0f);
             Assert.Equal("Fainted", pet.StatusText);
             Player.Run("frames 240");
