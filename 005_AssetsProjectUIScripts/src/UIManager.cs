@@ -650,7 +650,7 @@ namespace Assets.Project.UI.Scripts
                 && Gamepad.current != null
                 && Gamepad.current.buttonEast.wasPressedThisFrame)
             {
-                pauseMenuUI.HandleCancel(gamepadCancelButton: true);
+                pauseMenuUI.HandleCancel(fromGamepadBack: true);
             }
 
             // Polling every frame catches windows that open or close without notifying this

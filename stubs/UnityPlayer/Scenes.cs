@@ -2,9 +2,11 @@
 // each builder creates the real objects the scene holds, with the references an inspector would set.
 // Types are named, not referenced, so that a game file left out of the build leaves its object out.
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
 
 namespace UnityPlayer
 {
@@ -42,10 +44,45 @@ namespace UnityPlayer
             if (c != null) Fields.Set(c, field, value);
         }
 
+        /// A UXML view of the repository, as the inspector hands a VisualTreeAsset: `View("005_.../Menus/MainMenu.uxml")`.
+        public static VisualTreeAsset View(string path)
+        {
+            var asset = VisualTreeAsset.FromUxml(File.ReadAllText(Path.Combine(Application.RootPath, path)));
+            asset.name = Path.GetFileNameWithoutExtension(path);
+            return asset;
+        }
+
+        /// The panel settings the scenes' documents share, as one PanelSettings asset of the project.
+        public static PanelSettings Panel => s_panel != null ? s_panel : s_panel = ScriptableObject.CreateInstance<PanelSettings>();
+        static PanelSettings s_panel;
+
+        /// An object with a UIDocument showing that view, then those game components.
+        public static GameObject Document(string name, string view, float sortingOrder, params string[] types)
+        {
+            var go = Obj(name, "UIDocument");
+            var doc = go.GetComponent<UIDocument>();
+            doc.panelSettings = Panel;
+            doc.visualTreeAsset = View(view);
+            doc.sortingOrder = sortingOrder;
+            foreach (var t in types) Add(go, t);
+            return go;
+        }
+
+        const string UiScripts = "005_AssetsProjectUIScripts/src/";
+
         static void MainMenu(Scene scene)
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
+            Obj("Systems", "SettingsService");
+            // The options window: the pause menu in main-menu mode, with its section views.
+            var options = Document("OptionsMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 1, "PauseMenuUI");
+            Set(options, "PauseMenuUI", "context", "MainMenu");
+            Set(options, "PauseMenuUI", "graphicsPanelAsset", View(UiScripts + "Windows/PauseMenu/GraphicsSettingsPanel.uxml"));
+            Set(options, "PauseMenuUI", "audioPanelAsset", View(UiScripts + "Windows/PauseMenu/AudioSettingsPanel.uxml"));
+            Set(options, "PauseMenuUI", "controlsPanelAsset", View(UiScripts + "Windows/PauseMenu/ControlsSettingsPanel.uxml"));
+            var menu = Document("MainMenu", UiScripts + "Menus/MainMenu.uxml", 0, "MainMenuController");
+            Set(menu, "MainMenuController", "optionsMenu", options.GetComponent("PauseMenuUI"));
         }
 
         static void GameplayScene(Scene scene)

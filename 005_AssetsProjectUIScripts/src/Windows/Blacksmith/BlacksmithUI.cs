@@ -13,6 +13,7 @@ using UnityEngine.UIElements;
 
 namespace Assets.Project.UI.Scripts.Windows.Blacksmith
 {
+    using Inventory = Assets.Project.Items.Scripts.Inventory.Inventory;   // not the Windows.Inventory namespace beside this one
     [RequireComponent(typeof(UIDocument))]
     public sealed class BlacksmithUI : MonoBehaviour
     {

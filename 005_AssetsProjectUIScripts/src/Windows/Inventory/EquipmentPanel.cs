@@ -252,9 +252,9 @@ namespace Assets.Project.UI.Scripts.Windows.Inventory
             // null checks skip them.
             if (panelElement.Q("EquipmentActions") != null)
             {
-                attributesHint = new ButtonInputHint(AttributesButton, GamepadButtonHint.YButton, "Attributes");
-                questsHint = new ButtonInputHint(QuestsButton, GamepadButtonHint.XButton,  "Quests");
-                masteryHint = new ButtonInputHint(MasteryButton, GamepadButtonHint.BButton, "Mastery");
+                attributesHint = new ButtonInputHint(AttributesButton, GamepadButtonHint.LeftTrigger, "Attributes");
+                questsHint = new ButtonInputHint(QuestsButton, GamepadButtonHint.LeftStick, "Quests");
+                masteryHint = new ButtonInputHint(MasteryButton, GamepadButtonHint.RightStick, "Mastery");
             }
 
             if (MasteryButton != null)

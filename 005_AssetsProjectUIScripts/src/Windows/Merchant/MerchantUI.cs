@@ -16,6 +16,7 @@ using UnityEngine.UIElements;
 
 namespace Assets.Project.UI.Scripts.Windows.Merchant
 {
+    using Inventory = Assets.Project.Items.Scripts.Inventory.Inventory;   // not the Windows.Inventory namespace beside this one
     [RequireComponent(typeof(UIDocument))]
     public sealed class MerchantUI : MonoBehaviour
     {

@@ -628,7 +628,7 @@ namespace Assets.Project.UI.Scripts.Windows.PauseMenu
                 items.Add(InputHint.Caps("← →", "Adjust", "← →"));
 
             if (hasPendingChanges && activeSection != null)
-                items.Add(InputHint.PadOnly(GamepadButtonHint.X, "Apply"));
+                items.Add(InputHint.PadOnly(GamepadButtonHint.North, "Apply"));
 
             items.Add(InputHint.Both(GamepadButtonHint.B, activeSection != null ? "Back" : "Close", "Esc"));
             hints.Show(items.ToArray());

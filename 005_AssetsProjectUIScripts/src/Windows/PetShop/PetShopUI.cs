@@ -561,7 +561,7 @@ namespace Assets.Project.UI.Scripts.Windows.PetShop
             var available = string.IsNullOrEmpty(rememberedDetail) ? null : root.Q<Button>(rememberedDetail);
             // The last detail button focused in this selection is used when it is still available.
             // Otherwise the first step through the detail order is used, then the selected row.
-            return ShopNavigation.Available(available) ? available : ShopNavigation.Step(detailOrder, null) ?? RowFor(selected);
+            return ShopNavigation.Available(available) ? available : ShopNavigation.Step(detailOrder, null, 1) ?? RowFor(selected);
         }
 
         void OnNavigate(NavigationMoveEvent e)

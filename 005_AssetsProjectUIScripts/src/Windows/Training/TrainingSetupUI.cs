@@ -826,7 +826,7 @@ namespace Assets.Project.UI.Scripts.Windows.Training
             while (Spent > Budget)
             {
                 // take back the highest attribute first
-                var highest = CharacterAttribute.Strength;
+                var highest = CharacterAttribute.Vitality;
                 for (var i = 1; i < 5; i++)
                     if (_build[(CharacterAttribute)i] > _build[highest]) highest = (CharacterAttribute)i;
 
