@@ -15,6 +15,8 @@ namespace UnityPlayer
         {
             var script = args.FirstOrDefault(a => !a.StartsWith("-") && File.Exists(a));
             using var input = script != null ? new StreamReader(script) : Console.In;
+            // The local application data folder exists on a player's machine (the QA audit writes under it).
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             var player = new Player();
             player.Boot();
             string line;
@@ -24,6 +26,10 @@ namespace UnityPlayer
                 catch (Exception e) { Console.Error.WriteLine($"! {line}: {e.Message}"); }
             }
             if (!player.Quit) player.Run("quit");
+            // The player shuts down as Unity's does: OnApplicationQuit to every object, then every object is destroyed.
+            foreach (var t in UnityEngine.Object.FindObjectsByType<UnityEngine.Transform>(UnityEngine.FindObjectsSortMode.None))
+                t.gameObject.SendMessage("OnApplicationQuit", UnityEngine.SendMessageOptions.DontRequireReceiver);
+            UnityEngine.EngineLoop.ResetAll();
             return player.ExitCode;
         }
     }

@@ -70,6 +70,16 @@ namespace UnityPlayer
 
         const string UiScripts = "005_AssetsProjectUIScripts/src/";
 
+        /// A ScriptableObject asset as the editor creates it: a new instance with its defaults applied.
+        public static ScriptableObject Asset(string type, string defaults)
+        {
+            var found = Player.Game.GetTypes().FirstOrDefault(x => x.Name == type);
+            if (found == null) return null;
+            var asset = ScriptableObject.CreateInstance(found);
+            found.GetMethod(defaults)?.Invoke(asset, null);
+            return asset;
+        }
+
         static void MainMenu(Scene scene)
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
@@ -90,12 +100,19 @@ namespace UnityPlayer
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper");
             hero.tag = "Player";
+            Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
+            // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
+            var sun = Obj("Sun", "Light");
+            var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
+            Set(world, "DayNightCycle", "sun", sun.GetComponent<Light>());
+            Set(world, "DayNightCycle", "preset", Asset("DayNightPreset", "ApplyDefaults"));
         }
     }
 }
