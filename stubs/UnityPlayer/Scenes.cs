@@ -84,7 +84,7 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            Obj("Systems", "SettingsService");
+            Obj("Settings", "SettingsService");   // kept across scenes (DontDestroyOnLoad); a later copy destroys its object
             // The options window: the pause menu in main-menu mode, with its section views.
             var options = Document("OptionsMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 1, "PauseMenuUI");
             Set(options, "PauseMenuUI", "context", "MainMenu");
@@ -99,7 +99,8 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "SettingsService", "WorldClock", "GridSystem");
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem");
+            Obj("Settings", "SettingsService");
             var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
