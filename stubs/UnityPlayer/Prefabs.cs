@@ -13,6 +13,7 @@ namespace UnityPlayer
         public static void Register()
         {
             Enemies();
+            UI();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -35,5 +36,22 @@ namespace UnityPlayer
         /// the parts EnemyAssembler fills in, so that they wake after the definition has set their numbers.
         static void Enemies() => Blank("Enemies/Enemy_Generic", "EnemyIdentity", "EnemyController", "EnemyHealth",
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
+
+        /// 005 UI: the death screen (DeathScreenUI.Create) and the loading screen (Core's SceneLoader), each a
+        /// UIDocument with its view and the panel settings the scenes' documents share.
+        static void UI()
+        {
+            Screen("UI/DeathScreen", "Windows/Death/DeathScreenUI.uxml", 50, "DeathScreenUI");
+            Screen("UI/LoadingScreen", "Menus/LoadingScreenUI.uxml", 100, "LoadingScreenUI");
+        }
+
+        static void Screen(string path, string view, float sortingOrder, string type)
+        {
+            var go = Blank(path, "UIDocument", type);
+            var doc = go.GetComponent<UnityEngine.UIElements.UIDocument>();
+            doc.panelSettings = Scenes.Panel;
+            doc.visualTreeAsset = Scenes.View(Scenes.UiScripts + view);
+            doc.sortingOrder = sortingOrder;
+        }
     }
 }

@@ -69,7 +69,7 @@ namespace UnityPlayer
             return go;
         }
 
-        const string UiScripts = "005_AssetsProjectUIScripts/src/";
+        public const string UiScripts = "005_AssetsProjectUIScripts/src/";
 
         /// A ScriptableObject asset as the editor creates it: a new instance with its defaults applied.
         public static ScriptableObject Asset(string type, string defaults)
@@ -85,7 +85,8 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            Obj("Settings", "SettingsService");   // kept across scenes (DontDestroyOnLoad); a later copy destroys its object
+            var settings = Obj("Settings", "SettingsService");   // kept across scenes (DontDestroyOnLoad); a later copy destroys its object
+            Set(settings, "SettingsService", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
             // The options window: the pause menu in main-menu mode, with its section views.
             var options = Document("OptionsMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 1, "PauseMenuUI");
             Set(options, "PauseMenuUI", "context", "MainMenu");
@@ -94,6 +95,31 @@ namespace UnityPlayer
             Set(options, "PauseMenuUI", "controlsPanelAsset", View(UiScripts + "Windows/PauseMenu/ControlsSettingsPanel.uxml"));
             var menu = Document("MainMenu", UiScripts + "Menus/MainMenu.uxml", 0, "MainMenuController");
             Set(menu, "MainMenuController", "optionsMenu", options.GetComponent("PauseMenuUI"));
+        }
+
+        /// 005 UI: what every gameplay scene holds: the windows, the HUD and the UIManager that finds them.
+        static void GameplayUi(GameObject hero)
+        {
+            var inventory = Document("InventoryUI", UiScripts + "Windows/Inventory/InventoryUI.uxml", 10, "InventoryUI");
+            Set(inventory, "InventoryUI", "equipmentPanelAsset", View(UiScripts + "Windows/Inventory/EquipmentPanel.uxml"));
+            Set(inventory, "InventoryUI", "containerPanelAsset", View(UiScripts + "Windows/Inventory/ContainerPanel.uxml"));
+            Set(inventory, "InventoryUI", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
+            Document("MerchantUI", UiScripts + "Windows/Merchant/MerchantUI.uxml", 20, "MerchantUI");
+            Document("BlacksmithUI", UiScripts + "Windows/Blacksmith/BlacksmithUI.uxml", 20, "BlacksmithUI");
+            Document("PetShopUI", UiScripts + "Windows/PetShop/PetShopUI.uxml", 20, "PetShopUI");
+            var pause = Document("PauseMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 40, "PauseMenuUI");
+            Set(pause, "PauseMenuUI", "graphicsPanelAsset", View(UiScripts + "Windows/PauseMenu/GraphicsSettingsPanel.uxml"));
+            Set(pause, "PauseMenuUI", "audioPanelAsset", View(UiScripts + "Windows/PauseMenu/AudioSettingsPanel.uxml"));
+            Set(pause, "PauseMenuUI", "controlsPanelAsset", View(UiScripts + "Windows/PauseMenu/ControlsSettingsPanel.uxml"));
+            var hud = Document("HUD", UiScripts + "HUD/PlayerHUD.uxml", 0, "PlayerHUDController");
+            Set(hud, "PlayerHUDController", "uiDocument", hud.GetComponent<UIDocument>());
+            Document("PetHUD", UiScripts + "HUD/PetHudUI.uxml", 0, "PetHudUI");
+            var reticle = Document("LockOnReticle", UiScripts + "HUD/LockOnReticleUI.uxml", 0, "LockOnReticleUI");
+            Set(reticle, "LockOnReticleUI", "uiDocument", reticle.GetComponent<UIDocument>());
+            var floating = Document("FloatingDamage", UiScripts + "Feedback/FloatingDamageUI.uxml", 5, "FloatingDamageUI");
+            Set(floating, "FloatingDamageUI", "uiDocument", floating.GetComponent<UIDocument>());
+            var manager = Obj("UIManager", "UIManager");
+            Set(manager, "UIManager", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
         }
 
         static void GameplayScene(Scene scene)
@@ -110,6 +136,7 @@ namespace UnityPlayer
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
+            GameplayUi(hero);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");
             var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
