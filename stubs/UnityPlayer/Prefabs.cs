@@ -38,9 +38,13 @@ namespace UnityPlayer
             "EnemyVision", "EnemyAttack", "EnemyBrain", "EnemyNavigation", "EnemyCombatMovement");
 
         /// 005 UI: the death screen (DeathScreenUI.Create) and the loading screen (Core's SceneLoader), each a
-        /// UIDocument with its view and the panel settings the scenes' documents share.
+        /// UIDocument with its view and the panel settings the scenes' documents share; the dynamic CJK font
+        /// the new game's name check needs (without it every name is refused).
         static void UI()
         {
+            var font = ScriptableObject.CreateInstance<UnityEngine.TextCore.Text.FontAsset>();
+            font.name = "CjkFont";
+            Resources.Register("Localization/CjkFont", font);
             Screen("UI/DeathScreen", "Windows/Death/DeathScreenUI.uxml", 50, "DeathScreenUI");
             Screen("UI/LoadingScreen", "Menus/LoadingScreenUI.uxml", 100, "LoadingScreenUI");
         }

@@ -36,7 +36,17 @@ namespace UnityEngine.UIElements
 
         public UIDocument parentUI => null;
 
-        public VisualElement rootVisualElement => m_root ??= NewRoot();
+        // The document comes first (the engine runs it at execution order -100), so a script's Awake on a scene's
+        // object already finds the tree built from the view.
+        public VisualElement rootVisualElement
+        {
+            get
+            {
+                m_root ??= NewRoot();
+                if (m_built == null && sourceAsset != null && enabled && gameObject.activeInHierarchy) Build(false);
+                return m_root;
+            }
+        }
 
         TemplateContainer NewRoot() => new TemplateContainer(name) { name = name + "-container" };
 
@@ -58,7 +68,7 @@ namespace UnityEngine.UIElements
         // document was disabled, as the engine builds the tree again on enable.
         void Build(bool again)
         {
-            var root = rootVisualElement;
+            var root = m_root ??= NewRoot();
             if (sourceAsset == null || sourceAsset == m_built && !again) return;
             root.Clear();
             sourceAsset.CloneTree(root);
