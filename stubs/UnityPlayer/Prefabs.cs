@@ -14,6 +14,7 @@ namespace UnityPlayer
         {
             Enemies();
             UI();
+            Pets();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -56,6 +57,13 @@ namespace UnityPlayer
             doc.panelSettings = Scenes.Panel;
             doc.visualTreeAsset = Scenes.View(Scenes.UiScripts + view);
             doc.sortingOrder = sortingOrder;
+        }
+
+        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
+        static void Pets()
+        {
+            Blank("Pets/Prefabs/Otter", "PetCompanion", "PetAnimator");
+            Blank("Pets/Prefabs/FrenchBulldog", "PetCompanion", "PetAnimator");
         }
     }
 }

@@ -5,8 +5,9 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
+using UnityEngine.SceneManagement;
 
 namespace UnityPlayer
 {
@@ -126,16 +127,17 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
-            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem");
-            Obj("Settings", "SettingsService");
+            var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
+            var settings = Obj("Settings", "SettingsService");   // a SettingsService kept from the menu destroys a later copy's object
             var inventory = Obj("InventoryManager", "InventoryManager");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
-                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper");
+                "RangedWeaponController", "CameraBoom", "PlayerInteractionManager", "ItemDropper", "Animator");
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
+            Hero(hero, settings, camera);
             GameplayUi(hero);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");
@@ -143,5 +145,42 @@ namespace UnityPlayer
             Set(world, "DayNightCycle", "sun", sun.GetComponent<Light>());
             Set(world, "DayNightCycle", "preset", Asset("DayNightPreset", "ApplyDefaults"));
         }
+
+        /// The hero's references, as the scene's inspector sets them: the input actions asset on its
+        /// PlayerInput (the "Player" map, sending messages), its capsule standing on its feet, the
+        /// hand and back handles, the camera boom's pivot and virtual camera, the prompt's document.
+        static void Hero(GameObject hero, GameObject settings, GameObject camera)
+        {
+            var actions = Resources.Load<InputActionAsset>("InputSystem_Actions");
+            Set(hero, "PlayerInput", "m_Actions", actions);
+            Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
+            Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
+            Set(settings, "SettingsService", "gameInputActions", actions);
+            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
+            Set(hero, "CharacterController", "m_Height", 1.8f);
+            Set(hero, "CharacterController", "m_Radius", 0.28f);
+            Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
+            Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
+            Set(hero, "CombatController", "lightAttacks", "res:HeroAttacks/Light_01,res:HeroAttacks/Light_02");
+            Set(hero, "CombatController", "heavyAttacks", "res:HeroAttacks/Heavy_01");
+            Set(hero, "CombatController", "riposteAttack", "res:HeroAttacks/Riposte");
+            foreach (var handle in new[] { "leftHandle", "rightHandle", "backHandle" })
+            {
+                var t = new GameObject(char.ToUpperInvariant(handle[0]) + handle.Substring(1)).transform;
+                t.SetParent(hero.transform, false);
+                Set(hero, "PlayerEquipment", handle, t);
+            }
+            Set(hero, "CameraBoom", "pivot", new GameObject("CameraPivot").transform);
+            Set(hero, "CameraBoom", "boomCamera", Obj("BoomCamera", "CinemachineCamera", "CinemachineThirdPersonFollow").GetComponent("CinemachineCamera"));
+            var prompt = Obj("InteractionPromptUI", "UIDocument");
+            Set(prompt, "UIDocument", "m_PanelSettings", ScreenPanel);
+            Set(hero, "PlayerInteractionManager", "uiDocument", prompt.GetComponent("UIDocument"));
+            Set(hero, "PlayerInteractionManager", "gameInputActions", actions);
+            Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
+        }
+
+        /// The screen-space panel the gameplay scene's documents share.
+        static PanelSettings ScreenPanel => s_screen != null ? s_screen : s_screen = ScriptableObject.CreateInstance<PanelSettings>();
+        static PanelSettings s_screen;
     }
 }
