@@ -515,7 +515,7 @@ namespace Assets.Project.UI.Scripts.Windows.PetShop
                 if (offer == null || string.IsNullOrEmpty(offer.upgradeId)) continue;
                 bool learned = roster.HasUpgrade(pet.Id, offer.upgradeId);
                 var required = PetUpgrades.Requirement(offer.upgradeId);
-                bool valid = roster.CanTrain(pet.Id, offer.upgradeId, ref reason);
+                bool valid = roster.CanTrain(pet.Id, offer.upgradeId, out reason);
                 string button;
                 // Label priority: learned, then the bare price when the pet is not adopted, then
                 // the missing prerequisite (the keeper's display name, or the raw id when the
