@@ -15,6 +15,8 @@ namespace UnityPlayer
             Enemies();
             UI();
             Pets();
+            Environment();
+            Player();
         }
 
         /// A blank prefab with those game components, registered at that Resources path.
@@ -59,11 +61,32 @@ namespace UnityPlayer
             doc.sortingOrder = sortingOrder;
         }
 
-        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator.
+        /// 001 Environment: the town portal a scroll opens (TownPortalSystem.PrefabResource) and the forest's squirrel
+        /// (ForestWildlife), each carrying just its behaviour and the collider it requires.
+        static void Environment()
+        {
+            Blank("Portal/TownPortal", "BoxCollider", "TownPortal");
+            Blank("Wildlife/Squirrel", "SquirrelLife");
+        }
+
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition).
+        static void Player() => Blank("Projectiles/Projectile", "RangedProjectile");
+
+        /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
+        /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets,
+        /// on the "Pet" layer with the trigger the hero's interaction scan finds it by.
         static void Pets()
         {
-            Blank("Pets/Prefabs/Otter", "PetCompanion", "PetAnimator");
-            Blank("Pets/Prefabs/FrenchBulldog", "PetCompanion", "PetAnimator");
+            foreach (var name in new[] { "Otter", "FrenchBulldog" })
+            {
+                var pet = Blank("Pets/Prefabs/" + name, "PetCompanion", "PetAnimator", "SphereCollider");
+                pet.layer = LayerMask.NameToLayer("Pet");
+                Scenes.Set(pet, "SphereCollider", "m_IsTrigger", true);
+                var visual = new GameObject("Visual").transform;
+                visual.SetParent(pet.transform, false);
+                Scenes.Set(pet, "PetAnimator", "visual", visual);
+                Scenes.Set(pet, "PetAnimator", "definition", "res:Pets/" + name);
+            }
         }
     }
 }

@@ -128,8 +128,9 @@ namespace UnityPlayer
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
-            var settings = Obj("Settings", "SettingsService");   // a SettingsService kept from the menu destroys a later copy's object
+            var settings = Obj("Settings", "SettingsService"); // kept across scenes (DontDestroyOnLoad), so not with the scene's systems
             var inventory = Obj("InventoryManager", "InventoryManager");
+            Obj("ItemDatabase", "ItemDatabase");
             var spawn = Obj("SpawnPoint", "SpawnPoint");
             var hero = Obj("Hero", "CharacterController", "ThirdPersonController", "PlayerInput", "GameAssetsInputs", "PlayerStats",
                 "CombatController", "CombatComboEffects", "PlayerDamageable", "PlayerWeaponAnimator", "LockOnSystem", "PlayerEquipment",
@@ -137,6 +138,7 @@ namespace UnityPlayer
             hero.tag = "Player";
             Add(hero, "PlayerCutscene"); // the cutscenes' hero and camera (Core's Cinematics.Cutscene)
             hero.layer = LayerMask.NameToLayer("Player");
+            Bones(hero);
             Hero(hero, settings, camera);
             GameplayUi(hero);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
@@ -156,9 +158,10 @@ namespace UnityPlayer
             Set(hero, "PlayerInput", "m_DefaultActionMap", "Player");
             Set(hero, "PlayerInput", "m_NotificationBehavior", PlayerNotifications.SendMessages);
             Set(settings, "SettingsService", "gameInputActions", actions);
-            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.93f, 0f));
-            Set(hero, "CharacterController", "m_Height", 1.8f);
-            Set(hero, "CharacterController", "m_Radius", 0.28f);
+            Set(hero, "CharacterController", "m_Center", new Vector3(0f, 0.43f, 0f)); // the game's own hero size (.8 x .18, as its
+            Set(hero, "CharacterController", "m_Height", 0.8f);                        // gestures fall back to): it stands .22 from
+            Set(hero, "CharacterController", "m_Radius", 0.18f);                       // a door it pushes
+            Set(hero, "CharacterController", "m_SkinWidth", 0.03f);
             Set(hero, "ThirdPersonController", "GroundLayers", (LayerMask)LayerMask.GetMask("Default", "Ground"));
             Set(hero, "CombatController", "animator", hero.GetComponent<Animator>());
             Set(hero, "CombatController", "lightAttacks", "res:HeroAttacks/Light_01,res:HeroAttacks/Light_02");
@@ -177,6 +180,28 @@ namespace UnityPlayer
             Set(hero, "PlayerInteractionManager", "uiDocument", prompt.GetComponent("UIDocument"));
             Set(hero, "PlayerInteractionManager", "gameInputActions", actions);
             Set(hero, "PlayerInteractionManager", "mainCamera", camera.GetComponent("Camera"));
+        }
+
+        /// The hero model's named bones that its gesture rigs (door, lever, pickup, ladder) find and pose:
+        /// a blank hierarchy under the model "Urso" (the model is art), hips and upper body over the feet, arms hanging at the sides.
+        static void Bones(GameObject hero)
+        {
+            Transform Bone(string name, Transform parent, float x, float y, float z)
+            {
+                var t = new GameObject(name).transform;
+                t.SetParent(parent, false);
+                t.localPosition = new Vector3(x, y, z);
+                return t;
+            }
+            var model = Bone("Urso", hero.transform, 0f, 0f, 0f);
+            var hips = Bone("body_bottom", model, 0f, .28f, 0f);
+            var torso = Bone("torso", Bone("body_top", model, 0f, .34f, 0f), 0f, .04f, 0f);
+            Bone("head", torso, 0f, .2f, 0f);
+            foreach (var (side, x) in new[] { ("left", -1f), ("right", 1f) })
+            {
+                Bone(side + "_hand", Bone(side + "_arm_bottom", Bone(side + "_arm", torso, .1f * x, .08f, 0f), 0f, -.2f, 0f), 0f, -.155f, .01f);
+                Bone(side + "_leg_bottom", Bone(side + "_leg", hips, .07f * x, 0f, 0f), 0f, -.13f, 0f);
+            }
         }
 
         /// The screen-space panel the gameplay scene's documents share.
