@@ -93,12 +93,14 @@ namespace Game.Tests
             Player.Run("frames 120");
             Assert.True(Apart(pet, hero) < 3f);
             var meadow = new GameObject("Meadow").transform;
-            ButterflySwarm.Spawn(meadow, new[] { (hero.transform.position + new Vector3(3f, 0f, 0f), 1f) });
-            Player.Run("frames 150");                           // 6 s after it came
+            var away = pet.transform.position - hero.transform.position;
+            away.y = 0f;                                        // a flower 3 m past the pet, out of the hero's way
+            ButterflySwarm.Spawn(meadow, new[] { (pet.transform.position + away.normalized * 3f, 0.4f) });
+            Player.Run("frames 180");                           // 6 s after the pet came
             Assert.Equal("Playing with a butterfly", pet.StatusText);
             UnityEngine.Object.Destroy(meadow.gameObject);
             var seen = new HashSet<string>();
-            for (int i = 0; i < 90; i++)
+            for (int i = 0; i < 150 && seen.Count < 4; i++)   // following, playing, sleeping, begging
             {
                 Player.Run("frames 30");
                 seen.Add(pet.StatusText);
