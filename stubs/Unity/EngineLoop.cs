@@ -173,6 +173,7 @@ namespace UnityEngine
             s_destroys.Clear();
             s_invokes.Clear();
             Time.Reset();
+            Random.InitState(12345);
             Application.ResetQuit();
             SceneManagement.SceneManager.Reset();
             Resources.ResetCache();
