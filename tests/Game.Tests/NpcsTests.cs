@@ -277,5 +277,52 @@ namespace Game.Tests
             Assert.False(Cutscene.IsPlaying);
             Assert.Equal(1, Storage.Player.Get(TunnelExitCutscene.SeenKey, -1));
         }
+        [Fact]
+        public void TheLightExperimentFreesAndFitsTheCrystalTurnsThePrismAndLightsTheGlass()
+        {
+            Boot("PrismGarden");
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 30");
+            Storage.Player.Set(ArcaneResearch.Samples, 1);
+            Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
+            Transform At(string name, float x, float z, float yaw = 0) { var t = new GameObject(name).transform; t.SetPositionAndRotation(new Vector3(x, 0.85f, z), Quaternion.Euler(0, yaw, 0)); return t; }
+            var knot = new GameObject("Knot").AddComponent<ResearchResinKnot>();
+            var stone = At("Stone", -0.8f, 0.6f);
+            stone.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            var crystal = stone.gameObject.AddComponent<ResearchFocusCrystal>();
+            crystal.Configure(false, stone, stone, stone.position, new Vector3(0.5f, 0.85f, 1.5f), null, knot);
+            var socket = At("Socket", 0.5f, 1.5f).gameObject.AddComponent<ResearchCrystalSocket>();
+            socket.Configure(crystal);
+            var prism = At("Prism", 0.5f, 0).gameObject.AddComponent<ResearchPrism>();
+            prism.Configure(0, 4, At("Sheet", 0.5f, 0), null);  // 90°: it sends the light back
+            Player.Run("spawn Ambrosio MageResearch -3 0.85 0");
+            var mage = UnityPlayer.Player.Find("Ambrosio").GetComponent<MageResearch>();
+            mage.ConfigureGarden(null, null, At("Bench", -3, 0), null, null, new[] { prism }, At("Source", -2, 0, 90),
+                At("Glass", 0.5f, 3.5f), null, null, null, null, null, null, null);
+            mage.ConfigureFocusCrystals(new[] { crystal });
+            Player.Run("frames 2");
+
+            Assert.False(crystal.Released);
+            knot.TakeDamage(5f, stone.position);                           // the hero's blow breaks the amber
+            Assert.True(crystal.Released && knot.Broken);
+            Assert.True(crystal.Interact());                               // the hero's pickup gesture
+            Player.Run("frames 200");
+            Assert.True(CrystalCarry.IsHolding(crystal.StateKey));
+            Assert.True(socket.Interact());                                // and his fitting gesture
+            Player.Run("frames 250");
+            Assert.True(crystal.Ready);
+            Assert.True(prism.Interact());                                 // he holds the prism
+            Player.Run("frames 200");
+            Assert.True(prism.Holding);
+            Assert.False(mage.ReceiverLit);
+            prism.TurnHeld(1);                                             // and turns it 45°
+            Player.Run("frames 60");
+            Assert.Equal(6, Storage.Player.Get(ArcaneResearch.LensKey(0)));
+            Assert.True(mage.ReceiverLit);                                 // prism, crystal, glass
+            Player.Run("frames 200");
+            Assert.True(ArcaneResearch.Done(ArcaneResearch.Experiment));   // held lit for 3 s
+        }
     }
 }
