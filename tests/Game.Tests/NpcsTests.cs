@@ -1,5 +1,6 @@
 using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.GameState;
 using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
@@ -29,6 +30,14 @@ namespace Game.Tests
             Player.Run("frames 1");
             Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
             return UnityPlayer.Player.Find(name).GetComponent<T>();
+        }
+
+        void Floor()
+        {
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 30");
         }
 
         /// Picks a choice of the open conversation by its text.
@@ -281,10 +290,7 @@ namespace Game.Tests
         public void TheLightExperimentFreesAndFitsTheCrystalTurnsThePrismAndLightsTheGlass()
         {
             Boot("PrismGarden");
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
-            Player.Run("frames 30");
+            Floor();
             Storage.Player.Set(ArcaneResearch.Samples, 1);
             Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
             Transform At(string name, float x, float z, float yaw = 0) { var t = new GameObject(name).transform; t.SetPositionAndRotation(new Vector3(x, 0.85f, z), Quaternion.Euler(0, yaw, 0)); return t; }
@@ -323,6 +329,48 @@ namespace Game.Tests
             Assert.True(mage.ReceiverLit);                                 // prism, crystal, glass
             Player.Run("frames 200");
             Assert.True(ArcaneResearch.Done(ArcaneResearch.Experiment));   // held lit for 3 s
+        }
+        [Fact]
+        public void TheRoseKnightClosesTheGateUnderAttackAndHandsOverHisSword()
+        {
+            var knight = Place<GuardChangeEncounter>("Knight");
+            Floor();
+            GameObject.Find("Knight").transform.position = new Vector3(0, 0, 18);
+            var actor = new GameObject("Actor").AddComponent<GuardChangeActor>();
+            actor.transform.SetParent(knight.transform, false);
+            actor.HandSword = new GameObject("Sword").transform;
+            actor.HandSword.SetParent(actor.transform, false);
+            actor.HandSword.localPosition = new Vector3(0.3f, 1f, 0.4f);
+            knight.Configure(actor, new GameObject("Wheel").transform, new GameObject("Gate").transform, null, null, Resources.Load<GameObject>("Enemies/Enemy_Generic"),
+                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 27) });
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = new Vector3(0, 0, 17);
+            Storage.World.Set(CampaignProgress.Judge, 1);                 // chapter 2: the ossuary
+            Storage.Player.Set(ChangingGuard.Seen, 1);
+            knight.Interact();
+            Choose("I'll cover you.");
+            Player.Run("frames 60");                                       // he walks to the winch
+            Assert.Equal(1, Storage.Player.Get(ChangingGuard.AtWinch, -1));
+            knight.Interact();
+            Choose("I'm ready. Start turning.");
+            Player.Run("frames 90");
+            Assert.True(knight.Running && knight.LivingRaiders > 0 && knight.Fraction > 0);
+            knight.TakeHit(20f, knight.transform.position + Vector3.forward, 1f); // a raider's blow
+            Assert.Equal(200f, knight.Resolve);
+            Assert.True(knight.InterruptedFor > 0);
+
+            Storage.Player.Set("core:changing_guard/progress", 990);       // a save near the end, loaded
+            EventBus.Publish(new GameLoadedEvent("slot"));
+            Assert.Equal(0, knight.LivingRaiders);
+            knight.Interact();
+            Choose("I'm ready. Start turning.");
+            Player.Run("frames 200");
+            Assert.True(ChangingGuard.IsClosed && !knight.Running);
+            knight.Interact();
+            Choose("Take the sword.");
+            Player.Run("frames 200");                                      // the hero's pickup gesture
+            Assert.True(ChangingGuard.Complete);
+            Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), "core:isolde_sword"));
         }
     }
 }
