@@ -372,5 +372,32 @@ namespace Game.Tests
             Assert.True(ChangingGuard.Complete);
             Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), "core:isolde_sword"));
         }
+        [Fact]
+        public void CascalhoTakesTheChallengeAfterThreeWinsAndHandsOverThePrize()
+        {
+            var ring = Place<FriendlyDuelRing>("Ring", "FriendlyDuelRing.enemyPrefab res:Enemies/Enemy_Generic");
+            Player.Run("spawn Cascalho FairRingChampion 2 0 1");
+            Player.Run("set Cascalho FairRingChampion.ring obj:Ring");
+            Player.Run("frames 1");
+            var cascalho = UnityPlayer.Player.Find("Cascalho").GetComponent<FairRingChampion>();
+            Storage.Player.Set(UmaMesaParaDoisPovos.Completed, 1);
+            foreach (var bout in new[] { FriendlyDuelRing.Blade, FriendlyDuelRing.Heavy, FriendlyDuelRing.Ranged }) Storage.World.Set(bout, 1);
+            Give("core:training_gloves");
+            cascalho.Interact();
+            Choose("I'll enter the bouts.");
+            cascalho.Interact();
+            Choose("Challenge Cascalho.");
+            Player.Run("frames 2");
+            Assert.True(ring.FightingChampion && !cascalho.Visible);
+            var champion = ring.GetComponentInChildren<EnemyHealth>();
+            Assert.Equal(120f, champion.MaxHealth);                          // the ring champion of the enemy database
+            var hero = Assets.Project.Player.Scripts.Stats.PlayerStats.Active;
+            using (DamageAttribution.Begin(champion, b => DamageAttribution.Set(b, "fist", hero.gameObject)))
+                champion.TakeDamage(10000f, hero.transform.position);
+            Assert.True(FairRingChampion.Won && cascalho.Visible);
+            cascalho.Interact();
+            Choose("Take the prize gloves.");
+            Assert.True(SideQuests.IsCompleted(FairRingChampion.Quest));
+        }
     }
 }
