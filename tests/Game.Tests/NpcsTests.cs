@@ -6,6 +6,8 @@ using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Enemies.Scripts;
+using Assets.Project.Enemies.Scripts.Setup;
+using Assets.Project.Environment.Scripts;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.NPCs.Scripts;
@@ -398,6 +400,38 @@ namespace Game.Tests
             cascalho.Interact();
             Choose("Take the prize gloves.");
             Assert.True(SideQuests.IsCompleted(FairRingChampion.Quest));
+        }
+        [Fact]
+        public void TheBossIsIntroducedAtTheMistAndThenFights()
+        {
+            Boot("World");
+            Floor();
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = new Vector3(0, 0, -6);
+            Player.Run("spawn Arena EnemySpawner 0 0 12");
+            Player.Run("set Arena EnemySpawner.maxAlive 1");
+            Player.Run("set Arena EnemySpawner.defeatedStorageKey arena/boss");
+            UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>().spawnTable[0].enemyId = "core:executioner";
+            Player.Run("spawn Mist BossFogWall 0 0 2");
+            Player.Run("spawn Encounter BossEncounter");
+            var encounter = UnityPlayer.Player.Find("Encounter").GetComponent<BossEncounter>();
+            (encounter.bossId, encounter.attemptedKey, encounter.arena) = ("core:executioner", "arena/attempted", new Rect(-10, 2, 20, 20));
+            encounter.spawner = UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>();
+            encounter.walls = new[] { UnityPlayer.Player.Find("Mist").GetComponent<BossFogWall>() };
+            Player.Run("frames 10");
+            Assert.NotNull(encounter.Boss);                                 // found, and held until the fight
+            Assert.False(encounter.Active);
+
+            hero.position = new Vector3(0, 0, -1);                          // the hero walks up to the mist
+            Player.Run("frames 5");
+            Assert.True(encounter.Active && Cutscene.IsPlaying);
+            Assert.True(encounter.Boss.Health.EncounterProtected);
+            Assert.Equal(1, Storage.World.Get("arena/attempted", -1));
+            for (int i = 0; i < 150 && Cutscene.IsPlaying; i++) Player.Run("frames 5"); // the introduction plays
+            Assert.False(Cutscene.IsPlaying);
+            Assert.True(encounter.Boss.EncounterActive && !encounter.Boss.Health.EncounterProtected); // the fight is on
+            Assert.True(encounter.walls[0].IsClosed);
+            Assert.True(Vector3.Distance(hero.position, encounter.walls[0].InsidePoint) < 0.5f); // inside, the mist shut behind
         }
     }
 }
