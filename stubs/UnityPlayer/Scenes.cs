@@ -2,6 +2,7 @@
 // each builder creates the real objects the scene holds, with the references an inspector would set.
 // Types are named, not referenced, so that a game file left out of the build leaves its object out.
 using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -45,6 +46,32 @@ namespace UnityPlayer
             if (c != null) Fields.Set(c, field, value);
         }
 
+        /// A UXML view of the repository, as the inspector hands a VisualTreeAsset: `View("005_.../Menus/MainMenu.uxml")`.
+        public static VisualTreeAsset View(string path)
+        {
+            var asset = VisualTreeAsset.FromUxml(File.ReadAllText(Path.Combine(Application.RootPath, path)));
+            asset.name = Path.GetFileNameWithoutExtension(path);
+            return asset;
+        }
+
+        /// The panel settings the scenes' documents share, as one PanelSettings asset of the project.
+        public static PanelSettings Panel => s_panel != null ? s_panel : s_panel = ScriptableObject.CreateInstance<PanelSettings>();
+        static PanelSettings s_panel;
+
+        /// An object with a UIDocument showing that view, then those game components.
+        public static GameObject Document(string name, string view, float sortingOrder, params string[] types)
+        {
+            var go = Obj(name, "UIDocument");
+            var doc = go.GetComponent<UIDocument>();
+            doc.panelSettings = Panel;
+            doc.visualTreeAsset = View(view);
+            doc.sortingOrder = sortingOrder;
+            foreach (var t in types) Add(go, t);
+            return go;
+        }
+
+        public const string UiScripts = "005_AssetsProjectUIScripts/src/";
+
         /// A ScriptableObject asset as the editor creates it: a new instance with its defaults applied.
         public static ScriptableObject Asset(string type, string defaults)
         {
@@ -59,6 +86,41 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
+            var settings = Obj("Settings", "SettingsService");   // kept across scenes (DontDestroyOnLoad); a later copy destroys its object
+            Set(settings, "SettingsService", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
+            // The options window: the pause menu in main-menu mode, with its section views.
+            var options = Document("OptionsMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 1, "PauseMenuUI");
+            Set(options, "PauseMenuUI", "context", "MainMenu");
+            Set(options, "PauseMenuUI", "graphicsPanelAsset", View(UiScripts + "Windows/PauseMenu/GraphicsSettingsPanel.uxml"));
+            Set(options, "PauseMenuUI", "audioPanelAsset", View(UiScripts + "Windows/PauseMenu/AudioSettingsPanel.uxml"));
+            Set(options, "PauseMenuUI", "controlsPanelAsset", View(UiScripts + "Windows/PauseMenu/ControlsSettingsPanel.uxml"));
+            var menu = Document("MainMenu", UiScripts + "Menus/MainMenu.uxml", 0, "MainMenuController");
+            Set(menu, "MainMenuController", "optionsMenu", options.GetComponent("PauseMenuUI"));
+        }
+
+        /// 005 UI: what every gameplay scene holds: the windows, the HUD and the UIManager that finds them.
+        static void GameplayUi(GameObject hero)
+        {
+            var inventory = Document("InventoryUI", UiScripts + "Windows/Inventory/InventoryUI.uxml", 10, "InventoryUI");
+            Set(inventory, "InventoryUI", "equipmentPanelAsset", View(UiScripts + "Windows/Inventory/EquipmentPanel.uxml"));
+            Set(inventory, "InventoryUI", "containerPanelAsset", View(UiScripts + "Windows/Inventory/ContainerPanel.uxml"));
+            Set(inventory, "InventoryUI", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
+            Document("MerchantUI", UiScripts + "Windows/Merchant/MerchantUI.uxml", 20, "MerchantUI");
+            Document("BlacksmithUI", UiScripts + "Windows/Blacksmith/BlacksmithUI.uxml", 20, "BlacksmithUI");
+            Document("PetShopUI", UiScripts + "Windows/PetShop/PetShopUI.uxml", 20, "PetShopUI");
+            var pause = Document("PauseMenu", UiScripts + "Windows/PauseMenu/PauseMenu.uxml", 40, "PauseMenuUI");
+            Set(pause, "PauseMenuUI", "graphicsPanelAsset", View(UiScripts + "Windows/PauseMenu/GraphicsSettingsPanel.uxml"));
+            Set(pause, "PauseMenuUI", "audioPanelAsset", View(UiScripts + "Windows/PauseMenu/AudioSettingsPanel.uxml"));
+            Set(pause, "PauseMenuUI", "controlsPanelAsset", View(UiScripts + "Windows/PauseMenu/ControlsSettingsPanel.uxml"));
+            var hud = Document("HUD", UiScripts + "HUD/PlayerHUD.uxml", 0, "PlayerHUDController");
+            Set(hud, "PlayerHUDController", "uiDocument", hud.GetComponent<UIDocument>());
+            Document("PetHUD", UiScripts + "HUD/PetHudUI.uxml", 0, "PetHudUI");
+            var reticle = Document("LockOnReticle", UiScripts + "HUD/LockOnReticleUI.uxml", 0, "LockOnReticleUI");
+            Set(reticle, "LockOnReticleUI", "uiDocument", reticle.GetComponent<UIDocument>());
+            var floating = Document("FloatingDamage", UiScripts + "Feedback/FloatingDamageUI.uxml", 5, "FloatingDamageUI");
+            Set(floating, "FloatingDamageUI", "uiDocument", floating.GetComponent<UIDocument>());
+            var manager = Obj("UIManager", "UIManager");
+            Set(manager, "UIManager", "gameInputActions", Resources.Load<UnityEngine.InputSystem.InputActionAsset>("InputSystem_Actions"));
         }
 
         static void GameplayScene(Scene scene)
@@ -78,6 +140,7 @@ namespace UnityPlayer
             hero.layer = LayerMask.NameToLayer("Player");
             Bones(hero);
             Hero(hero, settings, camera);
+            GameplayUi(hero);
             // The world's day, weather and areas: the sun light and the day preset as created (its defaults).
             var sun = Obj("Sun", "Light");
             var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
