@@ -251,5 +251,59 @@ namespace Game.Tests
             Player.Run("send Hero OnAttackHit");
             Assert.Equal("core:training_dummy", Assert.Single(hits).DummyId);
         }
+
+        [Fact]
+        public void HeroPushesABlockOverIceOntoThePlateAndSealsTheTrial()
+        {
+            var hero = Play();
+            hero.position = new Vector3(0.5f, 0f, -0.8f);
+            Player.Run("spawn Block BoxCollider,PushBlock 0.5 0 0.5");
+            Player.Run("set Block BoxCollider.m_Center 0,0.5,0");
+            Player.Run("set Block PushBlock.storageKey trial/block");
+            Player.Run("spawn Ice IceFloor");
+            Player.Run("spawn Seal BlockSeal");
+            Place<PressurePlate>("Plate", "storageKey trial/plate").transform.position = new Vector3(0.5f, 0f, 3.5f);
+            UnityPlayer.Player.Find("Ice").GetComponent<IceFloor>().Configure(new[] { new Vector2Int(0, 1), new Vector2Int(0, 2) });
+            UnityPlayer.Player.Find("Seal").GetComponent<BlockSeal>().Configure(new[] { new Vector2Int(0, 3) }, "trial/sealed", "");
+            Player.Run("press <Keyboard>/w");
+            Player.Run("frames 40");
+            Player.Run("release <Keyboard>/w");
+            Player.Run("frames 60");
+            var block = UnityPlayer.Player.Find("Block").GetComponent<PushBlock>();
+            Assert.Equal(new Vector2Int(0, 3), block.Cell);
+            Assert.Equal(PushBlock.Pack(block.Cell), Storage.World.Get("core:trial/block"));
+            Assert.Equal(1, Storage.World.Get("core:trial/plate"));
+            Assert.Equal(1, Storage.World.Get("core:trial/sealed"));
+        }
+
+        [Fact]
+        public void CrowBellsRungInTheVoicedOrderWakeTheHollowsCall()
+        {
+            Play();
+            Storage.Player.Set("core:request/crows_eggs.state", SideQuests.Taken);
+            foreach (var step in new[] { "briefed", "coop", "black_feathers_reported", "feather_link", "night_plan", "illusion_found" })
+                Storage.Player.Set("core:request/crows_eggs/" + step, 1);
+            Storage.Player.Set("core:request/crows_eggs/voice_order", 1); // field, hearth, river
+            Player.Run("spawn Bells CrowSignalPuzzle");
+            for (int i = 0; i < 3; i++)
+            {
+                Player.Run($"spawn Bell{i} CrowSignalBell 0 0 {2 + i}");
+                Player.Run($"set Bell{i} CrowSignalBell.puzzle obj:Bells");
+                Player.Run($"set Bell{i} CrowSignalBell.bell {i}");
+            }
+            Player.Run("spawn Flock Transform");
+            Player.Run("spawn Hollow CrowHollow 0 0 3");
+            Player.Run("set Hollow CrowHollow.flock obj:Flock");
+            Player.Run("frames 2");
+            var bells = Enumerable.Range(0, 3).Select(i => UnityPlayer.Player.Find("Bell" + i).GetComponent<CrowSignalBell>()).ToArray();
+            bells[1].Interact(); // wrong first bell: the echo starts over
+            Assert.Equal(0, UnityPlayer.Player.Find("Bells").GetComponent<CrowSignalPuzzle>().Progress);
+            foreach (var bell in bells) bell.Interact();
+            Assert.Equal(1, Storage.Player.Get("core:request/crows_eggs/three_calls"));
+            Assert.False(bells[0].CanInteract());
+            Player.Run("frames 480");
+            Assert.Equal(1, Storage.Player.Get("core:request/crows_eggs/hollow_called"));
+            Assert.True(UnityPlayer.Player.Find("Flock").activeSelf);
+        }
     }
 }
