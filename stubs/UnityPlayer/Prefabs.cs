@@ -47,8 +47,13 @@ namespace UnityPlayer
             Blank("Wildlife/Squirrel", "SquirrelLife");
         }
 
-        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition).
-        static void Player() => Blank("Projectiles/Projectile", "RangedProjectile");
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition), and the
+        /// lost cargo the hero holds in his paws (PlayerCargoCarry.ResourcePath; its model is art).
+        static void Player()
+        {
+            Blank("Projectiles/Projectile", "RangedProjectile");
+            Blank("HeroInteractions/RecoveredCargo");
+        }
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
         /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets,

@@ -305,5 +305,29 @@ namespace Game.Tests
             Assert.Equal(1, Storage.Player.Get("core:request/crows_eggs/hollow_called"));
             Assert.True(UnityPlayer.Player.Find("Flock").activeSelf);
         }
+
+        [Fact]
+        public void LostCargoIsExaminedThenOpenedAndCarriedOnceTheThiefFalls()
+        {
+            Play();
+            Storage.Player.Set("core:request/lost_cargo.state", SideQuests.Taken);
+            foreach (var step in new[] { "briefed", "crate" }) Storage.Player.Set("core:request/lost_cargo/" + step, 1);
+            Player.Run("spawn Crate LostCargoBox 0 0 1.2");
+            Player.Run("spawn chest_lid Transform 0 0.4 1.2");
+            UnityPlayer.Player.Find("chest_lid").transform.SetParent(UnityPlayer.Player.Find("Crate").transform, true);
+            Player.Run("frames 2");
+            var crate = UnityPlayer.Player.Find("Crate").GetComponent<LostCargoBox>();
+            bool examined = false;
+            crate.Examine = () => examined = true; // the scene's ambush
+            Assert.True(crate.Interact() && examined);
+            Storage.Player.Set("core:request/lost_cargo/thief", 1);
+            crate.Interact();
+            Player.Run("frames 150");
+            Assert.True(crate.Opened);
+            crate.Interact();
+            Player.Run("frames 150");
+            Assert.True(CargoCarry.IsHeld);
+            Assert.Equal(1, Storage.Player.Get("core:request/lost_cargo/recovered"));
+        }
     }
 }
