@@ -329,5 +329,26 @@ namespace Game.Tests
             Assert.True(CargoCarry.IsHeld);
             Assert.Equal(1, Storage.Player.Get("core:request/lost_cargo/recovered"));
         }
+
+        [Fact]
+        public void WildlifeLivesInTheFrameLoopAndTheSquirrelFleesUpATree()
+        {
+            Play();
+            Player.Run("spawn Tree_Oak TreePerchAnchor 5 0 5");
+            Player.Run("set Tree_Oak TreePerchAnchor.localPoint 0,3,0");
+            Player.Run("spawn Owl OwlLife -3 2 4");
+            Player.Run("spawn Crow CrowLife 3 0 -4");
+            Player.Run("spawn Goat FarmAnimal -2 0 -2");
+            Player.Run("spawn Bush_Fern MeshRenderer 0.5 0 0.5");
+            Player.Run("spawn Bobber FishingBobber 4 0 -1");
+            Player.Run("frames 1");
+            ForestPerches.Refresh(SceneManager.GetActiveScene());
+            var squirrel = Object.Instantiate(Resources.Load<GameObject>(SquirrelLife.Resource), new Vector3(1.5f, 0f, 1.5f), Quaternion.identity).GetComponent<SquirrelLife>();
+            new GameObject("Butterfly").AddComponent<Butterfly>().Init(new Vector3(-1f, 0f, 1f), 2f, Assets.Project.Core.Scripts.Fx.PetFxKind.ButterflyWingA, 7);
+            UnityPlayer.Player.Find("Bobber").GetComponent<FishingBobber>().Settle(new Vector3(4f, 0f, -1f));
+            Player.Run("frames 400");
+            Assert.Equal(SquirrelActivity.Perched, squirrel.Activity);
+            Assert.Equal("Tree_Oak", squirrel.CurrentTree.name);
+        }
     }
 }
