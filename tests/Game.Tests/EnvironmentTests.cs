@@ -350,5 +350,30 @@ namespace Game.Tests
             Assert.Equal(SquirrelActivity.Perched, squirrel.Activity);
             Assert.Equal("Tree_Oak", squirrel.CurrentTree.name);
         }
+
+        [Fact]
+        public void NoticeBoardQuestSpotInscriptionDisplayAndLedgerRecordTheirChoices()
+        {
+            Play();
+            Conversation shown = null;
+            Conversation.Open = c => { shown = c; return true; };
+            void Choose(IInteractable what, string text) { shown = null; what.Interact(); shown.Choices.First(c => c.Text.StartsWith(text)).Confirm(); }
+            Storage.Player.Set("core:estrondo_no_moinho.told", 1);
+            Choose(Place<QuestBoard>("Board"), "Take the notice: The Lost Cargo");
+            var cargo = SideQuests.Find("core:request/lost_cargo");
+            Assert.True(SideQuests.IsTaken(cargo));
+            SideQuests.HearBriefing(cargo);
+            Player.Run("spawn Tracks Transform");
+            Choose(Place<QuestSpot>("Hideout", "questId core:request/lost_cargo", "flagKey core:request/lost_cargo/crate", "prompt Search the hideout", "after obj:Tracks"), "Search the hideout");
+            Assert.True(SideQuests.StepDone(cargo, 0) && UnityPlayer.Player.Find("Tracks").activeSelf);
+            Choose(Place<WorldInscription>("Stone", "lines Here lies the miller.", "readStorageKey core:clue/miller"), "Memorize");
+            Assert.Equal(1, Storage.Player.Get("core:clue/miller"));
+            Choose(Place<AdventureDiscovery>("Display", "weapon isolde_sword", "title Isolde's sword"), "Take the weapon.");
+            Assert.True(AdventureArsenal.Received("isolde_sword") && PlayerItems.Has("core:isolde_sword"));
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            Choose(Place<HomeLedger>("Ledger"), "Recover stored belongings");
+            Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
+            Conversation.Open = null;
+        }
     }
 }
