@@ -375,5 +375,26 @@ namespace Game.Tests
             Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
             Conversation.Open = null;
         }
+
+        [Fact]
+        public void ColdPoisonWaterAndCampfireHurtTheHeroAndALitHearthWarmsHim()
+        {
+            var hero = Play();
+            Player.Run($"spawn Fire CampfireHazard {hero.position.x} 0 {hero.position.z}");
+            Player.Run("spawn Pass ColdZone");
+            Player.Run("spawn Hearth WarmthSource 2 0 0");
+            Player.Run("set Hearth WarmthSource.litKey camp/hearth_lit");
+            Player.Run("spawn Pond MeshFilter,MeshRenderer,WaterBody,PoisonWater");
+            UnityPlayer.Player.Find("Pond").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(8f, 1f, 8f)) };
+            Player.Run("frames 120");
+            var stats = hero.GetComponent<PlayerStats>();
+            var frost = hero.GetComponent<PlayerFrost>();
+            Assert.True(stats.CurrentHealth < stats.MaxHealth && hero.GetComponent<PlayerPoison>().Meter.Buildup > 0f);
+            float chill = frost.Meter.Buildup;
+            Assert.True(chill > 0f && !frost.IsWarm);
+            Storage.World.Set("core:camp/hearth_lit", 1);
+            Player.Run("frames 30");
+            Assert.True(frost.IsWarm && frost.Meter.Buildup < chill);
+        }
     }
 }
