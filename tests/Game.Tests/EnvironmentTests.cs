@@ -1,3 +1,4 @@
+using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Environment.Scripts;
@@ -395,6 +396,25 @@ namespace Game.Tests
             Storage.World.Set("core:camp/hearth_lit", 1);
             Player.Run("frames 30");
             Assert.True(frost.IsWarm && frost.Meter.Buildup < chill);
+        }
+
+        [Fact]
+        public void ShopDoorKeepsItsHoursAndTheLampLightsAtNight()
+        {
+            Boot("World");
+            Player.Run("spawn Lamp Light,NightLight 10 0 10");
+            Player.Run("set Lamp NightLight.lights obj:Lamp");
+            Player.Run("spawn ShopDoor HouseDoor 6 0 0");
+            Player.Run("set ShopDoor HouseDoor.openFrom 8");
+            Player.Run("set ShopDoor HouseDoor.openUntil 18");
+            var door = UnityPlayer.Player.Find("ShopDoor").GetComponent<HouseDoor>();
+            var lamp = UnityPlayer.Player.Find("Lamp").GetComponent<Light>();
+            WorldClock.Current.SetTime(10f, 1);
+            Player.Run("frames 60");
+            Assert.True(door.IsOpen && !lamp.enabled);
+            WorldClock.Current.SetTime(23f, 1);
+            Player.Run("frames 60");
+            Assert.True(!door.IsOpen && lamp.enabled);
         }
     }
 }
