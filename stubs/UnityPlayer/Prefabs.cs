@@ -47,8 +47,14 @@ namespace UnityPlayer
             Blank("Wildlife/Squirrel", "SquirrelLife");
         }
 
-        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition).
-        static void Player() => Blank("Projectiles/Projectile", "RangedProjectile");
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition), and
+        /// the hero's bed and stand clips (PlayerBedRest and the gestures' walk), blank: the art is not written.
+        static void Player()
+        {
+            Blank("Projectiles/Projectile", "RangedProjectile");
+            foreach (var clip in new[] { "bed_walk", "bed_enter", "bed_sleep", "bed_exit", "stand_stow" })
+                Resources.Register("HeroInteractions/" + clip, new AnimationClip { name = clip });
+        }
 
         /// 008 Pets: each PetDefinition's prefab (Resources/Pets/*.json), carrying PetCompanion and its PetAnimator,
         /// whose serialized model (a blank "Visual" child: the art is not written) and definition the inspector sets,

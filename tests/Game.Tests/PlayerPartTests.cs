@@ -10,10 +10,13 @@ using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Core.Scripts.GameState;
+using Assets.Project.Core.Scripts.Interaction;
+using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Player.Scripts.Combat;
 using Assets.Project.Player.Scripts.Interaction;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
+using Assets.Project.Player.Scripts.Training;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -348,6 +351,31 @@ namespace Game.Tests
             Player.Run("send Hero OnAttackHit");
             Assert.Equal(stats.MaxMana - 15f, stats.CurrentMana);
             Assert.Equal(2, ranged.Arrows);
+        }
+        [Fact]
+        public void HeroRestsInHisBedUntilNightfallAndRevives()
+        {
+            var hero = World();
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            Player.Run("spawn Bed HomeRest,BoxCollider 0 0 1.4");
+            Player.Run("set Bed BoxCollider.m_IsTrigger true");
+            Player.Run("spawn Slot_0 Transform 0 0.3 1.4");
+            Player.Run("frames 1");
+            UnityPlayer.Player.Find("Slot_0").transform.SetParent(GameObject.Find("Bed").transform, true);
+            Conversation menu = null;
+            Conversation.Open = c => { menu = c; return true; };
+            var stats = hero.GetComponent<PlayerStats>();
+            stats.TakeDamage(30f);
+            Player.Run("frames 10");
+            Player.Run("press <Keyboard>/e");
+            Player.Run("frames 1");
+            Player.Run("release <Keyboard>/e");
+            menu.Choices.Single(c => c.Text == "Rest until nightfall.").Confirm();
+            Player.Run("frames 900");                                         // to bed, asleep, the time-lapse, up again
+            Assert.False(hero.GetComponent<PlayerBedRest>().IsActive);
+            Assert.Equal((stats.MaxHealth, 20f), (stats.CurrentHealth, Mathf.Round(WorldClock.Current.Hour)));
+            Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
+            Conversation.Open = null;
         }
     }
 }
