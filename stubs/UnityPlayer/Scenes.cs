@@ -83,6 +83,17 @@ namespace UnityPlayer
             var world = Obj("DayNight", "DayNightCycle", "WorldAreaTracker");
             Set(world, "DayNightCycle", "sun", sun.GetComponent<Light>());
             Set(world, "DayNightCycle", "preset", Asset("DayNightPreset", "ApplyDefaults"));
+            if (scene.name == "TrainingArena") TrainingHall(systems);
+        }
+
+        /// The training hall: a sandbox scene (nothing is saved there) with the fight board and the way out.
+        static void TrainingHall(GameObject systems)
+        {
+            Set(systems, "GameplayScene", "sandbox", true);
+            Obj("FightBoard", "CombatTrainingArena");
+            var exit = Obj("HallExit", "BoxCollider", "TrainingArenaExit");
+            exit.transform.position = new Vector3(0f, 0f, -3f);
+            Set(exit, "BoxCollider", "m_IsTrigger", true);
         }
 
         /// The hero's references, as the scene's inspector sets them: the input actions asset on its

@@ -28,9 +28,9 @@ namespace Game.Tests
 {
     public class PlayerPartTests : GameTest
     {
-        GameObject World()
+        GameObject World(string scene = "World")
         {
-            Boot("World");
+            Boot(scene);
             Player.Run("spawn Floor BoxCollider 0 -0.5 0");
             Player.Run("set Floor BoxCollider.m_Size 80,1,80");
             GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
@@ -376,6 +376,41 @@ namespace Game.Tests
             Assert.Equal((stats.MaxHealth, 20f), (stats.CurrentHealth, Mathf.Round(WorldClock.Current.Hour)));
             Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
             Conversation.Open = null;
+        }
+        [Fact]
+        public void TrainingHallArmsTheHeroCountsAWonFightAndLetsHimLeave()
+        {
+            var hero = World("TrainingArena");
+            var arena = CombatTrainingArena.Current;
+            Assert.True(arena.ConsumeSetupRequest());                          // the board opens on arrival
+            var arrow = ScriptableObject.CreateInstance<ItemData>();
+            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
+            ItemCatalog.Registry.Register("core:arrow", arrow, "core");
+            ItemData Weapon(string id, WeaponCategory category)
+            {
+                var w = ScriptableObject.CreateInstance<ItemData>();
+                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
+                return w;
+            }
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("short_bow", WeaponCategory.Bow)));
+            var ranged = hero.GetComponent<RangedWeaponController>();
+            Assert.Equal(20, ranged.Arrows);                                   // a bow comes with a full quiver
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("oak_staff", WeaponCategory.Staff)));
+            Assert.Equal(20, ranged.Arrows);                                   // a staff casts: no arrows for it
+
+            Assert.True(arena.BeginFight(new TrainingFight { EnemyId = "goblin" }));
+            Player.Run("frames 400");                                          // the intro shows the foe, then the fight starts
+            var foe = UnityEngine.Object.FindAnyObjectByType<EnemyHealth>();
+            foe.TakeDamage(foe.MaxHealth, hero.transform.position);
+            Player.Run("frames 150");                                          // the win, then its result
+            Assert.True(arena.ConsumeResult().Won);
+            Assert.Equal((1, 0), (arena.Wins, arena.Losses));
+
+            hero.transform.position = new Vector3(0f, 0f, -2.4f);
+            Player.Run("frames 10");
+            Player.Run("press <Keyboard>/e");                                  // "Leave the training hall"
+            Player.Run("frames 150");
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
         }
     }
 }
