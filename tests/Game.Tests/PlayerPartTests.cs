@@ -1,8 +1,10 @@
 // Part 002 Player: the hero as every gameplay scene holds it, driven through its input actions and clip events.
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts.Combat.Interfaces;
 using Assets.Project.Core.Scripts;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.Saving;
+using Assets.Project.Core.Scripts.Stats;
 using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Core.Settings.InputSystem;
 using Assets.Project.Enemies.Scripts;
@@ -65,7 +67,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void LightAttackLandsOnItsClipEventAndSpendsStamina()
+        public void LightAttackLandsOnItsClipEventSpendsStaminaAndAKillTeachesMastery()
         {
             var hero = World();
             var goblin = Goblin(1.4f);
@@ -78,6 +80,18 @@ namespace Game.Tests
             Player.Run("frames 5");
             Player.Run("send Hero OnAttackHit");
             Assert.True(goblin.CurrentHealth < goblin.MaxHealth);
+            InventoryManager.Instance.Equipment.EquipItem(new Item(ItemCatalog.Find("isolde_sword"), 1));
+            for (int swing = 0; swing < 6 && goblin.CurrentHealth > 0f; swing++)    // on with a sword until it falls
+            {
+                Player.Run("send Hero OnAttackEnd");
+                Player.Run("release <Mouse>/leftButton");
+                Player.Run("frames 40");
+                Player.Run("press <Mouse>/leftButton");
+                Player.Run("frames 6");
+                Player.Run("send Hero OnAttackHit");
+            }
+            Player.Run("frames 2");
+            Assert.True(hero.GetComponent<PlayerMastery>().Progress.Get("core:isolde_sword").earned > 0);   // practice teaches the sword
         }
 
         [Fact]
@@ -176,6 +190,11 @@ namespace Game.Tests
             using var sub = EventBus.Subscribe<PlayerLevelUpEvent>(_ => levels++);
             stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
             Assert.Equal((2, 1, 3), (stats.CurrentLevel, levels, stats.UnspentPoints));
+            float health = stats.MaxHealth;
+            Assert.False(stats.TryAllocate(new AttributeValues(4, 0, 0, 0, 0)));   // more than he holds: nothing spent
+            Assert.True(stats.TryAllocate(new AttributeValues(2, 0, 0, 0, 0)));
+            Assert.Equal(1, stats.UnspentPoints);
+            Assert.True(stats.MaxHealth > health);
         }
         [Fact]
         public void TheHeroIsSavedAndLoadedAndArrivesAtTheSpawnPoint()
@@ -411,6 +430,43 @@ namespace Game.Tests
             Player.Run("press <Keyboard>/e");                                  // "Leave the training hall"
             Player.Run("frames 150");
             Assert.Equal("World", SceneManager.GetActiveScene().name);
+        }
+        [Fact]
+        public void FrostFreezesTheHeroAndAWarmingDraughtThawsHim()
+        {
+            var hero = World();
+            var stats = hero.GetComponent<PlayerStats>();
+            var frost = hero.GetComponent<PlayerFrost>();
+            hero.GetComponent<IFrostReceiver>().AddFrost(1000f);
+            Assert.True(frost.IsFrozen);
+            Assert.True(stats.CurrentHealth < stats.MaxHealth);                 // the cold bites as it sets in
+            var draught = ScriptableObject.CreateInstance<ItemData>();
+            (draught.itemId, draught.itemType, draught.useEffect) = ("warm_draught", ItemType.Consumable, PlayerFrost.CureEffect);
+            var pockets = InventoryManager.Instance.GetPlayerContainers()[0];
+            pockets.AddItem(new Item(draught, 1));
+            Assert.True(ItemUse.TryUse(pockets, pockets.Items.ToList().FindIndex(i => i?.data == draught)));
+            Assert.False(frost.IsFrozen);
+        }
+
+        [Fact]
+        public void SpinningTheLeftStickMakesTheHeroDizzyUntilHeSitsAndGetsUp()
+        {
+            var hero = World();
+            var dizzy = hero.GetComponent<PlayerDizzy>();
+            bool fell = false;
+            for (int frame = 0; frame < 240 && !fell; frame++)
+            {
+                float a = frame * 24f * Mathf.Deg2Rad;
+                Player.Run(FormattableString.Invariant($"stick <Gamepad>/leftStick {Mathf.Sin(a)} {Mathf.Cos(a)}"));
+                Player.Run("frames 1");
+                fell = dizzy.Current == PlayerDizzy.Phase.Fall;
+            }
+            Assert.True(fell);
+            Player.Run("stick <Gamepad>/leftStick 0 0");
+            Player.Run("frames 60");
+            Assert.True(hero.GetComponent<ThirdPersonController>().IsDizzyDown);   // down on the floor, the stick does nothing
+            Player.Run("frames 300");
+            Assert.Equal(PlayerDizzy.Phase.None, dizzy.Current);
         }
     }
 }
