@@ -42,8 +42,8 @@ namespace Game.Tests
         {
             Boot("World");
             Conversation shown = null;
-            Conversation.Open = c => { shown = c; return true; };
             var action = Place<AdventureAction>("Shrine", "key core:trial/shrine", "prompt Light the shrine", "experience 150");
+            Conversation.Open = c => { shown = c; return true; }; // after the scene's dialogue window has taken the hook
             Assert.True(action.CanInteract());
             action.Interact();
             Assert.Equal("Light the shrine", shown.Choices[0].Text);
