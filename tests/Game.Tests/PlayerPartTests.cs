@@ -401,7 +401,7 @@ namespace Game.Tests
         {
             var hero = World("TrainingArena");
             var arena = CombatTrainingArena.Current;
-            Assert.True(arena.ConsumeSetupRequest());                          // the board opens on arrival
+            Assert.Contains("Label -: Prepare your hero", UnityPlayer.Devices.VisibleText());   // the board opens on arrival
             var arrow = ScriptableObject.CreateInstance<ItemData>();
             (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
             ItemCatalog.Registry.Register("core:arrow", arrow, "core");
@@ -422,9 +422,12 @@ namespace Game.Tests
             var foe = UnityEngine.Object.FindAnyObjectByType<EnemyHealth>();
             foe.TakeDamage(foe.MaxHealth, hero.transform.position);
             Player.Run("frames 150");                                          // the win, then its result
-            Assert.True(arena.ConsumeResult().Won);
+            Assert.Contains("Label ResultTitle: VICTORY!", UnityPlayer.Devices.VisibleText());
             Assert.Equal((1, 0), (arena.Wins, arena.Losses));
 
+            Player.Run("press <Keyboard>/escape");
+            Player.Run("frames 2");
+            Player.Run("release <Keyboard>/escape");
             hero.transform.position = new Vector3(0f, 0f, -2.4f);
             Player.Run("frames 10");
             Player.Run("press <Keyboard>/e");                                  // "Leave the training hall"
