@@ -69,11 +69,13 @@ namespace UnityPlayer
             Blank("Wildlife/Squirrel", "SquirrelLife");
         }
 
-        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition), and
-        /// the hero's bed and stand clips (PlayerBedRest and the gestures' walk), blank: the art is not written.
+        /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition), the
+        /// lost cargo the hero holds in his paws (PlayerCargoCarry.ResourcePath; its model is art), and the hero's
+        /// bed and stand clips (PlayerBedRest and the gestures' walk), blank: the art is not written.
         static void Player()
         {
             Blank("Projectiles/Projectile", "RangedProjectile");
+            Blank("HeroInteractions/RecoveredCargo");
             foreach (var clip in new[] { "bed_walk", "bed_enter", "bed_sleep", "bed_exit", "stand_stow" })
                 Resources.Register("HeroInteractions/" + clip, new AnimationClip { name = clip });
         }
