@@ -1,0 +1,102 @@
+using System.Linq;
+using Assets.Project.Items.Scripts;
+using Assets.Project.Items.Scripts.Equipment;
+using Assets.Project.Items.Scripts.Loot;
+using Assets.Scripts.UI;
+using Assets.Project.Player.Scripts.Stats;
+using UnityEngine;
+using UnityEngine.UIElements;
+using UnityPlayer;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class UiWindowsTests : GameTest
+    {
+        InventoryManager Manager => InventoryManager.Instance;
+        static Item New(string id, int qty = 1) => new Item(ItemCatalog.Find(id), qty);
+        bool Shows(string text) => Devices.VisibleText().Any(l => l.Contains(text));
+
+        /// The World scene on a floor of ground, past its first frames.
+        void Play()
+        {
+            Boot("World");
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 40,1,40");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 10");
+        }
+
+        void Tap(string control)
+        {
+            Player.Run($"press {control}");
+            Player.Run("frames 1");
+            Player.Run($"release {control}");
+            Player.Run("frames 2");
+        }
+
+        /// The inventory window's slot of that container and index (or equipment slot by name).
+        static ItemSlot Slot(string container, int index = -1, string name = null) =>
+            GameObject.Find("InventoryUI").GetComponent<UIDocument>().rootVisualElement.Query<ItemSlot>().ToList()
+                .First(s => name != null ? s.name == name : s.ContainerId == container && s.SlotIndex == index);
+
+        /// The mouse pressed on one slot and let go over another (button 1 = right).
+        static void Drag(ItemSlot from, ItemSlot to, int button = 0)
+        {
+            from.SendEvent(new PointerDownEvent { button = button, pressedButtons = 1 << button });
+            to.SendEvent(new PointerUpEvent { button = button });
+        }
+
+        [Fact]
+        public void TheInventoryWindowShowsAChestAndMovesSplitsEquipsSortsAndTakesAll()
+        {
+            Play();
+            var pockets = Manager.GetContainer(InventoryManager.PlayerPocketsId);
+            pockets.AddItemAt(New("core:isolde_sword"), 0);
+            pockets.AddItemAt(New("core:smithing_stone_1", 10), 1);
+            pockets.AddItemAt(New("core:leather_cap"), 2);
+            Player.Run("spawn Chest BoxCollider,WorldContainer 0.8 0 0.8");
+            Player.Run("set Chest WorldContainer.containerId chest:test");
+            Player.Run("frames 10");
+            var chest = Manager.GetContainer("chest:test");
+            chest.AddItemAt(New("core:old_key"), 3);
+            Tap("<Keyboard>/e");
+            Player.Run("frames 120");
+            Assert.True(Shows("ContainerTitle"));
+            Assert.True(Shows("PlayerInventoryCapacity: 3 /"));
+
+            Drag(Slot(pockets.ContainerId, 0), Slot(null, name: "PrimarySlot"));              // drag onto the hand: equipped
+            Assert.Equal("core:isolde_sword", Manager.Equipment.GetEquippedItem(EquipmentSlot.Primary)?.data.Id);
+            Player.Run("press <Keyboard>/leftShift");                                           // Shift takes half the stack
+            Player.Run("frames 1");
+            Drag(Slot(pockets.ContainerId, 1), Slot(pockets.ContainerId, 3));
+            Player.Run("release <Keyboard>/leftShift");
+            Player.Run("frames 1");
+            Assert.Equal(5, pockets.GetItemAt(3).quantity);
+            Drag(Slot(pockets.ContainerId, 2), Slot(pockets.ContainerId, 2), button: 1);         // right-click: worn
+            Assert.Equal("core:leather_cap", Manager.Equipment.GetEquippedItem(EquipmentSlot.Head)?.data.Id);
+
+            var stones = Slot(pockets.ContainerId, 3);                                         // let go over no window: dropped
+            stones.SendEvent(new PointerDownEvent { pressedButtons = 1 });
+            GameObject.Find("InventoryUI").GetComponent<UIDocument>().rootVisualElement.SendEvent(new PointerUpEvent { position = new Vector3(5000, 5000) });
+            Player.Run("frames 2");
+            Assert.Null(pockets.GetItemAt(3));
+            Assert.Equal(5, Object.FindObjectsByType<WorldItem>().Single().ItemInstance.quantity);
+
+            Assert.True(Devices.Click("SortButton"));
+            Assert.NotNull(chest.GetItemAt(0));
+            Assert.True(Devices.Click("CloseContainerButton"));
+            Object.Destroy(GameObject.Find("Chest"));                                          // then a loot bag at the feet
+            LootBag.Drop(new[] { new LootDrop("copper_coin", 1f, 12, 12) }, Vector3.zero, "Wolf");
+            Player.Run("frames 10");
+            Tap("<Keyboard>/e");                                                               // E takes the stones back, then opens the bag
+            Player.Run("frames 120");
+            Tap("<Keyboard>/e");
+            Player.Run("frames 120");
+            Assert.True(Devices.Click("TakeAllButton"));
+            Player.Run("frames 2");
+            Assert.Equal(12, Manager.Coins);
+            Assert.True(Shows("CoinGainAmount: +12"));                                         // the HUD counts the coins in
+        }
+    }
+}
