@@ -98,5 +98,34 @@ namespace Game.Tests
             Assert.Equal(12, Manager.Coins);
             Assert.True(Shows("CoinGainAmount: +12"));                                         // the HUD counts the coins in
         }
+
+        [Fact]
+        public void TheMerchantWindowBuysAndSellsThroughItsButtonsAndItsLabelsFollow()
+        {
+            Play();
+            Manager.GiveToPlayer(New("core:copper_coin", 60));
+            Player.Run("spawn Elias CapsuleCollider,MerchantNpc 0.8 0 0.8");
+            Player.Run("set Elias MerchantNpc.definition res:Merchants/Elias");
+            Player.Run("frames 10");
+            Tap("<Keyboard>/e");
+            Player.Run("frames 30");
+            Assert.True(Shows("MerchantName: Elias"));
+            Assert.True(Shows("Balance: 60 copper coins"));
+            Assert.True(Devices.Click("Offer_core:health_potion"));
+            Assert.True(Devices.Click("Plus"));
+            Assert.True(Shows("Total: 50 cc"));
+            Assert.True(Devices.Click("Trade"));
+            Assert.True(Shows("Feedback: Bought 2 × Health potion for 50 coins."));
+            Assert.True(Shows("Balance: 10 copper coins"));
+            Assert.False(Devices.Click("Plus"));                                              // 10 coins buy no more
+
+            Assert.True(Devices.Click("SellTab"));
+            Assert.True(Devices.Click("Offer_core:health_potion"));
+            Assert.True(Devices.Click("Trade"));
+            Assert.True(Shows("Balance: 20 copper coins"));
+            Assert.Equal((20, 1), (Manager.Coins, Manager.PotionPouch.GetItemAt(0).quantity));
+            Assert.True(Devices.Click("Close"));
+            Assert.False(Shows("MerchantName"));
+        }
     }
 }
