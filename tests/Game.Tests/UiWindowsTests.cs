@@ -127,5 +127,20 @@ namespace Game.Tests
             Assert.True(Devices.Click("Close"));
             Assert.False(Shows("MerchantName"));
         }
+
+        [Fact]
+        public void TheAttributesWindowSpendsALevelsPointsOnConfirm()
+        {
+            Play();
+            var stats = GameObject.FindWithTag("Player").GetComponent<PlayerStats>();
+            stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
+            Tap("<Keyboard>/i");
+            Assert.True(Devices.Click("AttributesButton"));
+            Assert.True(Devices.Click("plus-Strength"));
+            Assert.True(Devices.Click("plus-Strength"));
+            Assert.Equal(10, stats.Attributes.strength);                                       // nothing spent before the confirm
+            Assert.True(Devices.Click("AttributesConfirm"));
+            Assert.Equal((12, 1), (stats.Attributes.strength, stats.UnspentPoints));
+        }
     }
 }
