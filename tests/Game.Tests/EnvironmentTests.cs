@@ -1,3 +1,4 @@
+using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Core.Scripts.GameState;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Environment.Scripts;
@@ -250,6 +251,170 @@ namespace Game.Tests
             Player.Run("frames 7");
             Player.Run("send Hero OnAttackHit");
             Assert.Equal("core:training_dummy", Assert.Single(hits).DummyId);
+        }
+
+        [Fact]
+        public void HeroPushesABlockOverIceOntoThePlateAndSealsTheTrial()
+        {
+            var hero = Play();
+            hero.position = new Vector3(0.5f, 0f, -0.8f);
+            Player.Run("spawn Block BoxCollider,PushBlock 0.5 0 0.5");
+            Player.Run("set Block BoxCollider.m_Center 0,0.5,0");
+            Player.Run("set Block PushBlock.storageKey trial/block");
+            Player.Run("spawn Ice IceFloor");
+            Player.Run("spawn Seal BlockSeal");
+            Place<PressurePlate>("Plate", "storageKey trial/plate").transform.position = new Vector3(0.5f, 0f, 3.5f);
+            UnityPlayer.Player.Find("Ice").GetComponent<IceFloor>().Configure(new[] { new Vector2Int(0, 1), new Vector2Int(0, 2) });
+            UnityPlayer.Player.Find("Seal").GetComponent<BlockSeal>().Configure(new[] { new Vector2Int(0, 3) }, "trial/sealed", "");
+            Player.Run("press <Keyboard>/w");
+            Player.Run("frames 40");
+            Player.Run("release <Keyboard>/w");
+            Player.Run("frames 60");
+            var block = UnityPlayer.Player.Find("Block").GetComponent<PushBlock>();
+            Assert.Equal(new Vector2Int(0, 3), block.Cell);
+            Assert.Equal(PushBlock.Pack(block.Cell), Storage.World.Get("core:trial/block"));
+            Assert.Equal(1, Storage.World.Get("core:trial/plate"));
+            Assert.Equal(1, Storage.World.Get("core:trial/sealed"));
+        }
+
+        [Fact]
+        public void CrowBellsRungInTheVoicedOrderWakeTheHollowsCall()
+        {
+            Play();
+            Storage.Player.Set("core:request/crows_eggs.state", SideQuests.Taken);
+            foreach (var step in new[] { "briefed", "coop", "black_feathers_reported", "feather_link", "night_plan", "illusion_found" })
+                Storage.Player.Set("core:request/crows_eggs/" + step, 1);
+            Storage.Player.Set("core:request/crows_eggs/voice_order", 1); // field, hearth, river
+            Player.Run("spawn Bells CrowSignalPuzzle");
+            for (int i = 0; i < 3; i++)
+            {
+                Player.Run($"spawn Bell{i} CrowSignalBell 0 0 {2 + i}");
+                Player.Run($"set Bell{i} CrowSignalBell.puzzle obj:Bells");
+                Player.Run($"set Bell{i} CrowSignalBell.bell {i}");
+            }
+            Player.Run("spawn Flock Transform");
+            Player.Run("spawn Hollow CrowHollow 0 0 3");
+            Player.Run("set Hollow CrowHollow.flock obj:Flock");
+            Player.Run("frames 2");
+            var bells = Enumerable.Range(0, 3).Select(i => UnityPlayer.Player.Find("Bell" + i).GetComponent<CrowSignalBell>()).ToArray();
+            bells[1].Interact(); // wrong first bell: the echo starts over
+            Assert.Equal(0, UnityPlayer.Player.Find("Bells").GetComponent<CrowSignalPuzzle>().Progress);
+            foreach (var bell in bells) bell.Interact();
+            Assert.Equal(1, Storage.Player.Get("core:request/crows_eggs/three_calls"));
+            Assert.False(bells[0].CanInteract());
+            Player.Run("frames 480");
+            Assert.Equal(1, Storage.Player.Get("core:request/crows_eggs/hollow_called"));
+            Assert.True(UnityPlayer.Player.Find("Flock").activeSelf);
+        }
+
+        [Fact]
+        public void LostCargoIsExaminedThenOpenedAndCarriedOnceTheThiefFalls()
+        {
+            Play();
+            Storage.Player.Set("core:request/lost_cargo.state", SideQuests.Taken);
+            foreach (var step in new[] { "briefed", "crate" }) Storage.Player.Set("core:request/lost_cargo/" + step, 1);
+            Player.Run("spawn Crate LostCargoBox 0 0 1.2");
+            Player.Run("spawn chest_lid Transform 0 0.4 1.2");
+            UnityPlayer.Player.Find("chest_lid").transform.SetParent(UnityPlayer.Player.Find("Crate").transform, true);
+            Player.Run("frames 2");
+            var crate = UnityPlayer.Player.Find("Crate").GetComponent<LostCargoBox>();
+            bool examined = false;
+            crate.Examine = () => examined = true; // the scene's ambush
+            Assert.True(crate.Interact() && examined);
+            Storage.Player.Set("core:request/lost_cargo/thief", 1);
+            crate.Interact();
+            Player.Run("frames 150");
+            Assert.True(crate.Opened);
+            crate.Interact();
+            Player.Run("frames 150");
+            Assert.True(CargoCarry.IsHeld);
+            Assert.Equal(1, Storage.Player.Get("core:request/lost_cargo/recovered"));
+        }
+
+        [Fact]
+        public void WildlifeLivesInTheFrameLoopAndTheSquirrelFleesUpATree()
+        {
+            Play();
+            Player.Run("spawn Tree_Oak TreePerchAnchor 5 0 5");
+            Player.Run("set Tree_Oak TreePerchAnchor.localPoint 0,3,0");
+            Player.Run("spawn Owl OwlLife -3 2 4");
+            Player.Run("spawn Crow CrowLife 3 0 -4");
+            Player.Run("spawn Goat FarmAnimal -2 0 -2");
+            Player.Run("spawn Bush_Fern MeshRenderer 0.5 0 0.5");
+            Player.Run("spawn Bobber FishingBobber 4 0 -1");
+            Player.Run("frames 1");
+            ForestPerches.Refresh(SceneManager.GetActiveScene());
+            var squirrel = Object.Instantiate(Resources.Load<GameObject>(SquirrelLife.Resource), new Vector3(1.5f, 0f, 1.5f), Quaternion.identity).GetComponent<SquirrelLife>();
+            new GameObject("Butterfly").AddComponent<Butterfly>().Init(new Vector3(-1f, 0f, 1f), 2f, Assets.Project.Core.Scripts.Fx.PetFxKind.ButterflyWingA, 7);
+            UnityPlayer.Player.Find("Bobber").GetComponent<FishingBobber>().Settle(new Vector3(4f, 0f, -1f));
+            Player.Run("frames 400");
+            Assert.Equal(SquirrelActivity.Perched, squirrel.Activity);
+            Assert.Equal("Tree_Oak", squirrel.CurrentTree.name);
+        }
+
+        [Fact]
+        public void NoticeBoardQuestSpotInscriptionDisplayAndLedgerRecordTheirChoices()
+        {
+            Play();
+            Conversation shown = null;
+            Conversation.Open = c => { shown = c; return true; };
+            void Choose(IInteractable what, string text) { shown = null; what.Interact(); shown.Choices.First(c => c.Text.StartsWith(text)).Confirm(); }
+            Storage.Player.Set("core:estrondo_no_moinho.told", 1);
+            Choose(Place<QuestBoard>("Board"), "Take the notice: The Lost Cargo");
+            var cargo = SideQuests.Find("core:request/lost_cargo");
+            Assert.True(SideQuests.IsTaken(cargo));
+            SideQuests.HearBriefing(cargo);
+            Player.Run("spawn Tracks Transform");
+            Choose(Place<QuestSpot>("Hideout", "questId core:request/lost_cargo", "flagKey core:request/lost_cargo/crate", "prompt Search the hideout", "after obj:Tracks"), "Search the hideout");
+            Assert.True(SideQuests.StepDone(cargo, 0) && UnityPlayer.Player.Find("Tracks").activeSelf);
+            Choose(Place<WorldInscription>("Stone", "lines Here lies the miller.", "readStorageKey core:clue/miller"), "Memorize");
+            Assert.Equal(1, Storage.Player.Get("core:clue/miller"));
+            Choose(Place<AdventureDiscovery>("Display", "weapon isolde_sword", "title Isolde's sword"), "Take the weapon.");
+            Assert.True(AdventureArsenal.Received("isolde_sword") && PlayerItems.Has("core:isolde_sword"));
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            Choose(Place<HomeLedger>("Ledger"), "Recover stored belongings");
+            Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
+            Conversation.Open = null;
+        }
+
+        [Fact]
+        public void ColdPoisonWaterAndCampfireHurtTheHeroAndALitHearthWarmsHim()
+        {
+            var hero = Play();
+            Player.Run($"spawn Fire CampfireHazard {hero.position.x} 0 {hero.position.z}");
+            Player.Run("spawn Pass ColdZone");
+            Player.Run("spawn Hearth WarmthSource 2 0 0");
+            Player.Run("set Hearth WarmthSource.litKey camp/hearth_lit");
+            Player.Run("spawn Pond MeshFilter,MeshRenderer,WaterBody,PoisonWater");
+            UnityPlayer.Player.Find("Pond").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(8f, 1f, 8f)) };
+            Player.Run("frames 120");
+            var stats = hero.GetComponent<PlayerStats>();
+            var frost = hero.GetComponent<PlayerFrost>();
+            Assert.True(stats.CurrentHealth < stats.MaxHealth && hero.GetComponent<PlayerPoison>().Meter.Buildup > 0f);
+            float chill = frost.Meter.Buildup;
+            Assert.True(chill > 0f && !frost.IsWarm);
+            Storage.World.Set("core:camp/hearth_lit", 1);
+            Player.Run("frames 30");
+            Assert.True(frost.IsWarm && frost.Meter.Buildup < chill);
+        }
+
+        [Fact]
+        public void ShopDoorKeepsItsHoursAndTheLampLightsAtNight()
+        {
+            Boot("World");
+            Player.Run("spawn Lamp Light,NightLight 10 0 10");
+            Player.Run("set Lamp NightLight.lights obj:Lamp");
+            Player.Run("spawn ShopDoor HouseDoor 6 0 0");
+            Player.Run("set ShopDoor HouseDoor.openFrom 8");
+            Player.Run("set ShopDoor HouseDoor.openUntil 18");
+            var door = UnityPlayer.Player.Find("ShopDoor").GetComponent<HouseDoor>();
+            var lamp = UnityPlayer.Player.Find("Lamp").GetComponent<Light>();
+            WorldClock.Current.SetTime(10f, 1);
+            Player.Run("frames 60");
+            Assert.True(door.IsOpen && !lamp.enabled);
+            WorldClock.Current.SetTime(23f, 1);
+            Player.Run("frames 60");
+            Assert.True(!door.IsOpen && lamp.enabled);
         }
     }
 }
