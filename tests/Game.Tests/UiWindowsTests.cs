@@ -129,6 +129,51 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheBlacksmithWindowRepairsAndReforgesThroughItsButtons()
+        {
+            Play();
+            var sword = New("core:isolde_sword");
+            sword.durability = 73;
+            Manager.GiveToPlayer(sword);
+            Manager.GiveToPlayer(New("core:copper_coin", 40));
+            Manager.GiveToPlayer(New("core:smithing_stone_1", 2));
+            Player.Run("spawn Bras CapsuleCollider,BlacksmithNpc 0.8 0 0.8");
+            Player.Run("set Bras BlacksmithNpc.definition res:Merchants/Bras");
+            Player.Run("frames 10");
+            Tap("<Keyboard>/e");
+            Player.Run("frames 30");
+            Assert.True(Shows("SmithName: Brás"));
+            Assert.True(Devices.Click("RepairTab"));
+            Assert.True(Devices.Click("Confirm"));                                            // 6 coins
+            Assert.Equal(100, sword.durability);
+            Assert.True(Shows("Feedback: Isolde's sword repaired."));
+            Assert.True(Shows("Balance: 34 copper coins"));
+            Assert.True(Devices.Click("ReforgeTab"));
+            Assert.True(Devices.Click("Confirm"));                                            // 18 coins and 2 stones
+            Assert.Equal(1, sword.reinforcementLevel);
+            Assert.True(Shows("Balance: 16 copper coins"));
+            Assert.False(Devices.Click("Confirm"));                                           // no stones for another level
+        }
+
+        [Fact]
+        public void ThePetShopWindowAdoptsThroughPrimary()
+        {
+            Play();
+            Manager.GiveToPlayer(New("core:copper_coin", 100));
+            Player.Run("spawn Marola CapsuleCollider,PetKeeperNpc 0.8 0 0.8");
+            Player.Run("set Marola PetKeeperNpc.definition res:PetKeepers/Marola");
+            Player.Run("frames 10");
+            Tap("<Keyboard>/e");
+            Player.Run("frames 30");
+            Assert.True(Shows("KeeperName: Marola"));
+            Assert.True(Shows("Balance: 100 copper coins"));
+            Assert.True(Devices.Click("Primary"));
+            Player.Run("frames 2");
+            Assert.True(Shows("Balance: 20 copper coins"));
+            Assert.True(Shows("Feedback: Otter is yours now!"));
+        }
+
+        [Fact]
         public void TheAttributesWindowSpendsALevelsPointsOnConfirm()
         {
             Play();
