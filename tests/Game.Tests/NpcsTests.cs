@@ -5,6 +5,7 @@ using Assets.Project.Core.Scripts.GameState;
 using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.WorldTime;
+using Assets.Project.Core.Scripts.Weather;
 using Assets.Project.Enemies.Scripts;
 using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Environment.Scripts;
@@ -210,6 +211,11 @@ namespace Game.Tests
             Assert.False(routine.IsAway);
             Assert.False(bed.covers.activeSelf);
             Assert.Equal("Talk to Tulipa", tulipa.GetPromptText());
+
+            WorldWeather.Current.Force(WeatherKind.Storm);
+            clock.SetTime(9f, 2);                                          // a storm at work: she shelters
+            Player.Run("frames 900");
+            Assert.True(routine.IsSheltering);
         }
 
         [Fact]
@@ -432,6 +438,55 @@ namespace Game.Tests
             Assert.True(encounter.Boss.EncounterActive && !encounter.Boss.Health.EncounterProtected); // the fight is on
             Assert.True(encounter.walls[0].IsClosed);
             Assert.True(Vector3.Distance(hero.position, encounter.walls[0].InsidePoint) < 0.5f); // inside, the mist shut behind
+        }
+        [Fact]
+        public void LauroFishesAtHisBendAndAHenWandersAndFleesTheHero()
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Storage.World.Set(UmaMesaParaDoisPovos.Truce, 1);               // the route is open: the bend is safe
+            var river = new GameObject("River");
+            river.transform.position = new Vector3(10, -0.5f, 17);
+            river.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(10, 1, 8)) };
+            river.AddComponent<MeshRenderer>();
+            river.AddComponent<WaterBody>();
+            Player.Run("spawn Bobber FishingBobber");
+            Player.Run("spawn Lauro Fisherman 10 0 12");
+            Player.Run("set Lauro Fisherman.bobber obj:Bobber");
+            Player.Run("set Lauro Fisherman.castTarget 10,0,16");
+            Player.Run("spawn Hen Chicken 4 0 4");
+            Player.Run("frames 1");
+            for (int i = 0; i < 6; i++)                                     // a shoal of trout in the bend
+                new GameObject("Trout" + i).AddComponent<RiverFish>().Spawn(null, new Vector3(10, 0, 16), 2f, new Vector3(8 + i * 0.7f, 0, 17), i);
+            var hen = UnityPlayer.Player.Find("Hen").GetComponent<Chicken>();
+            Player.Run("frames 3200");
+            Assert.Equal(1, FishermanDay.Caught(WorldClock.Current.Day)); // cast, bite, fight, landed and stowed
+            Assert.NotEqual(new Vector3(4, 0, 4), hen.transform.position); // she wandered about her corner
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = hen.transform.position + Vector3.right * 0.5f;
+            Player.Run("frames 1");
+            Assert.True(hen.IsFleeing);
+            Player.Run("frames 60");
+            var apart = hen.transform.position - hero.position;
+            Assert.True(new Vector2(apart.x, apart.z).magnitude > 1.2f);      // out of his reach
+        }
+
+        [Fact]
+        public void QuirinoHandsTheWholeStartingKitWhenAWeaponIsChosen()
+        {
+            var quirino = Place<TrainingMasterNpc>("Quirino");
+            quirino.Interact();                                            // met
+            Storage.Player.Set(PrimeirasArmas.Options[1].TriedKey, PrimeirasArmas.LightBit | PrimeirasArmas.HeavyBit);
+            quirino.Interact();
+            Choose("I want to pick mine.");
+            Choose("Take: Forge Hammer");
+            Choose("Yes, this is the one.");
+            Assert.Equal(PrimeirasArmas.Done, PrimeirasArmas.Stage);
+            var worn = InventoryManager.Instance.Equipment;                // the kit is put on as it is handed over
+            Assert.Equal(TrainingLoan.StarterArmor.Concat(new[] { "core:forge_hammer", TrainingLoan.BackpackId }),
+                new[] { EquipmentSlot.Head, EquipmentSlot.Chest, EquipmentSlot.Legs, EquipmentSlot.Boots, EquipmentSlot.Primary, EquipmentSlot.Back }
+                    .Select(slot => worn.GetEquippedItem(slot)?.data.Id));
+            Assert.Equal(2, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), TrainingLoan.PotionId));
         }
     }
 }
