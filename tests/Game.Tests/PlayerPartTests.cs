@@ -471,5 +471,42 @@ namespace Game.Tests
             Player.Run("frames 300");
             Assert.Equal(PlayerDizzy.Phase.None, dizzy.Current);
         }
+
+        [Fact]
+        public void HeroWadesIntoAPoolSwimsToTheBankAndClimbsOutAtItsLedge()
+        {
+            var hero = World();
+            var move = hero.GetComponent<ThirdPersonController>();
+            Player.Run("spawn Pool MeshFilter,MeshRenderer,WaterBody 0 0 5");     // a metre of water over the floor, z 2..8
+            UnityPlayer.Player.Find("Pool").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.up * 0.5f, new Vector3(10f, 1f, 6f)) };
+            Player.Run("spawn Bank BoxCollider 0 0.55 9.5");                        // its top 10 cm above the surface
+            Player.Run("set Bank BoxCollider.m_Size 10,1.1,3");
+            Player.Run("press <Keyboard>/w");
+            bool swam = false, hung = false;
+            for (int frame = 0; frame < 600 && !hung; frame++)
+            {
+                Player.Run("frames 1");
+                swam |= move.IsSwimming;
+                hung = move.IsAtWaterLedge;
+            }
+            Assert.True(swam && hung);
+            Player.Run("press <Keyboard>/space");
+            Player.Run("frames 90");
+            Assert.True(!move.IsInWater && hero.transform.position.y > 1f && hero.transform.position.z > 8f);
+        }
+
+        [Fact]
+        public void AStillHeroLooksAroundFidgetsAndSitsDown()
+        {
+            var hero = World();
+            var idle = hero.GetComponent<PlayerIdle>();
+            var phases = new List<PlayerIdle.Phase>();
+            for (int frame = 0; frame < 1300; frame++)                              // 21 s standing still
+            {
+                Player.Run("frames 1");
+                if (phases.LastOrDefault() != idle.Current) phases.Add(idle.Current);
+            }
+            Assert.Equal(new[] { PlayerIdle.Phase.Look, PlayerIdle.Phase.None, PlayerIdle.Phase.Fidget, PlayerIdle.Phase.None, PlayerIdle.Phase.SitDown, PlayerIdle.Phase.Sit }, phases);
+        }
     }
 }
