@@ -1,10 +1,14 @@
 using Assets.Project.Core.Scripts.Cinematics;
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.GameState;
 using System.Linq;
 using Assets.Project.Core.Scripts.Interaction;
 using Assets.Project.Core.Scripts.WorldTime;
+using Assets.Project.Core.Scripts.Weather;
 using Assets.Project.Enemies.Scripts;
+using Assets.Project.Enemies.Scripts.Setup;
+using Assets.Project.Environment.Scripts;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Pets.Scripts;
 using Assets.Project.NPCs.Scripts;
@@ -29,6 +33,14 @@ namespace Game.Tests
             Player.Run("frames 1");
             Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
             return UnityPlayer.Player.Find(name).GetComponent<T>();
+        }
+
+        void Floor()
+        {
+            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
+            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
+            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
+            Player.Run("frames 30");
         }
 
         /// Picks a choice of the open conversation by its text.
@@ -199,6 +211,11 @@ namespace Game.Tests
             Assert.False(routine.IsAway);
             Assert.False(bed.covers.activeSelf);
             Assert.Equal("Talk to Tulipa", tulipa.GetPromptText());
+
+            WorldWeather.Current.Force(WeatherKind.Storm);
+            clock.SetTime(9f, 2);                                          // a storm at work: she shelters
+            Player.Run("frames 900");
+            Assert.True(routine.IsSheltering);
         }
 
         [Fact]
@@ -276,6 +293,200 @@ namespace Game.Tests
             Assert.True(exit.Skipped);
             Assert.False(Cutscene.IsPlaying);
             Assert.Equal(1, Storage.Player.Get(TunnelExitCutscene.SeenKey, -1));
+        }
+        [Fact]
+        public void TheLightExperimentFreesAndFitsTheCrystalTurnsThePrismAndLightsTheGlass()
+        {
+            Boot("PrismGarden");
+            Floor();
+            Storage.Player.Set(ArcaneResearch.Samples, 1);
+            Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
+            Transform At(string name, float x, float z, float yaw = 0) { var t = new GameObject(name).transform; t.SetPositionAndRotation(new Vector3(x, 0.85f, z), Quaternion.Euler(0, yaw, 0)); return t; }
+            var knot = new GameObject("Knot").AddComponent<ResearchResinKnot>();
+            var stone = At("Stone", -0.8f, 0.6f);
+            stone.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            var crystal = stone.gameObject.AddComponent<ResearchFocusCrystal>();
+            crystal.Configure(false, stone, stone, stone.position, new Vector3(0.5f, 0.85f, 1.5f), null, knot);
+            var socket = At("Socket", 0.5f, 1.5f).gameObject.AddComponent<ResearchCrystalSocket>();
+            socket.Configure(crystal);
+            var prism = At("Prism", 0.5f, 0).gameObject.AddComponent<ResearchPrism>();
+            prism.Configure(0, 4, At("Sheet", 0.5f, 0), null);  // 90°: it sends the light back
+            Player.Run("spawn Ambrosio MageResearch -3 0.85 0");
+            var mage = UnityPlayer.Player.Find("Ambrosio").GetComponent<MageResearch>();
+            mage.ConfigureGarden(null, null, At("Bench", -3, 0), null, null, new[] { prism }, At("Source", -2, 0, 90),
+                At("Glass", 0.5f, 3.5f), null, null, null, null, null, null, null);
+            mage.ConfigureFocusCrystals(new[] { crystal });
+            Player.Run("frames 2");
+
+            Assert.False(crystal.Released);
+            knot.TakeDamage(5f, stone.position);                           // the hero's blow breaks the amber
+            Assert.True(crystal.Released && knot.Broken);
+            Assert.True(crystal.Interact());                               // the hero's pickup gesture
+            Player.Run("frames 200");
+            Assert.True(CrystalCarry.IsHolding(crystal.StateKey));
+            Assert.True(socket.Interact());                                // and his fitting gesture
+            Player.Run("frames 250");
+            Assert.True(crystal.Ready);
+            Assert.True(prism.Interact());                                 // he holds the prism
+            Player.Run("frames 200");
+            Assert.True(prism.Holding);
+            Assert.False(mage.ReceiverLit);
+            prism.TurnHeld(1);                                             // and turns it 45°
+            Player.Run("frames 60");
+            Assert.Equal(6, Storage.Player.Get(ArcaneResearch.LensKey(0)));
+            Assert.True(mage.ReceiverLit);                                 // prism, crystal, glass
+            Player.Run("frames 200");
+            Assert.True(ArcaneResearch.Done(ArcaneResearch.Experiment));   // held lit for 3 s
+        }
+        [Fact]
+        public void TheRoseKnightClosesTheGateUnderAttackAndHandsOverHisSword()
+        {
+            var knight = Place<GuardChangeEncounter>("Knight");
+            Floor();
+            GameObject.Find("Knight").transform.position = new Vector3(0, 0, 18);
+            var actor = new GameObject("Actor").AddComponent<GuardChangeActor>();
+            actor.transform.SetParent(knight.transform, false);
+            actor.HandSword = new GameObject("Sword").transform;
+            actor.HandSword.SetParent(actor.transform, false);
+            actor.HandSword.localPosition = new Vector3(0.3f, 1f, 0.4f);
+            knight.Configure(actor, new GameObject("Wheel").transform, new GameObject("Gate").transform, null, null, Resources.Load<GameObject>("Enemies/Enemy_Generic"),
+                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 27) });
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = new Vector3(0, 0, 17);
+            Storage.World.Set(CampaignProgress.Judge, 1);                 // chapter 2: the ossuary
+            Storage.Player.Set(ChangingGuard.Seen, 1);
+            knight.Interact();
+            Choose("I'll cover you.");
+            Player.Run("frames 60");                                       // he walks to the winch
+            Assert.Equal(1, Storage.Player.Get(ChangingGuard.AtWinch, -1));
+            knight.Interact();
+            Choose("I'm ready. Start turning.");
+            Player.Run("frames 90");
+            Assert.True(knight.Running && knight.LivingRaiders > 0 && knight.Fraction > 0);
+            knight.TakeHit(20f, knight.transform.position + Vector3.forward, 1f); // a raider's blow
+            Assert.Equal(200f, knight.Resolve);
+            Assert.True(knight.InterruptedFor > 0);
+
+            Storage.Player.Set("core:changing_guard/progress", 990);       // a save near the end, loaded
+            EventBus.Publish(new GameLoadedEvent("slot"));
+            Assert.Equal(0, knight.LivingRaiders);
+            knight.Interact();
+            Choose("I'm ready. Start turning.");
+            Player.Run("frames 200");
+            Assert.True(ChangingGuard.IsClosed && !knight.Running);
+            knight.Interact();
+            Choose("Take the sword.");
+            Player.Run("frames 200");                                      // the hero's pickup gesture
+            Assert.True(ChangingGuard.Complete);
+            Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), "core:isolde_sword"));
+        }
+        [Fact]
+        public void CascalhoTakesTheChallengeAfterThreeWinsAndHandsOverThePrize()
+        {
+            var ring = Place<FriendlyDuelRing>("Ring", "FriendlyDuelRing.enemyPrefab res:Enemies/Enemy_Generic");
+            Player.Run("spawn Cascalho FairRingChampion 2 0 1");
+            Player.Run("set Cascalho FairRingChampion.ring obj:Ring");
+            Player.Run("frames 1");
+            var cascalho = UnityPlayer.Player.Find("Cascalho").GetComponent<FairRingChampion>();
+            Storage.Player.Set(UmaMesaParaDoisPovos.Completed, 1);
+            foreach (var bout in new[] { FriendlyDuelRing.Blade, FriendlyDuelRing.Heavy, FriendlyDuelRing.Ranged }) Storage.World.Set(bout, 1);
+            Give("core:training_gloves");
+            cascalho.Interact();
+            Choose("I'll enter the bouts.");
+            cascalho.Interact();
+            Choose("Challenge Cascalho.");
+            Player.Run("frames 2");
+            Assert.True(ring.FightingChampion && !cascalho.Visible);
+            var champion = ring.GetComponentInChildren<EnemyHealth>();
+            Assert.Equal(120f, champion.MaxHealth);                          // the ring champion of the enemy database
+            var hero = Assets.Project.Player.Scripts.Stats.PlayerStats.Active;
+            using (DamageAttribution.Begin(champion, b => DamageAttribution.Set(b, "fist", hero.gameObject)))
+                champion.TakeDamage(10000f, hero.transform.position);
+            Assert.True(FairRingChampion.Won && cascalho.Visible);
+            cascalho.Interact();
+            Choose("Take the prize gloves.");
+            Assert.True(SideQuests.IsCompleted(FairRingChampion.Quest));
+        }
+        [Fact]
+        public void TheBossIsIntroducedAtTheMistAndThenFights()
+        {
+            Boot("World");
+            Floor();
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = new Vector3(0, 0, -6);
+            Player.Run("spawn Arena EnemySpawner 0 0 12");
+            Player.Run("set Arena EnemySpawner.maxAlive 1");
+            Player.Run("set Arena EnemySpawner.defeatedStorageKey arena/boss");
+            UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>().spawnTable[0].enemyId = "core:executioner";
+            Player.Run("spawn Mist BossFogWall 0 0 2");
+            Player.Run("spawn Encounter BossEncounter");
+            var encounter = UnityPlayer.Player.Find("Encounter").GetComponent<BossEncounter>();
+            (encounter.bossId, encounter.attemptedKey, encounter.arena) = ("core:executioner", "arena/attempted", new Rect(-10, 2, 20, 20));
+            encounter.spawner = UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>();
+            encounter.walls = new[] { UnityPlayer.Player.Find("Mist").GetComponent<BossFogWall>() };
+            Player.Run("frames 10");
+            Assert.NotNull(encounter.Boss);                                 // found, and held until the fight
+            Assert.False(encounter.Active);
+
+            hero.position = new Vector3(0, 0, -1);                          // the hero walks up to the mist
+            Player.Run("frames 5");
+            Assert.True(encounter.Active && Cutscene.IsPlaying);
+            Assert.True(encounter.Boss.Health.EncounterProtected);
+            Assert.Equal(1, Storage.World.Get("arena/attempted", -1));
+            for (int i = 0; i < 150 && Cutscene.IsPlaying; i++) Player.Run("frames 5"); // the introduction plays
+            Assert.False(Cutscene.IsPlaying);
+            Assert.True(encounter.Boss.EncounterActive && !encounter.Boss.Health.EncounterProtected); // the fight is on
+            Assert.True(encounter.walls[0].IsClosed);
+            Assert.True(Vector3.Distance(hero.position, encounter.walls[0].InsidePoint) < 0.5f); // inside, the mist shut behind
+        }
+        [Fact]
+        public void LauroFishesAtHisBendAndAHenWandersAndFleesTheHero()
+        {
+            Boot("World");
+            Player.Run("frames 1");
+            Storage.World.Set(UmaMesaParaDoisPovos.Truce, 1);               // the route is open: the bend is safe
+            var river = new GameObject("River");
+            river.transform.position = new Vector3(10, -0.5f, 17);
+            river.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(10, 1, 8)) };
+            river.AddComponent<MeshRenderer>();
+            river.AddComponent<WaterBody>();
+            Player.Run("spawn Bobber FishingBobber");
+            Player.Run("spawn Lauro Fisherman 10 0 12");
+            Player.Run("set Lauro Fisherman.bobber obj:Bobber");
+            Player.Run("set Lauro Fisherman.castTarget 10,0,16");
+            Player.Run("spawn Hen Chicken 4 0 4");
+            Player.Run("frames 1");
+            for (int i = 0; i < 6; i++)                                     // a shoal of trout in the bend
+                new GameObject("Trout" + i).AddComponent<RiverFish>().Spawn(null, new Vector3(10, 0, 16), 2f, new Vector3(8 + i * 0.7f, 0, 17), i);
+            var hen = UnityPlayer.Player.Find("Hen").GetComponent<Chicken>();
+            Player.Run("frames 3200");
+            Assert.Equal(1, FishermanDay.Caught(WorldClock.Current.Day)); // cast, bite, fight, landed and stowed
+            Assert.NotEqual(new Vector3(4, 0, 4), hen.transform.position); // she wandered about her corner
+            var hero = GameObject.FindGameObjectWithTag("Player").transform;
+            hero.position = hen.transform.position + Vector3.right * 0.5f;
+            Player.Run("frames 1");
+            Assert.True(hen.IsFleeing);
+            Player.Run("frames 60");
+            var apart = hen.transform.position - hero.position;
+            Assert.True(new Vector2(apart.x, apart.z).magnitude > 1.2f);      // out of his reach
+        }
+
+        [Fact]
+        public void QuirinoHandsTheWholeStartingKitWhenAWeaponIsChosen()
+        {
+            var quirino = Place<TrainingMasterNpc>("Quirino");
+            quirino.Interact();                                            // met
+            Storage.Player.Set(PrimeirasArmas.Options[1].TriedKey, PrimeirasArmas.LightBit | PrimeirasArmas.HeavyBit);
+            quirino.Interact();
+            Choose("I want to pick mine.");
+            Choose("Take: Forge Hammer");
+            Choose("Yes, this is the one.");
+            Assert.Equal(PrimeirasArmas.Done, PrimeirasArmas.Stage);
+            var worn = InventoryManager.Instance.Equipment;                // the kit is put on as it is handed over
+            Assert.Equal(TrainingLoan.StarterArmor.Concat(new[] { "core:forge_hammer", TrainingLoan.BackpackId }),
+                new[] { EquipmentSlot.Head, EquipmentSlot.Chest, EquipmentSlot.Legs, EquipmentSlot.Boots, EquipmentSlot.Primary, EquipmentSlot.Back }
+                    .Select(slot => worn.GetEquippedItem(slot)?.data.Id));
+            Assert.Equal(2, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), TrainingLoan.PotionId));
         }
     }
 }
