@@ -128,6 +128,7 @@ namespace UnityPlayer
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
+            if (scene.name == "TrainingArena") Set(systems, "GameplayScene", "sandbox", true); // the training hall is the sandbox scene
             var settings = Obj("Settings", "SettingsService"); // kept across scenes (DontDestroyOnLoad), so not with the scene's systems
             var inventory = Obj("InventoryManager", "InventoryManager");
             Obj("ItemDatabase", "ItemDatabase");
