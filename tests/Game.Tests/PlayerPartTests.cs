@@ -1,8 +1,10 @@
 // Part 002 Player: the hero as every gameplay scene holds it, driven through its input actions and clip events.
 using Assets.Project.Core.Scripts.Combat;
+using Assets.Project.Core.Scripts.Combat.Interfaces;
 using Assets.Project.Core.Scripts;
 using Assets.Project.Core.Scripts.Events;
 using Assets.Project.Core.Scripts.Saving;
+using Assets.Project.Core.Scripts.Stats;
 using Assets.Project.Core.Scripts.Scenes;
 using Assets.Project.Core.Settings.InputSystem;
 using Assets.Project.Enemies.Scripts;
@@ -10,10 +12,13 @@ using Assets.Project.Enemies.Scripts.Data;
 using Assets.Project.Enemies.Scripts.Setup;
 using Assets.Project.Items.Scripts;
 using Assets.Project.Core.Scripts.GameState;
+using Assets.Project.Core.Scripts.Interaction;
+using Assets.Project.Core.Scripts.WorldTime;
 using Assets.Project.Player.Scripts.Combat;
 using Assets.Project.Player.Scripts.Interaction;
 using Assets.Project.Player.Scripts.Movement;
 using Assets.Project.Player.Scripts.Stats;
+using Assets.Project.Player.Scripts.Training;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,9 +30,9 @@ namespace Game.Tests
 {
     public class PlayerPartTests : GameTest
     {
-        GameObject World()
+        GameObject World(string scene = "World")
         {
-            Boot("World");
+            Boot(scene);
             Player.Run("spawn Floor BoxCollider 0 -0.5 0");
             Player.Run("set Floor BoxCollider.m_Size 80,1,80");
             GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
@@ -62,7 +67,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void LightAttackLandsOnItsClipEventAndSpendsStamina()
+        public void LightAttackLandsOnItsClipEventSpendsStaminaAndAKillTeachesMastery()
         {
             var hero = World();
             var goblin = Goblin(1.4f);
@@ -75,6 +80,18 @@ namespace Game.Tests
             Player.Run("frames 5");
             Player.Run("send Hero OnAttackHit");
             Assert.True(goblin.CurrentHealth < goblin.MaxHealth);
+            InventoryManager.Instance.Equipment.EquipItem(new Item(ItemCatalog.Find("isolde_sword"), 1));
+            for (int swing = 0; swing < 6 && goblin.CurrentHealth > 0f; swing++)    // on with a sword until it falls
+            {
+                Player.Run("send Hero OnAttackEnd");
+                Player.Run("release <Mouse>/leftButton");
+                Player.Run("frames 40");
+                Player.Run("press <Mouse>/leftButton");
+                Player.Run("frames 6");
+                Player.Run("send Hero OnAttackHit");
+            }
+            Player.Run("frames 2");
+            Assert.True(hero.GetComponent<PlayerMastery>().Progress.Get("core:isolde_sword").earned > 0);   // practice teaches the sword
         }
 
         [Fact]
@@ -173,6 +190,11 @@ namespace Game.Tests
             using var sub = EventBus.Subscribe<PlayerLevelUpEvent>(_ => levels++);
             stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
             Assert.Equal((2, 1, 3), (stats.CurrentLevel, levels, stats.UnspentPoints));
+            float health = stats.MaxHealth;
+            Assert.False(stats.TryAllocate(new AttributeValues(4, 0, 0, 0, 0)));   // more than he holds: nothing spent
+            Assert.True(stats.TryAllocate(new AttributeValues(2, 0, 0, 0, 0)));
+            Assert.Equal(1, stats.UnspentPoints);
+            Assert.True(stats.MaxHealth > health);
         }
         [Fact]
         public void TheHeroIsSavedAndLoadedAndArrivesAtTheSpawnPoint()
@@ -348,6 +370,143 @@ namespace Game.Tests
             Player.Run("send Hero OnAttackHit");
             Assert.Equal(stats.MaxMana - 15f, stats.CurrentMana);
             Assert.Equal(2, ranged.Arrows);
+        }
+        [Fact]
+        public void HeroRestsInHisBedUntilNightfallAndRevives()
+        {
+            var hero = World();
+            Storage.Player.Set(PlayerHome.Introduced, 1);
+            Player.Run("spawn Bed HomeRest,BoxCollider 0 0 1.4");
+            Player.Run("set Bed BoxCollider.m_IsTrigger true");
+            Player.Run("spawn Slot_0 Transform 0 0.3 1.4");
+            Player.Run("frames 1");
+            UnityPlayer.Player.Find("Slot_0").transform.SetParent(GameObject.Find("Bed").transform, true);
+            Conversation menu = null;
+            Conversation.Open = c => { menu = c; return true; };
+            var stats = hero.GetComponent<PlayerStats>();
+            stats.TakeDamage(30f);
+            Player.Run("frames 10");
+            Player.Run("press <Keyboard>/e");
+            Player.Run("frames 1");
+            Player.Run("release <Keyboard>/e");
+            menu.Choices.Single(c => c.Text == "Rest until nightfall.").Confirm();
+            Player.Run("frames 900");                                         // to bed, asleep, the time-lapse, up again
+            Assert.False(hero.GetComponent<PlayerBedRest>().IsActive);
+            Assert.Equal((stats.MaxHealth, 20f), (stats.CurrentHealth, Mathf.Round(WorldClock.Current.Hour)));
+            Assert.Equal(1, Storage.Player.Get(PlayerHome.Visited));
+            Conversation.Open = null;
+        }
+        [Fact]
+        public void TrainingHallArmsTheHeroCountsAWonFightAndLetsHimLeave()
+        {
+            var hero = World("TrainingArena");
+            var arena = CombatTrainingArena.Current;
+            Assert.Contains("Label -: Prepare your hero", UnityPlayer.Devices.VisibleText());   // the board opens on arrival
+            var arrow = ScriptableObject.CreateInstance<ItemData>();
+            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
+            ItemCatalog.Registry.Register("core:arrow", arrow, "core");
+            ItemData Weapon(string id, WeaponCategory category)
+            {
+                var w = ScriptableObject.CreateInstance<ItemData>();
+                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
+                return w;
+            }
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("short_bow", WeaponCategory.Bow)));
+            var ranged = hero.GetComponent<RangedWeaponController>();
+            Assert.Equal(20, ranged.Arrows);                                   // a bow comes with a full quiver
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("oak_staff", WeaponCategory.Staff)));
+            Assert.Equal(20, ranged.Arrows);                                   // a staff casts: no arrows for it
+
+            Assert.True(arena.BeginFight(new TrainingFight { EnemyId = "goblin" }));
+            Player.Run("frames 400");                                          // the intro shows the foe, then the fight starts
+            var foe = UnityEngine.Object.FindAnyObjectByType<EnemyHealth>();
+            foe.TakeDamage(foe.MaxHealth, hero.transform.position);
+            Player.Run("frames 150");                                          // the win, then its result
+            Assert.Contains("Label ResultTitle: VICTORY!", UnityPlayer.Devices.VisibleText());
+            Assert.Equal((1, 0), (arena.Wins, arena.Losses));
+
+            Player.Run("press <Keyboard>/escape");
+            Player.Run("frames 2");
+            Player.Run("release <Keyboard>/escape");
+            hero.transform.position = new Vector3(0f, 0f, -2.4f);
+            Player.Run("frames 10");
+            Player.Run("press <Keyboard>/e");                                  // "Leave the training hall"
+            Player.Run("frames 150");
+            Assert.Equal("World", SceneManager.GetActiveScene().name);
+        }
+        [Fact]
+        public void FrostFreezesTheHeroAndAWarmingDraughtThawsHim()
+        {
+            var hero = World();
+            var stats = hero.GetComponent<PlayerStats>();
+            var frost = hero.GetComponent<PlayerFrost>();
+            hero.GetComponent<IFrostReceiver>().AddFrost(1000f);
+            Assert.True(frost.IsFrozen);
+            Assert.True(stats.CurrentHealth < stats.MaxHealth);                 // the cold bites as it sets in
+            var draught = ScriptableObject.CreateInstance<ItemData>();
+            (draught.itemId, draught.itemType, draught.useEffect) = ("warm_draught", ItemType.Consumable, PlayerFrost.CureEffect);
+            var pockets = InventoryManager.Instance.GetPlayerContainers()[0];
+            pockets.AddItem(new Item(draught, 1));
+            Assert.True(ItemUse.TryUse(pockets, pockets.Items.ToList().FindIndex(i => i?.data == draught)));
+            Assert.False(frost.IsFrozen);
+        }
+
+        [Fact]
+        public void SpinningTheLeftStickMakesTheHeroDizzyUntilHeSitsAndGetsUp()
+        {
+            var hero = World();
+            var dizzy = hero.GetComponent<PlayerDizzy>();
+            bool fell = false;
+            for (int frame = 0; frame < 240 && !fell; frame++)
+            {
+                float a = frame * 24f * Mathf.Deg2Rad;
+                Player.Run(FormattableString.Invariant($"stick <Gamepad>/leftStick {Mathf.Sin(a)} {Mathf.Cos(a)}"));
+                Player.Run("frames 1");
+                fell = dizzy.Current == PlayerDizzy.Phase.Fall;
+            }
+            Assert.True(fell);
+            Player.Run("stick <Gamepad>/leftStick 0 0");
+            Player.Run("frames 60");
+            Assert.True(hero.GetComponent<ThirdPersonController>().IsDizzyDown);   // down on the floor, the stick does nothing
+            Player.Run("frames 300");
+            Assert.Equal(PlayerDizzy.Phase.None, dizzy.Current);
+        }
+
+        [Fact]
+        public void HeroWadesIntoAPoolSwimsToTheBankAndClimbsOutAtItsLedge()
+        {
+            var hero = World();
+            var move = hero.GetComponent<ThirdPersonController>();
+            Player.Run("spawn Pool MeshFilter,MeshRenderer,WaterBody 0 0 5");     // a metre of water over the floor, z 2..8
+            UnityPlayer.Player.Find("Pool").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.up * 0.5f, new Vector3(10f, 1f, 6f)) };
+            Player.Run("spawn Bank BoxCollider 0 0.55 9.5");                        // its top 10 cm above the surface
+            Player.Run("set Bank BoxCollider.m_Size 10,1.1,3");
+            Player.Run("press <Keyboard>/w");
+            bool swam = false, hung = false;
+            for (int frame = 0; frame < 600 && !hung; frame++)
+            {
+                Player.Run("frames 1");
+                swam |= move.IsSwimming;
+                hung = move.IsAtWaterLedge;
+            }
+            Assert.True(swam && hung);
+            Player.Run("press <Keyboard>/space");
+            Player.Run("frames 90");
+            Assert.True(!move.IsInWater && hero.transform.position.y > 1f && hero.transform.position.z > 8f);
+        }
+
+        [Fact]
+        public void AStillHeroLooksAroundFidgetsAndSitsDown()
+        {
+            var hero = World();
+            var idle = hero.GetComponent<PlayerIdle>();
+            var phases = new List<PlayerIdle.Phase>();
+            for (int frame = 0; frame < 1300; frame++)                              // 21 s standing still
+            {
+                Player.Run("frames 1");
+                if (phases.LastOrDefault() != idle.Current) phases.Add(idle.Current);
+            }
+            Assert.Equal(new[] { PlayerIdle.Phase.Look, PlayerIdle.Phase.None, PlayerIdle.Phase.Fidget, PlayerIdle.Phase.None, PlayerIdle.Phase.SitDown, PlayerIdle.Phase.Sit }, phases);
         }
     }
 }
