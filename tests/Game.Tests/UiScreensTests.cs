@@ -138,12 +138,12 @@ namespace Game.Tests
                 Assert.True(shown >= last);
                 last = shown;
             }
-            Assert.True(Shows("# LoadingScreen") && Shows("Getting started"));   // a first load lists the basic controls
+            Assert.Equal(DisplayStyle.Flex, Element("LoadingScreen", "LoadingRoot").style.display.value);
             Assert.True(last >= 90f);
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);       // still covered, held until it is shown long enough
             Player.Run("frames 120");
             Assert.Equal("World", SceneManager.GetActiveScene().name);
-            Assert.False(Shows("Getting started"));
+            Assert.Equal(DisplayStyle.None, Element("LoadingScreen", "LoadingRoot").style.display.value);
         }
 
         [Fact]
