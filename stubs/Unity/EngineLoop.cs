@@ -177,6 +177,7 @@ namespace UnityEngine
             Application.ResetQuit();
             SceneManagement.SceneManager.Reset();
             Resources.ResetCache();
+            PlayerPrefs.Forget();
             Application.ResetQuit();
         }
     }

@@ -122,5 +122,6 @@ namespace UnityEngine
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void DeleteAll() => Values.Clear();
         public static void Save() => System.IO.File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values));
+        internal static void Forget() => s_values = null;
     }
 }
