@@ -74,12 +74,13 @@ namespace UnityEngine
             if (!activeInHierarchy) return;
             var all = new List<GameObject>();
             Collect(this, all);
+            // As Unity does, each script's OnEnable follows its own Awake.
             foreach (var go in all)
                 foreach (var c in go.m_components.ToArray())
+                {
                     if (c is MonoBehaviour mb && go.activeInHierarchy) mb.EnsureAwake();
-            foreach (var go in all)
-                foreach (var c in go.m_components.ToArray())
-                    if (c is Behaviour b && go.activeInHierarchy) b.RefreshLive();
+                    if (c is Behaviour b && go.activeInHierarchy && IsAlive(c)) b.RefreshLive();
+                }
         }
 
         static void Collect(GameObject go, List<GameObject> into)
