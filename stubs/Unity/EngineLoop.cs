@@ -140,7 +140,6 @@ namespace UnityEngine
             {
                 if (e.cancelled || !Object.IsAlive(e.target)) { e.cancelled = true; continue; }
                 if (Time.time < e.at) continue;
-                if (!e.target.isActiveAndEnabled && e.repeat < 0f) { }
                 Messages.Invoke(e.target, e.method);
                 if (e.repeat > 0f) e.at += e.repeat; else e.cancelled = true;
             }

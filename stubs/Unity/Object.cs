@@ -184,7 +184,6 @@ namespace UnityEngine
             for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(ScriptableObject); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly && !f.FieldType.IsValueType) { }
                     if (f.IsNotSerialized) continue;
                     bool serialized = f.IsPublic || f.GetCustomAttribute<SerializeField>() != null;
                     if (!serialized) continue;

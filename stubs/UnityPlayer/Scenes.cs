@@ -34,8 +34,7 @@ namespace UnityPlayer
 
         public static Component Add(GameObject go, string type)
         {
-            var found = Player.Game.GetTypes().FirstOrDefault(x => x.Name == type)
-                ?? typeof(Component).Assembly.GetTypes().FirstOrDefault(x => x.Name == type);
+            var found = Player.FindType(type);
             if (found == null) { Debug.LogWarning($"[scene] {go.name}: {type} is not in the build"); return null; }
             return go.GetComponent(found) ?? go.AddComponent(found);
         }
