@@ -126,6 +126,11 @@ namespace UnityPlayer
         {
             var camera = Obj("Main Camera", "Camera", "AudioListener");
             camera.tag = "MainCamera";
+            // The level's terrain: a 200 x 200 ground on the Ground layer, its top at y 0.
+            var ground = Obj("Ground", "BoxCollider");
+            ground.layer = LayerMask.NameToLayer("Ground");
+            Set(ground, "BoxCollider", "m_Center", new Vector3(0f, -0.5f, 0f));
+            Set(ground, "BoxCollider", "m_Size", new Vector3(200f, 1f, 200f));
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
             if (scene.name == "TrainingArena") Set(systems, "GameplayScene", "sandbox", true); // the training hall is the sandbox scene
             var settings = Obj("Settings", "SettingsService"); // kept across scenes (DontDestroyOnLoad), so not with the scene's systems

@@ -17,12 +17,10 @@ namespace Game.Tests
 {
     public class EnemiesTests : GameTest
     {
-        /// The World scene with a floor to stand on, as a level holds one.
+        /// The World scene past its first frame.
         void World()
         {
             Boot("World");
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
             Player.Run("frames 1");
         }
 

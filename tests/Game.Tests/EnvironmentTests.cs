@@ -25,13 +25,10 @@ namespace Game.Tests
             return UnityPlayer.Player.Find(name).GetComponent<T>();
         }
 
-        /// The World with a floor on the Ground layer (the hero's gestures plan their steps on it).
+        /// The World.
         Transform Play(string scene = "World")
         {
             Boot(scene);
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
-            UnityPlayer.Player.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 5");
             return GameObject.FindGameObjectWithTag("Player").transform;
         }

@@ -21,13 +21,10 @@ namespace Game.Tests
         static Item New(string id, int qty = 1) => new Item(ItemCatalog.Find(id), qty);
         int Held(string id) => Manager.GetPlayerContainers().SelectMany(c => c.Items).Where(i => i?.data?.Id == id).Sum(i => i.quantity);
 
-        /// The World scene on a floor of ground, past its first frames (where a new game resets every save section).
+        /// The World scene, past its first frames (where a new game resets every save section).
         void Play()
         {
             Boot("World");
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 40,1,40");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 10");
         }
 

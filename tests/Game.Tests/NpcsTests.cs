@@ -35,14 +35,6 @@ namespace Game.Tests
             return UnityPlayer.Player.Find(name).GetComponent<T>();
         }
 
-        void Floor()
-        {
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
-            Player.Run("frames 30");
-        }
-
         /// Picks a choice of the open conversation by its text.
         void Choose(string text) => talk.Choices.First(c => c.Text == text).Confirm?.Invoke();
 
@@ -298,7 +290,7 @@ namespace Game.Tests
         public void TheLightExperimentFreesAndFitsTheCrystalTurnsThePrismAndLightsTheGlass()
         {
             Boot("PrismGarden");
-            Floor();
+            Player.Run("frames 30");
             Storage.Player.Set(ArcaneResearch.Samples, 1);
             Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
             Transform At(string name, float x, float z, float yaw = 0) { var t = new GameObject(name).transform; t.SetPositionAndRotation(new Vector3(x, 0.85f, z), Quaternion.Euler(0, yaw, 0)); return t; }
@@ -342,7 +334,7 @@ namespace Game.Tests
         public void TheRoseKnightClosesTheGateUnderAttackAndHandsOverHisSword()
         {
             var knight = Place<GuardChangeEncounter>("Knight");
-            Floor();
+            Player.Run("frames 30");
             GameObject.Find("Knight").transform.position = new Vector3(0, 0, 18);
             var actor = new GameObject("Actor").AddComponent<GuardChangeActor>();
             actor.transform.SetParent(knight.transform, false);
@@ -411,7 +403,7 @@ namespace Game.Tests
         public void TheBossIsIntroducedAtTheMistAndThenFights()
         {
             Boot("World");
-            Floor();
+            Player.Run("frames 30");
             var hero = GameObject.FindGameObjectWithTag("Player").transform;
             hero.position = new Vector3(0, 0, -6);
             Player.Run("spawn Arena EnemySpawner 0 0 12");

@@ -33,8 +33,6 @@ namespace Game.Tests
         {
             Boot(slot == null ? "World" : UnityPlayer.Player.FirstScene);
             if (slot != null) { GameSession.StartNew(slot, "Ana"); SceneLoader.Load("World"); Player.Run("frames 120"); }
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
             Player.Run("frames 1");
             if (coins > 0) Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(ItemCatalog.Find("core:copper_coin"), coins)));
         }

@@ -33,9 +33,6 @@ namespace Game.Tests
         GameObject World(string scene = "World")
         {
             Boot(scene);
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 80,1,80");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 30");
             return GameObject.FindWithTag("Player");
         }

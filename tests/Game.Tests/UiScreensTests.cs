@@ -27,13 +27,10 @@ namespace Game.Tests
         /// An element of a scene document, by the document's object and the element's name.
         static VisualElement Element(string document, string name) => GameObject.Find(document).GetComponent<UIDocument>().rootVisualElement.Q(name);
 
-        /// The World scene on a floor of ground, past its first frames.
+        /// The World scene, past its first frames.
         void World()
         {
             Boot("World");
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 40,1,40");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 10");
         }
 

@@ -17,13 +17,10 @@ namespace Game.Tests
         static Item New(string id, int qty = 1) => new Item(ItemCatalog.Find(id), qty);
         bool Shows(string text) => Devices.VisibleText().Any(l => l.Contains(text));
 
-        /// The World scene on a floor of ground, past its first frames.
+        /// The World scene, past its first frames.
         void Play()
         {
             Boot("World");
-            Player.Run("spawn Floor BoxCollider 0 -0.5 0");
-            Player.Run("set Floor BoxCollider.m_Size 40,1,40");
-            GameObject.Find("Floor").layer = LayerMask.NameToLayer("Ground");
             Player.Run("frames 10");
         }
 
