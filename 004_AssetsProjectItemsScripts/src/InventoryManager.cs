@@ -283,17 +283,11 @@ namespace Assets.Project.Items.Scripts
                     // Only the overflow stays in the source slot, and the call still reports
                     // success. Example: target at 18 of max 20, source 5, so the target ends at 20
                     // and the source keeps 3.
-                    int overflow = existingItem.AddToStack(item.quantity);
-                    if (overflow == 0)
-                    {
-                        fromContainer.RemoveItemAt(fromIndex);
-                        return true;
-                    }
-                    else
-                    {
-                        item.quantity = overflow; // Update source item with overflow
-                        return true;
-                    }
+                    // AddItemAt stacks and raises the target's change; a source left with the
+                    // overflow raises its own through a swap of its slot with itself.
+                    if (toContainer.AddItemAt(item, toIndex)) fromContainer.RemoveItemAt(fromIndex);
+                    else fromContainer.SwapItems(fromIndex, fromIndex);
+                    return true;
                 }
 
                 // If can't stack, swap items

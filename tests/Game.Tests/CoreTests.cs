@@ -82,6 +82,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheDevSlotStartsNewWithoutAFileAndKeepsADamagedOneWithSavingOff()
+        {
+            Boot();
+            Player.Run("spawn Systems SaveLoadSystem,GameplayScene,WorldClock");
+            Player.Run("frames 2");
+            Assert.True(SaveService.GetSlotInfo(GameSession.DevSlot).CanLoad);   // no file: a new dev game, saved at once
+
+            string dev = Path.Combine(SaveService.SavesFolder, "dev.json");
+            File.WriteAllText(dev, "{ not json");                               // damaged, with no backup
+            EngineLoop.ResetAll();                                              // and started again
+            Boot();
+            var notices = new List<string>();
+            EventBus.Subscribe<NoticeEvent>(n => notices.Add(n.Text), "test");
+            Player.Run("spawn Systems SaveLoadSystem,GameplayScene,WorldClock");
+            Player.Run("frames 2");
+            Player.Run("send Systems OnApplicationQuit");                       // the quit's autosave
+            Assert.Equal("{ not json", File.ReadAllText(dev));
+            Assert.False(File.Exists(dev + ".bak"));
+            Assert.Contains(notices, n => n.StartsWith("The save file is damaged"));
+        }
+
+        [Fact]
         public void TravelArrivesAtTheSpawnPointAndARefusedPassageShowsItsNotice()
         {
             Boot();

@@ -81,6 +81,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void APlacedOrRetypedEnemyStartsAtItsTypesFullHealth()
+        {
+            World();
+            Player.Run("spawn Gob EnemyHealth,EnemyIdentity 0 0 20");          // health first: its Awake reads the default 50
+            Player.Run("set Gob EnemyIdentity.enemyId goblin");
+            Player.Run("frames 1");
+            var health = UnityPlayer.Player.Find("Gob").GetComponent<EnemyHealth>();
+            float Retype(string id)
+            {
+                Player.Run($"set Gob EnemyIdentity.enemyId {id}");
+                Player.Run("send Gob Rebuild");
+                return health.CurrentHealth;
+            }
+            Assert.Equal((30f, 70f, 30f), (health.CurrentHealth, Retype("ring_heavy"), Retype("goblin")));
+            health.TakeDamage(30f, Vector3.zero);
+            Assert.False(health.IsAlive);
+        }
+
+        [Fact]
         public void ScriptedEncounterOpensOnItsKeyWakesNearTheHeroAndClearsOnTheLastKill()
         {
             World();

@@ -97,6 +97,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AStackDraggedOntoAStackInTheOtherWindowShowsItsNewCountAtOnce()
+        {
+            Play();
+            var pockets = Manager.GetContainer(InventoryManager.PlayerPocketsId);
+            Player.Run("spawn Chest BoxCollider,WorldContainer 0.8 0 0.8");
+            Player.Run("set Chest WorldContainer.containerId chest:test");
+            Player.Run("frames 10");
+            foreach (var (container, index) in new[] { (pockets, 0), (pockets, 1), (Manager.GetContainer("chest:test"), 0), (Manager.GetContainer("chest:test"), 1) })
+                container.AddItemAt(New("core:smithing_stone_1", 5), index);
+            Tap("<Keyboard>/e");
+            Player.Run("frames 120");
+            string Count(string container, int index) => Slot(container, index).Q<Label>(className: "item-quantity").text;
+
+            Drag(Slot(pockets.ContainerId, 0), Slot("chest:test", 0));
+            Drag(Slot("chest:test", 1), Slot(pockets.ContainerId, 1));
+            Assert.Equal(("10", "10"), (Count("chest:test", 0), Count(pockets.ContainerId, 1)));
+        }
+
+        [Fact]
         public void TheMerchantWindowBuysAndSellsThroughItsButtonsAndItsLabelsFollow()
         {
             Play();

@@ -76,6 +76,7 @@ namespace Assets.Project.Enemies.Scripts.Setup
 
             EnemyHealth health = Require<EnemyHealth>(root);
             health.maxHealth = def.health.maxHealth;
+            health.RestoreForReturn();
             health.defaultKnockback = def.health.defaultKnockback;
             health.flashDuration = def.health.flashDuration;
             health.flashOpacity = def.health.flashOpacity;

@@ -52,7 +52,7 @@ namespace Assets.Project.Core.Scripts.Saving
         public static GameSession StartDev()
         {
             SaveSlotInfo info = SaveService.GetSlotInfo(DevSlot);
-            return Current = new GameSession(DevSlot, info.Summary?.CharacterName, !info.CanLoad, true, false,
+            return Current = new GameSession(DevSlot, info.Summary?.CharacterName, info.IsEmpty, true, false,
                 info.Summary?.PlayTimeSeconds ?? 0);
         }
 
