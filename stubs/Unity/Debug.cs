@@ -7,7 +7,12 @@ namespace UnityEngine
 
     public static class Debug
     {
+        /// A development build (Unity's Development Build option): built with `-p:DevelopmentBuild=true` (Unity.csproj).
+#if DEVELOPMENT_BUILD
+        public static bool isDebugBuild => true;
+#else
         public static bool isDebugBuild => false;
+#endif
         /// Every message logged, for the start and the tests to watch (besides the console).
         public static event Action<string, LogType> Logged;
 

@@ -2,6 +2,8 @@
 // blank object carrying just the game components the code expects on it, kept out of the scene under an
 // inactive holder (so, like an asset, it never wakes) and handed to Resources.Load at the path the game
 // reads it from. One method per part.
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace UnityPlayer
@@ -62,11 +64,24 @@ namespace UnityPlayer
         }
 
         /// 001 Environment: the town portal a scroll opens (TownPortalSystem.PrefabResource) and the forest's squirrel
-        /// (ForestWildlife), each carrying just its behaviour and the collider it requires.
+        /// (ForestWildlife), each carrying just its behaviour and the collider it requires; the placeholder for a level's
+        /// water mesh (art), `Water/Surface`: flat, 10 x 10 m about its object, of 1 m quads of four corners each, in turn
+        /// round the quad, as WaterBody reads a water mesh.
         static void Environment()
         {
             Blank("Portal/TownPortal", "BoxCollider", "TownPortal");
             Blank("Wildlife/Squirrel", "SquirrelLife");
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int x = -5; x < 5; x++)
+                for (int z = -5; z < 5; z++)
+                {
+                    triangles.AddRange(new[] { 0, 3, 2, 0, 2, 1 }.Select(i => vertices.Count + i));
+                    vertices.AddRange(new[] { new Vector3(x, 0f, z), new Vector3(x + 1, 0f, z), new Vector3(x + 1, 0f, z + 1), new Vector3(x, 0f, z + 1) });
+                }
+            var water = new Mesh { name = "WaterSurface", vertices = vertices.ToArray(), triangles = triangles.ToArray() };
+            water.RecalculateNormals();
+            Resources.Register("Water/Surface", water);
         }
 
         /// 002 Player: the projectile a bow's or a spell's projectilePrefab names (ItemData, SpellDefinition), the

@@ -124,7 +124,7 @@ namespace UnityPlayer
 
         static void GameplayScene(Scene scene)
         {
-            var camera = Obj("Main Camera", "Camera", "AudioListener");
+            var camera = Obj("Main Camera", "Camera", "AudioListener", "CinemachineBrain"); // the brain follows the live virtual camera
             camera.tag = "MainCamera";
             // The level's terrain: a 200 x 200 ground on the Ground layer, its top at y 0.
             var ground = Obj("Ground", "BoxCollider");

@@ -382,8 +382,8 @@ namespace Game.Tests
             Player.Run("spawn Pass ColdZone");
             Player.Run("spawn Hearth WarmthSource 2 0 0");
             Player.Run("set Hearth WarmthSource.litKey camp/hearth_lit");
-            Player.Run("spawn Pond MeshFilter,MeshRenderer,WaterBody,PoisonWater");
-            UnityPlayer.Player.Find("Pond").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(8f, 1f, 8f)) };
+            Player.Run("spawn Pond MeshFilter,MeshRenderer,WaterBody,PoisonWater 0 0.5 0");
+            Player.Run("set Pond MeshFilter.m_Mesh res:Water/Surface");
             Player.Run("frames 120");
             var stats = hero.GetComponent<PlayerStats>();
             var frost = hero.GetComponent<PlayerFrost>();

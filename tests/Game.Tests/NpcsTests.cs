@@ -437,11 +437,8 @@ namespace Game.Tests
             Boot("World");
             Player.Run("frames 1");
             Storage.World.Set(UmaMesaParaDoisPovos.Truce, 1);               // the route is open: the bend is safe
-            var river = new GameObject("River");
-            river.transform.position = new Vector3(10, -0.5f, 17);
-            river.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(10, 1, 8)) };
-            river.AddComponent<MeshRenderer>();
-            river.AddComponent<WaterBody>();
+            Player.Run("spawn River MeshFilter,MeshRenderer,WaterBody 10 0 17");
+            Player.Run("set River MeshFilter.m_Mesh res:Water/Surface");
             Player.Run("spawn Bobber FishingBobber");
             Player.Run("spawn Lauro Fisherman 10 0 12");
             Player.Run("set Lauro Fisherman.bobber obj:Bobber");

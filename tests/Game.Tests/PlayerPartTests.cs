@@ -64,6 +64,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AMouseLookTurnsTheCameraAndTheWalkWithIt()
+        {
+            var hero = World();
+            Player.Run("stick <Mouse>/delta 90 0");
+            Player.Run("frames 30");
+            Player.Run("press <Keyboard>/w");
+            Player.Run("frames 30");
+            Assert.True(hero.transform.position.x > 1f && Mathf.Abs(hero.transform.position.z) < 0.1f);   // w walks the camera's way
+            Assert.True(Camera.main.transform.position.x < hero.transform.position.x - 1f);                // from behind the hero
+        }
+
+        [Fact]
         public void LightAttackLandsOnItsClipEventSpendsStaminaAndAKillTeachesMastery()
         {
             var hero = World();
@@ -472,12 +484,15 @@ namespace Game.Tests
         [Fact]
         public void HeroWadesIntoAPoolSwimsToTheBankAndClimbsOutAtItsLedge()
         {
-            var hero = World();
-            var move = hero.GetComponent<ThirdPersonController>();
-            Player.Run("spawn Pool MeshFilter,MeshRenderer,WaterBody 0 0 5");     // a metre of water over the floor, z 2..8
-            UnityPlayer.Player.Find("Pool").GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.up * 0.5f, new Vector3(10f, 1f, 6f)) };
+            Boot("World");
+            Player.Run("spawn Pool MeshFilter,MeshRenderer 0 1 7");               // the level's water: a metre over the floor, z 2..12
+            Player.Run("set Pool layer Water");
+            Player.Run("set Pool MeshFilter.m_Mesh res:Water/Surface");
             Player.Run("spawn Bank BoxCollider 0 0.55 9.5");                        // its top 10 cm above the surface
             Player.Run("set Bank BoxCollider.m_Size 10,1.1,3");
+            Player.Run("frames 30");
+            var hero = GameObject.FindWithTag("Player");
+            var move = hero.GetComponent<ThirdPersonController>();
             Player.Run("press <Keyboard>/w");
             bool swam = false, hung = false;
             for (int frame = 0; frame < 600 && !hung; frame++)

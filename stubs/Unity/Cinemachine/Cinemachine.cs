@@ -1,5 +1,7 @@
 // Stand-in for Cinemachine (Unity.Cinemachine): the virtual camera, the brain and the third-person
-// follow. Plain: they keep the values the game sets; nothing drives the real camera.
+// follow. Plain: they keep the values the game sets; the brain places its camera where the live
+// virtual camera's follow puts it (no damping, no obstacle avoidance).
+using System.Linq;
 using UnityEngine;
 
 namespace Unity.Cinemachine
@@ -19,7 +21,25 @@ namespace Unity.Cinemachine
         public bool PreviousStateIsValid { get; set; }
     }
 
-    public class CinemachineBrain : MonoBehaviour { }
+    /// Each LateUpdate, the enabled virtual camera of highest Priority drives this object's camera: at its
+    /// Follow's position plus Follow's rotation x (ShoulderOffset + back x CameraDistance) with a third-person
+    /// follow, else at its own transform; facing that rotation, with the lens's field of view.
+    public class CinemachineBrain : MonoBehaviour
+    {
+        void LateUpdate()
+        {
+            var live = FindObjectsByType<CinemachineCamera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled)
+                .OrderByDescending(c => c.Priority).FirstOrDefault();
+            if (live == null) return;
+            var follow = live.GetComponent<CinemachineThirdPersonFollow>();
+            var rotation = live.Follow != null ? live.Follow.rotation : live.transform.rotation;
+            var arm = follow != null ? follow.ShoulderOffset + Vector3.back * follow.CameraDistance : Vector3.zero;
+            var position = live.Follow != null ? live.Follow.position + rotation * arm : live.transform.position;
+            transform.SetPositionAndRotation(position, rotation);
+            var camera = GetComponent<Camera>();
+            if (camera != null) camera.fieldOfView = live.Lens.FieldOfView;
+        }
+    }
 
     public class CinemachineThirdPersonFollow : MonoBehaviour
     {

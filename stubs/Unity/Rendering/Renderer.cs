@@ -116,7 +116,8 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        [field: SerializeField] public Mesh sharedMesh { get; set; }
+        [SerializeField] Mesh m_Mesh;
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         // Reading mesh gives the filter its own copy of a shared mesh, as the engine does.
         bool m_instanced;
         public Mesh mesh
