@@ -185,12 +185,12 @@ namespace Game.Tests
             var hero = Play();
             Player.Run("spawn Herb ResearchGathering 0 0 0.6");
             Player.Run("set Herb ResearchGathering.nodeId herb");
-            Player.Run("set Herb ResearchGathering.itemId core:health_potion");
+            Player.Run("set Herb ResearchGathering.itemId core:meadow_herbs");
             Player.Run("frames 1");
             var herb = UnityPlayer.Player.Find("Herb").GetComponent<ResearchGathering>();
             herb.Interact();
             Player.Run("frames 60");
-            Assert.True(PlayerItems.Has("core:health_potion"));
+            Assert.True(PlayerItems.Has("core:meadow_herbs"));
             Assert.False(herb.CanInteract());
 
             foreach (var (name, y, z) in new[] { ("Low", 0f, 1f), ("Up", 3f, 1f), ("LowLand", 0f, 0.4f), ("UpLand", 3f, 1.6f) })

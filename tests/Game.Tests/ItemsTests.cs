@@ -172,15 +172,17 @@ namespace Game.Tests
         public void AnArsenalWeaponIsSightedDiscoveredAndClaimedOnce()
         {
             Play();
-            AdventureArsenal.Sight("isolde_sword", "A blade behind the falls");
-            Assert.True(AdventureArsenal.Sighted("isolde_sword"));
+            AdventureArsenal.Sight("katana", "A blade behind the falls");
+            Assert.True(AdventureArsenal.Sighted("katana"));
             var bags = AdventureArsenal.PlayerInventories(Manager);
-            Assert.False(AdventureArsenal.TryClaim("isolde_sword", bags, out _));
-            AdventureArsenal.Discover("isolde_sword");
-            Assert.True(AdventureArsenal.TryClaim("isolde_sword", bags, out string message));
-            Assert.Equal("Received: Isolde's sword", message);
+            Assert.False(AdventureArsenal.TryClaim("katana", bags, out _));
+            Storage.World.Set(CampaignProgress.Judge, 1);                  // found in chapter 2: stones of stages 1 and 2
+            AdventureArsenal.Discover("katana");
+            Assert.True(AdventureArsenal.TryClaim("katana", bags, out string message));
+            Assert.Equal("Received: Katana", message);
             Assert.Equal(100, Pockets.Items.First(i => i != null).durability);
-            Assert.False(AdventureArsenal.TryClaim("isolde_sword", bags, out _));
+            Assert.Equal((12, 12), (Held("core:smithing_stone_1"), Held("core:smithing_stone_2")));
+            Assert.False(AdventureArsenal.TryClaim("katana", bags, out _));
         }
 
         [Fact]
@@ -221,6 +223,16 @@ namespace Game.Tests
             Assert.Equal(20, ItemCatalog.Find("smith:ingot")?.maxStackSize);
             Assert.Equal("Iron", ArmorSetCatalog.Find("smith:iron")?.displayName);
             Assert.NotNull(ItemCatalog.Find("core:health_potion"));
+        }
+
+        [Fact]
+        public void TheLeatherSetsBonusHoldsOnceBothPiecesAreWorn()
+        {
+            Play();
+            Manager.GiveToPlayer(New("core:leather_cap"));
+            Assert.Equal(0f, Manager.Equipment.Sets.Modifiers.staminaRegen);
+            Manager.GiveToPlayer(New("core:leather_armor"));
+            Assert.Equal(0.1f, Manager.Equipment.Sets.Modifiers.staminaRegen);
         }
 
         [Fact]

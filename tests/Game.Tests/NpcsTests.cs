@@ -117,6 +117,7 @@ namespace Game.Tests
             Choose(quest.Title + ": it's done.");
             Assert.True(SideQuests.IsCompleted(quest));
             Assert.Equal(1, Storage.Player.Get(VillageRequests.EliasRoadStock, -1));
+            Assert.True(PlayerItems.Has("core:katana"));
             Assert.False(shop);
             elias.Interact();
             Assert.True(shop); // no topics left: straight to the shop
@@ -373,6 +374,25 @@ namespace Game.Tests
             Assert.Equal(1, MerchantTrade.Count(MerchantTrade.PlayerContainers(InventoryManager.Instance), "core:isolde_sword"));
         }
         [Fact]
+        public void BrasHandsOverTheLeverArmAndForgesTheBridgeKey()
+        {
+            var bras = Place<BlacksmithNpc>("Bras", "BlacksmithNpc.definition res:Merchants/Bras", "+Animator");
+            foreach (var key in new[] { CovasInquietas.Accepted, CovasInquietas.Clue, CovasInquietas.Inspected }) Storage.Player.Set(key, 1);
+            bras.Interact();
+            Choose("Thank you, Brás.");
+            Assert.True(PlayerItems.Has(CovasInquietas.LeverArmItemId));
+            foreach (var key in new[] { CovasInquietas.Completed, OsNomesDasJaulas.Accepted, OsNomesDasJaulas.Compared }) Storage.Player.Set(key, 1);
+            Player.Run("spawn Padlock Transform 9 0 1");
+            Player.Run("spawn Night BridgeKeyCutscene");
+            Player.Run("set Night BridgeKeyCutscene.bras obj:Bras");
+            Player.Run("set Night BridgeKeyCutscene.padlock obj:Padlock");
+            bras.Interact();
+            Choose("Let's go tonight.");
+            Player.Run("press <Keyboard>/space");                          // held to skip the night scene
+            Player.Run("frames 120");
+            Assert.True(PlayerItems.Has(OsNomesDasJaulas.GateKeyItem));
+        }
+        [Fact]
         public void CascalhoTakesTheChallengeAfterThreeWinsAndHandsOverThePrize()
         {
             var ring = Place<FriendlyDuelRing>("Ring", "FriendlyDuelRing.enemyPrefab res:Enemies/Enemy_Generic");
@@ -398,6 +418,7 @@ namespace Game.Tests
             cascalho.Interact();
             Choose("Take the prize gloves.");
             Assert.True(SideQuests.IsCompleted(FairRingChampion.Quest));
+            Assert.True(PlayerItems.Has("core:champion_gloves"));
         }
         [Fact]
         public void TheBossIsIntroducedAtTheMistAndThenFights()
