@@ -135,9 +135,7 @@ namespace Game.Tests
             Until(EnemyBrain.State.AttackRecover);
             Assert.Equal(stats.MaxHealth - 8f, stats.CurrentHealth);   // the goblin's 8 through the hero's IAttackReceiver
 
-            var shield = ScriptableObject.CreateInstance<ItemData>();
-            (shield.itemId, shield.itemType, shield.equipmentSlot) = ("buckler", ItemType.Equipment, EquipmentSlot.Shield);
-            InventoryManager.Instance.Equipment.EquipItem(new Item(shield, 1));
+            InventoryManager.Instance.Equipment.EquipItem(new Item(ItemCatalog.Find("shield"), 1));
             Until(EnemyBrain.State.AttackWindup);
             Player.Run($"frames {Mathf.RoundToInt(brain.GetComponent<EnemyAttack>().WindupTime * 60f) - 4}");
             Player.Run("press <Mouse>/rightButton");                    // raised just before the blow

@@ -165,14 +165,14 @@ namespace Game.Tests
             var quirino = Place<TrainingMasterNpc>("Quirino");
             quirino.Interact();
             Assert.Equal(1, PrimeirasArmas.Stage); // met
-            Choose("Try: Forge Hammer");
-            Assert.Equal(1, PrimeirasArmas.LentIndex);
+            Choose("Try: Brassmark Sword and shield");
+            Assert.Equal(0, PrimeirasArmas.LentIndex);
             var hands = InventoryManager.Instance.Equipment;
-            Assert.Equal("core:forge_hammer", hands.GetEquippedItem(EquipmentSlot.Primary)?.data.Id);
+            Assert.Equal(("core:sword", "core:shield"), (hands.GetEquippedItem(EquipmentSlot.Primary)?.data.Id, hands.GetEquippedItem(EquipmentSlot.Shield)?.data.Id));
 
             GameObject.FindGameObjectWithTag("Player").transform.position = new Vector3(30, 0, 1);
             Player.Run("frames 2");
-            Assert.Null(hands.GetEquippedItem(EquipmentSlot.Primary));
+            Assert.Null(hands.GetEquippedItem(EquipmentSlot.Primary) ?? hands.GetEquippedItem(EquipmentSlot.Shield));
             Assert.Equal(-1, PrimeirasArmas.LentIndex);
         }
 

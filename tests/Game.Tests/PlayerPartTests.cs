@@ -98,9 +98,7 @@ namespace Game.Tests
             var damageable = hero.GetComponent<PlayerDamageable>();
             var stats = hero.GetComponent<PlayerStats>();
             var from = hero.transform.position + Vector3.forward;
-            var shield = ScriptableObject.CreateInstance<ItemData>();
-            (shield.itemId, shield.itemType, shield.equipmentSlot) = ("buckler", ItemType.Equipment, EquipmentSlot.Shield);
-            InventoryManager.Instance.Equipment.EquipItem(new Item(shield, 1));
+            InventoryManager.Instance.Equipment.EquipItem(new Item(ItemCatalog.Find("shield"), 1));
             Player.Run("press <Mouse>/rightButton");
             Player.Run("frames 2");
             Assert.Equal(GuardResult.PerfectParry, damageable.ReceiveAttack(20f, from, 0f));
@@ -151,30 +149,17 @@ namespace Game.Tests
         {
             var hero = World();
             var book = hero.GetComponent<PlayerSpellbook>();
-            SpellDefinition Spell(string id)
-            {
-                var s = ScriptableObject.CreateInstance<SpellDefinition>();
-                s.spellId = id;
-                s.displayName = id;
-                SpellCatalog.Registry.Register("core:" + id, s, "core");
-                return s;
-            }
-            var spark = Spell("spark");
-            var frost = Spell("frost");
-            var staff = ScriptableObject.CreateInstance<ItemData>();
-            staff.itemId = "oak_staff";
-            staff.weaponCategory = WeaponCategory.Staff;
-            staff.defaultLightSpell = "spark";
-            staff.defaultHeavySpell = "spark";
-            Assert.Same(spark, book.Resolve(staff, false));
-            Assert.False(book.Assign(staff, true, "frost"));              // not learned yet
-            Assert.True(book.Learn("frost"));
-            Assert.True(book.Assign(staff, true, "frost"));
-            Assert.Same(frost, book.Resolve(staff, true));
-            Assert.Same(spark, book.Resolve(staff, false));               // the other button keeps its own
-            Assert.Same(spark, book.Cycle(staff, true));
+            var staff = ItemCatalog.Find("staff");
+            var (bolt, wisp) = (SpellCatalog.Find("arcane_bolt"), SpellCatalog.Find("wisp"));
+            Assert.Same(bolt, book.Resolve(staff, false));
+            Assert.False(book.Assign(staff, true, "wisp"));               // the sepulcher staff's, not learned yet
+            Assert.True(book.Learn("wisp"));
+            Assert.True(book.Assign(staff, true, "wisp"));
+            Assert.Same(wisp, book.Resolve(staff, true));
+            Assert.Same(bolt, book.Resolve(staff, false));                // the other button keeps its own
+            Assert.Same(bolt, book.Cycle(staff, true));
             book.ResetToDefault();
-            Assert.Same(spark, book.Resolve(staff, true));
+            Assert.Same(SpellCatalog.Find("ember_orb"), book.Resolve(staff, true));
             Assert.Null(book.Resolve(null, true));
         }
 
@@ -210,10 +195,7 @@ namespace Game.Tests
             Assert.Equal((3f, 5f), (hero.transform.position.x, hero.transform.position.z)); // a new game starts at the spawn point
             var stats = hero.GetComponent<PlayerStats>();
             stats.GainExperience(PlayerStats.ExperienceToNextLevel(1));
-            var spell = ScriptableObject.CreateInstance<SpellDefinition>();
-            spell.spellId = "spark";
-            SpellCatalog.Registry.Register("core:spark", spell, "core");
-            Assert.True(hero.GetComponent<PlayerSpellbook>().Learn("spark"));
+            Assert.True(hero.GetComponent<PlayerSpellbook>().Learn("wisp"));
             hero.GetComponent<PlayerMastery>().Progress.Gain("core:unarmed", 40);
             hero.transform.position = new Vector3(-2f, 0f, 7f);
             Assert.True(SaveLoadSystem.Instance.Save());
@@ -224,7 +206,7 @@ namespace Game.Tests
             hero = GameObject.FindWithTag("Player");
             Assert.Equal((-2f, 7f), (hero.transform.position.x, hero.transform.position.z));
             Assert.Equal(2, hero.GetComponent<PlayerStats>().CurrentLevel);
-            Assert.Contains("core:spark", hero.GetComponent<PlayerSpellbook>().Learned);
+            Assert.Contains("core:wisp", hero.GetComponent<PlayerSpellbook>().Learned);
             Assert.Equal(40, hero.GetComponent<PlayerMastery>().Progress.Get("core:unarmed").earned);
         }
         sealed class DeathScreen : IDeathScreen
@@ -329,20 +311,9 @@ namespace Game.Tests
         public void BowShootsOnItsClipEventSpendingAnArrowAndAStaffSpendsMana()
         {
             var hero = World();
-            var shot = Resources.Load<AttackData>("HeroAttacks/Ranged_Shot");
-            var projectile = Resources.Load<GameObject>("Projectiles/Projectile");
-            ItemData Weapon(string id, WeaponCategory category)
-            {
-                var w = ScriptableObject.CreateInstance<ItemData>();
-                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
-                (w.rangedLightAttack, w.rangedHeavyAttack, w.projectilePrefab, w.damage) = (shot, shot, projectile, 10);
-                return w;
-            }
-            var arrow = ScriptableObject.CreateInstance<ItemData>();
-            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
-            Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(arrow, 3)));
+            Assert.True(InventoryManager.Instance.StoreForPlayer(new Item(ItemCatalog.Find("arrow"), 3)));
             var equipment = InventoryManager.Instance.Equipment;
-            equipment.EquipItem(new Item(Weapon("short_bow", WeaponCategory.Bow), 1));
+            equipment.EquipItem(new Item(ItemCatalog.Find("bow"), 1));
             Player.Run("frames 2");
             var ranged = hero.GetComponent<RangedWeaponController>();
             Assert.Equal(3, ranged.Arrows);
@@ -353,19 +324,14 @@ namespace Game.Tests
             Assert.Equal(2, ranged.Arrows);
             Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<RangedProjectile>());
 
-            var spark = ScriptableObject.CreateInstance<SpellDefinition>();
-            (spark.spellId, spark.displayName, spark.manaCost, spark.projectilePrefab) = ("spark", "Spark", 15f, projectile);
-            SpellCatalog.Registry.Register("core:spark", spark, "core");
-            var staff = Weapon("oak_staff", WeaponCategory.Staff);
-            (staff.defaultLightSpell, staff.defaultHeavySpell) = ("spark", "spark");
-            equipment.EquipItem(new Item(staff, 1));
+            equipment.EquipItem(new Item(ItemCatalog.Find("staff"), 1));
             Player.Run("frames 40");
             var stats = hero.GetComponent<PlayerStats>();
             Player.Run("press <Mouse>/leftButton");
             Player.Run("frames 2");
             Player.Run("release <Mouse>/leftButton");
             Player.Run("send Hero OnAttackHit");
-            Assert.Equal(stats.MaxMana - 15f, stats.CurrentMana);
+            Assert.Equal(stats.MaxMana - SpellCatalog.Find("arcane_bolt").manaCost, stats.CurrentMana);
             Assert.Equal(2, ranged.Arrows);
         }
         [Fact]
@@ -399,19 +365,10 @@ namespace Game.Tests
             var hero = World("TrainingArena");
             var arena = CombatTrainingArena.Current;
             Assert.Contains("Label -: Prepare your hero", UnityPlayer.Devices.VisibleText());   // the board opens on arrival
-            var arrow = ScriptableObject.CreateInstance<ItemData>();
-            (arrow.itemId, arrow.itemType, arrow.isStackable, arrow.maxStackSize) = ("arrow", ItemType.Material, true, 20);
-            ItemCatalog.Registry.Register("core:arrow", arrow, "core");
-            ItemData Weapon(string id, WeaponCategory category)
-            {
-                var w = ScriptableObject.CreateInstance<ItemData>();
-                (w.itemId, w.itemType, w.equipmentSlot, w.weaponCategory) = (id, ItemType.Equipment, EquipmentSlot.Primary, category);
-                return w;
-            }
-            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("short_bow", WeaponCategory.Bow)));
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, ItemCatalog.Find("bow")));
             var ranged = hero.GetComponent<RangedWeaponController>();
             Assert.Equal(20, ranged.Arrows);                                   // a bow comes with a full quiver
-            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, Weapon("oak_staff", WeaponCategory.Staff)));
+            Assert.Null(arena.SetEquipment(EquipmentSlot.RightHand, ItemCatalog.Find("staff")));
             Assert.Equal(20, ranged.Arrows);                                   // a staff casts: no arrows for it
 
             Assert.True(arena.BeginFight(new TrainingFight { EnemyId = "goblin" }));
