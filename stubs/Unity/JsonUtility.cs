@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: JsonUtility, handed on to Newtonsoft.Json with Unity's rules: the
 // public fields and [SerializeField] fields of the object and of [Serializable] types, no properties.
-// A field that references an engine asset reads a Resources path ("Items/Potion") or an inline object
-// of a ScriptableObject's fields; it is written as null.
+// A field that references an engine asset reads a Resources path ("Items/Potion", or "res:Items/Potion"),
+// a scene object by its name ("obj:Bed": the object, or its component of the field's type) or an inline
+// object of a ScriptableObject's fields; it is written as null.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,7 +55,7 @@ namespace UnityEngine
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
                 var token = JToken.Load(reader);
-                if (token.Type == JTokenType.String) return Resources.Load((string)token, objectType);
+                if (token.Type == JTokenType.String) return Reference((string)token, objectType);
                 if (token.Type == JTokenType.Object && typeof(ScriptableObject).IsAssignableFrom(objectType) && !objectType.IsAbstract)
                 {
                     var so = ScriptableObject.CreateInstance(objectType);
@@ -62,6 +63,14 @@ namespace UnityEngine
                     return so;
                 }
                 return null;
+            }
+
+            static Object Reference(string text, Type type)
+            {
+                if (!text.StartsWith("obj:")) return Resources.Load(text.StartsWith("res:") ? text.Substring(4) : text, type);
+                var go = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                    .Select(t => t.gameObject).FirstOrDefault(g => g.name == text.Substring(4));
+                return go == null || type == typeof(GameObject) ? go : go.GetComponent(type);
             }
         }
 

@@ -1,12 +1,15 @@
-// Stand-in for the Unity engine: Bounds, Rect, RectInt, Plane and Ray.
+// Stand-in for the Unity engine: Bounds, Rect, RectInt, Plane and Ray. Bounds and Rect serialize as
+// Unity's do: Bounds as m_Center and m_Extent, Rect as x, y, width and height.
 using System;
+using Newtonsoft.Json;
 
 namespace UnityEngine
 {
     [Serializable]
     public struct Bounds : IEquatable<Bounds>
     {
-        Vector3 m_Center, m_Extents;
+        [SerializeField] Vector3 m_Center;
+        [SerializeField, JsonProperty("m_Extent")] Vector3 m_Extents;
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
@@ -50,7 +53,10 @@ namespace UnityEngine
     [Serializable]
     public struct Rect : IEquatable<Rect>
     {
-        float m_XMin, m_YMin, m_Width, m_Height;
+        [SerializeField, JsonProperty("x")] float m_XMin;
+        [SerializeField, JsonProperty("y")] float m_YMin;
+        [SerializeField, JsonProperty("width")] float m_Width;
+        [SerializeField, JsonProperty("height")] float m_Height;
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public static Rect zero => new Rect(0f, 0f, 0f, 0f);
