@@ -84,14 +84,13 @@ namespace Game.Tests
         public void ScriptedEncounterOpensOnItsKeyWakesNearTheHeroAndClearsOnTheLastKill()
         {
             World();
-            Player.Run("spawn Ambush ScriptedEncounter 0 0 20");
+            foreach (var line in new[] { "spawn Ambush ScriptedEncounter 0 0 20", "set Ambush ScriptedEncounter.encounterId ambush",
+                         "set Ambush ScriptedEncounter.activeKey ambush.open", "set Ambush ScriptedEncounter.clearedKey ambush.cleared",
+                         "set Ambush ScriptedEncounter.killCountKey ambush.kills",
+                         "set Ambush ScriptedEncounter.slots [{\"position\":{\"x\":-1,\"z\":20}},{\"position\":{\"x\":1,\"z\":20}}]",
+                         "set Ambush ScriptedEncounter.wakeAreas [{\"m_Center\":{\"z\":18},\"m_Extent\":{\"x\":5,\"y\":2,\"z\":5}}]" })
+                Player.Run(line);
             var ambush = UnityPlayer.Player.Find("Ambush").GetComponent<ScriptedEncounter>();
-            ambush.Configure("ambush", "ambush.open", "ambush.cleared", "ambush.kills", 7f, new[]
-            {
-                new ScriptedEncounter.Slot { position = new Vector3(-1f, 0f, 20f), enemyId = "goblin" },
-                new ScriptedEncounter.Slot { position = new Vector3(1f, 0f, 20f), enemyId = "goblin" },
-            });
-            ambush.ConfigureWakeAreas(new Bounds(new Vector3(0f, 0f, 18f), new Vector3(10f, 4f, 10f)));
             var kills = new List<ScriptedEncounterKillEvent>();
             using var sub = EventBus.Subscribe<ScriptedEncounterKillEvent>(kills.Add);
             Player.Run("frames 5");

@@ -209,10 +209,8 @@ namespace Game.Tests
         {
             Play();
             var gate = Place<StorageGate>("Bars", "storageKey trial/won");
-            var reward = Place<StorageReward>("Chest", "givenKey trial/paid");
-            reward.enabled = false;
-            reward.Configure("trial/won", "trial/paid", "Spoils", new[] { new LootDrop { item = "core:copper_coin", min = 3, max = 3 } }, Vector3.back);
-            reward.enabled = true;
+            Place<StorageReward>("Chest", "triggerKey trial/won", "givenKey trial/paid", "dropOffset 0,0,-1",
+                "loot [{\"item\":\"core:copper_coin\",\"min\":3,\"max\":3}]");
             Storage.World.Set("trial/won", 1);
             Player.Run("frames 150");
             Assert.True(gate.IsOpen && gate.transform.position.y > 3f);
@@ -259,10 +257,12 @@ namespace Game.Tests
             Player.Run("set Block BoxCollider.m_Center 0,0.5,0");
             Player.Run("set Block PushBlock.storageKey trial/block");
             Player.Run("spawn Ice IceFloor");
+            Player.Run("set Ice IceFloor.cells [{\"x\":0,\"y\":1},{\"x\":0,\"y\":2}]");
             Player.Run("spawn Seal BlockSeal");
-            Place<PressurePlate>("Plate", "storageKey trial/plate").transform.position = new Vector3(0.5f, 0f, 3.5f);
-            UnityPlayer.Player.Find("Ice").GetComponent<IceFloor>().Configure(new[] { new Vector2Int(0, 1), new Vector2Int(0, 2) });
-            UnityPlayer.Player.Find("Seal").GetComponent<BlockSeal>().Configure(new[] { new Vector2Int(0, 3) }, "trial/sealed", "");
+            Player.Run("set Seal BlockSeal.cells [{\"x\":0,\"y\":3}]");
+            Player.Run("set Seal BlockSeal.storageKey trial/sealed");
+            Player.Run("spawn Plate PressurePlate 0.5 0 3.5");
+            Player.Run("set Plate PressurePlate.storageKey trial/plate");
             Player.Run("press <Keyboard>/w");
             Player.Run("frames 40");
             Player.Run("release <Keyboard>/w");
@@ -311,8 +311,7 @@ namespace Game.Tests
             Storage.Player.Set("core:request/lost_cargo.state", SideQuests.Taken);
             foreach (var step in new[] { "briefed", "crate" }) Storage.Player.Set("core:request/lost_cargo/" + step, 1);
             Player.Run("spawn Crate LostCargoBox 0 0 1.2");
-            Player.Run("spawn chest_lid Transform 0 0.4 1.2");
-            UnityPlayer.Player.Find("chest_lid").transform.SetParent(UnityPlayer.Player.Find("Crate").transform, true);
+            Player.Run("spawn Crate/chest_lid Transform 0 0.4 0");
             Player.Run("frames 2");
             var crate = UnityPlayer.Player.Find("Crate").GetComponent<LostCargoBox>();
             bool examined = false;

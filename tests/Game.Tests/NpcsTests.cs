@@ -22,14 +22,14 @@ namespace Game.Tests
     {
         Conversation talk; // the conversation on screen, as the dialogue window would show it
 
-        /// The World scene with an NPC placed in it (with T and the "+Type" components), its fields set as the inspector does.
+        /// The World scene with an NPC placed in it (with T and the "+Type" components, at "@X Y Z"), its fields set as the inspector does.
         T Place<T>(string name, params string[] fields) where T : Component
         {
             Boot("World");
             Player.Run("frames 1");
             var also = string.Concat(fields.Where(f => f[0] == '+').Select(f => "," + f.Substring(1)));
-            Player.Run($"spawn {name} {typeof(T).Name}{also} 1 0 1");
-            foreach (var f in fields.Where(f => f[0] != '+')) Player.Run($"set {name} {f}");
+            Player.Run($"spawn {name} {typeof(T).Name}{also} {fields.FirstOrDefault(f => f[0] == '@')?.Substring(1) ?? "1 0 1"}");
+            foreach (var f in fields.Where(f => f[0] != '+' && f[0] != '@')) Player.Run($"set {name} {f}");
             Player.Run("frames 1");
             Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
             return UnityPlayer.Player.Find(name).GetComponent<T>();
@@ -86,9 +86,10 @@ namespace Game.Tests
 
             Player.Run("spawn Yard PetYard 3 0 1");
             Player.Run("set Yard PetYard.keeper res:PetKeepers/Marola");
-            var yard = UnityPlayer.Player.Find("Yard").transform;
-            for (int i = 0; i < 2; i++) new GameObject("Basket_" + i).transform.SetParent(yard, false);
+            Player.Run("spawn Yard/Basket_0 Transform");
+            Player.Run("spawn Yard/Basket_1 Transform");
             Player.Run("frames 2");
+            var yard = UnityPlayer.Player.Find("Yard").transform;
             Assert.NotNull(yard.Find("Vitrine_Otter")?.GetComponent<PetCompanion>());
             Assert.Null(yard.Find("Vitrine_French Bulldog")); // not owned: not listed
         }
@@ -179,18 +180,17 @@ namespace Game.Tests
         [Fact]
         public void AVillagerGoesToBedByTheClockAndBackToWorkInTheMorning()
         {
-            var tulipa = Place<VillageHelperNpc>("Tulipa", "+NpcLife", "VillageHelperNpc.resident Tulipa");
-            UnityPlayer.Player.Find("Tulipa").transform.position = new Vector3(60, 0, 60);
+            var tulipa = Place<VillageHelperNpc>("Tulipa", "+NpcLife", "@60 0 60", "VillageHelperNpc.resident Tulipa");
             var clock = WorldClock.Current;
             clock.Paused = true;
             clock.SetTime(23f, 1);
-            Player.Run("spawn House NpcHome 60 0 70");
-            var house = UnityPlayer.Player.Find("House").GetComponent<NpcHome>();
-            Transform At(string name, float z) { var t = new GameObject(name).transform; t.position = new Vector3(60, 0, z); return t; }
-            var bed = new NpcHome.Spot { id = "bed", kind = NpcHome.SpotKind.Bed, point = At("Bed", 74), approach = At("BedSide", 73), covers = new GameObject("Covers") };
-            house.Configure("tulipa", "Tulipa's house", At("DoorOut", 66), At("DoorIn", 68), At("Hub", 70), new[] { bed },
-                new[] { new NpcHome.Resident { npc = "Tulipa", eveningSpot = "bed", bedSpot = "bed" } });
-            Player.Run("frames 2");
+            foreach (var line in new[] { "spawn House NpcHome 60 0 70", "spawn House/DoorOut Transform 0 0 -4", "spawn House/DoorIn Transform 0 0 -2",
+                         "spawn House/Hub Transform", "spawn House/BedSide Transform 0 0 3", "spawn House/Bed Transform 0 0 4", "spawn House/Covers Transform",
+                         "set House NpcHome.homeId tulipa", "set House NpcHome.doorOutside obj:DoorOut", "set House NpcHome.doorInside obj:DoorIn", "set House NpcHome.hub obj:Hub",
+                         "set House NpcHome.spots [{\"id\":\"bed\",\"kind\":\"Bed\",\"point\":\"obj:Bed\",\"approach\":\"obj:BedSide\",\"covers\":\"obj:Covers\"}]",
+                         "set House NpcHome.residents [{\"npc\":\"Tulipa\",\"eveningSpot\":\"bed\",\"bedSpot\":\"bed\"}]", "frames 2" })
+                Player.Run(line);
+            var bed = UnityPlayer.Player.Find("House").GetComponent<NpcHome>().FindSpot("bed");
             var routine = tulipa.GetComponent<NpcRoutine>();
             Assert.True(routine.IsAsleep);
             Assert.True(bed.covers.activeSelf);
@@ -409,13 +409,13 @@ namespace Game.Tests
             Player.Run("spawn Arena EnemySpawner 0 0 12");
             Player.Run("set Arena EnemySpawner.maxAlive 1");
             Player.Run("set Arena EnemySpawner.defeatedStorageKey arena/boss");
-            UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>().spawnTable[0].enemyId = "core:executioner";
+            Player.Run("set Arena EnemySpawner.spawnTable [{\"enemyId\":\"core:executioner\"}]");
             Player.Run("spawn Mist BossFogWall 0 0 2");
             Player.Run("spawn Encounter BossEncounter");
+            foreach (var field in new[] { "bossId core:executioner", "attemptedKey arena/attempted", "arena {\"x\":-10,\"y\":2,\"width\":20,\"height\":20}",
+                         "spawner obj:Arena", "walls [\"obj:Mist\"]" })
+                Player.Run("set Encounter BossEncounter." + field);
             var encounter = UnityPlayer.Player.Find("Encounter").GetComponent<BossEncounter>();
-            (encounter.bossId, encounter.attemptedKey, encounter.arena) = ("core:executioner", "arena/attempted", new Rect(-10, 2, 20, 20));
-            encounter.spawner = UnityPlayer.Player.Find("Arena").GetComponent<EnemySpawner>();
-            encounter.walls = new[] { UnityPlayer.Player.Find("Mist").GetComponent<BossFogWall>() };
             Player.Run("frames 10");
             Assert.NotNull(encounter.Boss);                                 // found, and held until the fight
             Assert.False(encounter.Active);

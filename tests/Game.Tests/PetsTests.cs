@@ -220,7 +220,7 @@ namespace Game.Tests
             Play(80);
             Player.Run("spawn Yard PetYard 5 0 5");
             Player.Run("set Yard PetYard.keeper res:PetKeepers/Marola");
-            new GameObject("Basket_0").transform.SetParent(GameObject.Find("Yard").transform, false);
+            Player.Run("spawn Yard/Basket_0 Transform");
             Player.Run("frames 2");
             var shown = GameObject.Find("Vitrine_Otter").GetComponent<PetCompanion>();
             Assert.Equal("Pet Otter", shown.GetPromptText());

@@ -375,9 +375,8 @@ namespace Game.Tests
             Storage.Player.Set(PlayerHome.Introduced, 1);
             Player.Run("spawn Bed HomeRest,BoxCollider 0 0 1.4");
             Player.Run("set Bed BoxCollider.m_IsTrigger true");
-            Player.Run("spawn Slot_0 Transform 0 0.3 1.4");
+            Player.Run("spawn Bed/Slot_0 Transform 0 0.3 0");
             Player.Run("frames 1");
-            UnityPlayer.Player.Find("Slot_0").transform.SetParent(GameObject.Find("Bed").transform, true);
             Conversation menu = null;
             Conversation.Open = c => { menu = c; return true; };
             var stats = hero.GetComponent<PlayerStats>();
