@@ -229,6 +229,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void GravekeeperRaisesItsBonesAndTheyFight()
+        {
+            World();
+            foreach (var line in new[] { "spawn Gravekeeper EnemyIdentity,GravekeeperSummoner 0 0 6",
+                         "set Gravekeeper EnemyIdentity.enemyId core:last_gravekeeper", "frames 1",
+                         "set Gravekeeper EnemyAttack.attackDamage 0", "frames 1500" })   // its own blows harmless
+                Player.Run(line);
+            var bones = UnityPlayer.Player.Find("Enemy_gravekeeper_bones").GetComponent<EnemyHealth>();
+            Assert.Equal((25f, true), (bones.MaxHealth, bones.NoRewards));
+            float lost = PlayerStats.Active.MaxHealth - PlayerStats.Active.CurrentHealth;
+            Assert.True(lost > 0f && lost % 6f == 0f, lost.ToString());       // the bones' blows, 6 each
+        }
+
+        [Fact]
         public void CatalogComesFromTheDatabaseAndModsAddEnemies()
         {
             var mod = Path.Combine(DataDir, "Mods", "wildlands");

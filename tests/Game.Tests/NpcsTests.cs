@@ -342,7 +342,7 @@ namespace Game.Tests
             actor.HandSword.SetParent(actor.transform, false);
             actor.HandSword.localPosition = new Vector3(0.3f, 1f, 0.4f);
             knight.Configure(actor, new GameObject("Wheel").transform, new GameObject("Gate").transform, null, null, Resources.Load<GameObject>("Enemies/Enemy_Generic"),
-                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 27) });
+                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 26) });
             var hero = GameObject.FindGameObjectWithTag("Player").transform;
             hero.position = new Vector3(0, 0, 17);
             Storage.World.Set(CampaignProgress.Judge, 1);                 // chapter 2: the ossuary
@@ -355,8 +355,8 @@ namespace Game.Tests
             Choose("I'm ready. Start turning.");
             Player.Run("frames 90");
             Assert.True(knight.Running && knight.LivingRaiders > 0 && knight.Fraction > 0);
-            knight.TakeHit(20f, knight.transform.position + Vector3.forward, 1f); // a raider's blow
-            Assert.Equal(200f, knight.Resolve);
+            for (int i = 0; i < 900 && knight.Resolve == 220f; i++) Player.Run("frames 1");
+            Assert.Equal(211f, knight.Resolve);                            // a frost revenant's blow
             Assert.True(knight.InterruptedFor > 0);
 
             Storage.Player.Set("core:changing_guard/progress", 990);       // a save near the end, loaded

@@ -153,21 +153,29 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ThePetShopWindowAdoptsThroughPrimary()
+        public void ThePetShopWindowAdoptsThroughPrimaryAndTrainsEachUpgrade()
         {
             Play();
-            Manager.GiveToPlayer(New("core:copper_coin", 100));
+            Manager.GiveToPlayer(New("core:copper_coin", 300));
             Player.Run("spawn Marola CapsuleCollider,PetKeeperNpc 0.8 0 0.8");
             Player.Run("set Marola PetKeeperNpc.definition res:PetKeepers/Marola");
             Player.Run("frames 10");
             Tap("<Keyboard>/e");
             Player.Run("frames 30");
             Assert.True(Shows("KeeperName: Marola"));
-            Assert.True(Shows("Balance: 100 copper coins"));
+            Assert.True(Shows("Balance: 300 copper coins"));
             Assert.True(Devices.Click("Primary"));
             Player.Run("frames 2");
-            Assert.True(Shows("Balance: 20 copper coins"));
+            Assert.True(Shows("Balance: 220 copper coins"));
             Assert.True(Shows("Feedback: Otter is yours now!"));
+            Assert.True(Devices.Click("Training"));
+            var pets = Assets.Project.Pets.Scripts.PetManager.Instance;
+            foreach (var trick in new[] { "core:fetch", "core:attack", "core:courier", "core:vitality" })
+            {
+                Player.Run("frames 2");
+                Assert.True(Devices.Click("Train_" + trick) && pets.Roster.HasUpgrade("core:otter", trick), trick);
+            }
+            Assert.Equal(20, pets.Balance());                                                 // 40 + 60 + 50 + 50 coins
         }
 
         [Fact]
