@@ -132,6 +132,9 @@ namespace UnityPlayer
             Set(ground, "BoxCollider", "m_Center", new Vector3(0f, -0.5f, 0f));
             Set(ground, "BoxCollider", "m_Size", new Vector3(200f, 1f, 200f));
             var systems = Obj("Systems", "SaveLoadSystem", "GameplayScene", "WorldClock", "GridSystem", "PetManager");
+            // The level's navigation grid (measured on Awake): 60 x 60 m about the origin, 5 m up from the ground.
+            systems.transform.position = new Vector3(-30f, 0f, -30f);
+            Set(systems, "GridSystem", "gridSize", new Vector3Int(120, 10, 120));
             if (scene.name == "TrainingArena") Set(systems, "GameplayScene", "sandbox", true); // the training hall is the sandbox scene
             var settings = Obj("Settings", "SettingsService"); // kept across scenes (DontDestroyOnLoad), so not with the scene's systems
             var inventory = Obj("InventoryManager", "InventoryManager");

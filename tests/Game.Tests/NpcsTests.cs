@@ -343,7 +343,7 @@ namespace Game.Tests
             actor.HandSword.SetParent(actor.transform, false);
             actor.HandSword.localPosition = new Vector3(0.3f, 1f, 0.4f);
             knight.Configure(actor, new GameObject("Wheel").transform, new GameObject("Gate").transform, null, null, Resources.Load<GameObject>("Enemies/Enemy_Generic"),
-                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 26) });
+                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 27) });
             var hero = GameObject.FindGameObjectWithTag("Player").transform;
             hero.position = new Vector3(0, 0, 17);
             Storage.World.Set(CampaignProgress.Judge, 1);                 // chapter 2: the ossuary
