@@ -132,10 +132,8 @@ namespace Game.Tests
             var hero = World();
             var lockOn = hero.GetComponent<LockOnSystem>();
             var pouch = InventoryManager.Instance.PotionPouch;
-            var tonic = ScriptableObject.CreateInstance<ItemData>();
-            (tonic.itemId, tonic.itemType, tonic.useSound) = ("tonic", ItemType.Consumable, "core:potion_drink");
             pouch.AddItemAt(new Item(ItemCatalog.Find("health_potion"), 1), 0);
-            pouch.AddItemAt(new Item(tonic, 1), 1);
+            pouch.AddItemAt(new Item(ItemCatalog.Find("mana_potion"), 1), 1);
             Player.Run("press <Keyboard>/x");                                // SwitchRight with nothing locked
             Player.Run("frames 2");
             Player.Run("release <Keyboard>/x");
