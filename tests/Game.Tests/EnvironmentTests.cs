@@ -120,8 +120,7 @@ namespace Game.Tests
         public void TrapKeyGivenAtRuntimeTurnsTheTrapOffLive()
         {
             Boot("World");
-            var trap = Place<SpikeTrap>("Spikes");
-            trap.ConfigureTrap(trap.Cycle, 10f, 0f, "trap/spikes_off");
+            var trap = Place<SpikeTrap>("Spikes", "disabledKey trap/spikes_off");
             Storage.World.Set("trap/spikes_off", 1);
             Assert.True(trap.Disabled);
         }

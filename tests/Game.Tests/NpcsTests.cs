@@ -22,14 +22,15 @@ namespace Game.Tests
     {
         Conversation talk; // the conversation on screen, as the dialogue window would show it
 
-        /// The World scene with an NPC placed in it (with T and the "+Type" components, at "@X Y Z"), its fields set as the inspector does.
+        /// The World scene with an NPC placed in it (with T and the "+Type" components, at "@X Y Z"), its fields set as the inspector does
+        /// (and "spawn"/"set" lines run as they are).
         T Place<T>(string name, params string[] fields) where T : Component
         {
             Boot("World");
             Player.Run("frames 1");
             var also = string.Concat(fields.Where(f => f[0] == '+').Select(f => "," + f.Substring(1)));
             Player.Run($"spawn {name} {typeof(T).Name}{also} {fields.FirstOrDefault(f => f[0] == '@')?.Substring(1) ?? "1 0 1"}");
-            foreach (var f in fields.Where(f => f[0] != '+' && f[0] != '@')) Player.Run($"set {name} {f}");
+            foreach (var f in fields.Where(f => f[0] != '+' && f[0] != '@')) Player.Run(f.StartsWith("spawn ") || f.StartsWith("set ") ? f : $"set {name} {f}");
             Player.Run("frames 1");
             Conversation.Open = c => { talk = c.WithExtraTopics(); talk.OnOpen?.Invoke(); return true; };
             return UnityPlayer.Player.Find(name).GetComponent<T>();
@@ -97,8 +98,8 @@ namespace Game.Tests
         [Fact]
         public void QuestTalkOffersBriefsWaitsAndTurnsInARequest()
         {
-            var elias = Place<MerchantNpc>("Elias", "MerchantNpc.definition res:Merchants/Elias");
-            UnityPlayer.Player.Find("Elias").AddComponent<QuestGiver>().Configure("core:elias", "Elias", "Merchant");
+            var elias = Place<MerchantNpc>("Elias", "+QuestGiver", "MerchantNpc.definition res:Merchants/Elias", "QuestGiver.npcId core:elias",
+                "QuestGiver.displayName Elias", "QuestGiver.title Merchant");
             var quest = SideQuests.Find(VillageRequests.LostCargo);
             Storage.Player.Set("core:estrondo_no_moinho.told", 1);
             bool shop = false;
@@ -235,8 +236,8 @@ namespace Game.Tests
         [Fact]
         public void LolaVisitsTulipaAndIsMetBeforeTheAdoptionIsOffered()
         {
-            var host = Place<LolaVisitHost>("Tulipa", "+VillageHelperNpc", "+NpcLife", "+NpcChore", "VillageHelperNpc.resident Tulipa", "LolaVisitHost.doorstep 3,0,3");
-            host.Configure(new Vector3(3, 0, 3));
+            var host = Place<LolaVisitHost>("Tulipa", "+VillageHelperNpc", "+NpcLife", "+NpcChore", "VillageHelperNpc.resident Tulipa", "LolaVisitHost.doorstep 3,0,3",
+                "LolaVisitHost.workPosition 1,0,1");
             Storage.Player.Set(PlayerHome.Visited, 1);
             Assert.True(SideQuests.Accept(SideQuests.Find("core:companion_request/lola")));
             Player.Run("frames 600");
@@ -294,22 +295,21 @@ namespace Game.Tests
             Player.Run("frames 30");
             Storage.Player.Set(ArcaneResearch.Samples, 1);
             Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
-            Transform At(string name, float x, float z, float yaw = 0) { var t = new GameObject(name).transform; t.SetPositionAndRotation(new Vector3(x, 0.85f, z), Quaternion.Euler(0, yaw, 0)); return t; }
-            var knot = new GameObject("Knot").AddComponent<ResearchResinKnot>();
-            var stone = At("Stone", -0.8f, 0.6f);
-            stone.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
-            var crystal = stone.gameObject.AddComponent<ResearchFocusCrystal>();
-            crystal.Configure(false, stone, stone, stone.position, new Vector3(0.5f, 0.85f, 1.5f), null, knot);
-            var socket = At("Socket", 0.5f, 1.5f).gameObject.AddComponent<ResearchCrystalSocket>();
-            socket.Configure(crystal);
-            var prism = At("Prism", 0.5f, 0).gameObject.AddComponent<ResearchPrism>();
-            prism.Configure(0, 4, At("Sheet", 0.5f, 0), null);  // 90°: it sends the light back
-            Player.Run("spawn Ambrosio MageResearch -3 0.85 0");
-            var mage = UnityPlayer.Player.Find("Ambrosio").GetComponent<MageResearch>();
-            mage.ConfigureGarden(null, null, At("Bench", -3, 0), null, null, new[] { prism }, At("Source", -2, 0, 90),
-                At("Glass", 0.5f, 3.5f), null, null, null, null, null, null, null);
-            mage.ConfigureFocusCrystals(new[] { crystal });
-            Player.Run("frames 2");
+            foreach (var line in new[] { "spawn Knot ResearchResinKnot", "spawn Stone BoxCollider,ResearchFocusCrystal -0.8 0.85 0.6",
+                         "set Stone BoxCollider.m_Size 0.3,0.3,0.3", "set Stone ResearchFocusCrystal.crystal obj:Stone", "set Stone ResearchFocusCrystal.handle obj:Stone",
+                         "set Stone ResearchFocusCrystal.initial -0.8,0.85,0.6", "set Stone ResearchFocusCrystal.handleRest -0.8,0.85,0.6",
+                         "set Stone ResearchFocusCrystal.aligned 0.5,0.85,1.5", "set Stone ResearchFocusCrystal.knot obj:Knot",
+                         "spawn Socket ResearchCrystalSocket 0.5 0.85 1.5", "set Socket ResearchCrystalSocket.crystal obj:Stone",
+                         "spawn Prism ResearchPrism 0.5 0.85 0", "spawn Sheet Transform 0.5 0.85 0", "set Prism ResearchPrism.sheet obj:Sheet",
+                         "set Prism ResearchPrism.startBearing 4",                    // 90°: it sends the light back
+                         "spawn Bench Transform -3 0.85 0", "spawn Source Transform -2 0.85 0", "set Source rotation 0,90,0", "spawn Glass Transform 0.5 0.85 3.5",
+                         "spawn Ambrosio MageResearch -3 0.85 0", "set Ambrosio MageResearch.inGarden true", "set Ambrosio MageResearch.benchSpot obj:Bench",
+                         "set Ambrosio MageResearch.prisms [\"obj:Prism\"]", "set Ambrosio MageResearch.lightSource obj:Source",
+                         "set Ambrosio MageResearch.receiver obj:Glass", "set Ambrosio MageResearch.focusCrystals [\"obj:Stone\"]", "frames 2" })
+                Player.Run(line);
+            T Get<T>(string name) => UnityPlayer.Player.Find(name).GetComponent<T>();
+            var (knot, stone, crystal) = (Get<ResearchResinKnot>("Knot"), Get<Transform>("Stone"), Get<ResearchFocusCrystal>("Stone"));
+            var (socket, prism, mage) = (Get<ResearchCrystalSocket>("Socket"), Get<ResearchPrism>("Prism"), Get<MageResearch>("Ambrosio"));
 
             Assert.False(crystal.Released);
             knot.TakeDamage(5f, stone.position);                           // the hero's blow breaks the amber
@@ -334,16 +334,11 @@ namespace Game.Tests
         [Fact]
         public void TheRoseKnightClosesTheGateUnderAttackAndHandsOverHisSword()
         {
-            var knight = Place<GuardChangeEncounter>("Knight");
+            var knight = Place<GuardChangeEncounter>("Knight", "@0 0 18", "spawn Knight/Actor GuardChangeActor", "spawn Actor/Sword Transform 0.3 1 0.4",
+                "set Actor GuardChangeActor.HandSword obj:Sword", "spawn Wheel Transform", "spawn Gate Transform", "GuardChangeEncounter.actor obj:Actor",
+                "GuardChangeEncounter.wheel obj:Wheel", "GuardChangeEncounter.gate obj:Gate", "GuardChangeEncounter.enemyPrefab res:Enemies/Enemy_Generic",
+                "GuardChangeEncounter.waitingPosition 0,0,18", "GuardChangeEncounter.route [{\"z\":19}]", "GuardChangeEncounter.spawnPoints [{\"z\":26}]");
             Player.Run("frames 30");
-            GameObject.Find("Knight").transform.position = new Vector3(0, 0, 18);
-            var actor = new GameObject("Actor").AddComponent<GuardChangeActor>();
-            actor.transform.SetParent(knight.transform, false);
-            actor.HandSword = new GameObject("Sword").transform;
-            actor.HandSword.SetParent(actor.transform, false);
-            actor.HandSword.localPosition = new Vector3(0.3f, 1f, 0.4f);
-            knight.Configure(actor, new GameObject("Wheel").transform, new GameObject("Gate").transform, null, null, Resources.Load<GameObject>("Enemies/Enemy_Generic"),
-                new[] { new Vector3(0, 0, 19) }, new[] { new Vector3(0, 0, 26) });
             var hero = GameObject.FindGameObjectWithTag("Player").transform;
             hero.position = new Vector3(0, 0, 17);
             Storage.World.Set(CampaignProgress.Judge, 1);                 // chapter 2: the ossuary
