@@ -193,6 +193,7 @@ namespace UnityPlayer
                 Set(hero, "PlayerEquipment", handle, t);
             }
             Set(hero, "CameraBoom", "pivot", new GameObject("CameraPivot").transform);
+            Set(hero, "CameraBoom", "gamepadSensitivity", 120f); // the right stick turns the camera up to 120° a second
             Set(hero, "CameraBoom", "boomCamera", Obj("BoomCamera", "CinemachineCamera", "CinemachineThirdPersonFollow").GetComponent("CinemachineCamera"));
             var prompt = Obj("InteractionPromptUI", "UIDocument");
             Set(prompt, "UIDocument", "m_PanelSettings", ScreenPanel);
