@@ -36,12 +36,11 @@ namespace Game.Tests
             World();
             var heroAt = GameObject.FindWithTag("Player").transform;
             heroAt.position = new Vector3(0f, 0f, -40f);                // away from where the grid puts them
-            foreach (var line in new[] { "spawn Camp EnemySpawner 0 0 30", "set Camp EnemySpawner.maxAlive 2",
-                         "set Camp EnemySpawner.spawnInterval 1", "set Camp EnemySpawner.activationRange 10",
-                         "spawn Keep EnemySpawner 0 0 -30", "set Keep EnemySpawner.maxAlive 1",
-                         "set Keep EnemySpawner.spawnInterval 1", "set Keep EnemySpawner.defeatedStorageKey keep.defeated",
-                         "frames 5" })
-                Player.Run(line);
+            Run("spawn Camp EnemySpawner 0 0 30", "set Camp EnemySpawner.maxAlive 2",
+                "set Camp EnemySpawner.spawnInterval 1", "set Camp EnemySpawner.activationRange 10",
+                "spawn Keep EnemySpawner 0 0 -30", "set Keep EnemySpawner.maxAlive 1",
+                "set Keep EnemySpawner.spawnInterval 1", "set Keep EnemySpawner.defeatedStorageKey keep.defeated",
+                "frames 5");
             EnemyHealth[] Of(string area) => Living().Where(e => e.transform.parent.name == area).Select(e => e.GetComponent<EnemyHealth>()).ToArray();
             Assert.Equal(new[] { "Enemy_goblin", "Enemy_goblin" }, Of("Camp").Select(e => e.name));
             Assert.Single(Of("Keep"));
@@ -103,12 +102,11 @@ namespace Game.Tests
         public void ScriptedEncounterOpensOnItsKeyWakesNearTheHeroAndClearsOnTheLastKill()
         {
             World();
-            foreach (var line in new[] { "spawn Ambush ScriptedEncounter 0 0 20", "set Ambush ScriptedEncounter.encounterId ambush",
-                         "set Ambush ScriptedEncounter.activeKey ambush.open", "set Ambush ScriptedEncounter.clearedKey ambush.cleared",
-                         "set Ambush ScriptedEncounter.killCountKey ambush.kills",
-                         "set Ambush ScriptedEncounter.slots [{\"position\":{\"x\":-1,\"z\":20}},{\"position\":{\"x\":1,\"z\":20}}]",
-                         "set Ambush ScriptedEncounter.wakeAreas [{\"m_Center\":{\"z\":18},\"m_Extent\":{\"x\":5,\"y\":2,\"z\":5}}]" })
-                Player.Run(line);
+            Run("spawn Ambush ScriptedEncounter 0 0 20", "set Ambush ScriptedEncounter.encounterId ambush",
+                "set Ambush ScriptedEncounter.activeKey ambush.open", "set Ambush ScriptedEncounter.clearedKey ambush.cleared",
+                "set Ambush ScriptedEncounter.killCountKey ambush.kills",
+                "set Ambush ScriptedEncounter.slots [{\"position\":{\"x\":-1,\"z\":20}},{\"position\":{\"x\":1,\"z\":20}}]",
+                "set Ambush ScriptedEncounter.wakeAreas [{\"m_Center\":{\"z\":18},\"m_Extent\":{\"x\":5,\"y\":2,\"z\":5}}]");
             var ambush = UnityPlayer.Player.Find("Ambush").GetComponent<ScriptedEncounter>();
             var kills = new List<ScriptedEncounterKillEvent>();
             using var sub = EventBus.Subscribe<ScriptedEncounterKillEvent>(kills.Add);
@@ -248,10 +246,9 @@ namespace Game.Tests
         public void GravekeeperRaisesItsBonesAndTheyFight()
         {
             World();
-            foreach (var line in new[] { "spawn Gravekeeper EnemyIdentity,GravekeeperSummoner 0 0 6",
-                         "set Gravekeeper EnemyIdentity.enemyId core:last_gravekeeper", "frames 1",
-                         "set Gravekeeper EnemyAttack.attackDamage 0", "frames 1500" })   // its own blows harmless
-                Player.Run(line);
+            Run("spawn Gravekeeper EnemyIdentity,GravekeeperSummoner 0 0 6",
+                "set Gravekeeper EnemyIdentity.enemyId core:last_gravekeeper", "frames 1",
+                "set Gravekeeper EnemyAttack.attackDamage 0", "frames 1500");   // its own blows harmless
             var bones = UnityPlayer.Player.Find("Enemy_gravekeeper_bones").GetComponent<EnemyHealth>();
             Assert.Equal((25f, true), (bones.MaxHealth, bones.NoRewards));
             float lost = PlayerStats.Active.MaxHealth - PlayerStats.Active.CurrentHealth;

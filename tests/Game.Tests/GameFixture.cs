@@ -27,6 +27,9 @@ namespace Game.Tests
         /// Boots the player as the start does: the game's start-up methods, then that scene.
         protected void Boot(string scene = Player.FirstScene) => Player.Boot(scene);
 
+        /// Runs those start commands in order, as the lines of a script.
+        protected void Run(params string[] lines) { foreach (var line in lines) Player.Run(line); }
+
         public void Dispose()
         {
             EngineLoop.ResetAll();

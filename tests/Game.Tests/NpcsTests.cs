@@ -186,12 +186,11 @@ namespace Game.Tests
             var clock = WorldClock.Current;
             clock.Paused = true;
             clock.SetTime(23f, 1);
-            foreach (var line in new[] { "spawn House NpcHome 60 0 70", "spawn House/DoorOut Transform 0 0 -4", "spawn House/DoorIn Transform 0 0 -2",
-                         "spawn House/Hub Transform", "spawn House/BedSide Transform 0 0 3", "spawn House/Bed Transform 0 0 4", "spawn House/Covers Transform",
-                         "set House NpcHome.homeId tulipa", "set House NpcHome.doorOutside obj:DoorOut", "set House NpcHome.doorInside obj:DoorIn", "set House NpcHome.hub obj:Hub",
-                         "set House NpcHome.spots [{\"id\":\"bed\",\"kind\":\"Bed\",\"point\":\"obj:Bed\",\"approach\":\"obj:BedSide\",\"covers\":\"obj:Covers\"}]",
-                         "set House NpcHome.residents [{\"npc\":\"Tulipa\",\"eveningSpot\":\"bed\",\"bedSpot\":\"bed\"}]", "frames 2" })
-                Player.Run(line);
+            Run("spawn House NpcHome 60 0 70", "spawn House/DoorOut Transform 0 0 -4", "spawn House/DoorIn Transform 0 0 -2",
+                "spawn House/Hub Transform", "spawn House/BedSide Transform 0 0 3", "spawn House/Bed Transform 0 0 4", "spawn House/Covers Transform",
+                "set House NpcHome.homeId tulipa", "set House NpcHome.doorOutside obj:DoorOut", "set House NpcHome.doorInside obj:DoorIn", "set House NpcHome.hub obj:Hub",
+                "set House NpcHome.spots [{\"id\":\"bed\",\"kind\":\"Bed\",\"point\":\"obj:Bed\",\"approach\":\"obj:BedSide\",\"covers\":\"obj:Covers\"}]",
+                "set House NpcHome.residents [{\"npc\":\"Tulipa\",\"eveningSpot\":\"bed\",\"bedSpot\":\"bed\"}]", "frames 2");
             var bed = UnityPlayer.Player.Find("House").GetComponent<NpcHome>().FindSpot("bed");
             var routine = tulipa.GetComponent<NpcRoutine>();
             Assert.True(routine.IsAsleep);
@@ -295,18 +294,17 @@ namespace Game.Tests
             Player.Run("frames 30");
             Storage.Player.Set(ArcaneResearch.Samples, 1);
             Storage.Player.Set(ArcaneResearch.Gallery, 1); // the fold is open: the light puzzle is on
-            foreach (var line in new[] { "spawn Knot ResearchResinKnot", "spawn Stone BoxCollider,ResearchFocusCrystal -0.8 0.85 0.6",
-                         "set Stone BoxCollider.m_Size 0.3,0.3,0.3", "set Stone ResearchFocusCrystal.crystal obj:Stone", "set Stone ResearchFocusCrystal.handle obj:Stone",
-                         "set Stone ResearchFocusCrystal.initial -0.8,0.85,0.6", "set Stone ResearchFocusCrystal.handleRest -0.8,0.85,0.6",
-                         "set Stone ResearchFocusCrystal.aligned 0.5,0.85,1.5", "set Stone ResearchFocusCrystal.knot obj:Knot",
-                         "spawn Socket ResearchCrystalSocket 0.5 0.85 1.5", "set Socket ResearchCrystalSocket.crystal obj:Stone",
-                         "spawn Prism ResearchPrism 0.5 0.85 0", "spawn Sheet Transform 0.5 0.85 0", "set Prism ResearchPrism.sheet obj:Sheet",
-                         "set Prism ResearchPrism.startBearing 4",                    // 90°: it sends the light back
-                         "spawn Bench Transform -3 0.85 0", "spawn Source Transform -2 0.85 0", "set Source rotation 0,90,0", "spawn Glass Transform 0.5 0.85 3.5",
-                         "spawn Ambrosio MageResearch -3 0.85 0", "set Ambrosio MageResearch.inGarden true", "set Ambrosio MageResearch.benchSpot obj:Bench",
-                         "set Ambrosio MageResearch.prisms [\"obj:Prism\"]", "set Ambrosio MageResearch.lightSource obj:Source",
-                         "set Ambrosio MageResearch.receiver obj:Glass", "set Ambrosio MageResearch.focusCrystals [\"obj:Stone\"]", "frames 2" })
-                Player.Run(line);
+            Run("spawn Knot ResearchResinKnot", "spawn Stone BoxCollider,ResearchFocusCrystal -0.8 0.85 0.6",
+                "set Stone BoxCollider.m_Size 0.3,0.3,0.3", "set Stone ResearchFocusCrystal.crystal obj:Stone", "set Stone ResearchFocusCrystal.handle obj:Stone",
+                "set Stone ResearchFocusCrystal.initial -0.8,0.85,0.6", "set Stone ResearchFocusCrystal.handleRest -0.8,0.85,0.6",
+                "set Stone ResearchFocusCrystal.aligned 0.5,0.85,1.5", "set Stone ResearchFocusCrystal.knot obj:Knot",
+                "spawn Socket ResearchCrystalSocket 0.5 0.85 1.5", "set Socket ResearchCrystalSocket.crystal obj:Stone",
+                "spawn Prism ResearchPrism 0.5 0.85 0", "spawn Sheet Transform 0.5 0.85 0", "set Prism ResearchPrism.sheet obj:Sheet",
+                "set Prism ResearchPrism.startBearing 4",                    // 90°: it sends the light back
+                "spawn Bench Transform -3 0.85 0", "spawn Source Transform -2 0.85 0", "set Source rotation 0,90,0", "spawn Glass Transform 0.5 0.85 3.5",
+                "spawn Ambrosio MageResearch -3 0.85 0", "set Ambrosio MageResearch.inGarden true", "set Ambrosio MageResearch.benchSpot obj:Bench",
+                "set Ambrosio MageResearch.prisms [\"obj:Prism\"]", "set Ambrosio MageResearch.lightSource obj:Source",
+                "set Ambrosio MageResearch.receiver obj:Glass", "set Ambrosio MageResearch.focusCrystals [\"obj:Stone\"]", "frames 2");
             T Get<T>(string name) => UnityPlayer.Player.Find(name).GetComponent<T>();
             var (knot, stone, crystal) = (Get<ResearchResinKnot>("Knot"), Get<Transform>("Stone"), Get<ResearchFocusCrystal>("Stone"));
             var (socket, prism, mage) = (Get<ResearchCrystalSocket>("Socket"), Get<ResearchPrism>("Prism"), Get<MageResearch>("Ambrosio"));

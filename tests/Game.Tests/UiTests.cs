@@ -16,7 +16,7 @@ namespace Game.Tests
 
         void Key(string key)
         {
-            foreach (var line in new[] { "press " + key, "frames 2", "release " + key, "frames 2" }) Player.Run(line);
+            Run("press " + key, "frames 2", "release " + key, "frames 2");
         }
 
         /// From the main menu into a new game, with a random name.
