@@ -159,8 +159,8 @@ namespace Assets.Project.Player.Scripts.Interaction
 		{
 			if (!IsActive) return
 			; IsActive = false; rig.Restore(); if (animator) animator.enabled = animatorEnabled; equipment?.RestoreHandModels()
-			; Action finished = request?.Finished; request = null; finished?.Invoke()
 			; if (key) { key.SetActive(false); Destroy(key); key = null; }
+			; Action finished = request?.Finished; request = null; finished?.Invoke();
 		}
 
 		public static Vector3 StandPoint(Vector3 contact, Vector3 normal, float floor, float distance = .22f)

@@ -243,12 +243,12 @@ namespace Assets.Project.Player.Scripts.Interaction
             rig.Restore();
             if (animator != null) animator.enabled = animatorEnabled;
             if (equipment != null) equipment.RestoreHandModels();
+            if (repairProp != null) { repairProp.SetActive(false); Destroy(repairProp); repairProp = null; }
             // Finished is read before the request is cleared and invoked after, so the callback
-            // sees the gesture already ended.
+            // sees the gesture already ended, and a gesture it begins keeps its repair part.
             Action finished = request?.Finished;
             request = null;
             finished?.Invoke();
-            if (repairProp != null) { repairProp.SetActive(false); Destroy(repairProp); repairProp = null; }
         }
 
         // Poses a carried repair part: between 0.48 and the grab time it moves from
